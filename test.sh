@@ -1,0 +1,17 @@
+#!/bin/bash
+# Builds every project (and the stand-ins in stubs/) and runs all tests under Mono.
+set -e
+cd "$(dirname "$0")"
+export MONO_IOMAP=all
+dotnet build All.slnx -nologo -v q
+RUNNER=$(ls -d "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
+set +e
+mono "$RUNNER" tests/bin/Debug/Tests.dll -noshadow -xml tests/bin/result.xml "$@"
+rc=$?
+set -e
+python3 - <<'PY'
+import xml.etree.ElementTree as E
+a = E.parse('tests/bin/result.xml').getroot().find('assembly')
+print('%s passed, %s failed' % (a.get('passed'), int(a.get('failed')) + int(a.get('errors') or 0)))
+PY
+exit $rc
