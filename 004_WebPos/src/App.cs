@@ -935,9 +935,9 @@ namespace WebPos
         {
             var basePath = Path.Combine(Root, "public");
             string full;
-            try { full = Path.GetFullPath(Path.Combine(basePath, Uri.UnescapeDataString(rel).Replace('/', '\\'))); }
+            try { full = Path.GetFullPath(Path.Combine(basePath, Uri.UnescapeDataString(rel).Replace('/', Path.DirectorySeparatorChar))); }
             catch { res.Text(400, "Geçersiz yol"); return; }
-            if (!full.StartsWith(basePath + "\\", StringComparison.OrdinalIgnoreCase) || !File.Exists(full)) { res.Text(404, "Bulunamadı"); return; }
+            if (!full.StartsWith(basePath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !File.Exists(full)) { res.Text(404, "Bulunamadı"); return; }
             string ct; if (!Types.TryGetValue(Path.GetExtension(full), out ct)) ct = "application/octet-stream";
             res.Send(200, ct, File.ReadAllBytes(full), "no-cache");
         }

@@ -154,7 +154,7 @@ namespace WebPos
             catch { return ""; }
         }
 
-        static string Canli(string rel) { return Path.Combine(App.Root, rel.Replace('/', '\\')); }
+        static string Canli(string rel) { return Path.Combine(App.Root, rel.Replace('/', Path.DirectorySeparatorChar)); }
 
         // ---- Kontrol + indirme (oturum gerektirmez, zamanlayıcı çağırıyor)
 
@@ -206,7 +206,7 @@ namespace WebPos
                     var g = Web.Get(Kanal + "/f/" + J.S(f, "sha256") + ".bin", 120000);   // depo içerik-adresli
                     if (!g.Ok) throw new Exception("HTTP " + g.Status + " (" + p + ")");
                     if (Crypto.Sha256Hex(g.Body) != J.S(f, "sha256")) throw new Exception(p + " parmak izi uyuşmuyor (indirme bozuk), iptal.");
-                    var hedef = Path.Combine(indirilen, p.Replace('/', '\\')); Directory.CreateDirectory(Path.GetDirectoryName(hedef));
+                    var hedef = Path.Combine(indirilen, p.Replace('/', Path.DirectorySeparatorChar)); Directory.CreateDirectory(Path.GetDirectoryName(hedef));
                     File.WriteAllBytes(hedef, g.Body);
                 }
                 _hazirKlasor = indirilen; indirilen = null; _hazir = farkli;
@@ -242,7 +242,7 @@ namespace WebPos
                 Directory.CreateDirectory(yedek);
                 foreach (var f in _hazir)
                 {
-                    var rel = J.S(f, "path").Replace('/', '\\');
+                    var rel = J.S(f, "path").Replace('/', Path.DirectorySeparatorChar);
                     var hedef = Canli(rel); var kaynak = Path.Combine(_hazirKlasor, rel);
                     if (!File.Exists(kaynak)) throw new Exception("indirilen dosya yok: " + rel);
                     if (File.Exists(hedef)) { var yb = Path.Combine(yedek, rel); Directory.CreateDirectory(Path.GetDirectoryName(yb)); File.Copy(hedef, yb, true); }
@@ -251,7 +251,7 @@ namespace WebPos
                 // 2) Kopyala. Çalışan exe silinmiyor, .old adıyla kenara alınıyor
                 foreach (var f in _hazir)
                 {
-                    var rel = J.S(f, "path").Replace('/', '\\');
+                    var rel = J.S(f, "path").Replace('/', Path.DirectorySeparatorChar);
                     var hedef = Canli(rel); var kaynak = Path.Combine(_hazirKlasor, rel);
                     Directory.CreateDirectory(Path.GetDirectoryName(hedef));
                     if (rel.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) && File.Exists(hedef))
