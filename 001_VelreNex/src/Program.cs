@@ -264,7 +264,7 @@ namespace VelreNex
         /// Returns an empty list, never null, when the table is missing or is not a list.
         /// Non-dictionary entries are skipped.
         /// </summary>
-        static List<Dictionary<string,object>> Rows(Dictionary<string,object> tables,string name){ object v; return tables.TryGetValue(name,out v)&&v is IEnumerable<object>?((IEnumerable<object>)v).OfType<Dictionary<string,object>>().ToList():new List<Dictionary<string,object>>(); }
+        static List<Dictionary<string,object>> Rows(Dictionary<string,object> tables,string name){ object v; return tables.TryGetValue(name,out v)&&v is System.Collections.IEnumerable?((System.Collections.IEnumerable)v).OfType<Dictionary<string,object>>().ToList():new List<Dictionary<string,object>>(); }
         /// <summary>
         /// A missing, null or unparseable value becomes 0. Callers treat 0 as "no id".
         /// </summary>

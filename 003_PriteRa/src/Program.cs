@@ -101,7 +101,7 @@ namespace PriteRa
             {
                 // If the parent is already gone or cannot be opened, the exception is swallowed
                 // and shutdown follows at once.
-                try { var p = Process.GetProcessById(pid); p.WaitForExit(); } catch { }
+                try { var p = Process.GetProcessById(pid); while (!p.HasExited) Thread.Sleep(500); } catch { }
                 _bitti = true;
                 lock (_kilit) { try { InposExt.CloseAll(); } catch { } }
                 Environment.Exit(0);

@@ -8,6 +8,18 @@ namespace WebPos
     {
         private sealed partial class YaziciAktarimi
         {
+            // YazicilariAktar'ın yakaladığı değerler.
+            public TenantDb T;
+            public Dictionary<long, Dictionary<string, object>> printers;
+            public List<Dictionary<string, object>> mevcut;
+            public Dictionary<string, long> cihazYazici;
+            public Dictionary<string, int> cagri;
+            public int portYazici, sira, eklenen;
+            public Func<long, List<Dictionary<string, object>>> isinEslemeleri;
+            static bool gercek(Dictionary<string, object> p) { return qz(p); }
+            bool gercekYaziciVar(long jid) { return GercekYaziciEslemesiVar(jid); }
+            static string sade(string s) { return MusteriAyristir.Sade(s); }
+
             public bool GercekYaziciEslemesiVar(long jid)
             {
                 // True when at least one of the type's mappings points at a known printer that
@@ -18,7 +30,7 @@ namespace WebPos
             public int CagriYontemi(Dictionary<string, object> j)
             {
                 int yontem;
-                // Ticket types whose name has no entry in cagri get method 0.
+                // Print jobs that no ExecutePrintJob action names get 0 (cagri counts those actions).
                 return cagri.TryGetValue(S(j["Name"]), out yontem) ? yontem : 0;
             }
 
@@ -134,7 +146,7 @@ namespace WebPos
             }
         }
 
-        private sealed partial class AktarimBaglami
+        private sealed partial class bv
         {
             public TenantDb T;
             public Dictionary<string, object> sum;

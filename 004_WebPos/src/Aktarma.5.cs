@@ -68,11 +68,11 @@ namespace WebPos
                     foreach (var m in Rows(tb,"MenuItems")) T.Run("INSERT INTO menu_items(id,name,group_code,barcode,tag,active) VALUES(?,?,?,?,?,1)",L(m["Id"]),S(m["Name"]),S(m["GroupCode"]),S(m["Barcode"]),S(m["Tag"]));
                     // portions: multiplier 0 → 1 ; fiyat ve fiyat etiketleri MenuItemPrices'ten
                     var prices=Rows(tb,"MenuItemPrices"); int sort=0;
-                    // The base price is the row with TicketTypeId 0, else the first price row,
+                    // The base price is the row without a PriceTag, else the first price row,
                     // else 0. A multiplier of 0 is stored as 1, so a portion never zeroes its line
                     // amount. Only price rows with a non-empty PriceTag go to portion_prices.
-                    foreach (var p in Rows(tb,"MenuItemPortions")) { long pid=L(p["Id"]); var pr=prices.Where(x=>L(x["PortionId"])==pid).ToList(); var basic=pr.FirstOrDefault(x=>L(x["TicketTypeId"])==0)??pr.FirstOrDefault(); T.Run("INSERT INTO portions(id,menu_item_id,name,price,multiplier,sort) VALUES(?,?,?,?,?,?)",pid,L(p["MenuItemId"]),S(p["Name"]),basic==null?0.0:D(basic["Price"]),D(p["Multiplier"])==0?1:D(p["Multiplier"]),sort++);
-                        foreach (var pp in pr.Where(x=>S(x["PriceTag"]).Length>0)) T.Upsert("portion_prices",new[]{"portion_id","price_tag"},new[]{"portion_id","price_tag","price"},pid,S(pp["PriceTag"]),D(pp["Price"])); }
+                    foreach (var p in Rows(tb,"MenuItemPortions")) { long pid=L(p["Id"]); var pr=prices.Where(new PortionMatch{owner=this,pid=pid}.Matches).ToList(); var basic=pr.FirstOrDefault(HasNoPriceTag)??pr.FirstOrDefault(); T.Run("INSERT INTO portions(id,menu_item_id,name,price,multiplier,sort) VALUES(?,?,?,?,?,?)",pid,L(p["MenuItemId"]),S(p["Name"]),basic==null?0.0:D(basic["Price"]),D(p["Multiplier"])==0?1:D(p["Multiplier"]),sort++);
+                        foreach (var pp in pr.Where(HasPriceTag)) T.Upsert("portion_prices",new[]{"portion_id","price_tag"},new[]{"portion_id","price_tag","price"},pid,S(pp["PriceTag"]),D(pp["Price"])); }
                     foreach (var sm in Rows(tb,"ScreenMenus")) T.Run("INSERT INTO screen_menus(id,name) VALUES(?,?)",L(sm["Id"]),S(sm["Name"]));
                     // A header that holds "<" is treated as markup and the plain Name is used
                     // instead; the same rule applies to screen menu items.
@@ -94,17 +94,18 @@ namespace WebPos
                 if (TableSelected(selected, "EntityTypes"))
                 {
                     var fields = Rows(tb, "EntityCustomFields");
-                    // Custom fields become small JSON objects. A width of 0 or less falls back to
-                    // 100, and an unknown Type becomes "text".
-                    List<object> Alanlar(Dictionary<string, object> et) { return fields.Where(f => L(f["EntityTypeId"]) == L(et["Id"])).OrderBy(f => L(f["SortOrder"])).Select(f => (object)new Dictionary<string, object> { {"n", S(f["Name"])}, {"l", S(f["Name"])}, {"t", f["Type"].Equals("Label")?"label":f["Type"].Equals("Decimal")?"number":"text"}, {"p", L(f["SortOrder"])}, {"w", L(f["Width"])<=0?100:L(f["Width"])}, {"f", S(f["SearchView"])} }).ToList(); }
+                    var buAktarim = new HashSet<long>();
+                    // Custom fields become {name,type} objects, the shape the app reads (EntityFieldBuilder).
+                    var alanYapici = new EntityFieldBuilder { owner = this, fields = fields, buAktarim = buAktarim };
+                    List<object> Alanlar(Dictionary<string, object> et) { return alanYapici.BuildFields(et); }
                     var eldekiTipler = T.All("SELECT id,name,entity_name FROM entity_types");
                     foreach (var et in Rows(tb, "EntityTypes"))
                     {
                         bool musteri = IsCustomerType(et);
-                        // Entity types are matched on name plus entity_name, so existing ids
+                        // Entity types are matched on name plus entity_name (any case), so existing ids
                         // survive. New ones are added to eldekiTipler so a duplicate later in the
                         // backup reuses them.
-                        var mevcut = eldekiTipler.FirstOrDefault(r => S(r["name"]) == S(et["Name"]) && S(r["entity_name"]) == S(et["EntityName"]));
+                        var mevcut = eldekiTipler.FirstOrDefault(new CustomFieldMatch { builder = alanYapici, owner = this, r = et }.Matches);
                         long sid;
                         if (mevcut != null) sid = L(mevcut["id"]);
                         else
@@ -120,7 +121,6 @@ namespace WebPos
 
                     var musteriTipleri = new HashSet<long>(Rows(tb, "EntityTypes").Where(IsCustomerType).Select(x => L(x["Id"])));
                     var telefonDizini = new Dictionary<long, Dictionary<string, long>>();
-                    var buAktarim = new HashSet<long>();
                     int numaralı = 0, numarasız = 0, birlesen = 0;
                     // Rows are ordered by Id so merges are deterministic: the lowest source id
                     // creates the record and later duplicates fold into it.
@@ -179,8 +179,8 @@ namespace WebPos
                     if(numaralı+numarasız>0){sum["Müşteri (numaralı)"]=numaralı;sum["Müşteri (numarasız: Trendyol vb.)"]=numarasız;if(birlesen>0)sum["Aynı numaralı mükerrer kayıt (birleştirildi)"]=birlesen;}
 
                     bool samba = T.Setting("samba_ui", "0") == "1";
-                    // The key selector throws if a type id is missing from entityTypeMap.
-                    if (!nativeUi) foreach (var kv in SambaEkranlariniYaz(T, tb, entityTypeMap, yt=>entityTypeMap[yt], samba)) entityScreenMap[kv.Key] = kv.Value;
+                    // Screen items name entities: an entity missing from entityMap gives 0 and is left off.
+                    if (!nativeUi) foreach (var kv in SambaEkranlariniYaz(T, tb, entityTypeMap, MapEntity, samba)) entityScreenMap[kv.Key] = kv.Value;
 
                     foreach (var sv in Rows(tb, "EntityStateValues"))
                     {
@@ -208,7 +208,7 @@ namespace WebPos
                 {
                     var ets = Rows(tb, "EntityTypeAssignments");
                     foreach (var t in Rows(tb,"TicketTypes"))
-                        T.Run("INSERT INTO ticket_types(id,name,screen_menu_id,entity_types,sort) VALUES(?,?,?,?,?)",L(t["Id"]),S(t["Name"]),L(t["ScreenMenuId"]),string.Join(",",ets.Where(x=>L(x["TicketTypeId"])==L(t["Id"])).OrderBy(x=>L(x["EntityTypeId"])).Select(x=>L(x["EntityTypeId"])).Where(entityTypeMap.ContainsKey)),L(t["SortOrder"]));
+                        T.Run("INSERT INTO ticket_types(id,name,screen_menu_id,entity_types,sort) VALUES(?,?,?,?,?)",L(t["Id"]),S(t["Name"]),L(t["ScreenMenuId"]),string.Join(",",ets.Where(new TicketTypeMatch{owner=this,r=t}.Matches).OrderBy(SortOrderOf).Select(MapEntityType).Where(IsPositive)),L(t["SortOrder"]));
                     foreach (var d in Rows(tb,"Departments"))
                         T.Run("INSERT INTO departments(id,name,ticket_type_id,sort,price_tag,screen_menu_id) VALUES(?,?,?,?,?,?)",L(d["Id"]),S(d["Name"]),L(d["TicketTypeId"]),L(d["SortOrder"]),S(d["PriceTag"]),L(d["ScreenMenuId"]));
                     sum["Departman"]=Rows(tb,"Departments").Count;
@@ -231,7 +231,7 @@ namespace WebPos
                         T.Run("INSERT INTO calc_types(id,name,method,amount,max_amount,decrease,use_plain_sum,toggle,sort,perm) VALUES(?,?,?,?,?,?,?,?,?,?)",L(ct["Id"]),S(ct["Name"]),L(ct["CalculationMethod"]),D(ct["Amount"]),D(ct["MaxAmount"]),B(ct["DecreaseAmount"])?1:0,B(ct["UsePlainSum"])?1:0,B(ct["ToggleCalculation"])?1:0,L(ct["SortOrder"]),B(ct["DecreaseAmount"])?"discount":"");
                     var cct = Rows(tb,"CalculationSelectorCalculationTypes");
                     foreach (var cs in Rows(tb,"CalculationSelectors"))
-                        T.Run("INSERT INTO calc_selectors(id,name,header,calc_types,sort) VALUES(?,?,?,?,?)",L(cs["Id"]),S(cs["Name"]),S(cs["ButtonHeader"]).Length>0?S(cs["ButtonHeader"]):S(cs["Name"]),string.Join(",",cct.Where(x=>L(x["CalculationSelectorId"])==L(cs["Id"])).Select(x=>L(x["CalculationTypeId"]))),L(cs["SortOrder"]));
+                        T.Run("INSERT INTO calc_selectors(id,name,header,calc_types,sort) VALUES(?,?,?,?,?)",L(cs["Id"]),S(cs["Name"]),S(cs["ButtonHeader"]).Length>0?S(cs["ButtonHeader"]):S(cs["Name"]),string.Join(",",cct.Where(new CalculationSelectorMatch{owner=this,r=cs}.Matches).Select(CalculationTypeIdOf)),L(cs["SortOrder"]));
                     sum["Hesaplama tipi"]=Rows(tb,"CalculationTypes").Count;
                 }
                 if (TableSelected(selected, "Users"))
@@ -242,9 +242,9 @@ namespace WebPos
                     T.Run("DELETE FROM roles");
                     var perms=Rows(tb,"Permissions");
                     var map=new Dictionary<string,string>{{"MakePayment","pay"},{"MakeFastPayment","pay"},{"MakeDiscount","discount"},{"RoundPayment","discount"},{"ChangeTable","move"},{"MergeTickets","merge"},{"MoveOrders","move"},{"OpenWorkPeriods","workperiod"},{"CloseActiveWorkPeriods","workperiod"},{"CanBrowseReports","reports"},{"DisplayOldTickets","reports"}};
-                    // Source permission names are reduced to local perm codes; names not in the
-                    // map are dropped.
-                    foreach (var r in Rows(tb,"UserRoles")){long rid=L(r["Id"]);bool adm=B(r["IsAdmin"]);var assigned=perms.Where(p=>L(p["UserRoleId"])==rid).Select(p=>S(p["PermissionName"])).Where(map.ContainsKey).Select(p=>map[p]).Distinct().ToList();
+                    // Granted (Value 0) source permission names are reduced to local perm codes;
+                    // names not in the map are dropped.
+                    foreach (var r in Rows(tb,"UserRoles")){long rid=L(r["Id"]);bool adm=B(r["IsAdmin"]);var assigned=perms.Where(new RolePermissionMatch{owner=this,rid=rid}.Matches).Select(NameOf).Where(map.ContainsKey).Select(new NameMap{owner=this,map=map}.Lookup).Distinct().ToList();
                         // A non-admin role with no mapped permissions gets pay, gift and move.
                         // Every non-admin role gets gift, and Distinct removes repeats.
                         if(!adm&&assigned.Count==0)assigned=new List<string>{"pay","gift","move"};
@@ -267,7 +267,7 @@ namespace WebPos
                     var h=ImportHistory(T,tb,sourceKey,backupId,includeCustomers,nativeUi,entityTypeMap,entityMap);foreach(var kv in h)sum[kv.Key]=kv.Value;
                 }
                 // sıra no
-                var sayac = Rows(tb,"Numerators").FirstOrDefault(x=>S(x["Name"])=="Adisyon Sayacı");
+                var sayac = Rows(tb,"Numerators").FirstOrDefault(x=>S(x["Name"])=="Adisyon Sayacı") ?? Rows(tb,"Numerators").FirstOrDefault(IsTicketType);
                 // The ticket counter only moves forward: a lower number in the backup never
                 // rewinds seq_ticket.
                 if (sayac != null && L(sayac["Number"]) > long.Parse(T.Setting("seq_ticket","0"),CultureInfo.InvariantCulture)) T.SetSetting("seq_ticket", L(sayac["Number"]).ToString(CultureInfo.InvariantCulture));

@@ -31,6 +31,50 @@ namespace WebPos{
     /// unchanged, a plain word of 3 to 20 letters is lower-cased, anything else becomes empty.
     /// </summary>
     public static string Color(object o){ string s=S(o).Trim(); if(Regex.IsMatch(s,@"^#[0-9A-Fa-f]{8}$")) return s.Substring(1,2)=="00"?"":"#"+s.Substring(3); if(Regex.IsMatch(s,@"^#[0-9A-Fa-f]{6}$")) return s; if(Regex.IsMatch(s,@"^[A-Za-z]{3,20}$")) return s.ToLowerInvariant(); return ""; }
+    // Paketteki tablonun satırları: tablo yoksa ya da liste değilse boş liste; nesne olmayan öğeler atlanır.
+    static List<Dictionary<string,object>> Rows(Dictionary<string,object> tb, string name){ object v; return tb!=null && tb.TryGetValue(name,out v) ? (J.L(v) ?? new List<object>()).OfType<Dictionary<string,object>>().ToList() : new List<Dictionary<string,object>>(); }
+    /// <summary>A missing key or DBNull gives null, so optional history columns may be absent.</summary>
+    static object Field(Dictionary<string,object> r, string key){ object v; return r!=null && r.TryGetValue(key,out v) && !(v is DBNull) ? v : null; }
+    /// <summary>
+    /// Walks nested objects along the path; when a step is not an object, the last key is read at
+    /// the top level instead, so ("CalculationType","Name") gives Name when CalculationType is a number.
+    /// </summary>
+    static string FieldString(Dictionary<string,object> r, params string[] path){ object v=r; foreach(string k in path){ var d=v as Dictionary<string,object>; if(d==null){ v=Field(r,path[path.Length-1]); break; } v=Field(d,k); } return S(v); }
+    static DateTime? ParseDate(object v){ if(v is DateTime) return (DateTime)v; string s=S(v).Trim(); DateTime d;
+      if(s.Length>0 && (DateTime.TryParseExact(s,"yyyy-MM-ddTHH:mm:ss",System.Globalization.CultureInfo.InvariantCulture,System.Globalization.DateTimeStyles.None,out d) || DateTime.TryParse(s,System.Globalization.CultureInfo.InvariantCulture,System.Globalization.DateTimeStyles.None,out d))) return d; return null; }
+    /// <summary>Name or EntityName holding "müşteri", "musteri" or "customer" in any case, e.g. "Müşteriler".</summary>
+    public static bool IsCustomerType(Dictionary<string,object> r){ return Regex.IsMatch(S(Field(r,"Name"))+" "+S(Field(r,"EntityName")),"musteri|müşteri|customer",RegexOptions.IgnoreCase); }
+    /// <summary>No selection means every table; otherwise only the listed ones (the set decides the case rule).</summary>
+    static bool TableSelected(HashSet<string> selected, string table){ return selected==null || selected.Contains(table); }
+    static string Ilk(Dictionary<string,object> d, params string[] keys){ foreach(string k in keys){ string v=S(Field(d,k)); if(v.Length>0) return v; } return ""; }
+    /// <summary>
+    /// SambaPOS ticket tag / state JSON to the app's lists: tags as {s,v}, states as {s,v,sv}.
+    /// Empty or unreadable text gives "[]".
+    /// </summary>
+    static string ImportedStates(object sambaJson, bool tags){ List<object> l; try{ l=J.LL(J.Parse(S(sambaJson))); }catch{ return "[]"; }
+      var r=new List<object>();
+      foreach(var d in l.Select(J.DD)){ string s=tags?Ilk(d,"TagName","TN","S"):Ilk(d,"StateName","SN","S"), v=tags?Ilk(d,"TagValue","TV","V"):Ilk(d,"State","V");
+        if(s.Length==0 && v.Length==0) continue;
+        r.Add(tags?J.Obj("s",s,"v",v):J.Obj("s",s,"v",v,"sv",Ilk(d,"StateValue","SV"))); }
+      return J.Str(r); }
+    /// <summary>The order's OrderTags JSON as the app's tag list {TagName,Tag,Price,Qty}; quantity defaults to 1.</summary>
+    static string ImportedOrderTags(Dictionary<string,object> order){ List<object> l; try{ l=J.LL(J.Parse(S(Field(order,"OrderTags")))); }catch{ return "[]"; }
+      var r=new List<object>();
+      foreach(var d in l.Select(J.DD)){ string tag=Ilk(d,"TagValue","TV","Tag"); if(tag.Length==0) continue; double q=D(Field(d,"Quantity")??Field(d,"Q"));
+        r.Add(J.Obj("TagName",Ilk(d,"TagName","TN"),"Tag",tag,"Price",D(Field(d,"Price")??Field(d,"PR")),"Qty",q==0?1:q)); }
+      return J.Str(r); }
+    /// <summary>Button headers: line breaks (real or written as \r, \n) become spaces, runs of spaces one.</summary>
+    static string Baslik(string s){ return Regex.Replace(Regex.Replace(s??"",@"\\r|\\n|[\r\n]"," "),@"\s+"," ").Trim(); }
+    /// <summary>Entities.CustomData as {field: value}: a list of {Name,Value} items or an object; empty or unreadable text gives none.</summary>
+    static Dictionary<string,object> OzelAlanlar(object customData){ var r=new Dictionary<string,object>(); object o; try{ o=J.Parse(S(customData)); }catch{ return r; }
+      var d=J.D(o); if(d!=null){ foreach(var kv in d) r[kv.Key]=kv.Value; return r; }
+      foreach(var x in J.LL(o).Select(J.DD)){ string ad=Ilk(x,"Name","N"); if(ad.Length>0) r[ad]=Field(x,"Value")??Field(x,"V")??""; }
+      return r; }
+    /// <summary>Every 10-digit number of the type's existing records to its id; the lowest id keeps a shared number.</summary>
+    static Dictionary<string,long> TelefonDizini(TenantDb T, long typeId){ var r=new Dictionary<string,long>();
+      foreach(var e in T.All("SELECT id,name,custom FROM entities WHERE type_id=? ORDER BY id",typeId))
+        foreach(string tel in MusteriAyristir.KayitNumaralari(S(e["name"]),J.DD(J.Parse(S(e["custom"]).Length>0?S(e["custom"]):"{}")))) if(!r.ContainsKey(tel)) r[tel]=L(e["id"]);
+      return r; }
     public static void EnsureSchema(TenantDb t){
       t.Db.Exec(@"
 CREATE TABLE IF NOT EXISTS samba_cfg(tbl TEXT NOT NULL, id INTEGER NOT NULL, data TEXT, PRIMARY KEY(tbl,id));

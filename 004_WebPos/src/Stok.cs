@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using WebPos.Alfa;
-using M = WebPos.Alfa.J;
+using Alfa;
+using M = Alfa.J;
 
 namespace WebPos
 {

@@ -691,7 +691,7 @@ namespace WebPos
                 f.Item(o.Name, Q(o.Qty), o.CalculatePrice ? M(o.Total) : "İKRAM");
                 var seg = new List<string>();
                 if (o.Portion.Length > 0 && o.Portion != "Normal") seg.Add(o.Portion);
-                if (o.Qty != 1 && o.CalculatePrice) seg.Add(Q(o.Qty) + " x " + M(o.Price));
+                if (o.Qty != 1 && o.CalculatePrice) seg.Add(Q(o.Qty) + " x " + M(o.UnitPrice));
                 if (seg.Count > 0) f.T("  " + string.Join(" · ", seg), false, false, "l");
                 foreach (var x in o.Tags) f.T("  + " + x.Tag + (x.Price != 0 ? "  (+" + M(x.Price) + ")" : ""), false, false, "l");
                 if (!string.IsNullOrEmpty(o.Note)) f.T("  * " + o.Note, false, false, "l");

@@ -311,7 +311,7 @@ namespace SolviNix
                     "%ProgramFiles%\\Microsoft\\Edge\\Application\\msedge.exe" };
                 foreach (string aday in adaylar)
                 {
-                    string yol = Environment.ExpandEnvironmentVariables(aday);
+                    string yol = Environment.ExpandEnvironmentVariables(aday).Replace('\\', Path.DirectorySeparatorChar);
                     if (File.Exists(yol)) { return yol; }
                 }
                 return null;

@@ -1,0 +1,107 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+
+namespace SolviNixTests
+{
+    /// <summary>002'nin testleri için ortam: geçici klasörler, iki ekranlı Xvfb, DalnoTecMasaustu.exe'yi Mono altında başlatma.</summary>
+    static class Ortam
+    {
+        public static readonly string Kok = Path.Combine(Path.GetTempPath(), "solvinix-" + Process.GetCurrentProcess().Id);
+        public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+        public static readonly string Stub = Path.Combine(Kok, "stub");
+        static string _ekran;
+
+        static Ortam()
+        {
+            // %AppData% (saved server and pairing) and the spooler stand-in's printers live under the temp root,
+            // for this process and for the programs it starts.
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Kok, "config"));
+            Environment.SetEnvironmentVariable("WINSTUB_DIR", Stub);
+            Directory.CreateDirectory(Path.Combine(Stub, "printers"));
+        }
+
+        public static string Yazici(string ad)
+        {
+            var p = Path.Combine(Stub, "printers", ad);
+            File.WriteAllBytes(p, new byte[0]);
+            return p;
+        }
+
+        /// <summary>Xvfb with two Xinerama screens (1024x768 and 800x600); this process uses it too when it has no DISPLAY.</summary>
+        public static string Ekran()
+        {
+            lock (Stub)
+            {
+                if (_ekran != null) return _ekran;
+                var x = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -nolisten tcp +xinerama -screen 0 1024x768x24 -screen 1 800x600x24")
+                    { UseShellExecute = false, RedirectStandardOutput = true });
+                _ekran = ":" + x.StandardOutput.ReadLine().Trim();
+                AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { x.Kill(); } catch { } };
+                if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"))) Environment.SetEnvironmentVariable("DISPLAY", _ekran);
+                return _ekran;
+            }
+        }
+
+        public static int Kapi() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
+
+        public static bool Bekle(Func<bool> kosul, int ms = 20000)
+        {
+            var sw = Stopwatch.StartNew();
+            while (sw.ElapsedMilliseconds < ms) { if (kosul()) return true; Thread.Sleep(100); }
+            return kosul();
+        }
+
+        /// <summary>Starts DalnoTecMasaustu.exe under Mono on the two-screen display; env holds name, value pairs.</summary>
+        public static Process Calistir(string args, params string[] env)
+        {
+            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, "DalnoTecMasaustu.exe") + "\" " + args) { UseShellExecute = false };
+            psi.EnvironmentVariables["HOME"] = Path.Combine(Kok, "home");
+            psi.EnvironmentVariables["DISPLAY"] = Ekran();
+            for (int i = 0; i + 1 < env.Length; i += 2) psi.EnvironmentVariables[env[i]] = env[i + 1];
+            return Process.Start(psi);
+        }
+
+        public static void Durdur(Process p) { try { if (!p.HasExited) p.Kill(); p.WaitForExit(3000); } catch { } }
+    }
+
+    /// <summary>The web server's side of the routes 002 calls: answers from a function and keeps every request.</summary>
+    sealed class Sunucu : IDisposable
+    {
+        readonly HttpListener _l = new HttpListener();
+        readonly Func<string, string, string> _yanit;
+        public readonly int Port = Ortam.Kapi();
+        public readonly string Url;
+        public readonly ConcurrentQueue<string> Istekler = new ConcurrentQueue<string>();
+
+        /// <summary>yanit(path, body): JSON to send; null gives 404, a JSON "error" object 401.</summary>
+        public Sunucu(Func<string, string, string> yanit)
+        {
+            _yanit = yanit; Url = "http://127.0.0.1:" + Port + "/";
+            _l.Prefixes.Add(Url); _l.Start();
+            new Thread(() => { while (_l.IsListening) try { Isle(_l.GetContext()); } catch { } }) { IsBackground = true }.Start();
+        }
+
+        void Isle(HttpListenerContext c)
+        {
+            string govde = new StreamReader(c.Request.InputStream, Encoding.UTF8).ReadToEnd();
+            Istekler.Enqueue(c.Request.HttpMethod + " " + c.Request.Url.PathAndQuery + " " + govde);
+            string j = _yanit(c.Request.Url.AbsolutePath, govde);
+            c.Response.StatusCode = j == null ? 404 : j.StartsWith("{\"error\"") ? 401 : 200;
+            var b = Encoding.UTF8.GetBytes(j ?? "{\"error\":\"yok\"}");
+            c.Response.ContentType = "application/json; charset=utf-8";
+            c.Response.OutputStream.Write(b, 0, b.Length);
+            c.Response.Close();
+        }
+
+        public bool Geldi(string parca, int ms = 20000) { return Ortam.Bekle(() => Istekler.Any(i => i.Contains(parca)), ms); }
+
+        public void Dispose() { try { _l.Close(); } catch { } }
+    }
+}
