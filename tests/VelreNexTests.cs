@@ -60,9 +60,9 @@ public class VelreNexTests
     static readonly Lazy<bool> Ekran = new Lazy<bool>(() =>
     {
         if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"))) return true;
-        var x = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -nolisten tcp -screen 0 1024x768x24") { UseShellExecute = false, RedirectStandardOutput = true });
+        // -terminate: the server ends with this process's X connection
+        var x = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -terminate -nolisten tcp -screen 0 1024x768x24") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
         Environment.SetEnvironmentVariable("DISPLAY", ":" + x.StandardOutput.ReadLine());
-        AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { x.Kill(); } catch { } };
         return true;
     });
     static object Pencere(string baslik, Action<Form> el, Func<object> ac)
@@ -113,7 +113,7 @@ public class VelreNexTests
         var gelen = new List<string>();
         var sunucu = new Thread(() =>
         {
-            for (int i = 0; i < 2; i++)
+            for (int i = 0; i < 2; i++) try
             {
                 var c = http.GetContext();
                 string govde; using (var r = new StreamReader(c.Request.InputStream)) govde = r.ReadToEnd();
@@ -121,6 +121,7 @@ public class VelreNexTests
                 var b = Encoding.UTF8.GetBytes(i == 0 ? "{\"token\":\"tk1\",\"tenantName\":\"Dükkan\"}" : "{\"summary\":{\"Varlık\":2}}");
                 c.Response.OutputStream.Write(b, 0, b.Length); c.Response.Close();
             }
+            catch (HttpListenerException) { return; } // closed by the test
         }) { IsBackground = true };
         sunucu.Start();
         try

@@ -68,6 +68,8 @@ function formOku(el) {
 function hucre(v) {
   if (v == null) return '';
   if (typeof v === 'boolean') return v ? 'Evet' : 'Hayır';
+  if (typeof v === 'object' && !Array.isArray(v) && Object.keys(v).every(function (k) { return v[k] == null || typeof v[k] !== 'object'; }))
+    return esc(Object.keys(v).filter(function (k) { return v[k] != null && v[k] !== ''; }).map(function (k) { return k + ': ' + v[k]; }).join(' · ')).slice(0, 300);
   if (typeof v === 'object') return esc(Array.isArray(v) && v.every(function (x) { return typeof x !== 'object'; }) ? v.join(', ') : JSON.stringify(v)).slice(0, 300);
   return esc(v);
 }
@@ -202,6 +204,10 @@ function cagriGeldi(c) {
   modal('<h3>Gelen arama: ' + esc(c.displayName || c.phoneDisplay || c.phone) + '</h3>' + (m ? '<p>' + esc(m.name) + ' · ' + hucre(m.custom) + '</p><p>Adisyon sayısı: ' + esc(c.ticketCount || 0) + '</p>' + tablo(c.lastTickets || []) : '<p>Kayıtlı müşteri yok.</p>') +
     '<p>' + (m ? '<button class="ana" id="cagriAdisyon">Yeni paket adisyonu</button> <button id="cagriGecmis">Geçmiş</button> ' : '') + '<button onclick="modalKapat()">Kapat</button></p>');
   if (c.ui) uiKomutlari(c.ui);
+  // Arayanın yaklaşan rezervasyonları
+  if (S.B.settings.rezAktif && c.phone) api('/api/rez/yaklasan?telefon=' + encodeURIComponent(c.phone)).then(function (r) {
+    if (r.rezervasyonlar && r.rezervasyonlar.length && $('modal').style.display === 'block') $('modalIc').insertAdjacentHTML('beforeend', '<h4>Yaklaşan rezervasyonlar</h4>' + tablo(r.rezervasyonlar, ['tarih', 'saat', 'kisi', 'masa', 'notu', 'durum']));
+  }).catch(function () { });
   if (m) {
     $('cagriAdisyon').onclick = function () { modalKapat(); var tt = S.B.ticketTypes.filter(function (t) { return t.id === S.B.yerlesik.paket; })[0] || S.B.ticketTypes[0]; var ct = S.B.entityTypes.filter(function (e) { return e.id === musteriTipi(); })[0]; adisyonAc({ ticketTypeId: tt ? tt.id : 0, entity: { typeId: ct ? ct.id : 0, entityId: m.id } }); };
     $('cagriGecmis').onclick = function () { musteriGecmisi(m.id); };
@@ -238,7 +244,7 @@ function anaSayfa(el) {
       k('Gün', o.workPeriod ? 'Açık' : 'Kapalı') + k('Açık adisyon', (o.open ? o.open.tickets : 0) + (o.open && o.open.remaining != null ? ' · ' + para(o.open.remaining) : '')) +
       k('Bugün adisyon', o.day ? o.day.tickets + ' / kapanan ' + o.day.closed : '') + (o.day && o.day.total != null ? k('Bugün ciro', para(o.day.total)) : '') +
       (o.packages ? k('Paket', 'bekleyen ' + o.packages.waiting + ' · yolda ' + o.packages.onRoad) : '') + k('Çağrı', o.calls == null ? '' : hucre(o.calls)) + '</div>';
-    ['rez', 'stok', 'cari', 'trendyol', 'online', 'money'].forEach(function (x) { if (o[x] != null && o[x] !== false) h += '<div class="kart"><b>' + esc(x) + '</b> ' + ozetHtml(o[x]) + '</div>'; });
+    ['rez', 'stok', 'cari', 'trendyol', 'online', 'money'].forEach(function (x) { if (o[x] != null && o[x] !== false && o[x].aktif !== false) h += '<div class="kart"><b>' + esc(x) + '</b> ' + ozetHtml(o[x]) + '</div>'; });
     if (o.day && o.day.payments) h += '<div class="kart"><b>Ödemeler</b>' + tablo(o.day.payments) + '</div>';
     if (o.recent) h += '<div class="kart"><b>Son adisyonlar</b>' + tablo(o.recent, null, function (r) { return '<button data-goster="' + r.id + '">Göster</button>'; }) + '</div>';
     h += '<div class="kart">' + (yetki('workperiod') ? (S.B.workPeriod ? '<button class="tehlike" id="gunSonu">Gün sonu</button>' : '<button class="ana" id="gunBasi">Gün başı</button>') : '') + '</div>';
@@ -462,7 +468,11 @@ function cagrilarEkrani(el) {
 }
 function kuryeHesabi(el) {
   el.innerHTML = '<div class="kart">Tarih: <input type="date" id="kBas" value="' + bugun() + '"> <input type="date" id="kBit" value="' + bugun() + '"> <button id="kGoster">Göster</button> <button id="kGun">Açık gün</button></div><div id="kSonuc"></div>';
-  var goster = function (g) { api('/api/paket/couriers?' + qs(g)).then(function (r) { $('kSonuc').innerHTML = ozetHtml(r); }).catch(hata); };
+  var goster = function (g) {
+    api('/api/paket/couriers?' + qs(g)).then(function (r) {
+      $('kSonuc').innerHTML = tablo(r.couriers.map(function (k) { return { kurye: k.name, teslim: k.delivered, tutar: para(k.amount), yolda: k.open, 'yoldaki tutar': para(k.openAmount), nakit: para(k.cash), ödemeler: k.payments.map(function (p) { return p.name + ': ' + para(p.amount); }).join(', ') }; }));
+    }).catch(hata);
+  };
   $('kGoster').onclick = function () { goster({ from: $('kBas').value, to: $('kBit').value }); };
   $('kGun').onclick = function () { goster({ wp: S.B.workPeriod ? S.B.workPeriod.id : 0 }); };
   goster({ wp: S.B.workPeriod ? S.B.workPeriod.id : 0 });

@@ -179,7 +179,7 @@ function PAZAR(kod, ad, alanlar) {
 function DB_ALAN() { return [['mode', 'Veritabanı', 's', [['sqlite', 'Dahili'], ['mssql', 'SQL Server']]], ['server', 'SQL Server adresi'], ['auth', 'Kimlik doğrulama', 's', [['windows', 'Windows'], ['sql', 'SQL kullanıcısı']]], ['user', 'Kullanıcı'], ['pass', 'Şifre', 'p'], ['prefix', 'Veritabanı adı']]; }
 
 // Masa karekodunun adresi: varsayılan işletmede /qr/<jeton>, diğerlerinde /qr/<işletme>/<jeton>.
-function qrAdres(d, token) { var kok = (d.urls && d.urls[0]) ? d.urls[0].replace(/\/$/, '') : location.origin + (window.ONEK || ''); return kok + '/qr/' + (d.short ? '' : encodeURIComponent(d.tenant) + '/') + token; }
+function qrAdres(d, token) { var kok = d.lanOk && d.urls && d.urls[0] ? d.urls[0].replace(/\/$/, '') : location.origin + (window.ONEK || ''); return kok + '/qr/' + (d.short ? '' : encodeURIComponent(d.tenant) + '/') + token; }
 // Parçalı medya yükleme (en çok 30 parça)
 function medyaYukle(f, amac) {
   if (!f) return Promise.reject(new Error('Dosya seçin.'));

@@ -84,15 +84,14 @@ namespace Inpos
 
         public static InposExtError EcrSaleState(uint timeout, out InposEcrState state, out InposEcrSaleState saleState)
         {
-            state = _durum; saleState = _satisDurum;
-            return Bagli();
+            var r = Bagli(); state = _durum; saleState = _satisDurum;
+            return r;
         }
-        public static InposExtError EcrState(uint timeout, out InposEcrState state) { state = _durum; return Bagli(); }
+        public static InposExtError EcrState(uint timeout, out InposEcrState state) { var r = Bagli(); state = _durum; return r; }
 
         public static InposExtError SaleState(uint timeout, out InposEcrSaleState saleState, ref InposEcrSaleTotals totals, ref InposSaleReceipt receipt)
         {
-            saleState = _satisDurum;
-            var r = Bagli(); if (r != InposExtError.Success) return r;
+            var r = Bagli(); saleState = _satisDurum; if (r != InposExtError.Success) return r;
             totals = _top; receipt = new InposSaleReceipt(_fisNo + 1, _zNo, Eku, 0);
             return r;
         }

@@ -1,6 +1,6 @@
 /* Stand-in for the Windows print spooler (winspool.drv) that EvteVik.FisYazdir sends raw receipts to.
    Under Mono 002's and 004's App.config map winspool.drv here (libwinspool.so) with <dllmap>.
-   A printer is a file: $WINSTUB_DIR/printers/<name> (default ~/.winstub/printers). The printers it knows are the
+   A printer is a file: $WINSPOOL_DIR/<name>, else $WINSTUB_DIR/printers/<name>, else ~/.winstub/printers/<name>. The printers it knows are the
    files there (EnumPrintersW lists them); every byte a RAW document writes is appended to that printer's file,
    so a run can read back what each printer received. Opening a name with no file fails as Windows does (1801). */
 #include <dirent.h>
@@ -15,8 +15,9 @@ typedef uint16_t wchar;
 
 static void dir(char *out, size_t n)
 {
-    const char *w = getenv("WINSTUB_DIR"), *h = getenv("HOME");
-    if (w && *w) snprintf(out, n, "%s/printers", w);
+    const char *p = getenv("WINSPOOL_DIR"), *w = getenv("WINSTUB_DIR"), *h = getenv("HOME");
+    if (p && *p) snprintf(out, n, "%s", p);
+    else if (w && *w) snprintf(out, n, "%s/printers", w);
     else snprintf(out, n, "%s/.winstub/printers", h ? h : ".");
 }
 

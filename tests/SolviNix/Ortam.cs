@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 
@@ -14,17 +15,23 @@ namespace SolviNixTests
     static class Ortam
     {
         public static readonly string Kok = Path.Combine(Path.GetTempPath(), "solvinix-" + Process.GetCurrentProcess().Id);
-        public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
-        public static readonly string Stub = Path.Combine(Kok, "stub");
+        public static readonly string Bin = Path.GetDirectoryName(typeof(SolviNix.IstasyonAyar).Assembly.Location);
+        public static readonly string Stub = Path.Combine(Kok, "stub"), Config = Path.Combine(Kok, "config");
         static string _ekran;
 
         static Ortam()
         {
-            // %AppData% (saved server and pairing) and the spooler stand-in's printers live under the temp root,
-            // for this process and for the programs it starts.
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Kok, "config"));
-            Environment.SetEnvironmentVariable("WINSTUB_DIR", Stub);
+            // The spooler stand-in's printers live under the temp root, for this process and the programs it starts.
+            Environment.SetEnvironmentVariable("WINSPOOL_DIR", Path.Combine(Stub, "printers"));
             Directory.CreateDirectory(Path.Combine(Stub, "printers"));
+            // IstasyonAyar keeps the pairing path of its first use: it is taken under the temp root, and the variable
+            // goes back at once so the other tests in this process keep their %AppData%.
+            var eski = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Config);
+            RuntimeHelpers.RunClassConstructor(typeof(SolviNix.IstasyonAyar).TypeHandle);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", eski);
+            EventHandler sil = (s, e) => { try { Directory.Delete(Kok, true); } catch { } };
+            AppDomain.CurrentDomain.ProcessExit += sil; AppDomain.CurrentDomain.DomainUnload += sil;
         }
 
         public static string Yazici(string ad)
@@ -40,10 +47,13 @@ namespace SolviNixTests
             lock (Stub)
             {
                 if (_ekran != null) return _ekran;
-                var x = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -nolisten tcp +xinerama -screen 0 1024x768x24 -screen 1 800x600x24")
+                // Its chatter goes to /dev/null rather than to a reader thread, which Mono cannot abort cleanly on unload.
+                var x = Process.Start(new ProcessStartInfo("sh", "-c 'exec Xvfb -displayfd 1 -nolisten tcp +xinerama -screen 0 1024x768x24 -screen 1 800x600x24 2>/dev/null'")
                     { UseShellExecute = false, RedirectStandardOutput = true });
                 _ekran = ":" + x.StandardOutput.ReadLine().Trim();
-                AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { x.Kill(); } catch { } };
+                // The runner may run the tests in a second AppDomain, which is unloaded rather than exited.
+                EventHandler kapat = (s, e) => { try { x.Kill(); } catch { } };
+                AppDomain.CurrentDomain.ProcessExit += kapat; AppDomain.CurrentDomain.DomainUnload += kapat;
                 if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"))) Environment.SetEnvironmentVariable("DISPLAY", _ekran);
                 return _ekran;
             }
@@ -63,6 +73,8 @@ namespace SolviNixTests
         {
             var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, "DalnoTecMasaustu.exe") + "\" " + args) { UseShellExecute = false };
             psi.EnvironmentVariables["HOME"] = Path.Combine(Kok, "home");
+            psi.EnvironmentVariables["XDG_CONFIG_HOME"] = Config;
+            psi.EnvironmentVariables["WINSTUB_DIR"] = Stub;
             psi.EnvironmentVariables["DISPLAY"] = Ekran();
             for (int i = 0; i + 1 < env.Length; i += 2) psi.EnvironmentVariables[env[i]] = env[i + 1];
             return Process.Start(psi);

@@ -7,7 +7,6 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
-using EvteVik;
 using SolviNix;
 using Xunit;
 
@@ -18,6 +17,14 @@ namespace SolviNixTests
         const string Tenant = "{\"code\":\"x\",\"name\":\"Deneme Lokanta\",\"app\":\"MimeroPOS Gelişmiş Web\"}";
 
         static T Alan<T>(object o, string ad) { return (T)o.GetType().GetField(ad, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o); }
+        // EvteVik.FisYazdir / FisSatir are compiled into both 002 and 004, so they are reached through 002's assembly.
+        static readonly Assembly Masaustu = typeof(IstasyonAjan).Assembly;
+        static object Satir(string t, bool b, bool d, string a, string k = "") { return Activator.CreateInstance(Masaustu.GetType("EvteVik.FisSatir"), t, b, d, a, k); }
+        static object Fis(string ad, params object[] a)
+        {
+            try { return Masaustu.GetType("EvteVik.FisYazdir").GetMethod(ad).Invoke(null, a); }
+            catch (TargetInvocationException e) { throw e.InnerException; }
+        }
 
         [Fact]
         public void Bulucu_sunucuyu_tarar_bos_ve_yanlis_adresi_reddeder_yazilani_secer()
@@ -119,7 +126,7 @@ namespace SolviNixTests
         {
             string kayit = Path.Combine(Ortam.Stub, "tarayici.log");
             File.Delete(kayit);
-            string tarayici = Path.GetFullPath(Path.Combine(Ortam.Bin, "..", "..", "..", "stubs", "browser"));
+            string tarayici = Path.Combine(Ortam.Bin, "browser");
             using (var s = new Sunucu((yol, b) => yol == "/api/musteri-ekrani/durum" ? "{\"calis\":true,\"modulAcik\":true,\"klasorSira\":0,\"yenidenSira\":0}" : null))
             {
                 var p = Ortam.Calistir("/musteriekrani /sunucu:127.0.0.1:" + s.Port, "ProgramFiles", tarayici);
@@ -143,11 +150,11 @@ namespace SolviNixTests
         public void Fis_esc_pos_olarak_kopya_kopya_kesilerek_basilir()
         {
             string yazici = Ortam.Yazici("Kasa 58");
-            var satirlar = new List<FisSatir> {
-                new FisSatir("LOKANTA", true, true, "c"), new FisSatir("=====", false, false, "c", "hr2"),
-                new FisSatir("ğüşıöçĞÜŞİÖÇ ₺", false, false, "r"), new FisSatir("TOPLAM", false, false, "c", "inv"),
-                new FisSatir("x", false, true, "c", "dot"), new FisSatir("", false, false, "c", "sp"), new FisSatir("12345", false, false, "c", "bar") };
-            FisYazdir.Yaz("Kasa 58", 32, satirlar, 2);
+            var satirlar = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(Masaustu.GetType("EvteVik.FisSatir")));
+            foreach (var l in new[] { Satir("LOKANTA", true, true, "c"), Satir("=====", false, false, "c", "hr2"),
+                Satir("ğüşıöçĞÜŞİÖÇ ₺", false, false, "r"), Satir("TOPLAM", false, false, "c", "inv"),
+                Satir("x", false, true, "c", "dot"), Satir("", false, false, "c", "sp"), Satir("12345", false, false, "c", "bar") }) satirlar.Add(l);
+            Fis("Yaz", "Kasa 58", 32, satirlar, 2);
             var b = Encoding.GetEncoding(28591).GetString(File.ReadAllBytes(yazici));
             const string kes = "\u001dVB\u0000", sifir = "\u001b@\u001bt\u000d";
             Assert.Equal(b.Substring(0, b.Length / 2), b.Substring(b.Length / 2));
@@ -161,9 +168,9 @@ namespace SolviNixTests
             Assert.Contains("\u001ba\u0001\u001bE\u0000\u001d!\u0000\n", bir);
             Assert.Contains("\u001dk\u0049\u0007{B12345\n", bir);
 
-            var e = Assert.Throws<Win32Exception>(() => FisYazdir.Yaz("Yok", 32, satirlar, 1));
+            var e = Assert.Throws<Win32Exception>(() => Fis("Yaz", "Yok", 32, satirlar, 1));
             Assert.Contains("\"Yok\"", e.Message);
-            Assert.Contains("Kasa 58", FisYazdir.Yazicilar());
+            Assert.Contains("Kasa 58", (List<string>)Fis("Yazicilar"));
         }
     }
 }

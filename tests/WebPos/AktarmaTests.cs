@@ -58,7 +58,7 @@ public class AktarmaTests
     readonly YonetimOrtami o = new YonetimOrtami();
 
     static List<object> R(params object[] satirlar) { return satirlar.ToList(); }
-    static Dictionary<string, object> Paket()
+    internal static Dictionary<string, object> Paket()
     {
         var tb = J.Obj(
             "MenuItems", R(J.Obj("Id", 1, "Name", "Adana", "GroupCode", "Kebap", "Barcode", "", "Tag", ""), J.Obj("Id", 2, "Name", "Ayran", "GroupCode", "İçecek", "Barcode", "869", "Tag", "")),

@@ -12,41 +12,22 @@ using System.Threading;
 using Alfa;
 using Xunit;
 
-// Sayfalar (004_WebPos/public): sunucu (DalnoTec.exe /console) ayrı süreçte 127.0.0.1'de başlar, sayfa başsız
+// Sayfalar (004_WebPos/public): sunucu (DalnoTec.exe /console /ornek: örnek verili "Demo Restoran") ayrı süreçte 127.0.0.1'de başlar, sayfa başsız
 // Chromium'da açılır ve DevTools protokolüyle (Runtime.evaluate) kullanıcı gibi sürülür. Sayfa akışı başına bir test.
 public class PagesTests : IClassFixture<PagesTests.Ortam>
 {
     public class Ortam : IDisposable
     {
-        Process sunucu, krom; ClientWebSocket ws; int sira;
-        public string Adres; public string Kok;
+        Process krom; ClientWebSocket ws; int sira;
+        public readonly Sunucu S = new Sunucu("/ornek");
+        public string Adres { get { return S.Adres; } }
+        string veri { get { return S.Veri; } }
         public Ortam()
         {
-            var bin = AppDomain.CurrentDomain.BaseDirectory;
-            var d = new DirectoryInfo(bin);
-            while (d != null && !Directory.Exists(Path.Combine(d.FullName, "004_WebPos", "public"))) d = d.Parent;
-            Assert.True(d != null, "004_WebPos/public bulunamadı");
-            Kok = Path.Combine(d.FullName, "004_WebPos");
-            var veri = Path.Combine(Path.GetTempPath(), "wp-sayfa-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-            int port = BosPort();
-            Adres = "http://127.0.0.1:" + port;
-            var exe = File.Exists(Path.Combine(bin, "DalnoTec.exe")) ? Path.Combine(bin, "DalnoTec.exe") : Path.Combine(Kok, "bin", "Debug", "DalnoTec.exe");
-            var psi = new ProcessStartInfo("mono", "\"" + exe + "\" /console /ornek /bind:127.0.0.1 /port:" + port + " /data:\"" + veri + "\" /root:\"" + Kok + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            sunucu = Process.Start(psi);
-            sunucu.OutputDataReceived += (s, e) => { }; sunucu.ErrorDataReceived += (s, e) => { };
-            sunucu.BeginOutputReadLine(); sunucu.BeginErrorReadLine();
-            var son = DateTime.UtcNow.AddSeconds(60);
-            while (true)
-            {
-                try { if (Http("GET", "/api/info", null, null).Item1 == 200) break; } catch { }
-                Assert.True(DateTime.UtcNow < son && !sunucu.HasExited, "sunucu açılmadı");
-                Thread.Sleep(300);
-            }
             // Chromium: uzaktan hata ayıklama portu stderr'den okunur.
             var profil = Path.Combine(veri, "krom");
             var kp = new ProcessStartInfo(Environment.GetEnvironmentVariable("CHROMIUM") ?? "chromium",
-                "--headless --no-sandbox --disable-gpu --disable-background-networking --disable-component-update --disable-sync --no-first-run --remote-debugging-port=0 --user-data-dir=\"" + profil + "\" about:blank")
+                "--headless --no-sandbox --disable-gpu --disable-dev-shm-usage --disable-background-networking --disable-component-update --disable-sync --no-first-run --remote-debugging-port=0 --user-data-dir=\"" + profil + "\" about:blank")
                 { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
             krom = Process.Start(kp);
             string wsAdres = null; var bitis = DateTime.UtcNow.AddSeconds(30);
@@ -57,31 +38,14 @@ public class PagesTests : IClassFixture<PagesTests.Ortam>
             }
             Assert.True(wsAdres != null, "Chromium açılmadı");
             new Thread(() => { try { while (krom.StandardError.ReadLine() != null) { } } catch { } }) { IsBackground = true }.Start();
-            var liste = J.LL(J.Parse(new WebClient().DownloadString("http://127.0.0.1:" + wsAdres + "/json/list")));
+            var liste = J.LL(J.Parse(new WebClient { Proxy = null }.DownloadString("http://127.0.0.1:" + wsAdres + "/json/list")));
             var sayfa = liste.Select(J.DD).First(x => J.S(x, "type") == "page");
             ws = new ClientWebSocket();
             ws.ConnectAsync(new Uri(J.S(sayfa, "webSocketDebuggerUrl")), CancellationToken.None).Wait(10000);
         }
-        static int BosPort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
-
-        public Tuple<int, Dictionary<string, object>> Http(string yontem, string yol, string tok, object govde)
-        {
-            var req = (HttpWebRequest)WebRequest.Create(Adres + yol);
-            req.Method = yontem; req.Timeout = 20000;
-            if (tok != null) req.Headers["Authorization"] = "Bearer " + tok;
-            if (govde != null) { var b = Encoding.UTF8.GetBytes(J.Str(govde)); req.ContentType = "application/json"; using (var s = req.GetRequestStream()) s.Write(b, 0, b.Length); }
-            HttpWebResponse res;
-            try { res = (HttpWebResponse)req.GetResponse(); } catch (WebException e) when (e.Response != null) { res = (HttpWebResponse)e.Response; }
-            using (res) using (var r = new StreamReader(res.GetResponseStream(), Encoding.UTF8))
-            { var t = r.ReadToEnd(); object o = null; try { o = J.Parse(t); } catch { } return Tuple.Create((int)res.StatusCode, J.DD(o)); }
-        }
-        public Dictionary<string, object> Api(string yol, string tok, object govde = null)
-        {
-            var r = Http(govde == null ? "GET" : "POST", yol, tok, govde);
-            Assert.True(r.Item1 == 200, yol + " → " + r.Item1 + " " + J.Str(r.Item2));
-            return r.Item2;
-        }
-        public string Yonetici() { return J.S(Api("/api/login", null, J.Obj("tenant", "", "pin", "1234")), "token"); }
+        public Tuple<int, Dictionary<string, object>> Http(string yontem, string yol, string tok, object govde) { return S.Http(yontem, yol, tok, govde); }
+        public Dictionary<string, object> Api(string yol, string tok, object govde = null) { return S.Api(yol, tok, govde); }
+        public string Yonetici() { return S.Giris("1234"); }
 
         // DevTools komutu; yanıt gelene dek olaylar atlanır.
         Dictionary<string, object> Cdp(string yontem, Dictionary<string, object> p)
@@ -110,7 +74,7 @@ public class PagesTests : IClassFixture<PagesTests.Ortam>
             var son = DateTime.UtcNow.AddSeconds(20);
             while (Js("(()=>{ try { return !!(" + ifade + "); } catch (e) { return false; } })()") != "true")
             {
-                if (DateTime.UtcNow > son) Assert.True(false, "beklenen olmadı: " + ifade + "\n" + Js("document.body ? document.body.innerText.slice(0, 1500) : ''"));
+                if (DateTime.UtcNow > son) Assert.Fail("beklenen olmadı: " + ifade + "\n" + Js("document.body ? document.body.innerText.slice(0, 1500) : ''"));
                 Thread.Sleep(250);
             }
         }
@@ -120,7 +84,8 @@ public class PagesTests : IClassFixture<PagesTests.Ortam>
         public void Dispose()
         {
             try { ws.Abort(); } catch { }
-            foreach (var p in new[] { krom, sunucu }) try { if (p != null && !p.HasExited) { p.Kill(); p.WaitForExit(5000); } } catch { }
+            try { if (krom != null && !krom.HasExited) { krom.Kill(); krom.WaitForExit(5000); } } catch { }
+            S.Dispose();
         }
     }
 
@@ -135,9 +100,11 @@ public class PagesTests : IClassFixture<PagesTests.Ortam>
     {
         o.Git("/");
         o.Yaz("#pin", "1234"); o.Tikla("[data-pin='Giriş']");
-        o.Bekle("S.B && document.getElementById('uygulama').style.display == 'block'");
+        o.Bekle("S.B && S.cihaz && S.gorunum && document.getElementById('uygulama').style.display == 'block'");
         if (o.Js("!!S.B.workPeriod") != "true") { o.Tikla("#gunBasi"); o.Bekle("S.B.workPeriod"); }
         o.Js("git('ekran:' + S.B.screens.filter(function (x) { return x.mode == 'grid'; })[0].id)");
+        o.Bekle("document.querySelector('[data-m]')");
+        var masa = o.Js("document.querySelector('[data-m] b').innerText");
         o.Tikla("[data-m]");
         o.Tikla("#urunler [data-urun]");
         o.Bekle("document.querySelector('.satir') || document.querySelector('[data-p]') || document.querySelector('[data-tg]')");
@@ -146,8 +113,8 @@ public class PagesTests : IClassFixture<PagesTests.Ortam>
         o.Bekle("document.querySelector('.satir.yeni')");
         o.Tikla("[data-a='kaydet']");
         o.Bekle("S.gorunum != 'adisyon'");
-        var acik = J.LL(o.Api("/api/tickets/open", o.Yonetici())["tickets"]);
-        Assert.NotEmpty(acik);
+        var acik = J.LL(o.Api("/api/tickets/open", o.Yonetici())["tickets"]).Select(J.DD);
+        Assert.Contains(acik, t => J.Num(t, "total") > 0 && J.LL(t["entities"]).Select(J.DD).Any(e => J.S(e, "name") == masa));
     }
 
     // Misafir: masanın karekodundan menü, sepete ekleme, sipariş; personel bekleyenlerde görür.

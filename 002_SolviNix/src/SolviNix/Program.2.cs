@@ -36,17 +36,17 @@ namespace SolviNix
         [STAThread]
         static void Main(string[] args)
         {
-            Func<string, bool> var = s => args.Any(a => a.Trim().Equals(s, StringComparison.OrdinalIgnoreCase));
+            Func<string, bool> sec = s => args.Any(a => a.Trim().Equals(s, StringComparison.OrdinalIgnoreCase));
             string verilen = args.Select(a => a.Trim()).Where(a => a.StartsWith("/sunucu:", StringComparison.OrdinalIgnoreCase)).Select(a => a.Substring(8)).FirstOrDefault();
             if (verilen != null) MusteriEkraniBekci.SunucuZorla = Normalize(verilen);
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            if (var("/musteriekrani")) { MusteriEkraniBekci.Calistir(var("/bekle"), var("/zorla")); return; }
-            if (var("/istasyon")) { IstasyonAjan.RunTray(); return; }
+            if (sec("/musteriekrani")) { MusteriEkraniBekci.Calistir(sec("/bekle"), sec("/zorla")); return; }
+            if (sec("/istasyon")) { IstasyonAjan.RunTray(); return; }
 
             string sunucu = MusteriEkraniBekci.SunucuZorla ?? ReadServer();
             // The finder opens when no server is known, when the known one does not answer, or on request.
-            if (var("/bul") || sunucu == null || !IsServer(sunucu, 3000))
+            if (sec("/bul") || sunucu == null || !IsServer(sunucu, 3000))
             {
                 using (var f = new FindForm(sunucu ?? ReadServer()))
                 {
