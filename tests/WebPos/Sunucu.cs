@@ -10,7 +10,8 @@ using Alfa;
 using Xunit;
 
 // DalnoTec.exe, README'deki gibi ayrı bir Mono sürecinde: /console, 127.0.0.1'de boş bir port, geçici veri klasörü,
-// kök exe'nin klasörü (derleme public/ ve inpos/ klasörlerini oraya koyar). sc.exe ve netsh yerine stubs/wintools PATH'te.
+// kök exe'nin klasörü (derleme public/ ve inpos/ klasörlerini oraya koyar). sc.exe ve netsh yerine stubs/wintools PATH'te;
+// bulut paneli (güncelleme kanalı) bu makinede kapalı bir porta yönelir.
 public class Sunucu : IDisposable
 {
     public Process P; public string Adres, Kok, Veri; public int Port;
@@ -29,7 +30,7 @@ public class Sunucu : IDisposable
 
     public static ProcessStartInfo Komut(string args, string veri)
     {
-        var psi = new ProcessStartInfo("mono", "\"" + Exe + "\" /data:\"" + veri + "\" " + args)
+        var psi = new ProcessStartInfo("mono", "\"" + Exe + "\" /data:\"" + veri + "\" /bulut:http://127.0.0.1:9 " + args)
         { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8 };
         psi.EnvironmentVariables["MONO_IOMAP"] = "all";
         psi.EnvironmentVariables["LANG"] = "C.UTF-8";
