@@ -97,7 +97,17 @@ namespace SolviNixTests
         {
             _yanit = yanit; Url = "http://127.0.0.1:" + Port + "/";
             _l.Prefixes.Add(Url); _l.Start();
-            new Thread(() => { while (_l.IsListening) try { Isle(_l.GetContext()); } catch { } }) { IsBackground = true }.Start();
+            // Callbacks rather than a thread blocked in GetContext: under Mono, Close does not free such a thread,
+            // and aborting it at exit can crash the runtime.
+            _l.BeginGetContext(Al, null);
+        }
+
+        void Al(IAsyncResult ar)
+        {
+            HttpListenerContext c;
+            try { c = _l.EndGetContext(ar); } catch { return; }
+            try { _l.BeginGetContext(Al, null); } catch { }
+            try { Isle(c); } catch { }
         }
 
         void Isle(HttpListenerContext c)

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
-using System.Text;
 using Alfa;
 using WebPos;
 using Xunit;
@@ -11,43 +9,18 @@ using Xunit;
 // Adisyon işleri, App.cs'nin çağırdığı rotalar üzerinden (/api/screen, /api/tickets/*, /api/ticket, gün sonu, ÖKC kuyruğu),
 // ardından Adisyon.Recalc hesap yöntemleri, ikram/iade toplamları, ödemeyle kapanış ve iptal.
 [Collection("WebPos")]
-public class AdisyonTests
+public class AdisyonTests : Kiraci
 {
-    static readonly object Kilit = new object();
-    readonly TenantDb db;
-    readonly string kod, yonetici, garson, kasiyer;
+    readonly string yonetici, garson, kasiyer;
 
-    public AdisyonTests()
+    public AdisyonTests() : base("ad")
     {
-        lock (Kilit)
-        {
-            if (string.IsNullOrEmpty(Tenants.DataDir))
-            {
-                var d = Path.Combine(Path.GetTempPath(), "webpos-test-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-                Directory.CreateDirectory(d);
-                App.Root = d; App.DataDir = d;
-                Tenants.Init(d, d);
-            }
-            kod = "ad" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            db = Tenants.Create(kod, "Test", false);
-        }
         db.Run("INSERT INTO users(name,pin,role_id) VALUES('Garson','5101',(SELECT id FROM roles WHERE name='Garson'))");
         db.Run("INSERT INTO users(name,pin,role_id) VALUES('Kasa','5202',(SELECT id FROM roles WHERE name='Kasiyer'))");
         yonetici = Giris("1234"); garson = Giris("5101"); kasiyer = Giris("5202");
     }
 
     // ---- yardımcılar ----
-    Dictionary<string, object> Api(string yontem, string yol, string tok, object govde, int beklenen = 200)
-    {
-        var h = new List<KeyValuePair<string, string>>();
-        if (tok != null) h.Add(new KeyValuePair<string, string>("Authorization", "Bearer " + tok));
-        var res = new Res();
-        App.Handle(new Req(yontem, yol, h, govde == null ? null : Encoding.UTF8.GetBytes(J.Str(govde)), "127.0.0.1", false), res);
-        var metin = Encoding.UTF8.GetString(res.Body.ToArray());
-        Assert.True(res.Status == beklenen, yol + " → " + res.Status + " " + metin);
-        return J.DD(J.Parse(metin));
-    }
-    string Giris(string pin) { return J.S(Api("POST", "/api/login", null, J.Obj("tenant", kod, "pin", pin)), "token"); }
     long Id(string sql, params object[] a) { return Convert.ToInt64(db.Get(sql, a)["id"]); }
     long Masa(int n) { return Id("SELECT id FROM entities WHERE name=?", "Masa " + n); }
     long Nakit { get { return Id("SELECT id FROM payment_types WHERE name='Nakit'"); } }

@@ -7,45 +7,12 @@ using Alfa;
 using WebPos;
 using Xunit;
 
-// Ortak kurulum: yeni işletme (Seed.Minimal, yönetici PIN 1234), App.Handle üzerinden istekler.
-public class YonetimOrtami
+// Yönetim testlerinin ortamı: yönetici oturumu, istekler varsayılan olarak onunla.
+public class YonetimOrtami : Kiraci
 {
-    static readonly object Kilit = new object();
-    public TenantDb db;
-    public readonly string kod, tok;
-
-    public YonetimOrtami()
-    {
-        lock (Kilit)
-        {
-            if (string.IsNullOrEmpty(Tenants.DataDir))
-            {
-                var d = Path.Combine(Path.GetTempPath(), "webpos-test-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-                Directory.CreateDirectory(d);
-                App.Root = d; App.DataDir = d;
-                Tenants.Init(d, d);
-            }
-            kod = "ak" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            db = Tenants.Create(kod, "Test", false);
-        }
-        tok = Giris("1234");
-    }
-
-    public Dictionary<string, object> Api(string yontem, string yol, object govde, int beklenen = 200, string t = null)
-    {
-        return Ham(yontem, yol, govde == null ? null : Encoding.UTF8.GetBytes(J.Str(govde)), beklenen, t);
-    }
-    public Dictionary<string, object> Ham(string yontem, string yol, byte[] govde, int beklenen = 200, string t = null)
-    {
-        var h = new List<KeyValuePair<string, string>>();
-        if ((t ?? tok) != null) h.Add(new KeyValuePair<string, string>("Authorization", "Bearer " + (t ?? tok)));
-        var res = new Res();
-        App.Handle(new Req(yontem, yol, h, govde, "127.0.0.1", false), res);
-        var metin = Encoding.UTF8.GetString(res.Body.ToArray());
-        Assert.True(res.Status == beklenen, yol + " → " + res.Status + " " + metin);
-        return J.DD(J.Parse(metin));
-    }
-    public string Giris(string pin) { return J.S(Api("POST", "/api/login", J.Obj("tenant", kod, "pin", pin), 200, ""), "token"); }
+    public readonly string tok;
+    public YonetimOrtami() : base("ak") { tok = Giris("1234"); }
+    public Dictionary<string, object> Api(string yontem, string yol, object govde, int beklenen = 200, string t = null) { return Kiraci.Api(yontem, yol, t ?? tok, govde, beklenen); }
     public long N(string sql, params object[] a) { return Convert.ToInt64(db.Get(sql, a)["n"]); }
     public string V(string sql, params object[] a) { return J.S(db.Get(sql, a)?.Values.First()); }
 }
@@ -108,7 +75,7 @@ public class AktarmaTests
     // 001_VelreNex'in gönderdiği gövde: paket metni olduğu gibi {"mode":"replace","package":…} içine konur.
     Dictionary<string, object> Gonder(Dictionary<string, object> pkg, int beklenen = 200)
     {
-        return o.Ham("POST", "/api/admin/import", Encoding.UTF8.GetBytes("{\"mode\":\"replace\",\"package\":" + J.Str(pkg) + "}"), beklenen);
+        return o.Api("POST", "/api/admin/import", Encoding.UTF8.GetBytes("{\"mode\":\"replace\",\"package\":" + J.Str(pkg) + "}"), beklenen);
     }
     static Dictionary<string, object> Tablo(Dictionary<string, object> pkg) { return J.DD(pkg["tables"]); }
 

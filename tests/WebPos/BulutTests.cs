@@ -10,43 +10,9 @@ using Alfa;
 using WebPos;
 using Xunit;
 
-/// <summary>Web server state for the cloud and marketplace tests, as the other WebPos tests keep it (one data folder for
-/// the run, a tenant of their own), calls through App.Handle as LocalHost makes them; and the stand-ins of stubs/Bulut on loopback.</summary>
+/// <summary>The stand-ins of stubs/Bulut on loopback, for the cloud and marketplace tests.</summary>
 public static class BulutOrtam
 {
-    static readonly object Kilit = new object();
-    public static string Isletme(string onek)
-    {
-        lock (Kilit)
-        {
-            if (string.IsNullOrEmpty(Tenants.DataDir))
-            {
-                var d = Path.Combine(Path.GetTempPath(), "webpos-test-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-                Directory.CreateDirectory(d);
-                App.Root = d; App.DataDir = d;
-                Tenants.Init(d, d);
-            }
-            string kod = onek + Guid.NewGuid().ToString("N").Substring(0, 8);
-            Tenants.Create(kod, "Test", false);
-            return kod;
-        }
-    }
-
-    public static Tuple<int, Dictionary<string, object>> Cagir(string method, string url, object govde = null, string token = null)
-    {
-        var h = new Dictionary<string, string>();
-        if (token != null) h["Authorization"] = "Bearer " + token;
-        var res = new Res();
-        App.Handle(Req.Create(method, url, h, govde == null ? null : Encoding.UTF8.GetBytes(J.Str(govde)), "127.0.0.1", false), res);
-        return Tuple.Create(res.Status, J.D(J.Parse(Encoding.UTF8.GetString(res.Body.ToArray()))) ?? new Dictionary<string, object>());
-    }
-    public static string Giris(string kod)
-    {
-        var r = Cagir("POST", "/api/login", J.Obj("tenant", kod, "pin", "1234"));
-        Assert.Equal(200, r.Item1);
-        return J.S(r.Item2, "token");
-    }
-
     /// <summary>Starts BulutStandIn.exe (panel|pazar) on a free loopback port and returns its base URL.</summary>
     public static string StandIn(string tur, string klasor, out Process p)
     {
@@ -61,11 +27,11 @@ public static class BulutOrtam
     public static void Durdur(Process p) { try { if (!p.HasExited) p.Kill(); p.Dispose(); } catch { } }
 }
 
-public class BulutKurulum : IDisposable
+public class BulutKurulum : Kiraci, IDisposable
 {
-    public readonly string Kod = BulutOrtam.Isletme("bl"), PanelDir = Path.Combine(Path.GetTempPath(), "panel-" + Guid.NewGuid().ToString("N")), Panel;
+    public readonly string PanelDir = Path.Combine(Path.GetTempPath(), "panel-" + Guid.NewGuid().ToString("N")), Panel;
     readonly Process _p;
-    public BulutKurulum() { Panel = BulutOrtam.StandIn("panel", PanelDir, out _p); }
+    public BulutKurulum() : base("bl") { Panel = BulutOrtam.StandIn("panel", PanelDir, out _p); }
     public void Dispose() { Tunnel.Stop(); Program.Opts.Remove("bulut"); BulutOrtam.Durdur(_p); }
 }
 
@@ -78,8 +44,8 @@ public class BulutTests : IClassFixture<BulutKurulum>
     // The panel link (bulut.json) is one per server; entering the key binds it to this test's tenant.
     public BulutTests(BulutKurulum k)
     {
-        _k = k; Program.Opts["bulut"] = k.Panel; _tok = BulutOrtam.Giris(k.Kod);
-        Assert.Equal(200, BulutOrtam.Cagir("POST", "/api/bulut", J.Obj("key", Anahtar), _tok).Item1);
+        _k = k; Program.Opts["bulut"] = k.Panel; _tok = k.Giris("1234");
+        Assert.Equal(200, Kiraci.Cagir("POST", "/api/bulut", J.Obj("key", Anahtar), _tok).Item1);
     }
 
     // kurulum.ini "tur=bulut" puts the licence check in force; it is removed again so other calls are not refused.
@@ -95,11 +61,11 @@ public class BulutTests : IClassFixture<BulutKurulum>
     {
         BulutKurulumu(() =>
         {
-            var r = BulutOrtam.Cagir("POST", "/api/lisans/deneme", J.Obj("isletme", "Deneme Lokantası", "telefon", "05321234567"));
+            var r = Kiraci.Cagir("POST", "/api/lisans/deneme", J.Obj("isletme", "Deneme Lokantası", "telefon", "05321234567"));
             Assert.Equal(403, r.Item1);
             Assert.Contains("Deneme lisansı verilemedi", J.S(r.Item2, "error"));
             // No licence: signing in stays refused.
-            Assert.Equal(402, BulutOrtam.Cagir("POST", "/api/login", J.Obj("tenant", _k.Kod, "pin", "1234")).Item1);
+            Assert.Equal(402, Kiraci.Cagir("POST", "/api/login", J.Obj("tenant", _k.kod, "pin", "1234")).Item1);
         });
     }
 
@@ -108,23 +74,23 @@ public class BulutTests : IClassFixture<BulutKurulum>
     {
         BulutKurulumu(() =>
         {
-            var r = BulutOrtam.Cagir("POST", "/api/lisans/anahtar", J.Obj("key", Anahtar.ToLowerInvariant()));
+            var r = Kiraci.Cagir("POST", "/api/lisans/anahtar", J.Obj("key", Anahtar.ToLowerInvariant()));
             Assert.Equal(400, r.Item1);
             Assert.Contains("anahtarı tanımadı", J.S(r.Item2, "error"));
             Assert.Contains(" 403 anahtar", Tunnel.LastError);
             Assert.False(Tunnel.Connected);
-            Assert.Equal(402, BulutOrtam.Cagir("POST", "/api/login", J.Obj("tenant", _k.Kod, "pin", "1234")).Item1);
+            Assert.Equal(402, Kiraci.Cagir("POST", "/api/login", J.Obj("tenant", _k.kod, "pin", "1234")).Item1);
         });
     }
 
     [Fact]
     public void LisansDurumuKurulumTurunuIzler()
     {
-        var yerel = BulutOrtam.Cagir("GET", "/api/lisans").Item2;
+        var yerel = Kiraci.Cagir("GET", "/api/lisans").Item2;
         Assert.False(J.IsTrue(yerel, "gerekli"));
         BulutKurulumu(() =>
         {
-            var d = BulutOrtam.Cagir("GET", "/api/lisans").Item2;
+            var d = Kiraci.Cagir("GET", "/api/lisans").Item2;
             Assert.Equal("bulut", J.S(d, "tur"));
             Assert.True(J.IsTrue(d, "gerekli"));
         });
@@ -133,7 +99,7 @@ public class BulutTests : IClassFixture<BulutKurulum>
     [Fact]
     public void UzakErisimDurumuPanelinReddiniGosterir()
     {
-        var r = BulutOrtam.Cagir("GET", "/api/bulut", null, _tok);
+        var r = Kiraci.Cagir("GET", "/api/bulut", null, _tok);
         Assert.True(J.IsTrue(r.Item2, "hasKey"));
         Assert.False(J.IsTrue(r.Item2, "connected"));
         Assert.EndsWith("NPQR", J.S(r.Item2, "key"));
@@ -146,9 +112,9 @@ public class BulutTests : IClassFixture<BulutKurulum>
     [Fact]
     public void SimdiYedekPanelceSaklanir()
     {
-        var r = BulutOrtam.Cagir("POST", "/api/bulut/yedek", null, _tok);
+        var r = Kiraci.Cagir("POST", "/api/bulut/yedek", null, _tok);
         Assert.Equal(200, r.Item1);
-        var dosya = Directory.GetFiles(Path.Combine(_k.PanelDir, "yedek"), _k.Kod + "-*.db.gz").Single();
+        var dosya = Directory.GetFiles(Path.Combine(_k.PanelDir, "yedek"), _k.kod + "-*.db.gz").Single();
         Assert.Equal(J.Num(r.Item2, "bytes"), new FileInfo(dosya).Length);
         using (var gz = new GZipStream(File.OpenRead(dosya), CompressionMode.Decompress))
         {
@@ -174,7 +140,7 @@ public class BulutTests : IClassFixture<BulutKurulum>
     {
         var icerik = Encoding.UTF8.GetBytes("yeni sunucu programı " + Guid.NewGuid());
         string tok = Kanal(icerik, Sha(icerik));
-        var r = BulutOrtam.Cagir("POST", "/api/guncelleme/kontrol", null, tok);
+        var r = Kiraci.Cagir("POST", "/api/guncelleme/kontrol", null, tok);
         Assert.Equal(200, r.Item1);
         Assert.Equal("9.9.9", J.S(r.Item2, "uzak"));
         Assert.True(J.IsTrue(r.Item2, "hazir"), J.S(r.Item2, "hata"));
@@ -186,7 +152,7 @@ public class BulutTests : IClassFixture<BulutKurulum>
     {
         var icerik = Encoding.UTF8.GetBytes("bozuk indirme");
         string tok = Kanal(icerik, Sha(Encoding.UTF8.GetBytes("başka içerik")));
-        var r = BulutOrtam.Cagir("POST", "/api/guncelleme/kontrol", null, tok);
+        var r = Kiraci.Cagir("POST", "/api/guncelleme/kontrol", null, tok);
         Assert.False(J.IsTrue(r.Item2, "hazir"));
         Assert.Contains("parmak izi", J.S(r.Item2, "hata"));
     }

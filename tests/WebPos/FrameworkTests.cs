@@ -12,27 +12,9 @@ using Xunit;
 // Çatı katmanı: SQLite üzerinde işletme (Tenants/TenantDb/Schema), App.Handle'ı sunan LocalHost,
 // MssqlVt'nin SQLite lehçesini T-SQL'e çevirmesi ve J'nin çağrı yerlerinin dayandığı anlamlar.
 [Collection("WebPos")]
-public class FrameworkTests
+public class FrameworkTests : Kiraci
 {
-    static readonly object Kilit = new object();
-    readonly TenantDb db;
-    readonly string kod;
-
-    public FrameworkTests()
-    {
-        lock (Kilit)
-        {
-            if (string.IsNullOrEmpty(Tenants.DataDir))
-            {
-                var d = Path.Combine(Path.GetTempPath(), "webpos-test-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-                Directory.CreateDirectory(d);
-                App.Root = d; App.DataDir = d;
-                Tenants.Init(d, d);
-            }
-            kod = "fw" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            db = Tenants.Create(kod, "Çatı Deneme", false);
-        }
-    }
+    public FrameworkTests() : base("fw", "Çatı Deneme") { }
 
     [Fact]
     public void Isletme_sqlite_uzerinde_kurulur_ve_ayni_baglantiyla_acilir()

@@ -10,11 +10,11 @@ using Alfa;
 using WebPos;
 using Xunit;
 
-public class PazarKurulum : IDisposable
+public class PazarKurulum : Kiraci, IDisposable
 {
-    public readonly string Kod = BulutOrtam.Isletme("pz"), Pazar;
+    public readonly string Pazar;
     readonly Process _p;
-    public PazarKurulum() { Pazar = BulutOrtam.StandIn("pazar", "", out _p); }
+    public PazarKurulum() : base("pz") { Pazar = BulutOrtam.StandIn("pazar", "", out _p); }
     public void Dispose() { BulutOrtam.Durdur(_p); }
 }
 
@@ -23,9 +23,9 @@ public class PazaryeriTests : IClassFixture<PazarKurulum>
 {
     readonly PazarKurulum _k;
     readonly string _tok;
-    public PazaryeriTests(PazarKurulum k) { _k = k; _tok = BulutOrtam.Giris(k.Kod); }
+    public PazaryeriTests(PazarKurulum k) { _k = k; _tok = k.Giris("1234"); }
 
-    TenantDb Db { get { return Tenants.Open(_k.Kod); } }
+    TenantDb Db { get { return Tenants.Open(_k.kod); } }
     // An order placed at the marketplace (the stand-in holds it until the module pulls and accepts it).
     void Yerlestir(string yol, object siparis)
     {
@@ -34,7 +34,7 @@ public class PazaryeriTests : IClassFixture<PazarKurulum>
     }
     Dictionary<string, object> Trendyol(bool aktif = true)
     {
-        var r = BulutOrtam.Cagir("POST", "/api/trendyol/ayar", J.Obj("aktif", aktif, "url", _k.Pazar, "satici", "501", "magaza", "7", "api_key", "anahtar", "api_secret", "gizli", "aralik", 3), _tok);
+        var r = Kiraci.Cagir("POST", "/api/trendyol/ayar", J.Obj("aktif", aktif, "url", _k.Pazar, "satici", "501", "magaza", "7", "api_key", "anahtar", "api_secret", "gizli", "aralik", 3), _tok);
         Assert.Equal(200, r.Item1);
         return r.Item2;
     }
@@ -52,9 +52,9 @@ public class PazaryeriTests : IClassFixture<PazarKurulum>
         Assert.Equal("10", J.S(d, "aralik"));
         Assert.Equal(true, J.Get(d, "api_secret"));
         // An empty secret keeps the stored one.
-        BulutOrtam.Cagir("POST", "/api/trendyol/ayar", J.Obj("api_secret", ""), _tok);
+        Kiraci.Cagir("POST", "/api/trendyol/ayar", J.Obj("api_secret", ""), _tok);
         Assert.Equal("gizli", Db.Setting("trendyol_api_secret", ""));
-        d = BulutOrtam.Cagir("GET", "/api/trendyol", null, _tok).Item2;
+        d = Kiraci.Cagir("GET", "/api/trendyol", null, _tok).Item2;
         Assert.Equal("501", J.S(d, "satici"));
         Assert.DoesNotContain("gizli", J.Str(d));
     }
@@ -65,10 +65,10 @@ public class PazaryeriTests : IClassFixture<PazarKurulum>
         Trendyol();
         string id = "T" + Guid.NewGuid().ToString("N").Substring(0, 8);
         Yerlestir("/suppliers/501/packages", Paket(id, "ONLINE"));
-        var r = BulutOrtam.Cagir("POST", "/api/trendyol/cek", null, _tok);
+        var r = Kiraci.Cagir("POST", "/api/trendyol/cek", null, _tok);
         Assert.Equal(200, r.Item1);
         Assert.Equal(1.0, J.Num(r.Item2, "yeni"));
-        var liste = J.LL(J.Get(BulutOrtam.Cagir("GET", "/api/trendyol/siparisler", null, _tok).Item2, "siparisler")).Select(J.DD).ToList();
+        var liste = J.LL(J.Get(Kiraci.Cagir("GET", "/api/trendyol/siparisler", null, _tok).Item2, "siparisler")).Select(J.DD).ToList();
         var s = liste.Single(x => J.S(x, "disId") == id);
         Assert.Equal("onaylandi", J.S(s, "durum"));
         var t = Adisyon.Load(Db, (long)J.Num(s, "ticketId"));
@@ -81,7 +81,7 @@ public class PazaryeriTests : IClassFixture<PazarKurulum>
         Assert.Equal(0, t.Remaining, 2);
         Assert.False(t.IsClosed);
         // Accepted at the marketplace: the next pull brings nothing new.
-        Assert.Equal(0.0, J.Num(BulutOrtam.Cagir("POST", "/api/trendyol/cek", null, _tok).Item2, "yeni"));
+        Assert.Equal(0.0, J.Num(Kiraci.Cagir("POST", "/api/trendyol/cek", null, _tok).Item2, "yeni"));
     }
 
     [Fact]
@@ -93,13 +93,13 @@ public class PazaryeriTests : IClassFixture<PazarKurulum>
         try
         {
             Yerlestir("/suppliers/501/packages", Paket(id, "CASH_ON_DELIVERY"));
-            var r = BulutOrtam.Cagir("POST", "/api/trendyol/cek", null, _tok).Item2;
+            var r = Kiraci.Cagir("POST", "/api/trendyol/cek", null, _tok).Item2;
             Assert.Single(J.LL(J.Get(r, "hatalar")));
             Assert.Equal("hata", Convert.ToString(Satir("trendyol", id)["durum"]));
         }
         finally { Db.Run("INSERT INTO work_periods(start_at,start_by,start_desc) VALUES(?,?,'')", Schema.Now(), "test"); }
         // Not accepted at the marketplace, so it comes again and becomes a ticket once the day is open.
-        Assert.Equal(1.0, J.Num(BulutOrtam.Cagir("POST", "/api/trendyol/cek", null, _tok).Item2, "yeni"));
+        Assert.Equal(1.0, J.Num(Kiraci.Cagir("POST", "/api/trendyol/cek", null, _tok).Item2, "yeni"));
         var t = Adisyon.Load(Db, Convert.ToInt64(Satir("trendyol", id)["ticket_id"]));
         Assert.Empty(t.Payments);
         Assert.Contains(t.Tags, g => g.S == "Ödeme" && g.V == "CASH_ON_DELIVERY");
@@ -109,13 +109,13 @@ public class PazaryeriTests : IClassFixture<PazarKurulum>
     public void KapaliykenCekilmez()
     {
         Trendyol(false);
-        Assert.Equal(409, BulutOrtam.Cagir("POST", "/api/trendyol/cek", null, _tok).Item1);
+        Assert.Equal(409, Kiraci.Cagir("POST", "/api/trendyol/cek", null, _tok).Item1);
     }
 
     [Fact]
     public void OtomatikCekimOnlineSiparisiAdisyonYapar()
     {
-        var a = BulutOrtam.Cagir("POST", "/api/online/ayar", J.Obj("aktif", true, "url", _k.Pazar, "token", "jeton", "aralik", 10), _tok);
+        var a = Kiraci.Cagir("POST", "/api/online/ayar", J.Obj("aktif", true, "url", _k.Pazar, "token", "jeton", "aralik", 10), _tok);
         Assert.Equal(200, a.Item1);
         string id = "G" + Guid.NewGuid().ToString("N").Substring(0, 8);
         Yerlestir("/orders", J.Obj("id", id, "platform", "Getir", "number", "G-77", "paid", false, "paymentMethod", "Kapıda Nakit", "total", 180,
@@ -130,7 +130,7 @@ public class PazaryeriTests : IClassFixture<PazarKurulum>
         Assert.Equal(180, t.Remaining, 2);
         Assert.Contains(t.Tags, g => g.S == "Online" && g.V == "Getir #G-77");
         Assert.Contains(t.Entities, e => e.Name == "Mehmet Kaya");
-        var liste = J.LL(J.Get(BulutOrtam.Cagir("GET", "/api/online/siparisler", null, _tok).Item2, "siparisler")).Select(J.DD);
+        var liste = J.LL(J.Get(Kiraci.Cagir("GET", "/api/online/siparisler", null, _tok).Item2, "siparisler")).Select(J.DD);
         Assert.Contains(liste, x => J.S(x, "disId") == id && J.S(x, "platform") == "Getir");
     }
 
@@ -138,8 +138,8 @@ public class PazaryeriTests : IClassFixture<PazarKurulum>
     public void AnaSayfaKutulari()
     {
         Trendyol();
-        BulutOrtam.Cagir("POST", "/api/online/ayar", J.Obj("aktif", false), _tok);
-        var r = BulutOrtam.Cagir("GET", "/api/ozet", null, _tok);
+        Kiraci.Cagir("POST", "/api/online/ayar", J.Obj("aktif", false), _tok);
+        var r = Kiraci.Cagir("GET", "/api/ozet", null, _tok);
         Assert.Equal(200, r.Item1);
         var ty = J.DD(J.Get(r.Item2, "trendyol"));
         Assert.True(J.IsTrue(ty, "aktif"));

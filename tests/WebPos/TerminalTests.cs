@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Text;
 using Alfa;
 using WebPos;
 using Xunit;
@@ -10,27 +8,13 @@ using Xunit;
 // Adisyon terminali (/api/terminal/*), paket servis (/api/paket/*), rapor etiketleri (/api/report/custom, /api/dashboard)
 // App.cs'nin çağırdığı rotalar üzerinden; QR/kiosk yolu Terminal.Open/Close ile; kural güdümlü komutlar ve Expr işlevleri.
 [Collection("WebPos")]
-public class TerminalTests
+public class TerminalTests : Kiraci
 {
-    static readonly object Kilit = new object();
-    readonly TenantDb db;
-    readonly string kod, yonetici, garson, kasiyer;
+    readonly string yonetici, garson, kasiyer;
     readonly long kebap, ayran;
 
-    public TerminalTests()
+    public TerminalTests() : base("te")
     {
-        lock (Kilit)
-        {
-            if (string.IsNullOrEmpty(Tenants.DataDir))
-            {
-                var d = Path.Combine(Path.GetTempPath(), "webpos-test-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-                Directory.CreateDirectory(d);
-                App.Root = d; App.DataDir = d;
-                Tenants.Init(d, d);
-            }
-            kod = "te" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            db = Tenants.Create(kod, "Test", false);
-        }
         db.Run("INSERT INTO users(name,pin,role_id) VALUES('Garson','5101',(SELECT id FROM roles WHERE name='Garson'))");
         db.Run("INSERT INTO users(name,pin,role_id) VALUES('Kasa','5202',(SELECT id FROM roles WHERE name='Kasiyer'))");
         yonetici = Giris("1234"); garson = Giris("5101"); kasiyer = Giris("5202");
@@ -38,18 +22,7 @@ public class TerminalTests
     }
 
     // ---- yardımcılar ----
-    Dictionary<string, object> Api(string yontem, string yol, string tok, object govde, int beklenen = 200)
-    {
-        var h = new List<KeyValuePair<string, string>>();
-        if (tok != null) h.Add(new KeyValuePair<string, string>("Authorization", "Bearer " + tok));
-        var res = new Res();
-        App.Handle(new Req(yontem, yol, h, govde == null ? null : Encoding.UTF8.GetBytes(J.Str(govde)), "127.0.0.1", false), res);
-        var metin = Encoding.UTF8.GetString(res.Body.ToArray());
-        Assert.True(res.Status == beklenen, yol + " → " + res.Status + " " + metin);
-        return J.DD(J.Parse(metin));
-    }
     Dictionary<string, object> T(string act, string tok, object govde, int beklenen = 200) { return Api("POST", "/api/terminal/" + act, tok, govde, beklenen); }
-    string Giris(string pin) { return J.S(Api("POST", "/api/login", null, J.Obj("tenant", kod, "pin", pin)), "token"); }
     long Id(string sql, params object[] a) { return Convert.ToInt64(db.Get(sql, a)["id"]); }
     long N(string sql, params object[] a) { return Convert.ToInt64(db.Get(sql, a)["n"]); }
     long Dep(string ad) { return Id("SELECT id FROM departments WHERE name=?", ad); }
