@@ -159,10 +159,10 @@ namespace SolviNixTests
             const string kes = "\u001dVB\u0000", sifir = "\u001b@\u001bt\u000d";
             Assert.Equal(b.Substring(0, b.Length / 2), b.Substring(b.Length / 2));
             string bir = b.Substring(0, b.Length / 2);
-            Assert.StartsWith(sifir, bir); Assert.EndsWith(kes, bir);
+            Assert.StartsWith(sifir + "\u001b&\u0003~~\u000c", bir); Assert.EndsWith(kes, bir);
             Assert.Contains("\u001ba\u0001\u001bE\u0001\u001d!\u0011LOKANTA\n", bir);
             Assert.Contains("\u001ba\u0001\u001bE\u0000\u001d!\u0000" + new string('=', 32) + "\n", bir);
-            Assert.Contains("\u001ba\u0002\u001bE\u0000\u001d!\u0000\u00a7\u0081\u009f\u008d\u0094\u0087\u00a6\u009a\u009e\u0098\u0099\u0080 TL\n", bir);
+            Assert.Contains("\u001ba\u0002\u001bE\u0000\u001d!\u0000\u00a7\u0081\u009f\u008d\u0094\u0087\u00a6\u009a\u009e\u0098\u0099\u0080 \u001b%\u0001~\u001b%\u0000\n", bir);
             Assert.Contains("\u001bE\u0001\u001d!\u0000\u001dB\u0001" + "TOPLAM".PadLeft(19).PadRight(32) + "\u001dB\u0000\n", bir);
             Assert.Contains("\u001d!\u0011" + new string('.', 16) + "\n", bir);
             Assert.Contains("\u001ba\u0001\u001bE\u0000\u001d!\u0000\n", bir);

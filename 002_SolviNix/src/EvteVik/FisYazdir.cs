@@ -13,6 +13,10 @@ namespace EvteVik
     {
         // PC857 (Türkçe) kod sayfasında 0x80'den başlayan harfler; sıra bayt değerini verir.
         const string Pc857 = "ÇüéâäàåçêëèïîıÄÅÉæÆôöòûùİÖÜø£ØŞşáíóúñÑĞğ";
+        // ₺ PC857'de yok: ESC & ile '~' koduna kullanıcı tanımlı karakter (yazı A, 12x24, sütun başına 3 bayt) olarak yüklenir.
+        static readonly byte[] Lira = { 0x1B, 0x26, 3, (byte)'~', (byte)'~', 12,
+            0x00, 0x00, 0x00, 0x00, 0x19, 0x80, 0x00, 0x19, 0x80, 0x0F, 0xFF, 0xF8, 0x0F, 0xFF, 0xF8, 0x00, 0x33, 0x18,
+            0x00, 0x66, 0x18, 0x00, 0x66, 0x18, 0x00, 0xCC, 0x78, 0x00, 0x00, 0x60, 0x00, 0x07, 0x80, 0x00, 0x00, 0x00 };
 
         /// <summary>Bu bilgisayarda kurulu yazıcıların adları.</summary>
         public static List<string> Yazicilar()
@@ -68,6 +72,7 @@ namespace EvteVik
             for (int c = 0; c < Math.Max(1, copies); c++)
             {
                 Ek(o, 0x1B, 0x40, 0x1B, 0x74, 13);          // ESC @ sıfırla, ESC t 13 = PC857 Türkçe
+                Ek(o, Lira);
                 foreach (var l in lines)
                 {
                     int w = l.D ? width / 2 : width;
@@ -103,8 +108,10 @@ namespace EvteVik
 
         static void Metin(MemoryStream o, string t)
         {
-            foreach (char ch in t.Replace("₺", "TL"))
+            foreach (char ch in t)
             {
+                // ESC % 1 yalnız ₺ için kullanıcı tanımlı kümeyi seçer.
+                if (ch == '₺') { Ek(o, 0x1B, 0x25, 1, (byte)'~', 0x1B, 0x25, 0); continue; }
                 int i = Pc857.IndexOf(ch);
                 o.WriteByte(ch < 128 ? (byte)ch : i >= 0 ? (byte)(0x80 + i) : (byte)'?');
             }
