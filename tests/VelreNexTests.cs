@@ -106,43 +106,6 @@ public class VelreNexTests
     }
 
     [Fact]
-    public void Web_sunucusuna_giris_yapip_paketi_gonderir()
-    {
-        int port; { var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0); l.Start(); port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); }
-        var http = new HttpListener(); http.Prefixes.Add("http://127.0.0.1:" + port + "/"); http.Start();
-        var gelen = new List<string>();
-        var sunucu = new Thread(() =>
-        {
-            for (int i = 0; i < 2; i++) try
-            {
-                var c = http.GetContext();
-                string govde; using (var r = new StreamReader(c.Request.InputStream)) govde = r.ReadToEnd();
-                gelen.Add(c.Request.Url.AbsolutePath + " " + c.Request.Headers["Authorization"] + " " + govde);
-                var b = Encoding.UTF8.GetBytes(i == 0 ? "{\"token\":\"tk1\",\"tenantName\":\"Dükkan\"}" : "{\"summary\":{\"Varlık\":2}}");
-                c.Response.OutputStream.Write(b, 0, b.Length); c.Response.Close();
-            }
-            catch (HttpListenerException) { return; } // closed by the test
-        }) { IsBackground = true };
-        sunucu.Start();
-        try
-        {
-            string o;
-            Assert.Equal(0, Calistir("/sessiz /json:" + PaketDosyasi() + " /adres:127.0.0.1:" + port + " /isletme:ab", out o, "4321"));
-            Assert.True(sunucu.Join(10000));
-            var giris = Js.Deserialize<Dictionary<string, object>>(gelen[0].Substring(gelen[0].IndexOf('{')));
-            Assert.StartsWith("/api/login", gelen[0]);
-            Assert.Equal("ab", giris["tenant"]); Assert.Equal("4321", giris["pin"]);
-            Assert.StartsWith("/api/admin/import Bearer tk1 ", gelen[1]);
-            var ice = Js.Deserialize<Dictionary<string, object>>(gelen[1].Substring(gelen[1].IndexOf('{')));
-            Assert.Equal("replace", ice["mode"]);
-            Assert.Equal(2, ((ArrayList)((Dictionary<string, object>)((Dictionary<string, object>)ice["package"])["tables"])["EntityScreens"]).Count);
-            Assert.Contains("Giriş tamam: Dükkan", o);
-            Assert.Contains("Varlık", o);
-        }
-        finally { http.Close(); }
-    }
-
-    [Fact]
     public void Kaynak_penceresi_json_dosyasini_secer()
     {
         var f = PaketDosyasi();

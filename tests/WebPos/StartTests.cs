@@ -208,6 +208,29 @@ public class StartTests : IClassFixture<StartTests.Ortam>
         Assert.True(hata.Item1 == 2 && hata.Item2.Contains("Aktarım dosyası bulunamadı"), hata.Item2);
     }
 
+    // 001_VelreNex paketi /adres ve EPOS_PIN ile bu sunucuya gönderir (/api/login, /api/admin/import).
+    [Fact]
+    public void VelreNex_paketi_sunucuya_aktarir()
+    {
+        using (var k = new Sunucu(""))
+        {
+            var dosya = Path.Combine(k.Veri, "paket.json");
+            File.WriteAllText(dosya, J.Str(AktarmaTests.Paket()), Encoding.UTF8);
+            var psi = new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(Sunucu.Depo(), "001_VelreNex", "bin", "Debug", "VelreNex.exe") + "\" /sessiz /json:\"" + dosya + "\" /adres:" + k.Adres + " /isletme:restoran")
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true, StandardOutputEncoding = Encoding.UTF8 };
+            psi.EnvironmentVariables["EPOS_PIN"] = "1234"; psi.EnvironmentVariables["LANG"] = "C.UTF-8";
+            using (var p = System.Diagnostics.Process.Start(psi))
+            {
+                p.StandardInput.Close();
+                var cikti = p.StandardOutput.ReadToEndAsync();
+                Assert.True(p.WaitForExit(120000));
+                Assert.True(p.ExitCode == 0 && cikti.Result.Contains("Giriş tamam: Restoran"), cikti.Result);
+            }
+            var tok = k.Giris("1234", "restoran");
+            Assert.Contains("Kredi Kartı", J.LL(J.Get(k.Api("/api/bootstrap", tok), "paymentTypes")).Select(x => J.S(J.DD(x), "name")));
+        }
+    }
+
     [Fact]
     public void Install_ve_uninstall_hizmeti_kurar_ve_kaldirir()
     {
