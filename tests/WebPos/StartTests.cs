@@ -92,6 +92,16 @@ public class StartTests : IClassFixture<StartTests.Ortam>
         Assert.NotEmpty(s.Giris("4321"));
     }
 
+    // Güvenlik duvarı kuralı netsh ile eklenir; ikinci istek kuralı bulur ve yenisini eklemez.
+    [Fact]
+    public void Guvenlik_duvari_bir_kez_acilir()
+    {
+        var tok = s.Giris(o.Pin);
+        Assert.False(J.IsTrue(s.Api("/api/cihaz/firewall", tok, J.Obj()), "already"));
+        Assert.True(J.IsTrue(s.Api("/api/cihaz/firewall", tok, J.Obj()), "already"));
+        Assert.Contains("localport=" + s.Port, File.ReadAllText(Path.Combine(s.Veri, "winstub", "firewall")));
+    }
+
     long Adisyon(string tok, double tutar)
     {
         var b = s.Api("/api/bootstrap", tok);
