@@ -51,7 +51,7 @@ function adisyonCiz() {
   var h = '<div id="adisyon"><div id="adisyonSol"><div class="kart"><b>' + (t.number ? 'Adisyon #' + esc(t.number) : 'Yeni adisyon') + '</b> ' + esc(ent) +
     (t.note ? '<div>Not: ' + esc(t.note) + '</div>' : '') + ((t.tags || []).length ? '<div>' + esc((t.tags || []).map(function (g) { return (g.s || g.tagName || '') + ': ' + (g.v || g.tag || ''); }).join(' · ')) + '</div>' : '') +
     '<div id="satirlar">' + satirlar().map(function (o) {
-      var k = satirAnahtar(o), iade = durumVar(o, 'Void'), ikram = durumVar(o, 'Gift') || o.calculatePrice === false;
+      var k = satirAnahtar(o), iade = durumVar(o, 'Void'), ikram = durumVar(o, 'Gift') || (o.calculatePrice === false && !iade);
       return '<div class="satir' + (D.sec.indexOf(k) >= 0 ? ' secili' : '') + (o.locked ? '' : ' yeni') + (iade ? ' iptal' : '') + '" data-satir="' + esc(k) + '">' + esc(o.qty) + ' × ' + esc(o.name) + (o.portion && o.portion !== 'Normal' ? ' (' + esc(o.portion) + ')' : '') +
         '<span style="float:right">' + (ikram ? 'İkram ' : '') + para(o.total != null ? o.total : (o.unitPrice || o.price) * o.qty) + '</span>' +
         (o.tags && o.tags.length ? '<br><small>' + esc(etiketMetni(o.tags)) + '</small>' : '') + (o.note ? '<br><small><i>' + esc(o.note) + '</i></small>' : '') + '</div>';

@@ -298,7 +298,7 @@ namespace WebPos {
                 foreach (var o in yeniler) { o.Locked = true; o.OrderNumber = g; }
             }
             Store(db, s, t);
-            if (yeniler.Count > 0) try { Yazici.Kitchen(db, t, yeniler, s.UserName); } catch (Exception ex) { Log.Write("[adisyon] mutfak fişi: " + ex.Message); }
+            if (yeniler.Count > 0) try { Yazici.Kitchen(db, t, yeniler.Where(o => o.State("GStatus") != "Void").ToList(), s.UserName); } catch (Exception ex) { Log.Write("[adisyon] mutfak fişi: " + ex.Message); }
             return ToJson(t);
         }
 

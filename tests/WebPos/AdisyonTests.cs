@@ -270,4 +270,16 @@ public class AdisyonTests : Kiraci
         r["orders"] = L(J.LL(r["orders"])[0]);
         Api("POST", "/api/tickets/save", yonetici, r, 409);
     }
+
+    // Kayıtta iade edilen yeni satır kilitlenir ama mutfak fişine (İKRAM diye) basılmaz.
+    [Fact]
+    public void Kayitta_iade_edilen_yeni_satir_mutfaga_gitmez()
+    {
+        var yz = db.Insert("INSERT INTO printers(name,device,width,copies,active) VALUES('Mutfak','POS-80',42,1,1)");
+        db.Insert("INSERT INTO print_routes(printer_id,group_code,menu_item_id,job) VALUES(?,'*',0,'kitchen')", yz);
+        var r = Api("POST", "/api/tickets/save", yonetici, J.Obj("orders", L(J.Obj("name", "Kebap", "price", 100.0, "states", L(J.Obj("s", "GStatus", "v", "Void"))), Satir("Ayran", 20))));
+        var fis = Convert.ToString(db.Get("SELECT body FROM print_queue WHERE ticket_id=?", Nid(r))["body"]);
+        Assert.Contains("Ayran", fis);
+        Assert.DoesNotContain("Kebap", fis);
+    }
 }
