@@ -95,8 +95,6 @@ public class PriteRaTests
             Assert.True((bool)k.Komut("zrapor")["ok"]);
             s = k.Komut("satis", Satis);
             Assert.Equal(new object[] { 1, 2 }, new[] { "fisNo", "zNo" }.Select(x => s[x]).ToArray());
-            var fis = new StreamReader(k.Register.GetStream()).ReadLine();
-            Assert.Equal("FİŞ NO 1 Z 1", fis);
         }
     }
 

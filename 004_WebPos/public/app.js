@@ -209,7 +209,7 @@ function cagriGeldi(c) {
     if (r.rezervasyonlar && r.rezervasyonlar.length && $('modal').style.display === 'block') $('modalIc').insertAdjacentHTML('beforeend', '<h4>Yaklaşan rezervasyonlar</h4>' + tablo(r.rezervasyonlar, ['tarih', 'saat', 'kisi', 'masa', 'notu', 'durum']));
   }).catch(function () { });
   if (m) {
-    $('cagriAdisyon').onclick = function () { modalKapat(); var tt = S.B.ticketTypes.filter(function (t) { return t.id === S.B.yerlesik.paket; })[0] || S.B.ticketTypes[0]; var ct = S.B.entityTypes.filter(function (e) { return e.id === musteriTipi(); })[0]; adisyonAc({ ticketTypeId: tt ? tt.id : 0, entity: { typeId: ct ? ct.id : 0, entityId: m.id } }); };
+    $('cagriAdisyon').onclick = function () { modalKapat(); var ps = S.B.screens.filter(function (s) { return s.mode === 'paket' && !s.kapali; })[0], tt = S.B.ticketTypes.filter(function (t) { return t.id === (S.B.yerlesik.paket || (ps && ps.ticketTypeId)); })[0] || S.B.ticketTypes[0], dep = S.B.departments.filter(function (d) { return tt && d.ticketTypeId === tt.id; })[0]; var ct = S.B.entityTypes.filter(function (e) { return e.id === musteriTipi(); })[0]; adisyonAc({ departmentId: dep ? dep.id : 0, ticketTypeId: tt ? tt.id : 0, entity: { typeId: ct ? ct.id : 0, entityId: m.id } }); };
     $('cagriGecmis').onclick = function () { musteriGecmisi(m.id); };
   }
 }

@@ -15,8 +15,7 @@ namespace WebPos
         static readonly string[] Tablolar = Aktarma.Own.Concat(new[] { "printers", "print_routes" }).ToArray();
         static readonly Dictionary<string, string[]> Anahtarlar = new Dictionary<string, string[]> {
             { "settings", new[] { "k" } }, { "portion_prices", new[] { "portion_id", "price_tag" } }, { "screen_entities", new[] { "screen_id", "entity_id" } },
-            { "entity_states", new[] { "entity_id", "state_name" } }, { "samba_cfg", new[] { "tbl", "id" } },
-            { "tag_maps", new[] { "group_id", "menu_item_id", "group_code", "ticket_type_id" } } };
+            { "entity_states", new[] { "entity_id", "state_name" } }, { "samba_cfg", new[] { "tbl", "id" } } };
 
         public static void Handle(Session s, Req req, Res res)
         {

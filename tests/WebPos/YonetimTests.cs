@@ -43,9 +43,10 @@ public class YonetimTests
         Kaydet("portion_prices", J.Obj("portion_id", 1, "price_tag", "Paket", "price", 12));
         Assert.Equal("12", o.V("SELECT price FROM portion_prices WHERE portion_id=1 AND price_tag='Paket'"));
         Kaydet("portion_prices", J.Obj("portion_id", 1, "price", 12), 400);
-        Kaydet("tag_maps", J.Obj("group_id", 1, "menu_item_id", 0, "group_code", "Pide", "ticket_type_id", 0));
-        Kaydet("tag_maps", J.Obj("group_id", 1, "menu_item_id", 0, "group_code", "Pide", "ticket_type_id", 0));
-        Assert.Equal(1, o.N("SELECT COUNT(*) AS n FROM tag_maps WHERE group_code='Pide'"));
+        // tag_maps kendi kimliğiyle: eşlemenin grup kodu yerinde değişir (yeni satır açılmaz).
+        long tm = (long)J.Num(J.DD(Kaydet("tag_maps", J.Obj("group_id", 1, "menu_item_id", 0, "group_code", "Pide", "ticket_type_id", 0))["row"]), "id");
+        Kaydet("tag_maps", J.Obj("id", tm, "group_id", 1, "menu_item_id", 0, "group_code", "Kebap", "ticket_type_id", 0));
+        Assert.Equal("Kebap", o.V("SELECT group_code FROM tag_maps WHERE id=?", tm)); Assert.Equal(0, o.N("SELECT COUNT(*) AS n FROM tag_maps WHERE group_code='Pide'"));
         // Kullanıcılar: PIN listede görünmez; boş PIN saklananı korur, başkasının PIN'i ve rakam dışı PIN 400.
         long rol = o.N("SELECT id AS n FROM roles WHERE is_admin=0 ORDER BY id LIMIT 1");
         long u = (long)J.Num(J.DD(Kaydet("users", J.Obj("name", "Ayşe", "pin", "4455", "role_id", rol, "active", 1))["row"]), "id");
