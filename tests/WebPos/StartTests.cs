@@ -232,9 +232,9 @@ public class StartTests : IClassFixture<StartTests.Ortam>
             using (var p = System.Diagnostics.Process.Start(psi))
             {
                 p.StandardInput.Close();
-                var cikti = p.StandardOutput.ReadToEndAsync();
+                var cikti = p.StandardOutput.ReadToEnd();
                 Assert.True(p.WaitForExit(120000));
-                Assert.True(p.ExitCode == 0 && cikti.Result.Contains("Giriş tamam: Restoran"), cikti.Result);
+                Assert.True(p.ExitCode == 0 && cikti.Contains("Giriş tamam: Restoran"), cikti);
             }
             var tok = k.Giris("1234", "restoran");
             Assert.Contains("Kredi Kartı", J.LL(J.Get(k.Api("/api/bootstrap", tok), "paymentTypes")).Select(x => J.S(J.DD(x), "name")));
