@@ -26,7 +26,7 @@ public class FrameworkTests : Kiraci
         Assert.Contains(db, Tenants.Opened());
         Assert.Equal(3, db.Db.UserVersion);
         var tablolar = db.Db.Tables();
-        foreach (var t in new[] { "settings", "users", "tickets", "orders", "payments", "work_periods", "calls", "audit_log", "print_queue", "stok_kalem", "cari_hesap" })
+        foreach (var t in new[] { "settings", "users", "tickets", "orders", "payments", "work_periods", "calls", "audit_log", "print_queue", "stok_kalem", "cari_hesap", "okc_fis" })
             Assert.Contains(t, tablolar);
         Assert.Equal("Çatı Deneme", db.Setting("name", ""));
         Assert.NotNull(db.Get("SELECT u.id FROM users u JOIN roles r ON r.id=u.role_id WHERE u.pin='1234' AND u.active=1 AND r.is_admin=1"));

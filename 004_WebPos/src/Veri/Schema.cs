@@ -63,7 +63,7 @@ CREATE INDEX IF NOT EXISTS ix_ticket_entities_entity ON ticket_entities(entity_i
 CREATE INDEX IF NOT EXISTS ix_entities_type ON entities(type_id);
 CREATE INDEX IF NOT EXISTS ix_calls_date ON calls(date);";
 
-        /// <summary>Creates the core tables, then each module's (Aktarma.EnsureSchema), and brings user_version to 3.</summary>
+        /// <summary>Creates the core tables, then each module's (Aktarma.EnsureSchema, and okc_fis), and brings user_version to 3.</summary>
         public static void Ensure(TenantDb t)
         {
             lock (t.W)
@@ -71,6 +71,7 @@ CREATE INDEX IF NOT EXISTS ix_calls_date ON calls(date);";
                 int v = t.Db.UserVersion;
                 t.Db.Exec(Core);
                 Aktarma.EnsureSchema(t);
+                t.Db.Exec(Okc.Ddl); // okc_fis too: Okc.Sema runs once per code per process, so a copy (Sistem.MigrateTo) or a switch would miss it
                 // A version-1 database gets the v2 delivery screens (as Gecis does after copying one).
                 if (v == 1) Seed.UpgradeV2(t);
                 if (v < Version) t.Db.UserVersion = Version;
