@@ -48,7 +48,7 @@ namespace WebPos
             return Mssql ? "SQL Server · " + Server + " · " + Prefix : "Dahili (SQLite) · " + dataDir;
         }
 
-        /// <summary>Reads <dir>/veritabani.json; a missing or unreadable file gives the built-in SQLite settings.</summary>
+        /// <summary>Reads <dir>/veritabani.json; a missing file gives the built-in SQLite settings; a malformed one throws.</summary>
         public static DbCfg Load(string dir)
         {
             var c = new DbCfg();
