@@ -5,6 +5,7 @@ var tmpNo = 0;
 function adisyonAc(o) {
   var govde = o.ticketId ? { ticketId: o.ticketId, ops: [] } : { departmentId: o.departmentId || 0, ticketTypeId: o.ticketTypeId || 0, ops: o.entity && o.entity.entityId ? [{ op: 'entity', typeId: o.entity.typeId, entityId: o.entity.entityId }] : [] };
   if (!o.ticketId && !S.B.workPeriod) { bildir('Gün başı yapılmamış.', true); }
+  govde.mutfakYok = !!S.B.settings.mutfakGonderme;   // "Mutfağa gönderme" ayarı: yeni satırlar mutfağa yazdırılmaz
   api('/api/terminal/open', govde).then(function (r) {
     var geri = S.gorunum.indexOf('adisyon') === 0 ? (D && D.geri) : S.gorunum;
     if (D && D.draftId) adisyonBirak();

@@ -20,7 +20,7 @@ function bolum(el, b) {
       var gonder = function (yol, govde, ileti, sonra) {
         return api(yol, govde).then(function (r) {
           if (sonra) sonra(r);
-          bildir(ileti || 'Tamam.');
+          bildir(r && r.ok === false ? r.error || 'Başarısız.' : ileti || 'Tamam.', r && r.ok === false);
           b.sonuc = r && !(Object.keys(r).length <= 1 && r.ok) ? r : null; yukle();
         }).catch(hata);
       };
@@ -47,7 +47,7 @@ function bolum(el, b) {
   yukle();
 }
 
-var MODULLER = [['rez', 'Rezervasyon'], ['stok', 'Stok'], ['cari', 'Cari hesap'], ['ekran', 'Çift Ekran (müşteri ekranı)'], ['okc', 'Yazar Kasa (ÖKC)'], ['qr', 'QR Menü'], ['kiosk', 'Kiosk'], ['kurye', 'Kurye uygulaması'], ['trendyol', 'Trendyol'], ['online', 'Online sipariş']];
+var MODULLER = [['rez', 'Rezervasyon'], ['stok', 'Stok'], ['cari', 'Cari hesap'], ['ekran', 'Çift Ekran (müşteri ekranı)'], ['okc', 'Yazar Kasa (ÖKC)']];
 function modulAcik(m) { var st = S.B.settings; if (m === 'rez') return !!st.rezAktif; if (m === 'stok' || m === 'cari' || m === 'ekran') return (',' + st.modAcik + ',').indexOf(',' + m + ',') >= 0; return (',' + st.modKapali + ',').indexOf(',' + m + ',') < 0; }
 function tumUrunler() { var r = []; Object.keys(S.B.menus).forEach(function (m) { S.B.menus[m].categories.forEach(function (c) { c.items.forEach(function (i) { if (!r.some(function (x) { return x[0] === i.menuItemId; })) r.push([i.menuItemId, i.name]); }); }); }); return r; }
 var TEK_SATIR = function (v) { return { satirlar: [{ kalem: v.kalem, miktar: v.miktar, fiyat: v.fiyat }], hesap: v.hesap, odeme: v.odeme, belge: v.belge, aciklama: v.aciklama, maliyetGuncelle: v.maliyetGuncelle }; };
