@@ -361,27 +361,34 @@ namespace WebPos {
 
         // Ödeme: {id, paymentTypeId, amount, tendered}. Tutar yoksa/fazlaysa kalan kadar; ödenince adisyon kapanır
         // (kalanı olmayan, ör. tümü ikram adisyon ödemesiz kapanır).
+        // Kalan varsa ödeme satırı ekler (tutar kalanla sınırlı, veresiye tipi müşteri ister) ve PaymentProcessed kuralını
+        // çalıştırır; kalan yoksa false. Adisyon ve terminal ödemesi bunu kullanır.
+        internal static bool OdemeEkle(Session s, Ticket t, Dictionary<string, object> body, RuleCtx c, out double amt, out double ten) {
+            amt = 0; ten = 0;
+            if (t.Remaining <= 0.004) return false;
+            var db = s.T;
+            long ptId = N(body, "paymentTypeId"); if (ptId == 0) ptId = N(body, "typeId");
+            var pt = db.Get("SELECT * FROM payment_types WHERE id=?", ptId);
+            if (pt == null) throw new PosError(400, "Ödeme tipi seçilmedi.");
+            if (L(J.Get(pt, "account_entity")) == 1 && !t.Entities.Any(e => e.EntityId > 0 && e.TypeId == App.CustomerType(db)))
+                throw new PosError(400, "\"" + S(pt["name"]) + "\" için adisyona müşteri seçin.");
+            amt = J.Num(body, "amount"); ten = J.Num(body, "tendered");
+            if (!J.Finite(amt) || amt <= 0 || amt > t.Remaining) amt = t.Remaining;
+            amt = R2(amt);
+            if (!J.Finite(ten) || ten < amt) ten = amt;
+            t.Payments.Add(new TPay { TypeId = ptId, Name = S(pt["name"]), Amount = amt, Tendered = R2(ten), Date = Schema.Now(), User = s.UserName ?? "" });
+            Recalc(t);
+            Kural.Fire(c, "PaymentProcessed", J.Obj("PaymentTypeName", S(pt["name"]), "Amount", (decimal)amt));
+            Recalc(t);
+            return true;
+        }
+
         public static Dictionary<string, object> Pay(Session s, long id, Dictionary<string, object> body) {
             s.Need("pay", "ödeme");
             var db = s.T;
             var t = Acik(db, id);
-            double amt = 0, ten = 0;
-            if (t.Remaining > 0.004) {
-                long ptId = N(body, "paymentTypeId"); if (ptId == 0) ptId = N(body, "typeId");
-                var pt = db.Get("SELECT * FROM payment_types WHERE id=?", ptId);
-                if (pt == null) throw new PosError(400, "Ödeme tipi seçilmedi.");
-                if (L(J.Get(pt, "account_entity")) == 1 && !t.Entities.Any(e => e.EntityId > 0 && e.TypeId == App.CustomerType(db)))
-                    throw new PosError(400, "\"" + S(pt["name"]) + "\" için adisyona müşteri seçin.");
-                amt = J.Num(body, "amount"); ten = J.Num(body, "tendered");
-                if (!J.Finite(amt) || amt <= 0 || amt > t.Remaining) amt = t.Remaining;
-                amt = R2(amt);
-                if (!J.Finite(ten) || ten < amt) ten = amt;
-                t.Payments.Add(new TPay { TypeId = ptId, Name = S(pt["name"]), Amount = amt, Tendered = R2(ten), Date = Schema.Now(), User = s.UserName ?? "" });
-                Recalc(t);
-                Kural.Fire(new RuleCtx { Db = db, S = s, T = t }, "PaymentProcessed", J.Obj("PaymentTypeName", S(pt["name"]), "Amount", (decimal)amt));
-                Recalc(t);
-            }
-            else if (t.Orders.Count == 0) throw new PosError(409, "Ödenecek tutar yok.");
+            double amt, ten;
+            if (!OdemeEkle(s, t, body, new RuleCtx { Db = db, S = s, T = t }, out amt, out ten) && t.Orders.Count == 0) throw new PosError(409, "Ödenecek tutar yok.");
             Kapat(db, t);
             Store(db, s, t);
             bool fis = false;

@@ -172,24 +172,8 @@ namespace WebPos
                 if (t.IsClosed) throw new PosError(409, "Adisyon kapalı.");
                 Adisyon.Recalc(t);
                 if (t.Orders.Count == 0) throw new PosError(409, "Ödenecek tutar yok.");
-                double amt = 0, ten = 0;
-                if (t.Remaining > 0.004)
-                {
-                    long ptId = N(b, "paymentTypeId");
-                    var pt = db.Get("SELECT * FROM payment_types WHERE id=?", ptId);
-                    if (pt == null) throw new PosError(400, "Ödeme tipi seçilmedi.");
-                    if (L(J.Get(pt, "account_entity")) == 1 && !t.Entities.Any(e => e.EntityId > 0 && e.TypeId == App.CustomerType(db)))
-                        throw new PosError(400, "\"" + S(pt["name"]) + "\" için adisyona müşteri seçin.");
-                    amt = J.Num(b, "amount"); ten = J.Num(b, "tendered");
-                    if (!J.Finite(amt) || amt <= 0 || amt > t.Remaining) amt = t.Remaining;
-                    amt = Math.Round(amt, 2, MidpointRounding.AwayFromZero);
-                    if (!J.Finite(ten) || ten < amt) ten = amt;
-                    t.Payments.Add(new TPay { TypeId = ptId, Name = S(pt["name"]), Amount = amt, Tendered = Math.Round(ten, 2), Date = Schema.Now(), User = s.UserName ?? "" });
-                    d.Dirty = true;
-                    Adisyon.Recalc(t);
-                    Kural.Fire(c, "PaymentProcessed", J.Obj("PaymentTypeName", S(pt["name"]), "Amount", (decimal)amt));
-                    Adisyon.Recalc(t);
-                }
+                double amt, ten;
+                if (Adisyon.OdemeEkle(s, t, b, c, out amt, out ten)) d.Dirty = true;
                 if (!t.IsClosed && t.Remaining <= 0.004 && !(Kural.RulesCloseTickets(db) && Kural.SambaMode(db, t))) { t.IsClosed = true; t.ClosedAt = Schema.Now(); }
                 long id = Kaydet(s, d, c);
                 bool fis = false;
