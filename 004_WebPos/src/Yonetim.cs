@@ -41,6 +41,7 @@ namespace WebPos
                     var yeni = J.DD(J.Get(req.JsonBody(2000000), "ayarlar"));
                     foreach (var kv in yeni) if (!Regex.IsMatch(kv.Key, @"^[A-Za-z0-9_.\-]{1,80}$")) throw new PosError(400, "Geçersiz ayar adı: " + kv.Key);
                     foreach (var kv in yeni) T.SetSetting(kv.Key, Metin(kv.Value));
+                    if (yeni.ContainsKey("name")) Tenants.Rename(T.Code, Metin(yeni["name"]));
                     AyarSonrasi(T, "settings", yeni.Keys.ToArray());
                 }
                 var a = new Dictionary<string, object>(StringComparer.Ordinal);

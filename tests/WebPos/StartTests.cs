@@ -180,6 +180,17 @@ public class StartTests : IClassFixture<StartTests.Ortam>
         Assert.Contains("Sifir isletme olusturuldu: isletme-2 (Yeni Lokanta); kapatilan: isletme", r2.Item2);
         using (var m = new SqliteVt(Path.Combine(veri, "master.db"), veri))
             Assert.Equal("isletme:Yeni Lokanta (eski):0|isletme-2:Yeni Lokanta:1", string.Join("|", m.All("SELECT code,name,active FROM tenants ORDER BY id").Select(x => x["code"] + ":" + x["name"] + ":" + x["active"])));
+        // Yeni işletmenin yerleşik ekranları (sunucu yeniden açılınca da birer kez); Ayarlar'daki ad girişe ve müşteri ekranına ulaşır.
+        using (var k = new Sunucu("", veri))
+        {
+            var tok = k.Giris("1234");
+            var ekranlar = J.LL(J.Get(k.Api("/api/bootstrap", tok), "screens")).Select(x => J.S(J.DD(x), "mode")).ToList();
+            foreach (var mod in new[] { "grid", "paket", "rezervasyon", "adisyonlar", "gider" }) Assert.True(ekranlar.Count(x => x == mod) == 1, mod + ": " + string.Join(",", ekranlar));
+            k.Api("/api/admin/ayarlar", tok, J.Obj("ayarlar", J.Obj("name", "Deneme Ocakbaşı")));
+            Assert.Equal("Deneme Ocakbaşı", J.S(J.DD(J.Get(k.Api("/api/info", null), "single")), "name"));
+            Assert.Equal("Deneme Ocakbaşı", J.S(k.Api("/api/tenant?code=isletme-2", null), "name"));
+            Assert.Equal("Deneme Ocakbaşı", J.S(k.Api("/api/musteri-ekrani/liste", null), "isletme"));
+        }
     }
 
     [Fact]

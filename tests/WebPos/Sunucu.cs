@@ -50,9 +50,9 @@ public class Sunucu : IDisposable
         }
     }
 
-    public Sunucu(string args)
+    public Sunucu(string args, string veri = null)
     {
-        Veri = YeniKlasor("wp-sunucu"); Kok = Path.Combine(Depo(), "004_WebPos");
+        Veri = veri ?? YeniKlasor("wp-sunucu"); Kok = Path.Combine(Depo(), "004_WebPos");
         Port = BosPort(); Adres = "http://127.0.0.1:" + Port;
         P = Process.Start(Komut("/console /bind:127.0.0.1 /port:" + Port + " " + args, Veri));
         P.OutputDataReceived += (s, e) => { lock (Cikti) Cikti.AppendLine(e.Data); };

@@ -81,6 +81,7 @@ namespace WebPos
                 if (Convert.ToInt64(t.Get("SELECT COUNT(*) AS n FROM users")["n"]) == 0)
                 {
                     if (sample) Seed.Demo(t); else Seed.Minimal(t, name);
+                    Seed.YerlesikBolumler(t);
                 }
                 else Log.Write("[kiraci] " + code + " veritabanı zaten dolu; olduğu gibi kullanıldı");
                 M.Run("INSERT INTO tenants(code,name,created_at,active) VALUES(?,?,?,1)", code, name, Schema.Now());
