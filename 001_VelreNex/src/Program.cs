@@ -735,8 +735,7 @@ namespace VelreNex
             req.Method = "POST"; req.ContentType = "application/json"; req.Timeout = 300000; req.ReadWriteTimeout = 300000;
             if (token != null) req.Headers["Authorization"] = "Bearer " + token;
             var b = Encoding.UTF8.GetBytes(body); req.ContentLength = b.Length;
-            using (var s = req.GetRequestStream()) s.Write(b, 0, b.Length);
-            try { using (var resp = (HttpWebResponse)req.GetResponse()) using (var sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8)) return sr.ReadToEnd(); }
+            try { using (var s = req.GetRequestStream()) s.Write(b, 0, b.Length); using (var resp = (HttpWebResponse)req.GetResponse()) using (var sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8)) return sr.ReadToEnd(); }
             catch (WebException ex)
             {
                 // No response means the server was never reached. The wording "ulaşılamadı" is

@@ -122,26 +122,33 @@ namespace SolviNixTests
         }
 
         [Fact]
-        public void Musteri_ekrani_bekcisi_tarayiciyi_ikinci_ekranda_acar()
+        public void Musteri_ekrani_bekcisi_tarayiciyi_ikinci_ekranda_acar_yeniden_baslatir_ve_kapatir()
         {
             string kayit = Path.Combine(Ortam.Stub, "tarayici.log");
             File.Delete(kayit);
             string tarayici = Path.Combine(Ortam.Bin, "browser");
-            using (var s = new Sunucu((yol, b) => yol == "/api/musteri-ekrani/durum" ? "{\"calis\":true,\"modulAcik\":true,\"klasorSira\":0,\"yenidenSira\":0}" : null))
+            bool calis = true; int yeniden = 0;
+            using (var s = new Sunucu((yol, b) => yol == "/api/musteri-ekrani/durum" ? "{\"calis\":" + (calis ? "true" : "false") + ",\"modulAcik\":true,\"klasorSira\":0,\"yenidenSira\":" + yeniden + "}" : null))
             {
                 var p = Ortam.Calistir("/musteriekrani /sunucu:127.0.0.1:" + s.Port, "ProgramFiles", tarayici);
-                string satir = null;
+                string[] satirlar = new string[0];
+                Func<int, bool> acik = i => Directory.Exists("/proc/" + satirlar[i].Split(' ')[0]);
                 try
                 {
-                    Assert.True(Ortam.Bekle(() => File.Exists(kayit) && (satir = File.ReadAllText(kayit)).Length > 0));
+                    Assert.True(Ortam.Bekle(() => File.Exists(kayit) && (satirlar = File.ReadAllLines(kayit)).Length > 0));
                     Assert.Contains("/api/musteri-ekrani/durum?ekran=" + Uri.EscapeDataString(Environment.MachineName) + "&sayi=2&", s.Istekler.First());
-                    Assert.Contains(" --kiosk --app=" + s.Url + "musteri-ekrani?ekran=", satir);
-                    Assert.Contains("--window-size=800,600 ", satir);
+                    Assert.Contains(" --kiosk --app=" + s.Url + "musteri-ekrani?ekran=", satirlar[0]);
+                    Assert.Contains("--window-size=800,600 ", satirlar[0]);
+                    // "Yeniden yükle": the browser is killed and, after the 15 s throttle, opened again; module off closes it.
+                    yeniden = 1;
+                    Assert.True(Ortam.Bekle(() => (satirlar = File.ReadAllLines(kayit)).Length == 2 && !acik(0), 40000));
+                    calis = false;
+                    Assert.True(Ortam.Bekle(() => !acik(1), 20000));
                 }
                 finally
                 {
                     Ortam.Durdur(p);
-                    try { if (satir != null) System.Diagnostics.Process.GetProcessById(int.Parse(satir.Split(' ')[0])).Kill(); } catch { }
+                    foreach (var l in satirlar) try { System.Diagnostics.Process.GetProcessById(int.Parse(l.Split(' ')[0])).Kill(); } catch { }
                 }
             }
         }
@@ -152,7 +159,7 @@ namespace SolviNixTests
             string yazici = Ortam.Yazici("Kasa 58");
             var satirlar = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(Masaustu.GetType("EvteVik.FisSatir")));
             foreach (var l in new[] { Satir("LOKANTA", true, true, "c"), Satir("=====", false, false, "c", "hr2"),
-                Satir("ğüşıöçĞÜŞİÖÇ ₺", false, false, "r"), Satir("TOPLAM", false, false, "c", "inv"),
+                Satir("ğüşıöçĞÜŞİÖÇ·— ₺", false, false, "r"), Satir("TOPLAM", false, false, "c", "inv"),
                 Satir("x", false, true, "c", "dot"), Satir("", false, false, "c", "sp"), Satir("12345", false, false, "c", "bar") }) satirlar.Add(l);
             Fis("Yaz", "Kasa 58", 32, satirlar, 2);
             var b = Encoding.GetEncoding(28591).GetString(File.ReadAllBytes(yazici));
@@ -162,7 +169,7 @@ namespace SolviNixTests
             Assert.StartsWith(sifir + "\u001b&\u0003~~\u000c", bir); Assert.EndsWith(kes, bir);
             Assert.Contains("\u001ba\u0001\u001bE\u0001\u001d!\u0011LOKANTA\n", bir);
             Assert.Contains("\u001ba\u0001\u001bE\u0000\u001d!\u0000" + new string('=', 32) + "\n", bir);
-            Assert.Contains("\u001ba\u0002\u001bE\u0000\u001d!\u0000\u00a7\u0081\u009f\u008d\u0094\u0087\u00a6\u009a\u009e\u0098\u0099\u0080 \u001b%\u0001~\u001b%\u0000\n", bir);
+            Assert.Contains("\u001ba\u0002\u001bE\u0000\u001d!\u0000\u00a7\u0081\u009f\u008d\u0094\u0087\u00a6\u009a\u009e\u0098\u0099\u0080\u00fa? \u001b%\u0001~\u001b%\u0000\n", bir);
             Assert.Contains("\u001bE\u0001\u001d!\u0000\u001dB\u0001" + "TOPLAM".PadLeft(19).PadRight(32) + "\u001dB\u0000\n", bir);
             Assert.Contains("\u001d!\u0011" + new string('.', 16) + "\n", bir);
             Assert.Contains("\u001ba\u0001\u001bE\u0000\u001d!\u0000\n", bir);

@@ -237,16 +237,23 @@ public class StartTests : IClassFixture<StartTests.Ortam>
         {
             var dosya = Path.Combine(k.Veri, "paket.json");
             File.WriteAllText(dosya, J.Str(AktarmaTests.Paket()), Encoding.UTF8);
-            var psi = new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(Sunucu.Depo(), "001_VelreNex", "bin", "Debug", "VelreNex.exe") + "\" /sessiz /json:\"" + dosya + "\" /adres:" + k.Adres + " /isletme:restoran")
-            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true, StandardOutputEncoding = Encoding.UTF8 };
-            psi.EnvironmentVariables["EPOS_PIN"] = "1234"; psi.EnvironmentVariables["LANG"] = "C.UTF-8";
-            using (var p = System.Diagnostics.Process.Start(psi))
+            Func<string, Tuple<int, string>> gonder = adres =>
             {
-                p.StandardInput.Close();
-                var cikti = p.StandardOutput.ReadToEnd();
-                Assert.True(p.WaitForExit(120000));
-                Assert.True(p.ExitCode == 0 && cikti.Contains("Giriş tamam: Restoran"), cikti);
-            }
+                var psi = new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(Sunucu.Depo(), "001_VelreNex", "bin", "Debug", "VelreNex.exe") + "\" /sessiz /json:\"" + dosya + "\" /adres:" + adres + " /isletme:restoran")
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true, StandardOutputEncoding = Encoding.UTF8 };
+                psi.EnvironmentVariables["EPOS_PIN"] = "1234"; psi.EnvironmentVariables["LANG"] = "C.UTF-8";
+                using (var p = System.Diagnostics.Process.Start(psi))
+                {
+                    p.StandardInput.Close();
+                    var cikti = p.StandardOutput.ReadToEnd();
+                    Assert.True(p.WaitForExit(120000));
+                    return Tuple.Create(p.ExitCode, cikti);
+                }
+            };
+            var r = gonder(k.Adres);
+            Assert.True(r.Item1 == 0 && r.Item2.Contains("Giriş tamam: Restoran"), r.Item2);
+            // Kapalı bir port: bağlantı hatası aracın kendi iletisiyle biter.
+            Assert.Contains("HATA: MimeroPOS'a ulaşılamadı: ", gonder("http://127.0.0.1:" + Sunucu.BosPort()).Item2);
             var tok = k.Giris("1234", "restoran");
             Assert.Contains("Kredi Kartı", J.LL(J.Get(k.Api("/api/bootstrap", tok), "paymentTypes")).Select(x => J.S(J.DD(x), "name")));
         }

@@ -11,8 +11,8 @@ namespace EvteVik
     /// </summary>
     public static class FisYazdir
     {
-        // PC857 (Türkçe) kod sayfasında 0x80'den başlayan harfler; sıra bayt değerini verir.
-        const string Pc857 = "ÇüéâäàåçêëèïîıÄÅÉæÆôöòûùİÖÜø£ØŞşáíóúñÑĞğ";
+        // PC857 (Türkçe) kod sayfası; onda olmayan karakter "?" olur.
+        static readonly System.Text.Encoding Pc857 = System.Text.Encoding.GetEncoding(857, new System.Text.EncoderReplacementFallback("?"), System.Text.DecoderFallback.ReplacementFallback);
         // ₺ PC857'de yok: ESC & ile '~' koduna kullanıcı tanımlı karakter (yazı A, 12x24, sütun başına 3 bayt) olarak yüklenir.
         static readonly byte[] Lira = { 0x1B, 0x26, 3, (byte)'~', (byte)'~', 12,
             0x00, 0x00, 0x00, 0x00, 0x19, 0x80, 0x00, 0x19, 0x80, 0x0F, 0xFF, 0xF8, 0x0F, 0xFF, 0xF8, 0x00, 0x33, 0x18,
@@ -112,8 +112,7 @@ namespace EvteVik
             {
                 // ESC % 1 yalnız ₺ için kullanıcı tanımlı kümeyi seçer.
                 if (ch == '₺') { Ek(o, 0x1B, 0x25, 1, (byte)'~', 0x1B, 0x25, 0); continue; }
-                int i = Pc857.IndexOf(ch);
-                o.WriteByte(ch < 128 ? (byte)ch : i >= 0 ? (byte)(0x80 + i) : (byte)'?');
+                Ek(o, Pc857.GetBytes(new[] { ch }));
             }
         }
 

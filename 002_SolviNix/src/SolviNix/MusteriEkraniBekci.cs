@@ -64,7 +64,7 @@ namespace SolviNix
                     try { if (!m.WaitOne(30000)) { return; } }
                     catch (AbandonedMutexException) { }
                 }
-                Application.Run(new Gozcu(zorla));
+                var gozcu = new Gozcu(zorla); Application.Run(); GC.KeepAlive(gozcu);
             }
         }
 
