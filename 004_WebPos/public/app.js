@@ -244,13 +244,13 @@ function anaSayfa(el) {
       k('Gün', o.workPeriod ? 'Açık' : 'Kapalı') + k('Açık adisyon', (o.open ? o.open.tickets : 0) + (o.open && o.open.remaining != null ? ' · ' + para(o.open.remaining) : '')) +
       k('Bugün adisyon', o.day ? o.day.tickets + ' / kapanan ' + o.day.closed : '') + (o.day && o.day.total != null ? k('Bugün ciro', para(o.day.total)) : '') +
       (o.packages ? k('Paket', 'bekleyen ' + o.packages.waiting + ' · yolda ' + o.packages.onRoad) : '') + k('Çağrı', o.calls == null ? '' : hucre(o.calls)) + '</div>';
-    ['rez', 'stok', 'cari', 'trendyol', 'online', 'money'].forEach(function (x) { if (o[x] != null && o[x] !== false && o[x].aktif !== false) h += '<div class="kart"><b>' + esc(x) + '</b> ' + ozetHtml(o[x]) + '</div>'; });
+    ['rez', 'stok', 'cari', 'trendyol', 'online'].forEach(function (x) { if (o[x] != null && o[x] !== false && o[x].aktif !== false) h += '<div class="kart"><b>' + esc(x) + '</b> ' + ozetHtml(o[x]) + '</div>'; });
     if (o.day && o.day.payments) h += '<div class="kart"><b>Ödemeler</b>' + tablo(o.day.payments) + '</div>';
     if (o.recent) h += '<div class="kart"><b>Son adisyonlar</b>' + tablo(o.recent, null, function (r) { return '<button data-goster="' + r.id + '">Göster</button>'; }) + '</div>';
     h += '<div class="kart">' + (yetki('workperiod') ? (S.B.workPeriod ? '<button class="tehlike" id="gunSonu">Gün sonu</button>' : '<button class="ana" id="gunBasi">Gün başı</button>') : '') + '</div>';
     el.innerHTML = h;
     baglaAc(el);
-    if ($('gunBasi')) $('gunBasi').onclick = function () { api('/api/workperiod/start', { desc: '' }).then(function () { bildir('Gün başlatıldı.'); return bootstrapYenile(); }).then(function () { anaSayfa(el); }).catch(hata); };
+    if ($('gunBasi')) $('gunBasi').onclick = function () { api('/api/workperiod/start', { desc: '' }).catch(hata); };
     if ($('gunSonu')) $('gunSonu').onclick = gunSonu;
   }).catch(hata);
 }
@@ -286,7 +286,7 @@ function raporHtml(r) {
 function gunRapor(el) {
   var h = '<div class="kart">' + (yetki('workperiod') ? (S.B.workPeriod ? '<button class="tehlike" id="gunSonu">Gün sonu</button>' : '<button class="ana" id="gunBasi">Gün başı</button>') : '') + '</div><div id="raporAlan"></div>';
   el.innerHTML = h;
-  if ($('gunBasi')) $('gunBasi').onclick = function () { api('/api/workperiod/start', { desc: '' }).then(function () { bildir('Gün başlatıldı.'); return bootstrapYenile(); }).then(function () { gunRapor(el); }).catch(hata); };
+  if ($('gunBasi')) $('gunBasi').onclick = function () { api('/api/workperiod/start', { desc: '' }).catch(hata); };
   if ($('gunSonu')) $('gunSonu').onclick = gunSonu;
   if (!yetki('reports')) return;
   api('/api/reports/periods').then(function (p) {
@@ -433,7 +433,7 @@ function musteriFormu(tip, m, sonra) {
 function musteriSec(sec, tip) {
   tip = tip || musteriTipi();
   var m = modal('<h3>Müşteri seç</h3><input id="msAra" placeholder="Ad ya da telefon" style="width:60%"> <button id="msYeni">Yeni müşteri</button><div id="msListe"></div><p><button onclick="modalKapat()">Vazgeç</button></p>');
-  var ara = function () { api('/api/entities?' + qs({ typeId: tip, q: $('msAra').value })).then(function (r) { $('msListe').innerHTML = tablo(r.entities.map(function (x) { return { ad: x.name, bilgi: x.custom, not: x.notes, _id: x.id }; }), ['ad', 'bilgi', 'not'], function (x) { return '<button data-ms="' + x._id + '">Seç</button>'; }); [].forEach.call(m.querySelectorAll('[data-ms]'), function (b) { b.onclick = function () { modalKapat(); sec(r.entities.filter(function (x) { return x.id == b.dataset.ms; })[0]); }; }); }).catch(hata); };
+  var ara = function () { api('/api/entities?' + qs({ typeId: tip, q: $('msAra').value })).then(function (r) { if (!$('msListe')) return; $('msListe').innerHTML = tablo(r.entities.map(function (x) { return { ad: x.name, bilgi: x.custom, not: x.notes, _id: x.id }; }), ['ad', 'bilgi', 'not'], function (x) { return '<button data-ms="' + x._id + '">Seç</button>'; }); [].forEach.call(m.querySelectorAll('[data-ms]'), function (b) { b.onclick = function () { modalKapat(); sec(r.entities.filter(function (x) { return x.id == b.dataset.ms; })[0]); }; }); }).catch(hata); };
   $('msAra').oninput = ara; ara(); $('msAra').focus();
   $('msYeni').onclick = function () { musteriFormu(tip, { name: $('msAra').value }, function (r) { sec({ id: r.id, name: r.name }); }); };
 }

@@ -5,6 +5,7 @@ function dosyaOku(input) { return new Promise(function (ok, red) { var f = input
 function bolum(el, b) {
   var yukle = function () {
     (b.get ? api(typeof b.get === 'function' ? b.get() : b.get) : Promise.resolve({})).then(function (d) {
+      if (S.bolum !== b.ad) return;
       var gizli = (b.gizle || []).concat((b.tablolar || []).map(function (t) { return t.k; }));
       var ust = {}; Object.keys(d || {}).forEach(function (k) { if (gizli.indexOf(k) < 0) ust[k] = d[k]; });
       var h = '<h2>' + esc(b.ad) + '</h2>' + (b.aciklama ? '<p>' + b.aciklama + '</p>' : '') + (Object.keys(ust).length ? ozetHtml(ust) : '');
@@ -42,7 +43,7 @@ function bolum(el, b) {
         };
       });
       if (b.ek) b.ek(el, d, yukle);
-    }).catch(function (e) { el.innerHTML = '<h2>' + esc(b.ad) + '</h2><p style="color:#991b1b">' + esc(e.message) + '</p>'; hata(e); });
+    }).catch(function (e) { if (S.bolum !== b.ad) return; el.innerHTML = '<h2>' + esc(b.ad) + '</h2><p style="color:#991b1b">' + esc(e.message) + '</p>'; hata(e); });
   };
   yukle();
 }

@@ -101,6 +101,31 @@ public class PagesTests : IClassFixture<PagesTests.Ortam>
         o.Git("/");
         o.Yaz("#pin", "1234"); o.Tikla("[data-pin='Giriş']");
         o.Bekle("S.B && S.cihaz && S.gorunum && document.getElementById('uygulama').style.display == 'block'");
+        o.Bekle("document.querySelector('#icerik .kutu')");
+        Assert.DoesNotContain("money", o.Js("document.getElementById('icerik').innerText"));
+        // Bildirimler sayılır; Kuryeler ve müşteri aramasının yanıtları 1,5 sn geciktirilir.
+        o.Js("(() => { window.__b = []; var b0 = bildir; bildir = function (t, h) { __b.push((h ? '!' : '') + t); b0(t, h); }; confirm = function () { return true; }; window.__api = api; " +
+            "api = function (y, g) { return __api(y, g).then(function (r) { return /^\\/api\\/(kurye\\/liste|entities\\?)/.test(y) ? new Promise(function (ok) { setTimeout(function () { ok(r); }, 1500); }) : r; }); }; })()");
+        // Yönetim: geç gelen Kuryeler yanıtı seçili Modüller bölümünün yerine çizilmez.
+        o.Js("git('yonetim')"); o.Bekle("document.getElementById('bolumIcerik')");
+        o.Js("bolumAc('Kuryeler'), bolumAc('Modüller')"); Thread.Sleep(2200);
+        Assert.Equal("Ana Menü → Modüller", o.Js("document.querySelector('#bolumIcerik h2').innerText"));
+        // Müşteri seçici: arama yanıtı "Yeni müşteri" formu açıldıktan sonra gelir ve atılır.
+        o.Js("(musteriSec(function () { }), $('msAra').value = 'Ali', $('msAra').oninput(), $('msYeni').click())"); Thread.Sleep(2200);
+        o.Js("modalKapat(), api = __api");
+        Assert.Equal("", o.Js("__b.join('|')"));
+        // Gün başı ve gün sonu, Raporlar'dan ve ana ekrandan 10 kez: her biri bir bildirim, betik hatası yok.
+        var tok = o.Yonetici(); var b = o.Api("/api/bootstrap", tok);
+        foreach (var t in J.LL(o.Api("/api/tickets/open", tok)["tickets"]).Select(J.DD))
+            o.Http("POST", "/api/tickets/pay", tok, J.Obj("id", J.Num(t, "id"), "paymentTypeId", J.Num(J.DD(J.LL(b["paymentTypes"])[0]), "id")));
+        if (J.Get(b, "workPeriod") != null) { o.Http("POST", "/api/workperiod/end", tok, J.Obj("desc", "")); o.Bekle("!S.B.workPeriod"); }
+        Action<string, string> gun = (dugme, ileti) => { o.Bekle("document.querySelector('" + dugme + "') && __b.length > 0"); Thread.Sleep(800); Assert.Equal(ileti, o.Js("__b.join('|')")); o.Js("__b = []"); };
+        for (int i = 0; i < 10; i++)
+        {
+            o.Js("__b = [], git('" + (i % 2 == 0 ? "gun" : "ana") + "')");
+            o.Tikla("#gunBasi"); gun("#gunSonu", "Gün başlatıldı.");
+            o.Tikla("#gunSonu"); gun("#gunBasi", "Gün sonu yapıldı."); o.Js("modalKapat()");
+        }
         if (o.Js("!!S.B.workPeriod") != "true") { o.Tikla("#gunBasi"); o.Bekle("S.B.workPeriod"); }
         o.Js("git('ekran:' + S.B.screens.filter(function (x) { return x.mode == 'grid'; })[0].id)");
         o.Bekle("document.querySelector('[data-m]')");
