@@ -250,7 +250,7 @@ function anaSayfa(el) {
     h += '<div class="kart">' + (yetki('workperiod') ? (S.B.workPeriod ? '<button class="tehlike" id="gunSonu">Gün sonu</button>' : '<button class="ana" id="gunBasi">Gün başı</button>') : '') + '</div>';
     el.innerHTML = h;
     baglaAc(el);
-    if ($('gunBasi')) $('gunBasi').onclick = function () { api('/api/workperiod/start', { desc: '' }).catch(hata); };
+    if ($('gunBasi')) $('gunBasi').onclick = gunBasi;
     if ($('gunSonu')) $('gunSonu').onclick = gunSonu;
   }).catch(hata);
 }
@@ -270,6 +270,8 @@ function adisyonGoster(id) {
     $('gOkc').onclick = function () { api('/api/okc/gonder', { ticketId: id, zorla: false }).then(function () { bildir('Yazar kasaya gönderildi.'); }).catch(hata); };
   }).catch(hata);
 }
+// Gün başı ve gün sonunun bildirimi ve görünümün yeniden çizimi 'workperiod' olayından gelir.
+function gunBasi() { api('/api/workperiod/start', { desc: '' }).catch(hata); }
 function gunSonu() {
   if (!confirm('Gün sonu yapılsın mı?')) return;
   api('/api/workperiod/end', { desc: '' }).then(function (r) {
@@ -286,13 +288,14 @@ function raporHtml(r) {
 function gunRapor(el) {
   var h = '<div class="kart">' + (yetki('workperiod') ? (S.B.workPeriod ? '<button class="tehlike" id="gunSonu">Gün sonu</button>' : '<button class="ana" id="gunBasi">Gün başı</button>') : '') + '</div><div id="raporAlan"></div>';
   el.innerHTML = h;
-  if ($('gunBasi')) $('gunBasi').onclick = function () { api('/api/workperiod/start', { desc: '' }).catch(hata); };
+  if ($('gunBasi')) $('gunBasi').onclick = gunBasi;
   if ($('gunSonu')) $('gunSonu').onclick = gunSonu;
   if (!yetki('reports')) return;
   api('/api/reports/periods').then(function (p) {
+    if (!$('raporAlan')) return;
     var sec = '<select id="donem">' + p.periods.map(function (w) { return '<option value="' + w.id + '">' + esc(w.start_at) + (w.end_at ? ' – ' + esc(w.end_at) : ' (açık)') + '</option>'; }).join('') + '</select>';
     $('raporAlan').innerHTML = '<div class="kart">Gün: ' + sec + ' <button id="raporBtn">Raporu göster</button></div><div id="rapor"></div>';
-    var goster = function () { api('/api/reports/workperiod?id=' + ($('donem').value || 0)).then(function (r) { $('rapor').innerHTML = raporHtml(r); }).catch(hata); };
+    var goster = function () { api('/api/reports/workperiod?id=' + ($('donem').value || 0)).then(function (r) { if ($('rapor')) $('rapor').innerHTML = raporHtml(r); }).catch(hata); };
     $('raporBtn').onclick = goster; goster();
   }).catch(hata);
 }

@@ -103,16 +103,18 @@ public class PagesTests : IClassFixture<PagesTests.Ortam>
         o.Bekle("S.B && S.cihaz && S.gorunum && document.getElementById('uygulama').style.display == 'block'");
         o.Bekle("document.querySelector('#icerik .kutu')");
         Assert.DoesNotContain("money", o.Js("document.getElementById('icerik').innerText"));
-        // Bildirimler sayılır; Kuryeler ve müşteri aramasının yanıtları 1,5 sn geciktirilir.
+        // Bildirimler sayılır; Kuryeler, müşteri araması ve rapor dönemlerinin yanıtları 1,5 sn geciktirilir.
         o.Js("(() => { window.__b = []; var b0 = bildir; bildir = function (t, h) { __b.push((h ? '!' : '') + t); b0(t, h); }; confirm = function () { return true; }; window.__api = api; " +
-            "api = function (y, g) { return __api(y, g).then(function (r) { return /^\\/api\\/(kurye\\/liste|entities\\?)/.test(y) ? new Promise(function (ok) { setTimeout(function () { ok(r); }, 1500); }) : r; }); }; })()");
+            "api = function (y, g) { return __api(y, g).then(function (r) { return /^\\/api\\/(kurye\\/liste|entities\\?|reports\\/periods)/.test(y) ? new Promise(function (ok) { setTimeout(function () { ok(r); }, 1500); }) : r; }); }; })()");
         // Yönetim: geç gelen Kuryeler yanıtı seçili Modüller bölümünün yerine çizilmez.
         o.Js("git('yonetim')"); o.Bekle("document.getElementById('bolumIcerik')");
         o.Js("bolumAc('Kuryeler'), bolumAc('Modüller')"); Thread.Sleep(2200);
         Assert.Equal("Ana Menü → Modüller", o.Js("document.querySelector('#bolumIcerik h2').innerText"));
         // Müşteri seçici: arama yanıtı "Yeni müşteri" formu açıldıktan sonra gelir ve atılır.
         o.Js("(musteriSec(function () { }), $('msAra').value = 'Ali', $('msAra').oninput(), $('msYeni').click())"); Thread.Sleep(2200);
-        o.Js("modalKapat(), api = __api");
+        // Raporlar: görünüm değiştikten sonra gelen dönem yanıtı atılır.
+        o.Js("modalKapat(), git('gun'), git('ana')"); Thread.Sleep(2200);
+        o.Js("api = __api");
         Assert.Equal("", o.Js("__b.join('|')"));
         // Gün başı ve gün sonu, Raporlar'dan ve ana ekrandan 10 kez: her biri bir bildirim, betik hatası yok.
         var tok = o.Yonetici(); var b = o.Api("/api/bootstrap", tok);
