@@ -68,7 +68,7 @@ namespace WebPos
 
         public static bool ValidCode(string code) { return code != null && Regex.IsMatch(code, "^[A-Za-z0-9][A-Za-z0-9_-]{0,39}$"); }
 
-        /// <summary>Registers a new tenant, creates its database and seeds it (Seed.Demo or Seed.Minimal). A database that already holds users is kept as it is.</summary>
+        /// <summary>Registers a new tenant, creates its database and seeds it (Seed.Demo or Seed.Minimal, then Seed.YerlesikBolumler). A database that already holds users is kept as it is.</summary>
         public static TenantDb Create(string code, string name, bool sample)
         {
             code = (code ?? "").Trim();
