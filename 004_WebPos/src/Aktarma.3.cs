@@ -405,7 +405,7 @@ namespace WebPos
           {
             // A non-pickup ticket type that already has a grid screen gets no customer search
             // screen; pickup types always get one named "Gel Al".
-            if (!isGel && assigned.Any(e => !IsCustomerType(e)
+            if (!isGel && assigned.Any(e => !IsCustomerType(e) && entityTypeMap.ContainsKey(L(e["Id"]))
                 && !Regex.IsMatch(S(e["Name"]) + " " + S(e["EntityName"]), "paketçi|paketci|kurye|courier", RegexOptions.IgnoreCase)))
               continue;
             T.Insert("INSERT INTO entity_screens(name,type_id,ticket_type_id,mode,columns,sort,departments) " +

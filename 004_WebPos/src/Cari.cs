@@ -234,13 +234,15 @@ CREATE INDEX IF NOT EXISTS ix_cari_hareket_wp ON cari_hareket(wp_id);";
       {
         // Voided rows stay in the statement but never move the balance or the totals.
         bool istal = J.IsTrue(r, "iptal"); string h = J.S(r, "tarih");
+        // Rows after the end date are neither shown nor counted, so the closing balance is the
+        // carried-over balance plus the shown debts minus the shown credits.
+        if (toOk && string.CompareOrdinal(h, toExc) >= 0) continue;
         // The running balance covers every non-voided row, including rows before the start date,
         // so the first shown row already carries the opening balance.
         if (!istal) ac = R2(ac + D(r["borc"]) - D(r["alacak"]));
         // Rows before the start date are not shown. Each one only advances the carried-over
         // balance, so devir ends as the balance just before the start date.
         if (fromOk && string.CompareOrdinal(h, from) < 0) { if (!istal) devir = ac; continue; }
-        if (toOk && string.CompareOrdinal(h, toExc) >= 0) continue;
         if (!istal) { bor += D(r["borc"]); al += D(r["alacak"]); }
         r["bakiye"] = ac;
         gosterilen.Add(r);

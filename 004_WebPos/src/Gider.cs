@@ -92,6 +92,7 @@ namespace WebPos {
             long id = L(Alfa.J.Get(b, "id"));
             var g = db.Get("SELECT * FROM giderler WHERE id=?", id);
             if (g == null) throw new PosError(404, "Gider bulunamadı.");
+            if (L(g["cancelled"]) == 1) throw new PosError(409, "Gider zaten iptal edilmiş.");
             var aciklanan = db.Get("SELECT id FROM work_periods WHERE end_at IS NULL OR end_at='' ORDER BY id DESC LIMIT 1");
             // A user who is not a manager may cancel only an expense they entered themselves, and
             // only while its business day is still the open one. If no day is open, kendi is false

@@ -191,30 +191,35 @@ CREATE INDEX IF NOT EXISTS ix_kiosk_orders_status ON kiosk_orders(status, id);";
         static Dictionary<string, object> Apply(Session s, long id)
         {
             var db = s.T;
-            var o = db.Get("SELECT * FROM kiosk_orders WHERE id=?", id);
-            if (o == null) throw new PosError(404, "Kiosk siparişi bulunamadı.");
-            // Only waiting orders can be turned into a ticket; a second approve or a reject after
-            // approval gets 409.
-            if (S(o["status"]) != "bekliyor") throw new PosError(409, "Bu sipariş zaten işlenmiş.");
-            var y = Place(db);
-            var ops = new List<object>();
-            int tmp = 0;
-            // Each line gets its own "kiN" temp key, numbered from 1 in item order.
-            foreach (var l in J.LL(J.Parse(S(o["items"]))).Select(J.DD))
-                ops.Add(J.Obj("op", "add", "tmp", "ki" + (++tmp), "menuItemId", (long)J.Num(l, "id"), "qty", J.Num(l, "qty"), "portion", J.S(l, "portion"), "tags", new List<object>()));
-            // Example note: "Kiosk 18 · PAKET · Ayşe"; the name part is left out when empty.
-            string note = "Kiosk " + L(o["number"]) + (S(o["kind"]) == "paket" ? " · PAKET" : " · Burada") + (S(o["name"]).Length > 0 ? " · " + S(o["name"]) : "");
-            ops.Add(J.Obj("op", "ticketNote", "note", note));
-            ops.Add(J.Obj("op", "ticketTag", "tagName", "Kiosk", "tag", L(o["number"]).ToString(CultureInfo.InvariantCulture)));
-            // The draft is opened and closed right away, so the ticket is sent in one step; the
-            // order row is marked only after both succeed.
-            var open = Terminal.Open(s, J.Obj("departmentId", y.Dep, "ticketTypeId", y.Tt, "ops", ops));
-            var closed = Terminal.Close(s, J.Obj("draftId", J.S(open, "draftId")));
-            long tid = (long)J.Num(closed, "id");
-            db.Run("UPDATE kiosk_orders SET status='onaylandi', done_at=?, done_by=?, ticket_id=? WHERE id=?", Schema.Now(), s.UserName, tid, id);
-            Hub.Publish(db.Code, "kioskUpdate", J.Obj("id", id, "status", "onaylandi", "ticketId", tid));
-            Hub.Publish(db.Code, "tickets", J.Obj("by", s.UserName, "ticket", tid));
-            return J.Obj("ok", true, "ticketId", tid);
+            // The status check, the ticket and the status change share one transaction, so two
+            // cashiers approving (or one rejecting) the same order cannot both pass the check.
+            return db.Tx(() =>
+            {
+                var o = db.Get("SELECT * FROM kiosk_orders WHERE id=?", id);
+                if (o == null) throw new PosError(404, "Kiosk siparişi bulunamadı.");
+                // Only waiting orders can be turned into a ticket; a second approve or a reject after
+                // approval gets 409.
+                if (S(o["status"]) != "bekliyor") throw new PosError(409, "Bu sipariş zaten işlenmiş.");
+                var y = Place(db);
+                var ops = new List<object>();
+                int tmp = 0;
+                // Each line gets its own "kiN" temp key, numbered from 1 in item order.
+                foreach (var l in J.LL(J.Parse(S(o["items"]))).Select(J.DD))
+                    ops.Add(J.Obj("op", "add", "tmp", "ki" + (++tmp), "menuItemId", (long)J.Num(l, "id"), "qty", J.Num(l, "qty"), "portion", J.S(l, "portion"), "tags", new List<object>()));
+                // Example note: "Kiosk 18 · PAKET · Ayşe"; the name part is left out when empty.
+                string note = "Kiosk " + L(o["number"]) + (S(o["kind"]) == "paket" ? " · PAKET" : " · Burada") + (S(o["name"]).Length > 0 ? " · " + S(o["name"]) : "");
+                ops.Add(J.Obj("op", "ticketNote", "note", note));
+                ops.Add(J.Obj("op", "ticketTag", "tagName", "Kiosk", "tag", L(o["number"]).ToString(CultureInfo.InvariantCulture)));
+                // The draft is opened and closed right away, so the ticket is sent in one step; the
+                // order row is marked only after both succeed.
+                var open = Terminal.Open(s, J.Obj("departmentId", y.Dep, "ticketTypeId", y.Tt, "ops", ops));
+                var closed = Terminal.Close(s, J.Obj("draftId", J.S(open, "draftId")));
+                long tid = (long)J.Num(closed, "id");
+                db.Run("UPDATE kiosk_orders SET status='onaylandi', done_at=?, done_by=?, ticket_id=? WHERE id=?", Schema.Now(), s.UserName, tid, id);
+                Hub.Publish(db.Code, "kioskUpdate", J.Obj("id", id, "status", "onaylandi", "ticketId", tid));
+                Hub.Publish(db.Code, "tickets", J.Obj("by", s.UserName, "ticket", tid));
+                return J.Obj("ok", true, "ticketId", tid);
+            });
         }
 
         public static Dictionary<string, object> Approve(Session s, Dictionary<string, object> b)
@@ -225,11 +230,14 @@ CREATE INDEX IF NOT EXISTS ix_kiosk_orders_status ON kiosk_orders(status, id);";
         public static Dictionary<string, object> Reject(Session s, Dictionary<string, object> b)
         {
             long id = (long)J.Num(b, "id");
-            var o = s.T.Get("SELECT id,status FROM kiosk_orders WHERE id=?", id);
-            if (o == null) throw new PosError(404, "Kiosk siparişi bulunamadı.");
-            if (S(o["status"]) != "bekliyor") throw new PosError(409, "Bu sipariş zaten işlenmiş.");
-            s.T.Run("UPDATE kiosk_orders SET status='iptal', done_at=?, done_by=?, reason=? WHERE id=?",
-                Schema.Now(), s.UserName, J.S(b, "reason").Clip(120), id);
+            s.T.Tx(() =>
+            {
+                var o = s.T.Get("SELECT id,status FROM kiosk_orders WHERE id=?", id);
+                if (o == null) throw new PosError(404, "Kiosk siparişi bulunamadı.");
+                if (S(o["status"]) != "bekliyor") throw new PosError(409, "Bu sipariş zaten işlenmiş.");
+                return s.T.Run("UPDATE kiosk_orders SET status='iptal', done_at=?, done_by=?, reason=? WHERE id=?",
+                    Schema.Now(), s.UserName, J.S(b, "reason").Clip(120), id);
+            });
             Hub.Publish(s.T.Code, "kioskUpdate", J.Obj("id", id, "status", "iptal"));
             return J.Obj("ok", true);
         }

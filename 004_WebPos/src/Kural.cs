@@ -90,7 +90,7 @@ namespace WebPos
         // Hesap/adisyon fişi dışında bir yazdırma işi çalıştıran kural var mı.
         public static bool RulesPrint(TenantDb db) =>
             Get(db).Actions.Any(x => S(x, "ActionType") == "ExecutePrintJob"
-                && !Regex.IsMatch(Lower(S(x, "Parameter")), "hesap|adisyon|bill|fiş|fis|receipt|makbuz"));
+                && !Regex.IsMatch(Lower(S(x, "Parameter")) + " " + S(x, "Parameter").ToLowerInvariant(), "hesap|adisyon|bill|fiş|fis|receipt|makbuz"));
 
         private static long L(Dictionary<string, object> d, string k) { double n = J.Num(d, k); return J.Finite(n) ? (long)n : 0; }
         private static string S(Dictionary<string, object> d, string k) => J.S(d, k);
@@ -674,7 +674,7 @@ namespace WebPos
                     if (amt <= 0) amt = (decimal)t.Remaining;
                     amt = Math.Min(amt, (decimal)t.Remaining);
                     t.Payments.Add(new TPay { TypeId = Convert.ToInt64(pt["id"]), Name = Convert.ToString(pt["name"]),
-                        Amount = (double)amt, Tendered = (double)amt, Date = Schema.Now(), User = c.S.UserName });
+                        Amount = (double)amt, Tendered = (double)amt, Date = Schema.Now(), User = c.S == null ? "" : c.S.UserName });
                     Fire(c, "PaymentProcessed", J.Obj("PaymentTypeName", Convert.ToString(pt["name"]), "Amount", amt));
                     return;
                 }

@@ -238,7 +238,9 @@ namespace WebPos
             var cikarir = new Dictionary<string, object>();
 
             // 4) Telefon / Telefon 2 ..., Adres, sonra diger alanlar.
-            var digitValues = ozel.Values
+            // The "Telefon" field is rewritten below with the first phone alone, so its own value
+            // does not keep the other numbers.
+            var digitValues = ozel.Where(kv => kv.Key != "Telefon").Select(kv => kv.Value)
                 .Select(v => new string(Deger(v).Where(Char.IsDigit).ToArray()))
                 .Where(v => v.Length >= 10)
                 .ToList();

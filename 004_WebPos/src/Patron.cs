@@ -67,7 +67,7 @@ namespace WebPos
                 prevIds = Ids(db, "SELECT id FROM work_periods WHERE id<? ORDER BY id DESC LIMIT 1", wpId);
             }
             else if (rng == "7gun") { ids = Ids(db, "SELECT id FROM work_periods WHERE start_at>=? ORDER BY id", Ts(now.Date.AddDays(-6))); prevIds = Ids(db, "SELECT id FROM work_periods WHERE start_at>=? AND start_at<? ORDER BY id", Ts(now.Date.AddDays(-13)), Ts(now.Date.AddDays(-6))); }
-            else if (rng == "ay") { var s1 = new DateTime(now.Year, now.Month, 1); ids = Ids(db, "SELECT id FROM work_periods WHERE start_at>=? ORDER BY id", Ts(s1)); prevIds = Ids(db, "SELECT id FROM work_periods WHERE start_at>=? AND start_at<? ORDER BY id", Ts(s1.AddMonths(-1)), Ts(s1.AddMonths(-1).AddDays(now.Day))); }
+            else if (rng == "ay") { var s1 = new DateTime(now.Year, now.Month, 1); ids = Ids(db, "SELECT id FROM work_periods WHERE start_at>=? ORDER BY id", Ts(s1)); prevIds = Ids(db, "SELECT id FROM work_periods WHERE start_at>=? AND start_at<? ORDER BY id", Ts(s1.AddMonths(-1)), Ts(now.Date.AddMonths(-1).AddDays(1))); }
             else { ids = new List<long> { wpId }; prevIds = Ids(db, "SELECT id FROM work_periods WHERE id<? ORDER BY id DESC LIMIT 1", wpId); }
             string inIds = In(ids);
             var T = db.Get("SELECT COUNT(*) AS n, SUM(total) AS total, SUM(CASE WHEN is_closed=1 THEN 1 ELSE 0 END) AS closed FROM tickets WHERE wp_id IN " + inIds);

@@ -101,9 +101,11 @@ namespace WebPos
         static int Sc(string args)
         {
             var psi = new ProcessStartInfo("sc.exe", args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true };
-            var p = Process.Start(psi);
-            string o = p.StandardOutput.ReadToEnd(); p.WaitForExit();
-            Console.WriteLine(o.Trim()); return p.ExitCode;
+            using (var p = Process.Start(psi))
+            {
+                string o = p.StandardOutput.ReadToEnd(); p.WaitForExit();
+                Console.WriteLine(o.Trim()); return p.ExitCode;
+            }
         }
         // Yolda boşluk olabilir: binPath tırnak içinde verilir.
         public static int Install(string name, string display, string desc)

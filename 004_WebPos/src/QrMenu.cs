@@ -507,48 +507,53 @@ CREATE INDEX IF NOT EXISTS ix_qr_orders_status ON qr_orders(status, id);";
         static Dictionary<string, object> ApplyOrder(Session s, long id)
         {
             var db = s.T;
-            var q = db.Get("SELECT q.*, e.type_id, e.name AS ename FROM qr_orders q JOIN entities e ON e.id=q.entity_id WHERE q.id=?", id);
-            if (q == null) throw new PosError(404, "QR sipariş bulunamadı.");
-            // Any kind other than an order, or any status other than pending, is refused. This
-            // makes a repeated approval return 409 instead of adding the items twice.
-            if (S(q["kind"]) != "siparis" || S(q["status"]) != "bekliyor") throw new PosError(409, "Bu sipariş zaten işlenmiş.");
-            var entId = L(q["entity_id"]);
-            var y = Place(db, entId, L(q["type_id"]));
-            var ops = new List<object>(); var n = 0;
-            foreach (var raw in Alfa.J.LL(Alfa.J.Parse(S(q["items"]))).Select(Alfa.J.DD))
+            // The status check, the ticket change and the status change share one transaction, so
+            // two panels approving (or one rejecting) the same order cannot both pass the check.
+            return db.Tx(() =>
             {
-                // Temporary ids "qr1", "qr2"… tie each note op to the add op created just before
-                // it.
-                var tmp = "qr" + (++n);
-                ops.Add(Alfa.J.Obj("op", "add", "tmp", tmp, "menuItemId", (long)Alfa.J.Num(raw, "id"),
-                    "qty", Alfa.J.Num(raw, "qty"), "portion", Alfa.J.S(raw, "portion"), "tags", new List<object>()));
-                var n2 = Alfa.J.S(raw, "note");
-                if (n2.Length > 0) ops.Add(Alfa.J.Obj("op", "note", "tmp", tmp, "note", n2));
-            }
-            var ticket = db.Get(@"SELECT t.id FROM tickets t JOIN ticket_entities te ON te.ticket_id=t.id
-                                  WHERE t.is_closed=0 AND te.entity_id=? ORDER BY t.id DESC LIMIT 1", entId);
-            Dictionary<string, object> open;
-            if (ticket != null)
-                open = Alfa.J.Obj("ticketId", L(ticket["id"]), "ops", ops);
-            else
-            {
-                // A new ticket needs the entity attached first, so this op is inserted ahead of
-                // the item ops.
-                ops.Insert(0, Alfa.J.Obj("op", "entity", "typeId", L(q["type_id"]), "entityId", entId));
-                open = Alfa.J.Obj("departmentId", y.Dep, "ticketTypeId", y.Tt, "ops", ops);
-            }
-            var opened = Terminal.Open(s, open);
-            // The draft is closed immediately, so the approval commits in one step.
-            var closed = Terminal.Close(s, Alfa.J.Obj("draftId", Alfa.J.S(opened, "draftId")));
-            // If Close returns no id, the existing open ticket's id is recorded instead. It stays
-            // 0 when a new ticket was meant to be opened.
-            var tid = (long)Alfa.J.Num(closed, "id"); if (tid == 0) tid = ticket == null ? 0 : L(ticket["id"]);
-            var note = S(q["note"]);   // müşteri notu günlüğe yazılır
-            db.Run("UPDATE qr_orders SET status='onaylandi', done_at=?, done_by=?, ticket_id=? WHERE id=?",
-                Schema.Now(), s.UserName, tid, id);
-            if (note.Length > 0) Alfa.Log.Write("[qr] #" + id + " musteri notu: " + Alfa.J.Clip(note, 120));
-            Hub.Publish(db.Code, "qrUpdate", Alfa.J.Obj("id", id, "status", "onaylandi", "table", S(q["ename"])));
-            return Alfa.J.Obj("ok", true, "ticketId", tid);
+                var q = db.Get("SELECT q.*, e.type_id, e.name AS ename FROM qr_orders q JOIN entities e ON e.id=q.entity_id WHERE q.id=?", id);
+                if (q == null) throw new PosError(404, "QR sipariş bulunamadı.");
+                // Any kind other than an order, or any status other than pending, is refused. This
+                // makes a repeated approval return 409 instead of adding the items twice.
+                if (S(q["kind"]) != "siparis" || S(q["status"]) != "bekliyor") throw new PosError(409, "Bu sipariş zaten işlenmiş.");
+                var entId = L(q["entity_id"]);
+                var y = Place(db, entId, L(q["type_id"]));
+                var ops = new List<object>(); var n = 0;
+                foreach (var raw in Alfa.J.LL(Alfa.J.Parse(S(q["items"]))).Select(Alfa.J.DD))
+                {
+                    // Temporary ids "qr1", "qr2"… tie each note op to the add op created just before
+                    // it.
+                    var tmp = "qr" + (++n);
+                    ops.Add(Alfa.J.Obj("op", "add", "tmp", tmp, "menuItemId", (long)Alfa.J.Num(raw, "id"),
+                        "qty", Alfa.J.Num(raw, "qty"), "portion", Alfa.J.S(raw, "portion"), "tags", new List<object>()));
+                    var n2 = Alfa.J.S(raw, "note");
+                    if (n2.Length > 0) ops.Add(Alfa.J.Obj("op", "note", "tmp", tmp, "note", n2));
+                }
+                var ticket = db.Get(@"SELECT t.id FROM tickets t JOIN ticket_entities te ON te.ticket_id=t.id
+                                      WHERE t.is_closed=0 AND te.entity_id=? ORDER BY t.id DESC LIMIT 1", entId);
+                Dictionary<string, object> open;
+                if (ticket != null)
+                    open = Alfa.J.Obj("ticketId", L(ticket["id"]), "ops", ops);
+                else
+                {
+                    // A new ticket needs the entity attached first, so this op is inserted ahead of
+                    // the item ops.
+                    ops.Insert(0, Alfa.J.Obj("op", "entity", "typeId", L(q["type_id"]), "entityId", entId));
+                    open = Alfa.J.Obj("departmentId", y.Dep, "ticketTypeId", y.Tt, "ops", ops);
+                }
+                var opened = Terminal.Open(s, open);
+                // The draft is closed immediately, so the approval commits in one step.
+                var closed = Terminal.Close(s, Alfa.J.Obj("draftId", Alfa.J.S(opened, "draftId")));
+                // If Close returns no id, the existing open ticket's id is recorded instead. It stays
+                // 0 when a new ticket was meant to be opened.
+                var tid = (long)Alfa.J.Num(closed, "id"); if (tid == 0) tid = ticket == null ? 0 : L(ticket["id"]);
+                var note = S(q["note"]);   // müşteri notu günlüğe yazılır
+                db.Run("UPDATE qr_orders SET status='onaylandi', done_at=?, done_by=?, ticket_id=? WHERE id=?",
+                    Schema.Now(), s.UserName, tid, id);
+                if (note.Length > 0) Alfa.Log.Write("[qr] #" + id + " musteri notu: " + Alfa.J.Clip(note, 120));
+                Hub.Publish(db.Code, "qrUpdate", Alfa.J.Obj("id", id, "status", "onaylandi", "table", S(q["ename"])));
+                return Alfa.J.Obj("ok", true, "ticketId", tid);
+            });
         }
 
         public static Dictionary<string, object> Approve(Session s, Dictionary<string, object> b)
@@ -557,13 +562,17 @@ CREATE INDEX IF NOT EXISTS ix_qr_orders_status ON qr_orders(status, id);";
         public static Dictionary<string, object> Reject(Session s, Dictionary<string, object> b)
         {
             var id = (long)Alfa.J.Num(b, "id");
-            var q = s.T.Get("SELECT id,status,kind FROM qr_orders WHERE id=?", id);
-            if (q == null) throw new PosError(404, "QR sipariş bulunamadı.");
-            if (S(q["status"]) != "bekliyor") throw new PosError(409, "Bu kayıt zaten işlenmiş.");
-            // Only orders are "rejected". Dismissing a waiter or bill call marks it 'tamam'.
-            var st = S(q["kind"]) == "siparis" ? "reddedildi" : "tamam";
-            s.T.Run("UPDATE qr_orders SET status=?, done_at=?, done_by=?, reason=? WHERE id=?",
-                st, Schema.Now(), s.UserName, Alfa.J.Clip(Alfa.J.S(b, "reason"), 120), id);
+            var st = s.T.Tx(() =>
+            {
+                var q = s.T.Get("SELECT id,status,kind FROM qr_orders WHERE id=?", id);
+                if (q == null) throw new PosError(404, "QR sipariş bulunamadı.");
+                if (S(q["status"]) != "bekliyor") throw new PosError(409, "Bu kayıt zaten işlenmiş.");
+                // Only orders are "rejected". Dismissing a waiter or bill call marks it 'tamam'.
+                var durum = S(q["kind"]) == "siparis" ? "reddedildi" : "tamam";
+                s.T.Run("UPDATE qr_orders SET status=?, done_at=?, done_by=?, reason=? WHERE id=?",
+                    durum, Schema.Now(), s.UserName, Alfa.J.Clip(Alfa.J.S(b, "reason"), 120), id);
+                return durum;
+            });
             Hub.Publish(s.T.Code, "qrUpdate", Alfa.J.Obj("id", id, "status", st));
             return Alfa.J.Obj("ok", true, "status", st);
         }

@@ -140,9 +140,8 @@ CREATE INDEX IF NOT EXISTS ix_rez_tel ON rezervasyonlar(telefon);";
             // Numbers with fewer than 7 digits return nothing, so short input cannot match many
             // customers.
             if (tel.Length < 7) return J.Obj("rezervasyonlar", new List<object>());
-            // The phone match runs in memory over at most the first 20 pending bookings from today
-            // onward. A matching booking after those 20 is not found.
-            var r = t.All("SELECT * FROM rezervasyonlar WHERE tarih>=? AND durum='bekliyor' ORDER BY tarih,saat LIMIT 20", Bugun())
+            // The phone match runs in memory over every pending booking from today onward.
+            var r = t.All("SELECT * FROM rezervasyonlar WHERE tarih>=? AND durum='bekliyor' ORDER BY tarih,saat", Bugun())
                 .Where(x => Rakam(S(x["telefon"])) == tel).Take(3).Select(Json).ToList();
             return J.Obj("rezervasyonlar", r);
         }

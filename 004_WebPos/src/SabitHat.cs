@@ -24,7 +24,7 @@ namespace WebPos
         static int _tarama;
 
         static readonly Dictionary<string, Okuyucu> _r = new Dictionary<string, Okuyucu>();
-        static readonly LinkedList<string> _lines = new LinkedList<string>();
+        static readonly Dictionary<string, LinkedList<string>> _lines = new Dictionary<string, LinkedList<string>>();
 
         class Okuyucu
         {
@@ -400,9 +400,10 @@ namespace WebPos
                 _r.TryGetValue(db.Code, out o);
             }
             List<object> satirlar;
+            LinkedList<string> kiraci;
             lock (_lines)
             {
-                satirlar = _lines.Cast<object>().ToList();
+                satirlar = _lines.TryGetValue(db.Code, out kiraci) ? kiraci.Cast<object>().ToList() : new List<object>();
             }
             Dictionary<string, string> adlar = PortNames();
             var portAdlari = new Dictionary<string, object>();
@@ -451,14 +452,16 @@ namespace WebPos
             catch { }
         }
 
-        static void Satir(string port, string s)
+        static void Satir(string tenant, string port, string s)
         {
             lock (_lines)
             {
-                _lines.AddFirst(DateTime.Now.ToString("HH:mm:ss") + "  " + port + "  " + s);
-                // The log holds the 30 newest lines, newest first, shared by all tenants.
-                while (_lines.Count > 30)
-                    _lines.RemoveLast();
+                LinkedList<string> kiraci;
+                if (!_lines.TryGetValue(tenant, out kiraci)) _lines[tenant] = kiraci = new LinkedList<string>();
+                kiraci.AddFirst(DateTime.Now.ToString("HH:mm:ss") + "  " + port + "  " + s);
+                // Each tenant's log holds its 30 newest lines, newest first.
+                while (kiraci.Count > 30)
+                    kiraci.RemoveLast();
             }
         }
 
@@ -541,6 +544,13 @@ namespace WebPos
                         Thread.Sleep(100);
                 }
             }
+            // Kapat may have run while this thread was still opening the port: the port is closed
+            // here, so the next reader can open it.
+            try
+            {
+                if (o.Sp != null) o.Sp.Close();
+            }
+            catch { }
         }
 
         static void KopruDongu(Okuyucu o)
@@ -566,7 +576,7 @@ namespace WebPos
             kaynak = kaynak ?? o.Port;
             // Every non-empty line is logged (cut to 120 chars) before parsing, so lines without a
             // number are visible in State too.
-            Satir(kaynak, line.Length > 120 ? line.Substring(0, 120) : line);
+            Satir(o.Tenant, kaynak, line.Length > 120 ? line.Substring(0, 120) : line);
             string num = Numara(line);
             if (num == null) return;
             // The same number is dropped if seen again within 30 seconds, since devices often

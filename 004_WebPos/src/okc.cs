@@ -40,6 +40,9 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
       // DDL runs once per tenant per process. The cache is never cleared.
       if (_sema.ContainsKey(db.Code)) return;
       db.Db.Exec(Ddl);
+      // A row still 'gonderiliyor' was left by an earlier process that stopped mid-send: whether
+      // it printed is unknown.
+      db.Run("UPDATE okc_fis SET durum='belirsiz', hata=? WHERE durum='gonderiliyor'", "Gönderim sırasında sunucu kapandı; fişin basılıp basılmadığı bilinmiyor.");
       _sema[db.Code] = true;
     }
 
@@ -141,24 +144,29 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
 
     static void Uygula(TenantDb db)
     {
-      Ayar a = Oku(db);
-      // A signature of the settings the bridge depends on. An inactive tenant gets an empty
-      // signature.
-      string imza = a.Aktif ? (a.Mod + "|" + a.Seri + "|" + a.Ip + "|" + a.Port + "|" + a.Uygulama) : "";
-      string eski;
-      _imza.TryGetValue(db.Code, out eski);
-      // The register connection is rebuilt only when this signature changes, so calling this on
-      // every loop pass is cheap.
-      if (eski == imza) return;
-      IBag bag;
-      // The old connection is stopped before the new one is stored, so a tenant never has two
-      // bridges running.
-      if (_bag.TryRemove(db.Code, out bag)) { try { bag.Durdur(); } catch { } }
-      _imza[db.Code] = imza;
-      if (!a.Aktif) return;
-      if (a.Mod == "test") _bag[db.Code] = new DenemeKasasi(db.Code);
-      else _bag[db.Code] = new KopruBag(db.Code, J.Obj("op", "baslat", "uygulama", a.Uygulama, "seri", a.Seri, "ip", a.Ip, "port", a.Port));
-      Log.Write("[okc] " + db.Code + ": " + (a.Mod == "test" ? "deneme kasası" : "Inpos köprüsü (sicil " + a.Seri + ", port " + a.Port + ")"));
+      // The settings save and the worker may both get here for one tenant: one at a time, so a
+      // second bridge is never made beside the first.
+      lock (_imza)
+      {
+        Ayar a = Oku(db);
+        // A signature of the settings the bridge depends on. An inactive tenant gets an empty
+        // signature.
+        string imza = a.Aktif ? (a.Mod + "|" + a.Seri + "|" + a.Ip + "|" + a.Port + "|" + a.Uygulama) : "";
+        string eski;
+        _imza.TryGetValue(db.Code, out eski);
+        // The register connection is rebuilt only when this signature changes, so calling this on
+        // every loop pass is cheap.
+        if (eski == imza) return;
+        IBag bag;
+        // The old connection is stopped before the new one is stored, so a tenant never has two
+        // bridges running.
+        if (_bag.TryRemove(db.Code, out bag)) { try { bag.Durdur(); } catch { } }
+        _imza[db.Code] = imza;
+        if (!a.Aktif) return;
+        if (a.Mod == "test") _bag[db.Code] = new DenemeKasasi(db.Code);
+        else _bag[db.Code] = new KopruBag(db.Code, J.Obj("op", "baslat", "uygulama", a.Uygulama, "seri", a.Seri, "ip", a.Ip, "port", a.Port));
+        Log.Write("[okc] " + db.Code + ": " + (a.Mod == "test" ? "deneme kasası" : "Inpos köprüsü (sicil " + a.Seri + ", port " + a.Port + ")"));
+      }
     }
 
     static IBag Bag(TenantDb db)
@@ -257,7 +265,8 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
         return;
       }
       // The row is marked gonderiliyor before the command goes out. The worker only picks bekliyor
-      // rows, so this row is never resent automatically, even if the process dies mid-send.
+      // rows, so this row is never resent automatically; if the process dies mid-send, the next
+      // start marks it belirsiz (Sema).
       db.Run("UPDATE okc_fis SET durum='gonderiliyor', deneme=deneme+1, guncelleme=?, gonderilen=?, mod=? WHERE ticket_id=?",
              Schema.Now(), J.Str(satis), a.Mod, tid);
       Olay(db, tid, "gonderiliyor", "", 0);
@@ -636,7 +645,9 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
               UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true, CreateNoWindow = true,
               WorkingDirectory = Path.GetDirectoryName(KopruExe), StandardOutputEncoding = new UTF8Encoding(false)
             };
+            var eski = _p;
             _p = Process.Start(psi);
+            if (eski != null) eski.Dispose();
             _p.StandardInput.AutoFlush = true;
             // The start command is resent every time the bridge process is restarted.
             Gonder(_baslat);
@@ -679,12 +690,16 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
 
       int Gonder(Dictionary<string, object> k)
       {
-        int id = Interlocked.Increment(ref _id);
         var d = new Dictionary<string, object>(k);
-        d["id"] = id;
-        // The write lock keeps JSON lines from different threads from interleaving on stdin.
-        lock (_wl) _p.StandardInput.WriteLine(J.Str(d));
-        return id;
+        // The write lock keeps JSON lines from different threads from interleaving on stdin, and
+        // hands out the ids in the order the lines are written.
+        lock (_wl)
+        {
+          int id = Interlocked.Increment(ref _id);
+          d["id"] = id;
+          _p.StandardInput.WriteLine(J.Str(d));
+          return id;
+        }
       }
 
       public Dictionary<string, object> Komut(Dictionary<string, object> k, int ms)
@@ -692,14 +707,17 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
         if (_p == null || _p.HasExited) return J.Obj("ok", false, "hata", "Yazar kasa köprüsü çalışmıyor: " + _mesaj);
         var bek = Tuple.Create(new ManualResetEvent(false), new Dictionary<string, object>[1]);
         int id;
-        // The waiter is registered under the id Gonder is expected to use before writing, so a
-        // fast reply finds it.
-        lock (_wl) { id = _id + 1; _bek[id] = bek; }
-        try { Gonder(k); }
-        catch (Exception ex)
+        // The waiter is registered under the id Gonder uses before writing, so a fast reply finds
+        // it; the write lock is held until Gonder has taken that id.
+        lock (_wl)
         {
-          _bek.TryRemove(id, out bek);
-          return J.Obj("ok", false, "hata", "Köprüye yazılamadı: " + ex.Message);
+          id = _id + 1; _bek[id] = bek;
+          try { Gonder(k); }
+          catch (Exception ex)
+          {
+            _bek.TryRemove(id, out bek);
+            return J.Obj("ok", false, "hata", "Köprüye yazılamadı: " + ex.Message);
+          }
         }
         // A timeout is treated as belirsiz, because the register may still have printed.
         if (!bek.Item1.WaitOne(ms))

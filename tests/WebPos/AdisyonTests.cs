@@ -191,12 +191,15 @@ public class AdisyonTests : Kiraci
     [Fact]
     public void Odenen_adisyon_mali_fis_kuyruguna_toplamiyla_girer()
     {
+        // Önceki süreç gönderirken kapandı: o satır bu süreçte belirsiz olur, kuyruğu ve Z raporunu tutmaz.
+        db.Run("INSERT INTO okc_fis(ticket_id,durum) VALUES(999999,'gonderiliyor')");
         db.SetSetting("okc_ayar", J.Str(J.Obj("aktif", true, "mod", "test")));
         var govde = J.Obj("departmentId", Id("SELECT id FROM departments WHERE name='Restoran'"), "orders", L(Satir("Pide", 95.5, 2)),
             "calcs", L(J.Obj("typeId", Id("SELECT id FROM calc_types WHERE name='% 10 İskonto'"))));
         long id = Nid(Api("POST", "/api/tickets/save", yonetici, govde));
         Api("POST", "/api/tickets/pay", yonetici, J.Obj("id", id, "paymentTypeId", Nakit));
         Assert.Equal("bekliyor", Convert.ToString(db.Get("SELECT durum FROM okc_fis WHERE ticket_id=?", id)["durum"]));
+        Assert.Equal("belirsiz", Convert.ToString(db.Get("SELECT durum FROM okc_fis WHERE ticket_id=999999")["durum"]));
         string atla;
         var satis = Okc.Hazirla(db, Adisyon.Load(db, id), Okc.Oku(db), out atla);
         Assert.Null(atla);

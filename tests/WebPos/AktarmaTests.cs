@@ -37,7 +37,7 @@ public class AktarmaTests
             "EntityTypes", R(J.Obj("Id", 5, "Name", "Masalar", "EntityName", "Masa", "SortOrder", 0), J.Obj("Id", 6, "Name", "Müşteriler", "EntityName", "Müşteri", "SortOrder", 1)),
             "EntityCustomFields", R(J.Obj("Id", 1, "EntityTypeId", 6, "Name", "Telefon", "Hidden", false, "SortOrder", 0), J.Obj("Id", 2, "EntityTypeId", 6, "Name", "Gizli", "Hidden", true, "SortOrder", 1)),
             "Entities", R(J.Obj("Id", 100, "EntityTypeId", 5, "Name", "S1", "CustomData", "", "Notes", ""), J.Obj("Id", 101, "EntityTypeId", 5, "Name", "S2", "CustomData", null, "Notes", ""),
-                J.Obj("Id", 200, "EntityTypeId", 6, "Name", "Ali Veli", "CustomData", "[{\"Name\":\"Telefon\",\"Value\":\"0532 111 22 33\"}]", "Notes", "")),
+                J.Obj("Id", 200, "EntityTypeId", 6, "Name", "Ali Veli", "CustomData", "[{\"Name\":\"Telefon\",\"Value\":\"0532 111 22 33 / 0533 444 55 66\"}]", "Notes", "")),
             "EntityStateValues", R(),
             "EntityScreens", R(J.Obj("Id", 7, "Name", "Salon", "EntityTypeId", 5, "TicketTypeId", 1, "DisplayMode", 0, "ColumnCount", 6, "SortOrder", 0, "StateFilter", "", "Layout", "", "BackgroundColor", "")),
             "EntityScreenItems", R(J.Obj("Id", 1, "EntityScreenId", 7, "EntityId", 100, "SortOrder", 1), J.Obj("Id", 2, "EntityScreenId", 7, "EntityId", 101, "SortOrder", 2)),
@@ -91,6 +91,9 @@ public class AktarmaTests
         // Varlık türü alanları uygulamanın okuduğu {name,type} biçiminde; gizli alan yok, Adres eklenir.
         var alanlar = J.LL(J.Parse(o.V("SELECT fields FROM entity_types WHERE name='Müşteriler'"))).Select(J.DD).ToList();
         Assert.Equal(new[] { "Telefon:phone", "Adres:text" }, alanlar.Select(a => J.S(a, "name") + ":" + J.S(a, "type")));
+        // Tek alandaki iki numara: ikincisi "Telefon 2" olur.
+        var ozel = J.DD(J.Parse(o.V("SELECT custom FROM entities WHERE name='Ali Veli'")));
+        Assert.Equal("0532 111 22 33|0533 444 55 66", J.S(ozel, "Telefon") + "|" + J.S(ozel, "Telefon 2"));
         // Bilet türünün varlık türleri ve ekrandaki masalar yerel kimliklerle (SortOrder sırasıyla).
         long masalar = o.N("SELECT id AS n FROM entity_types WHERE name='Masalar'"), musteri = o.N("SELECT id AS n FROM entity_types WHERE name='Müşteriler'");
         Assert.Equal(masalar + "," + musteri, o.V("SELECT entity_types FROM ticket_types WHERE id=1"));

@@ -165,6 +165,26 @@ public class TerminalTests : Kiraci
         Assert.Equal(409, e.Status);
     }
 
+    // Aynı bekleyen kiosk / QR siparişini iki kasa aynı anda onaylar ya da biri reddeder: biri 409 alır, satır bir kez eklenir.
+    [Fact]
+    public void Ayni_kiosk_ve_qr_siparisi_ayni_anda_bir_kez_islenir()
+    {
+        var kalem = J.Str(L(J.Obj("id", kebap, "qty", 1, "portion", "Normal")));
+        foreach (var yol in new[] { "kiosk/onay|kiosk/onay", "kiosk/onay|kiosk/iptal", "qr/onay|qr/onay", "qr/onay|qr/red" })
+        {
+            var y = yol.Split('|'); bool kiosk = y[0].StartsWith("kiosk");
+            long id = kiosk ? db.Insert("INSERT INTO kiosk_orders(day,number,items,status,created_at) VALUES('2026-01-01',1,?,'bekliyor',?)", kalem, Schema.Now())
+                : db.Insert("INSERT INTO qr_orders(entity_id,items,status,created_at) VALUES(?,?,'bekliyor',?)", Masa(2), kalem, Schema.Now());
+            long once = N("SELECT COUNT(*) AS n FROM orders WHERE menu_item_id=?", kebap);
+            var kodlar = new int[2]; var basla = new System.Threading.ManualResetEvent(false);
+            var th = Enumerable.Range(0, 2).Select(i => new System.Threading.Thread(() => { basla.WaitOne(); kodlar[i] = Kiraci.Cagir("POST", "/api/" + y[i], J.Obj("id", id), yonetici).Item1; })).ToList();
+            th.ForEach(t => t.Start()); basla.Set(); th.ForEach(t => t.Join());
+            Assert.Equal(yol + " 200,409", yol + " " + string.Join(",", kodlar.OrderBy(x => x)));
+            string durum = Convert.ToString(db.Get("SELECT status FROM " + (kiosk ? "kiosk" : "qr") + "_orders WHERE id=?", id)["status"]);
+            Assert.Equal(durum == "onaylandi" ? 1 : 0, N("SELECT COUNT(*) AS n FROM orders WHERE menu_item_id=?", kebap) - once);
+        }
+    }
+
     [Fact]
     public void Hesap_istenir_adisyon_kaydedilir_ekran_kapanir()
     {
@@ -263,6 +283,25 @@ public class TerminalTests : Kiraci
         // ekran komutu: adisyonsuz, arayüz mesajı döner
         var ui = J.LL(T("command-screen", garson, J.Obj("name", "Selam"))["ui"]).Select(J.DD).Single();
         Assert.Equal("message|Merhaba Garson", J.S(ui, "type") + "|" + J.S(ui, "text"));
+    }
+
+    // Arayan numara kuralı (oturumsuz bağlam): adisyonu yükleyip öder, PaymentProcessed kuralı görev açar.
+    [Fact]
+    public void Arama_kurali_oturumsuz_adisyon_oder()
+    {
+        long id = AcKapat(garson, Ekle(kebap));
+        db.SetSetting("imported_from", "samba"); db.SetSetting("samba_kural", "1");
+        Action<string, int, Dictionary<string, object>> k = (tbl, no, o) => db.Run("INSERT INTO samba_cfg(tbl,id,data) VALUES(?,?,?)", tbl, no, J.Str(o));
+        k("AppRules", 1, J.Obj("Id", 1, "Name", "Arayan", "EventName", "DeviceEventGenerated", "SortOrder", 1));
+        k("AppRules", 2, J.Obj("Id", 2, "Name", "Ödendi", "EventName", "PaymentProcessed", "SortOrder", 2));
+        k("AppActions", 11, J.Obj("Id", 11, "Name", "Yükle", "ActionType", "LoadTicket", "Parameter", J.Str(J.Obj("TicketId", id.ToString()))));
+        k("AppActions", 12, J.Obj("Id", 12, "Name", "Öde", "ActionType", "PayTicket", "Parameter", J.Str(J.Obj("PaymentTypeName", "Nakit"))));
+        k("AppActions", 13, J.Obj("Id", 13, "Name", "Görev", "ActionType", "AddTask", "Parameter", J.Str(J.Obj("TaskTypeName", "Tahsilat"))));
+        foreach (var c in new[] { new[] { 21, 1, 11, 1 }, new[] { 22, 1, 12, 2 }, new[] { 23, 2, 13, 1 } })
+            k("ActionContainers", c[0], J.Obj("Id", c[0], "AppRuleId", c[1], "AppActionId", c[2], "SortOrder", c[3]));
+        Kural.Invalidate(db.Code);
+        App.CallerId(db, "05321112233", "Sabit hat");
+        Assert.Equal(1, N("SELECT COUNT(*) AS n FROM tasks WHERE type='Tahsilat'"));
     }
 
     // ---- paket servis ----

@@ -6,7 +6,8 @@ using WebPos;
 using Xunit;
 
 // Yönetim rotaları (App.cs → Yonetim.Handle): ayar tabloları, ayarlar, yazıcılar ve yönlendirmeler,
-// fiş şablonları ve önizleme, deneme sayfası, Caller ID, SambaPOS canlı çekme ayarları, yetki ve 404.
+// fiş şablonları ve önizleme, deneme sayfası, Caller ID, SambaPOS canlı çekme ayarları, yetki ve 404;
+// cari ekstre ve arayanın rezervasyonu.
 [Collection("WebPos")]
 public class YonetimTests
 {
@@ -123,6 +124,49 @@ public class YonetimTests
         Assert.Equal(9600, J.Num(t, "baud")); Assert.Equal(5, J.Num(t, "seconds"));
         // Program anahtarıyla Caller ID rotası açılır.
         o.Api("POST", "/api/callerid", J.Obj("tenant", o.kod, "key", J.S(st, "key"), "phone", "05321112233", "device", "x"), 200, "");
+
+        // Köprü kutusu (stubs/CidKopru) başka işletmede: gelen satır yalnız o işletmenin durumunda görünür.
+        var giris = System.IO.Path.GetTempFileName(); Environment.SetEnvironmentVariable("CIDKOPRU_GIRIS", giris);
+        var baska = new YonetimOrtami();
+        Func<string, bool> bekle = ne =>
+        {
+            for (var son = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < son; System.Threading.Thread.Sleep(200))
+            {
+                var d = baska.Api("GET", "/api/admin/callerid", null);
+                if (J.S(d, "status").Contains(ne) || J.LL(d["lines"]).Any(l => J.S(l).Contains(ne))) return true;
+            }
+            return false;
+        };
+        try
+        {
+            baska.Api("POST", "/api/admin/callerid", J.Obj("mode", "cidshow"));
+            Assert.True(bekle("dinleniyor"));
+            System.IO.File.AppendAllText(giris, "02125551234\n");
+            Assert.True(bekle("02125551234"));
+            Assert.DoesNotContain(J.LL(o.Api("GET", "/api/admin/callerid", null)["lines"]), l => J.S(l).Contains("02125551234"));
+        }
+        finally { baska.Api("POST", "/api/admin/callerid", J.Obj("mode", "kutu")); Environment.SetEnvironmentVariable("CIDKOPRU_GIRIS", null); }
+    }
+
+    [Fact]
+    public void CariEkstreBitisTarihindenSonrakiniSaymaz()
+    {
+        o.Api("POST", "/api/moduller", J.Obj("modul", "cari", "acik", true));
+        var key = J.S(o.Api("POST", "/api/cari/hesap", J.Obj("ad", "Toptancı", "tur", "tedarikci")), "key");
+        foreach (var tutar in new[] { 100, 40 }) o.Api("POST", "/api/cari/hareket", J.Obj("hesap", key, "tur", "borc", "tutar", tutar));
+        o.db.Run("UPDATE cari_hareket SET tarih='2026-01-10 12:00:00' WHERE hesap=? AND borc=100", key);
+        var e = o.Api("GET", "/api/cari/ekstre?hesap=" + key + "&from=2026-01-01&to=2026-01-31", null);
+        Assert.Equal("0|100|100", J.S(e, "devir") + "|" + J.S(e, "toplamBorc") + "|" + J.S(e, "bakiye"));
+    }
+
+    [Fact]
+    public void RezervasyonArayaninBeklemedekiKaydiniBulur()
+    {
+        o.Api("GET", "/api/rez/sayac", null);
+        for (int i = 0; i < 21; i++)
+            o.db.Run("INSERT INTO rezervasyonlar(tarih,saat,musteri,telefon) VALUES(?,'20:00',?,?)", DateTime.Now.AddDays(1 + i).ToString("yyyy-MM-dd"), "M" + i, "0532 111 22 " + (10 + i));
+        var r = J.LL(o.Api("GET", "/api/rez/yaklasan?telefon=05321112230", null)["rezervasyonlar"]).Select(J.DD).ToList();
+        Assert.Equal("M20", J.S(r.Single(), "musteri"));
     }
 
     [Fact]
