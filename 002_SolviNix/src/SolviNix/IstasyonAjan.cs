@@ -124,12 +124,14 @@ namespace SolviNix
 
         static string Prompt(string text, string title)
         {
-            var f = new Form { Width = 440, Height = 170, Text = title, StartPosition = FormStartPosition.CenterScreen, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, TopMost = true };
-            var lbl = new Label { Left = 12, Top = 12, Width = 400, Height = 36, Text = text };
-            var tb = new TextBox { Left = 12, Top = 52, Width = 180, Font = new Font("Segoe UI", 14), MaxLength = 6 };
-            var ok = new Button { Text = "Eşleştir", Left = 300, Top = 54, Width = 100, Height = 32, DialogResult = DialogResult.OK };
-            f.Controls.AddRange(new Control[] { lbl, tb, ok }); f.AcceptButton = ok;
-            return f.ShowDialog() == DialogResult.OK ? tb.Text : null;
+            using (var f = new Form { Width = 440, Height = 170, Text = title, StartPosition = FormStartPosition.CenterScreen, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, TopMost = true })
+            {
+                var lbl = new Label { Left = 12, Top = 12, Width = 400, Height = 36, Text = text };
+                var tb = new TextBox { Left = 12, Top = 52, Width = 180, Font = new Font("Segoe UI", 14), MaxLength = 6 };
+                var ok = new Button { Text = "Eşleştir", Left = 300, Top = 54, Width = 100, Height = 32, DialogResult = DialogResult.OK };
+                f.Controls.AddRange(new Control[] { lbl, tb, ok }); f.AcceptButton = ok;
+                return f.ShowDialog() == DialogResult.OK ? tb.Text : null;
+            }
         }
 
         // ---- Caller ID (arayan numara sunucuya iletilir) ----
@@ -454,6 +456,7 @@ namespace SolviNix
             long id = Convert.ToInt64(j["id"]);
             string device = Convert.ToString(j["device"]);
             string printer = Convert.ToString(j["printer"]);
+            bool basildi = false;
             try
             {
                 var body = j["body"] as Dictionary<string, object> ?? new Dictionary<string, object>();
@@ -472,12 +475,16 @@ namespace SolviNix
                             l.ContainsKey("a") ? Convert.ToString(l["a"]) : "l",
                             l.ContainsKey("k") ? Convert.ToString(l["k"]) : ""));
                 EvteVik.FisYazdir.Yaz(device, w, lines, copies);
+                basildi = true;
                 Post("/api/istasyon/sonuc", new Dictionary<string, object> { { "token", IstasyonAyar.Token }, { "id", id }, { "ok", true } });
                 Log("basildi: #" + id + " " + printer + " (" + device + ")");
             }
             catch (AjanHata) { throw; }
             catch (Exception ex)
             {
+                // The job printed and only its report failed: it is not reported as a failure,
+                // which would queue it to print again.
+                if (basildi) { Log("basildi, sonuc bildirilemedi: #" + id + ": " + ex.Message); return; }
                 Log("basilamadi: #" + id + " " + printer + " (" + device + "): " + ex.Message);
                 // If the failure report cannot be sent either, the error is dropped here so the
                 // rest of the jobs in this batch still print.

@@ -319,7 +319,8 @@ namespace SolviNix
 
             private void Ac(string sunucu)
             {
-                long simdi = Environment.TickCount;
+                // A 64-bit millisecond clock: Environment.TickCount turns negative after 24.9 days.
+                long simdi = Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000);
                 // Throttles relaunches: at least 15 s between attempts, or 120 s once three
                 // attempts in a row each came within 60 s of the one before. For example, attempts
                 // at 0, 20, 40 and 60 s push _hizli to 3, so the next one waits until 180 s.
