@@ -127,6 +127,8 @@ namespace PriteRa
                     // Closing first and clearing _bagli makes the connection loop call Initialize
                     // again with the new settings.
                     lock (_kilit) { try { InposExt.CloseAll(); } catch { } _bagli = false; }
+                    // The next connection state is reported even when it equals the last one.
+                    _sonDurum = "";
                     // An empty serial keeps the connection loop idle.
                     _ayarli = _seri.Length > 0;
                     // Wakes the loop so it need not finish its current wait of up to 5 seconds.
@@ -180,10 +182,11 @@ namespace PriteRa
                         InposExtError r;
                         // Initialize gets 700 ms per attempt, so a register that is not reachable
                         // is retried often without blocking commands for long.
-                        lock (_kilit) { r = InposExt.Initialize(_uygulama, _seri, _ip, _port, 700); }
+                        // The flag is set under the same lock, so a 'baslat' that closes the
+                        // connection cannot come between them.
+                        lock (_kilit) { r = InposExt.Initialize(_uygulama, _seri, _ip, _port, 700); _bagli = r == InposExtError.Success; }
                         if (r == InposExtError.Success)
                         {
-                            _bagli = true;
                             sonYoklama = DateTime.Now;
                             BaglantiOlay(true, "Kasa bağlandı.");
                         }
