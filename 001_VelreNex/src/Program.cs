@@ -81,11 +81,11 @@ namespace VelreNex
         {
             // Masaüstü dosyasından (pencere modunda) açılırsa komut satırına bağlan:
             // böylece /? yardımı ve konsol çıktıları aynı komut penceresine düşer.
-            long h = GetStdHandle(-11).ToInt64(); // STD_OUTPUT_HANDLE
+            long stdOut = GetStdHandle(-11).ToInt64(); // STD_OUTPUT_HANDLE
             // && binds tighter than ||. AttachConsole(-1) is only tried when the process has no
             // valid standard output handle (0 or -1), that is, when it was started without a
             // console.
-            if (h != 0 && h != -1 || AttachConsole(-1)) // ebeveyn = cmd.exe
+            if (stdOut != 0 && stdOut != -1 || AttachConsole(-1)) // ebeveyn = cmd.exe
             {
                 // Setting the encoding can throw when no console is actually attached, so the
                 // failure is ignored and output keeps working.
@@ -109,11 +109,11 @@ namespace VelreNex
             Console.WriteLine("MimeroPOS Aktarım — SambaPOS / AlfaPOS ayarlarını MimeroPOS'a taşır\n");
             try
             {
-                string bak = null, json = null, src = null;
+                string sourceFile = null, json = null, src = null;
                 // /bak and /json both carry a path in the same variable. When both are given, the
                 // JSON path wins and fromBak stays true, but ReadJson is tried first below.
-                bool fromBak = opts.TryGetValue("bak", out bak), fromJson = opts.TryGetValue("json", out json);
-                if (fromJson) bak = json; // JSON'u SQL yedeği yolunda aç
+                bool fromBak = opts.TryGetValue("bak", out sourceFile), fromJson = opts.TryGetValue("json", out json);
+                if (fromJson) sourceFile = json; // JSON'u SQL yedeği yolunda aç
                 // Önce veri kaynağı, sonra aktarım seçenekleri sorulur.
                 Kaynak secilenKaynak = null;
                 // The source dialog is only shown when no source, /sessiz or /sunucu was given on
@@ -124,23 +124,23 @@ namespace VelreNex
                     if (secilenKaynak == null) { Console.WriteLine("Aktarım iptal edildi."); return 0; }
                     // A backup source also carries the connection of the local server it will be
                     // restored onto. A live source only sets src.
-                    if (secilenKaynak.Tur == "json") { fromJson = true; bak = secilenKaynak.Dosya; }
-                    else if (secilenKaynak.Tur == "yedek") { fromBak = true; bak = secilenKaynak.Dosya; src = secilenKaynak.Baglanti; }
+                    if (secilenKaynak.Tur == "json") { fromJson = true; sourceFile = secilenKaynak.Dosya; }
+                    else if (secilenKaynak.Tur == "yedek") { fromBak = true; sourceFile = secilenKaynak.Dosya; src = secilenKaynak.Baglanti; }
                     else { src = secilenKaynak.Baglanti; }
                 }
                 // In silent mode no waiting window is created, so the finally block below has to
                 // check for null.
-                var okuyucu = opts.ContainsKey("sessiz") ? null : Bekle(fromBak ? "SambaPOS yedeği açılıp okunuyor…" : (fromJson ? "Aktarım dosyası okunuyor…" : "SambaPOS verileri okunuyor…"));
+                var bekleme = opts.ContainsKey("sessiz") ? null : Bekle(fromBak ? "SambaPOS yedeği açılıp okunuyor…" : (fromJson ? "Aktarım dosyası okunuyor…" : "SambaPOS verileri okunuyor…"));
                 Dictionary<string, object> pkg;
                 try
                 {
                     // For a backup, the connection is resolved from the options only when the
                     // dialog did not supply one.
-                    if (fromJson) pkg = ReadJson(bak);
-                    else if (fromBak) { if (src == null) src = Connection(opts); pkg = ReadBackup(src, bak); }
+                    if (fromJson) pkg = ReadJson(sourceFile);
+                    else if (fromBak) { if (src == null) src = Connection(opts); pkg = ReadBackup(src, sourceFile); }
                     else pkg = Read(src ?? Connection(opts));
                 }
-                finally { if (okuyucu != null) okuyucu.Close(); }
+                finally { if (bekleme != null) bekleme.Close(); }
                 // /tumunuaktar skips the selection dialog, so every table read stays in the
                 // package with its original rows.
                 if (!opts.ContainsKey("sessiz") && !opts.ContainsKey("tumunuaktar") && !ChooseImport(pkg)) { Console.WriteLine("Aktarım iptal edildi."); return 0; }
@@ -154,7 +154,7 @@ namespace VelreNex
                 if (!Convert.ToBoolean(pkg["includeCustomers"], CultureInfo.InvariantCulture)) FilterCustomers(pkg);
                 // The limits are raised because a full package with history can exceed
                 // JavaScriptSerializer's default maximum length and nesting depth.
-                var json2 = new JavaScriptSerializer { MaxJsonLength = int.MaxValue, RecursionLimit = 100 }.Serialize(pkg);
+                var packageJson = new JavaScriptSerializer { MaxJsonLength = int.MaxValue, RecursionLimit = 100 }.Serialize(pkg);
                 string outFile;
                 // /dosya writes the package to disk and returns before any network call. /dosya
                 // with no value falls back to the default file name below.
@@ -162,14 +162,14 @@ namespace VelreNex
                 {
                     if (outFile.Length == 0) outFile = "samba-ayarlar.json";
                     // UTF-8 is written without a byte order mark.
-                    File.WriteAllText(outFile, json2, new UTF8Encoding(false));
+                    File.WriteAllText(outFile, packageJson, new UTF8Encoding(false));
                     // The size is the string length in characters divided by 1024 with integer
                     // division, so a 1500-character package shows as 1 KB.
-                    Console.WriteLine("\nDosyaya yazıldı: " + Path.GetFullPath(outFile) + " (" + (json2.Length / 1024) + " KB)");
+                    Console.WriteLine("\nDosyaya yazıldı: " + Path.GetFullPath(outFile) + " (" + (packageJson.Length / 1024) + " KB)");
                     Console.WriteLine("MimeroPOS → Yönetim → İçe / Dışa Aktar ekranından yükleyin.");
                     return 0;
                 }
-                Send(opts, json2);
+                Send(opts, packageJson);
                 return 0;
             }
             catch (Exception ex)
