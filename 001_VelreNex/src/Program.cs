@@ -313,9 +313,9 @@ namespace VelreNex
             }
             Console.Write("SambaPOS ayar dosyası bulunamadı. SQL Server adı (ör. .\\SQLEXPRESS): ");
             // An empty server name ends the run with a message naming the command-line form.
-            string src = (Console.ReadLine() ?? "").Trim(); if (src.Length == 0) throw new Exception("Bu bilgisayarda SambaPOS / AlfaPOS veritabanı bulunamadı (/sunucu:.\\SQLEXPRESS /veritabani:SambaPOS5 ile verin).");
-            Console.Write("Veritabanı adı (ör. SambaPOS5): "); string c = (Console.ReadLine() ?? "").Trim();
-            return "Data Source=" + src + ";Initial Catalog=" + c + ";Integrated Security=True";
+            string serverName = (Console.ReadLine() ?? "").Trim(); if (serverName.Length == 0) throw new Exception("Bu bilgisayarda SambaPOS / AlfaPOS veritabanı bulunamadı (/sunucu:.\\SQLEXPRESS /veritabani:SambaPOS5 ile verin).");
+            Console.Write("Veritabanı adı (ör. SambaPOS5): "); string catalogName = (Console.ReadLine() ?? "").Trim();
+            return "Data Source=" + serverName + ";Initial Catalog=" + catalogName + ";Integrated Security=True";
         }
         // Bu bilgisayardaki hazır dükkân veritabanları: AlfaPOS/SambaPOS'un kendi ayar dosyalarından — ikisi de varsa seçtirilir.
         static List<Tuple<string, string>> YerelVeritabanlari()
@@ -368,14 +368,14 @@ namespace VelreNex
                 var rb = new RadioButton { Text = metin, AutoSize = true, Padding = new Padding(0, 10, 0, 0) };
                 akis.Controls.Add(rb);
                 akis.Controls.Add(new Label { Text = aciklama, AutoSize = true, MaximumSize = new Size(500, 0), ForeColor = Color.DimGray, Padding = new Padding(18, 0, 0, 2) });
-                var akis2 = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Padding = new Padding(16, 0, 0, 0) };
+                var dosyaSatiri = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Padding = new Padding(16, 0, 0, 0) };
                 var yol = new TextBox { Width = 360, ReadOnly = true, Enabled = false };
                 var sec = new Button { Text = "Dosya seç…", AutoSize = true, Enabled = false };
                 sec.Click += (s, e) => { using (var dlg = new OpenFileDialog { Filter = filtre, CheckFileExists = true }) if (dlg.ShowDialog() == DialogResult.OK) yol.Text = dlg.FileName; };
                 // Selecting a file option with no path yet opens the file dialog right away.
                 rb.CheckedChanged += (s, e) => { yol.Enabled = sec.Enabled = rb.Checked; if (rb.Checked && yol.Text.Length == 0) sec.PerformClick(); };
-                akis2.Controls.Add(yol); akis2.Controls.Add(sec);
-                akis.Controls.Add(akis2);
+                dosyaSatiri.Controls.Add(yol); dosyaSatiri.Controls.Add(sec);
+                akis.Controls.Add(dosyaSatiri);
                 return Tuple.Create(rb, yol);
             };
             var yedek = ekle("SambaPOS yedeğinden (.bak) — isteğe bağlı", "Yedek bu bilgisayarın SQL Server'ında geçici bir veritabanına açılır, okunur ve silinir. Mevcut SambaPOS'a dokunulmaz.", "SQL Server yedeği (*.bak)|*.bak");
@@ -542,8 +542,8 @@ namespace VelreNex
             {
                 con.Open();
                 var exists = new List<string>();
-                using (var cx = new SqlCommand("SELECT TABLE_NAME FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_TYPE='BASE TABLE' AND TABLE_SCHEMA='dbo' ORDER BY TABLE_NAME", con))
-                using (var r = cx.ExecuteReader()) while (r.Read()) exists.Add(r.GetString(0));
+                using (var cmd = new SqlCommand("SELECT TABLE_NAME FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_TYPE='BASE TABLE' AND TABLE_SCHEMA='dbo' ORDER BY TABLE_NAME", con))
+                using (var r = cmd.ExecuteReader()) while (r.Read()) exists.Add(r.GetString(0));
                 // Extra tables found in the database are added unless they are internal,
                 // sync-tracking, or have names that look like credentials. The final filter keeps
                 // only tables that really exist, so fixed names from Tables never cause a query
