@@ -654,8 +654,8 @@ namespace VelreNex
                 if ((gui && (url == null || String.IsNullOrEmpty(pin))) || hata != null)
                 {
                     // Cancelling the form ends Send without an exception, so Main still returns 0.
-                    var g0 = GirisSor(url ?? "http://127.0.0.1:8798", hata); if (g0 == null) { Console.WriteLine("Aktarım iptal edildi."); return; }
-                    url = g0.Item1; pin = g0.Item2;
+                    var girisBilgisi = GirisSor(url ?? "http://127.0.0.1:8798", hata); if (girisBilgisi == null) { Console.WriteLine("Aktarım iptal edildi."); return; }
+                    url = girisBilgisi.Item1; pin = girisBilgisi.Item2;
                 }
                 else
                 {
@@ -667,17 +667,17 @@ namespace VelreNex
                 catch (Exception ex) { if (!gui || deneme >= 5) throw; hata = ex.Message.Contains("ulaşılamadı") ? ex.Message + "\nMimeroPOS Gelişmiş Web bu adreste çalışıyor mu? (Sunucu bilgisayarında http://127.0.0.1:8798)" : ex.Message; }
             }
             Console.WriteLine("Giriş tamam: " + tname + ". Seçilen veriler gönderiliyor (" + (json.Length / 1024) + " KB)…");
-            var w = gui ? Bekle("Veriler MimeroPOS Gelişmiş Web'e aktarılıyor (" + tname + ")…\nMüşteri sayısına göre bir dakika kadar sürebilir.") : null;
-            Dictionary<string, object> s;
+            var bekleme = gui ? Bekle("Veriler MimeroPOS Gelişmiş Web'e aktarılıyor (" + tname + ")…\nMüşteri sayısına göre bir dakika kadar sürebilir.") : null;
+            Dictionary<string, object> cevap;
             // The already-serialized package is inserted into the request body as-is instead of
             // being serialized a second time.
-            try { s = ser.Deserialize<Dictionary<string, object>>(Post(url + "/api/admin/import", "{\"mode\":\"replace\",\"package\":" + json + "}", token)); }
-            finally { if (w != null) w.Close(); }
+            try { cevap = ser.Deserialize<Dictionary<string, object>>(Post(url + "/api/admin/import", "{\"mode\":\"replace\",\"package\":" + json + "}", token)); }
+            finally { if (bekleme != null) bekleme.Close(); }
             Console.WriteLine("\nAKTARILDI:");
-            var sm = s.ContainsKey("summary") ? s["summary"] as Dictionary<string, object> : null;
+            var ozet = cevap.ContainsKey("summary") ? cevap["summary"] as Dictionary<string, object> : null;
             var lines = new List<string>();
             // Plain numbers and strings print as they are, and nested values print as JSON.
-            if (sm != null) foreach (var kv in sm) { var v = kv.Value is string || kv.Value is int || kv.Value is long || kv.Value is decimal ? Convert.ToString(kv.Value, CultureInfo.InvariantCulture) : ser.Serialize(kv.Value); lines.Add(kv.Key + ": " + v); Console.WriteLine("  " + kv.Key.PadRight(28) + v); }
+            if (ozet != null) foreach (var kv in ozet) { var v = kv.Value is string || kv.Value is int || kv.Value is long || kv.Value is decimal ? Convert.ToString(kv.Value, CultureInfo.InvariantCulture) : ser.Serialize(kv.Value); lines.Add(kv.Key + ": " + v); Console.WriteLine("  " + kv.Key.PadRight(28) + v); }
             if (gui)
             {
                 // The message box prefers the summary lines about main entity kinds, with at most
@@ -694,23 +694,23 @@ namespace VelreNex
         {
             using (var f = new Form { Text = "MimeroPOS · Gelişmiş Web'e bağlan", StartPosition = FormStartPosition.CenterScreen, Size = new Size(470, hata == null ? 290 : 350), FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, TopMost = true, ShowInTaskbar = true, Font = new Font("Segoe UI", 9.5f) })
             {
-                var k = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(16, 12, 16, 4) };
-                if (hata != null) k.Controls.Add(new Label { Text = hata, AutoSize = true, MaximumSize = new Size(420, 0), ForeColor = Color.DarkRed, Padding = new Padding(0, 0, 0, 8) });
-                k.Controls.Add(new Label { Text = "MimeroPOS Gelişmiş Web adresi", AutoSize = true });
-                var tu = new TextBox { Text = adres, Width = 410 }; k.Controls.Add(tu);
-                k.Controls.Add(new Label { Text = "Yönetici PIN", AutoSize = true, Padding = new Padding(0, 8, 0, 0) });
-                var tp = new TextBox { Width = 160, UseSystemPasswordChar = true, Font = new Font("Segoe UI", 12) }; k.Controls.Add(tp);
-                k.Controls.Add(new Label { Text = "Kurulumdan sonraki ilk girişte yönetici PIN'i 1234'tür. Bu bilgisayar sunucuysa adres değişmez.", AutoSize = true, MaximumSize = new Size(420, 0), ForeColor = Color.DimGray, Padding = new Padding(0, 6, 0, 0) });
+                var akis = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(16, 12, 16, 4) };
+                if (hata != null) akis.Controls.Add(new Label { Text = hata, AutoSize = true, MaximumSize = new Size(420, 0), ForeColor = Color.DarkRed, Padding = new Padding(0, 0, 0, 8) });
+                akis.Controls.Add(new Label { Text = "MimeroPOS Gelişmiş Web adresi", AutoSize = true });
+                var adresKutusu = new TextBox { Text = adres, Width = 410 }; akis.Controls.Add(adresKutusu);
+                akis.Controls.Add(new Label { Text = "Yönetici PIN", AutoSize = true, Padding = new Padding(0, 8, 0, 0) });
+                var pinKutusu = new TextBox { Width = 160, UseSystemPasswordChar = true, Font = new Font("Segoe UI", 12) }; akis.Controls.Add(pinKutusu);
+                akis.Controls.Add(new Label { Text = "Kurulumdan sonraki ilk girişte yönetici PIN'i 1234'tür. Bu bilgisayar sunucuysa adres değişmez.", AutoSize = true, MaximumSize = new Size(420, 0), ForeColor = Color.DimGray, Padding = new Padding(0, 6, 0, 0) });
                 var alt = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 52, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(8) };
                 var tamam = new Button { Text = "Aktar", Width = 110, Height = 32, DialogResult = DialogResult.OK };
                 var vazgec = new Button { Text = "Vazgeç", Width = 90, Height = 32, DialogResult = DialogResult.Cancel };
                 alt.Controls.Add(tamam); alt.Controls.Add(vazgec);
-                f.Controls.Add(k); f.Controls.Add(alt); f.AcceptButton = tamam; f.CancelButton = vazgec;
-                f.Shown += (s, e) => { f.Activate(); tp.Focus(); };
+                f.Controls.Add(akis); f.Controls.Add(alt); f.AcceptButton = tamam; f.CancelButton = vazgec;
+                f.Shown += (s, e) => { f.Activate(); pinKutusu.Focus(); };
                 // Cancelling, or leaving the address blank, returns null, which Send treats as
                 // cancellation.
-                if (f.ShowDialog() != DialogResult.OK || tu.Text.Trim().Length == 0) return null;
-                return Tuple.Create(tu.Text.Trim(), tp.Text.Trim());
+                if (f.ShowDialog() != DialogResult.OK || adresKutusu.Text.Trim().Length == 0) return null;
+                return Tuple.Create(adresKutusu.Text.Trim(), pinKutusu.Text.Trim());
             }
         }
 
