@@ -569,14 +569,14 @@ namespace VelreNex
                     using (var r = cmd.ExecuteReader())
                         while (r.Read())
                         {
-                            var d = new Dictionary<string, object>();
+                            var row = new Dictionary<string, object>();
                             for (int i = 0; i < r.FieldCount; i++)
                             {
-                                var n = r.GetName(i);
+                                var column = r.GetName(i);
                                 // Column-level check, applied to every table, including tables
                                 // that reach the package through the database scan.
-                                if (IsSensitiveColumn(n)) continue; // parola/lisans/belirteç SambaPOS dışına asla aktarılmaz
-                                if (skip != null && Array.IndexOf(skip, n) >= 0) continue;
+                                if (IsSensitiveColumn(column)) continue; // parola/lisans/belirteç SambaPOS dışına asla aktarılmaz
+                                if (skip != null && Array.IndexOf(skip, column) >= 0) continue;
                                 object v = r.IsDBNull(i) ? null : r.GetValue(i);
                                 // Dates become local, timezone-less strings with seconds
                                 // precision, for example "2020-01-02T03:04:05". Fractional seconds
@@ -589,9 +589,9 @@ namespace VelreNex
                                 // Binary data becomes Base64 and GUIDs become strings, because
                                 // JavaScriptSerializer gives neither a stable portable form.
                                 if (v is byte[]) v = Convert.ToBase64String((byte[])v); if (v is Guid) v = v.ToString();
-                                d[n] = v;
+                                row[column] = v;
                             }
-                            rows.Add(d);
+                            rows.Add(row);
                         }
                     // Table keys keep the case they have in Tables or in the database.
                     pkg[t] = rows; total += rows.Count;
@@ -644,7 +644,7 @@ namespace VelreNex
             // The PIN comes from the environment or from a prompt and is only kept in memory.
             string pin = Environment.GetEnvironmentVariable("EPOS_PIN"); // yalnızca bu işlem ömürlü değişkeni; PIN dosyaya veya dükkân verisine yazılmaz
             var ser = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
-            string token = null, tname = ""; string hata = null;
+            string token = null, tenantName = ""; string hata = null;
             // Loops until login gives a token. In GUI mode the sixth failure is rethrown, and in
             // silent mode the first one is.
             for (int deneme = 0; token == null; deneme++)
@@ -663,11 +663,11 @@ namespace VelreNex
                     if (string.IsNullOrEmpty(pin)) pin = AskHidden("Yönetici PIN");
                 }
                 url = url.Trim().TrimEnd('/'); if (!url.StartsWith("http", StringComparison.OrdinalIgnoreCase)) url = "http://" + url;
-                try { var r = ser.Deserialize<Dictionary<string, object>>(Post(url + "/api/login", ser.Serialize(new Dictionary<string, object> { { "tenant", tenant }, { "pin", pin } }), null)); token = Convert.ToString(r["token"]); tname = Convert.ToString(r["tenantName"]); }
+                try { var r = ser.Deserialize<Dictionary<string, object>>(Post(url + "/api/login", ser.Serialize(new Dictionary<string, object> { { "tenant", tenant }, { "pin", pin } }), null)); token = Convert.ToString(r["token"]); tenantName = Convert.ToString(r["tenantName"]); }
                 catch (Exception ex) { if (!gui || deneme >= 5) throw; hata = ex.Message.Contains("ulaşılamadı") ? ex.Message + "\nMimeroPOS Gelişmiş Web bu adreste çalışıyor mu? (Sunucu bilgisayarında http://127.0.0.1:8798)" : ex.Message; }
             }
-            Console.WriteLine("Giriş tamam: " + tname + ". Seçilen veriler gönderiliyor (" + (json.Length / 1024) + " KB)…");
-            var bekleme = gui ? Bekle("Veriler MimeroPOS Gelişmiş Web'e aktarılıyor (" + tname + ")…\nMüşteri sayısına göre bir dakika kadar sürebilir.") : null;
+            Console.WriteLine("Giriş tamam: " + tenantName + ". Seçilen veriler gönderiliyor (" + (json.Length / 1024) + " KB)…");
+            var bekleme = gui ? Bekle("Veriler MimeroPOS Gelişmiş Web'e aktarılıyor (" + tenantName + ")…\nMüşteri sayısına göre bir dakika kadar sürebilir.") : null;
             Dictionary<string, object> cevap;
             // The already-serialized package is inserted into the request body as-is instead of
             // being serialized a second time.
@@ -683,7 +683,7 @@ namespace VelreNex
                 // The message box prefers the summary lines about main entity kinds, with at most
                 // 24 lines. When none match, the first 24 lines are shown.
                 var secili = lines.Where(x => Regex.IsMatch(x, "^(Müşteri|Aynı numaralı|Ürün|Menü kategorisi|Yazıcı|Mutfak yönlendirmesi|Hesap yazıcısı|Kullanıcı|Masa|Varlık|Departman|Ödeme|Geçmiş|Adisyon)", RegexOptions.IgnoreCase)).Take(24).ToList();
-                MessageBox.Show("Aktarım tamam: " + tname + "\n\n" + string.Join("\n", secili.Count > 0 ? secili : lines.Take(24)) + "\n\nGiriş: kurulumdaki yönetici PIN'i (1234) ve SambaPOS'taki kullanıcı PIN'leri.", "MimeroPOS · Aktarım", MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1, MessageBoxOptions.DefaultDesktopOnly);
+                MessageBox.Show("Aktarım tamam: " + tenantName + "\n\n" + string.Join("\n", secili.Count > 0 ? secili : lines.Take(24)) + "\n\nGiriş: kurulumdaki yönetici PIN'i (1234) ve SambaPOS'taki kullanıcı PIN'leri.", "MimeroPOS · Aktarım", MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1, MessageBoxOptions.DefaultDesktopOnly);
             }
         }
 
