@@ -81,11 +81,11 @@ namespace VelreNex
         {
             // Masaüstü dosyasından (pencere modunda) açılırsa komut satırına bağlan:
             // böylece /? yardımı ve konsol çıktıları aynı komut penceresine düşer.
-            long h = GetStdHandle(-11).ToInt64(); // STD_OUTPUT_HANDLE
+            long stdOut = GetStdHandle(-11).ToInt64(); // STD_OUTPUT_HANDLE
             // && binds tighter than ||. AttachConsole(-1) is only tried when the process has no
             // valid standard output handle (0 or -1), that is, when it was started without a
             // console.
-            if (h != 0 && h != -1 || AttachConsole(-1)) // ebeveyn = cmd.exe
+            if (stdOut != 0 && stdOut != -1 || AttachConsole(-1)) // ebeveyn = cmd.exe
             {
                 // Setting the encoding can throw when no console is actually attached, so the
                 // failure is ignored and output keeps working.
@@ -109,11 +109,11 @@ namespace VelreNex
             Console.WriteLine("MimeroPOS Aktarım — SambaPOS / AlfaPOS ayarlarını MimeroPOS'a taşır\n");
             try
             {
-                string bak = null, json = null, src = null;
+                string sourceFile = null, json = null, src = null;
                 // /bak and /json both carry a path in the same variable. When both are given, the
                 // JSON path wins and fromBak stays true, but ReadJson is tried first below.
-                bool fromBak = opts.TryGetValue("bak", out bak), fromJson = opts.TryGetValue("json", out json);
-                if (fromJson) bak = json; // JSON'u SQL yedeği yolunda aç
+                bool fromBak = opts.TryGetValue("bak", out sourceFile), fromJson = opts.TryGetValue("json", out json);
+                if (fromJson) sourceFile = json; // JSON'u SQL yedeği yolunda aç
                 // Önce veri kaynağı, sonra aktarım seçenekleri sorulur.
                 Kaynak secilenKaynak = null;
                 // The source dialog is only shown when no source, /sessiz or /sunucu was given on
@@ -124,23 +124,23 @@ namespace VelreNex
                     if (secilenKaynak == null) { Console.WriteLine("Aktarım iptal edildi."); return 0; }
                     // A backup source also carries the connection of the local server it will be
                     // restored onto. A live source only sets src.
-                    if (secilenKaynak.Tur == "json") { fromJson = true; bak = secilenKaynak.Dosya; }
-                    else if (secilenKaynak.Tur == "yedek") { fromBak = true; bak = secilenKaynak.Dosya; src = secilenKaynak.Baglanti; }
+                    if (secilenKaynak.Tur == "json") { fromJson = true; sourceFile = secilenKaynak.Dosya; }
+                    else if (secilenKaynak.Tur == "yedek") { fromBak = true; sourceFile = secilenKaynak.Dosya; src = secilenKaynak.Baglanti; }
                     else { src = secilenKaynak.Baglanti; }
                 }
                 // In silent mode no waiting window is created, so the finally block below has to
                 // check for null.
-                var okuyucu = opts.ContainsKey("sessiz") ? null : Bekle(fromBak ? "SambaPOS yedeği açılıp okunuyor…" : (fromJson ? "Aktarım dosyası okunuyor…" : "SambaPOS verileri okunuyor…"));
+                var bekleme = opts.ContainsKey("sessiz") ? null : Bekle(fromBak ? "SambaPOS yedeği açılıp okunuyor…" : (fromJson ? "Aktarım dosyası okunuyor…" : "SambaPOS verileri okunuyor…"));
                 Dictionary<string, object> pkg;
                 try
                 {
                     // For a backup, the connection is resolved from the options only when the
                     // dialog did not supply one.
-                    if (fromJson) pkg = ReadJson(bak);
-                    else if (fromBak) { if (src == null) src = Connection(opts); pkg = ReadBackup(src, bak); }
+                    if (fromJson) pkg = ReadJson(sourceFile);
+                    else if (fromBak) { if (src == null) src = Connection(opts); pkg = ReadBackup(src, sourceFile); }
                     else pkg = Read(src ?? Connection(opts));
                 }
-                finally { if (okuyucu != null) okuyucu.Close(); }
+                finally { if (bekleme != null) bekleme.Close(); }
                 // /tumunuaktar skips the selection dialog, so every table read stays in the
                 // package with its original rows.
                 if (!opts.ContainsKey("sessiz") && !opts.ContainsKey("tumunuaktar") && !ChooseImport(pkg)) { Console.WriteLine("Aktarım iptal edildi."); return 0; }
@@ -154,7 +154,7 @@ namespace VelreNex
                 if (!Convert.ToBoolean(pkg["includeCustomers"], CultureInfo.InvariantCulture)) FilterCustomers(pkg);
                 // The limits are raised because a full package with history can exceed
                 // JavaScriptSerializer's default maximum length and nesting depth.
-                var json2 = new JavaScriptSerializer { MaxJsonLength = int.MaxValue, RecursionLimit = 100 }.Serialize(pkg);
+                var packageJson = new JavaScriptSerializer { MaxJsonLength = int.MaxValue, RecursionLimit = 100 }.Serialize(pkg);
                 string outFile;
                 // /dosya writes the package to disk and returns before any network call. /dosya
                 // with no value falls back to the default file name below.
@@ -162,14 +162,14 @@ namespace VelreNex
                 {
                     if (outFile.Length == 0) outFile = "samba-ayarlar.json";
                     // UTF-8 is written without a byte order mark.
-                    File.WriteAllText(outFile, json2, new UTF8Encoding(false));
+                    File.WriteAllText(outFile, packageJson, new UTF8Encoding(false));
                     // The size is the string length in characters divided by 1024 with integer
                     // division, so a 1500-character package shows as 1 KB.
-                    Console.WriteLine("\nDosyaya yazıldı: " + Path.GetFullPath(outFile) + " (" + (json2.Length / 1024) + " KB)");
+                    Console.WriteLine("\nDosyaya yazıldı: " + Path.GetFullPath(outFile) + " (" + (packageJson.Length / 1024) + " KB)");
                     Console.WriteLine("MimeroPOS → Yönetim → İçe / Dışa Aktar ekranından yükleyin.");
                     return 0;
                 }
-                Send(opts, json2);
+                Send(opts, packageJson);
                 return 0;
             }
             catch (Exception ex)
@@ -313,9 +313,9 @@ namespace VelreNex
             }
             Console.Write("SambaPOS ayar dosyası bulunamadı. SQL Server adı (ör. .\\SQLEXPRESS): ");
             // An empty server name ends the run with a message naming the command-line form.
-            string src = (Console.ReadLine() ?? "").Trim(); if (src.Length == 0) throw new Exception("Bu bilgisayarda SambaPOS / AlfaPOS veritabanı bulunamadı (/sunucu:.\\SQLEXPRESS /veritabani:SambaPOS5 ile verin).");
-            Console.Write("Veritabanı adı (ör. SambaPOS5): "); string c = (Console.ReadLine() ?? "").Trim();
-            return "Data Source=" + src + ";Initial Catalog=" + c + ";Integrated Security=True";
+            string serverName = (Console.ReadLine() ?? "").Trim(); if (serverName.Length == 0) throw new Exception("Bu bilgisayarda SambaPOS / AlfaPOS veritabanı bulunamadı (/sunucu:.\\SQLEXPRESS /veritabani:SambaPOS5 ile verin).");
+            Console.Write("Veritabanı adı (ör. SambaPOS5): "); string catalogName = (Console.ReadLine() ?? "").Trim();
+            return "Data Source=" + serverName + ";Initial Catalog=" + catalogName + ";Integrated Security=True";
         }
         // Bu bilgisayardaki hazır dükkân veritabanları: AlfaPOS/SambaPOS'un kendi ayar dosyalarından — ikisi de varsa seçtirilir.
         static List<Tuple<string, string>> YerelVeritabanlari()
@@ -368,14 +368,14 @@ namespace VelreNex
                 var rb = new RadioButton { Text = metin, AutoSize = true, Padding = new Padding(0, 10, 0, 0) };
                 akis.Controls.Add(rb);
                 akis.Controls.Add(new Label { Text = aciklama, AutoSize = true, MaximumSize = new Size(500, 0), ForeColor = Color.DimGray, Padding = new Padding(18, 0, 0, 2) });
-                var akis2 = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Padding = new Padding(16, 0, 0, 0) };
+                var dosyaSatiri = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Padding = new Padding(16, 0, 0, 0) };
                 var yol = new TextBox { Width = 360, ReadOnly = true, Enabled = false };
                 var sec = new Button { Text = "Dosya seç…", AutoSize = true, Enabled = false };
                 sec.Click += (s, e) => { using (var dlg = new OpenFileDialog { Filter = filtre, CheckFileExists = true }) if (dlg.ShowDialog() == DialogResult.OK) yol.Text = dlg.FileName; };
                 // Selecting a file option with no path yet opens the file dialog right away.
                 rb.CheckedChanged += (s, e) => { yol.Enabled = sec.Enabled = rb.Checked; if (rb.Checked && yol.Text.Length == 0) sec.PerformClick(); };
-                akis2.Controls.Add(yol); akis2.Controls.Add(sec);
-                akis.Controls.Add(akis2);
+                dosyaSatiri.Controls.Add(yol); dosyaSatiri.Controls.Add(sec);
+                akis.Controls.Add(dosyaSatiri);
                 return Tuple.Create(rb, yol);
             };
             var yedek = ekle("SambaPOS yedeğinden (.bak) — isteğe bağlı", "Yedek bu bilgisayarın SQL Server'ında geçici bir veritabanına açılır, okunur ve silinir. Mevcut SambaPOS'a dokunulmaz.", "SQL Server yedeği (*.bak)|*.bak");
@@ -542,8 +542,8 @@ namespace VelreNex
             {
                 con.Open();
                 var exists = new List<string>();
-                using (var cx = new SqlCommand("SELECT TABLE_NAME FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_TYPE='BASE TABLE' AND TABLE_SCHEMA='dbo' ORDER BY TABLE_NAME", con))
-                using (var r = cx.ExecuteReader()) while (r.Read()) exists.Add(r.GetString(0));
+                using (var cmd = new SqlCommand("SELECT TABLE_NAME FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_TYPE='BASE TABLE' AND TABLE_SCHEMA='dbo' ORDER BY TABLE_NAME", con))
+                using (var r = cmd.ExecuteReader()) while (r.Read()) exists.Add(r.GetString(0));
                 // Extra tables found in the database are added unless they are internal,
                 // sync-tracking, or have names that look like credentials. The final filter keeps
                 // only tables that really exist, so fixed names from Tables never cause a query
@@ -569,14 +569,14 @@ namespace VelreNex
                     using (var r = cmd.ExecuteReader())
                         while (r.Read())
                         {
-                            var d = new Dictionary<string, object>();
+                            var row = new Dictionary<string, object>();
                             for (int i = 0; i < r.FieldCount; i++)
                             {
-                                var n = r.GetName(i);
+                                var column = r.GetName(i);
                                 // Column-level check, applied to every table, including tables
                                 // that reach the package through the database scan.
-                                if (IsSensitiveColumn(n)) continue; // parola/lisans/belirteç SambaPOS dışına asla aktarılmaz
-                                if (skip != null && Array.IndexOf(skip, n) >= 0) continue;
+                                if (IsSensitiveColumn(column)) continue; // parola/lisans/belirteç SambaPOS dışına asla aktarılmaz
+                                if (skip != null && Array.IndexOf(skip, column) >= 0) continue;
                                 object v = r.IsDBNull(i) ? null : r.GetValue(i);
                                 // Dates become local, timezone-less strings with seconds
                                 // precision, for example "2020-01-02T03:04:05". Fractional seconds
@@ -589,9 +589,9 @@ namespace VelreNex
                                 // Binary data becomes Base64 and GUIDs become strings, because
                                 // JavaScriptSerializer gives neither a stable portable form.
                                 if (v is byte[]) v = Convert.ToBase64String((byte[])v); if (v is Guid) v = v.ToString();
-                                d[n] = v;
+                                row[column] = v;
                             }
-                            rows.Add(d);
+                            rows.Add(row);
                         }
                     // Table keys keep the case they have in Tables or in the database.
                     pkg[t] = rows; total += rows.Count;
@@ -644,7 +644,7 @@ namespace VelreNex
             // The PIN comes from the environment or from a prompt and is only kept in memory.
             string pin = Environment.GetEnvironmentVariable("EPOS_PIN"); // yalnızca bu işlem ömürlü değişkeni; PIN dosyaya veya dükkân verisine yazılmaz
             var ser = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
-            string token = null, tname = ""; string hata = null;
+            string token = null, tenantName = ""; string hata = null;
             // Loops until login gives a token. In GUI mode the sixth failure is rethrown, and in
             // silent mode the first one is.
             for (int deneme = 0; token == null; deneme++)
@@ -654,8 +654,8 @@ namespace VelreNex
                 if ((gui && (url == null || String.IsNullOrEmpty(pin))) || hata != null)
                 {
                     // Cancelling the form ends Send without an exception, so Main still returns 0.
-                    var g0 = GirisSor(url ?? "http://127.0.0.1:8798", hata); if (g0 == null) { Console.WriteLine("Aktarım iptal edildi."); return; }
-                    url = g0.Item1; pin = g0.Item2;
+                    var girisBilgisi = GirisSor(url ?? "http://127.0.0.1:8798", hata); if (girisBilgisi == null) { Console.WriteLine("Aktarım iptal edildi."); return; }
+                    url = girisBilgisi.Item1; pin = girisBilgisi.Item2;
                 }
                 else
                 {
@@ -663,27 +663,27 @@ namespace VelreNex
                     if (string.IsNullOrEmpty(pin)) pin = AskHidden("Yönetici PIN");
                 }
                 url = url.Trim().TrimEnd('/'); if (!url.StartsWith("http", StringComparison.OrdinalIgnoreCase)) url = "http://" + url;
-                try { var r = ser.Deserialize<Dictionary<string, object>>(Post(url + "/api/login", ser.Serialize(new Dictionary<string, object> { { "tenant", tenant }, { "pin", pin } }), null)); token = Convert.ToString(r["token"]); tname = Convert.ToString(r["tenantName"]); }
+                try { var r = ser.Deserialize<Dictionary<string, object>>(Post(url + "/api/login", ser.Serialize(new Dictionary<string, object> { { "tenant", tenant }, { "pin", pin } }), null)); token = Convert.ToString(r["token"]); tenantName = Convert.ToString(r["tenantName"]); }
                 catch (Exception ex) { if (!gui || deneme >= 5) throw; hata = ex.Message.Contains("ulaşılamadı") ? ex.Message + "\nMimeroPOS Gelişmiş Web bu adreste çalışıyor mu? (Sunucu bilgisayarında http://127.0.0.1:8798)" : ex.Message; }
             }
-            Console.WriteLine("Giriş tamam: " + tname + ". Seçilen veriler gönderiliyor (" + (json.Length / 1024) + " KB)…");
-            var w = gui ? Bekle("Veriler MimeroPOS Gelişmiş Web'e aktarılıyor (" + tname + ")…\nMüşteri sayısına göre bir dakika kadar sürebilir.") : null;
-            Dictionary<string, object> s;
+            Console.WriteLine("Giriş tamam: " + tenantName + ". Seçilen veriler gönderiliyor (" + (json.Length / 1024) + " KB)…");
+            var bekleme = gui ? Bekle("Veriler MimeroPOS Gelişmiş Web'e aktarılıyor (" + tenantName + ")…\nMüşteri sayısına göre bir dakika kadar sürebilir.") : null;
+            Dictionary<string, object> cevap;
             // The already-serialized package is inserted into the request body as-is instead of
             // being serialized a second time.
-            try { s = ser.Deserialize<Dictionary<string, object>>(Post(url + "/api/admin/import", "{\"mode\":\"replace\",\"package\":" + json + "}", token)); }
-            finally { if (w != null) w.Close(); }
+            try { cevap = ser.Deserialize<Dictionary<string, object>>(Post(url + "/api/admin/import", "{\"mode\":\"replace\",\"package\":" + json + "}", token)); }
+            finally { if (bekleme != null) bekleme.Close(); }
             Console.WriteLine("\nAKTARILDI:");
-            var sm = s.ContainsKey("summary") ? s["summary"] as Dictionary<string, object> : null;
+            var ozet = cevap.ContainsKey("summary") ? cevap["summary"] as Dictionary<string, object> : null;
             var lines = new List<string>();
             // Plain numbers and strings print as they are, and nested values print as JSON.
-            if (sm != null) foreach (var kv in sm) { var v = kv.Value is string || kv.Value is int || kv.Value is long || kv.Value is decimal ? Convert.ToString(kv.Value, CultureInfo.InvariantCulture) : ser.Serialize(kv.Value); lines.Add(kv.Key + ": " + v); Console.WriteLine("  " + kv.Key.PadRight(28) + v); }
+            if (ozet != null) foreach (var kv in ozet) { var v = kv.Value is string || kv.Value is int || kv.Value is long || kv.Value is decimal ? Convert.ToString(kv.Value, CultureInfo.InvariantCulture) : ser.Serialize(kv.Value); lines.Add(kv.Key + ": " + v); Console.WriteLine("  " + kv.Key.PadRight(28) + v); }
             if (gui)
             {
                 // The message box prefers the summary lines about main entity kinds, with at most
                 // 24 lines. When none match, the first 24 lines are shown.
                 var secili = lines.Where(x => Regex.IsMatch(x, "^(Müşteri|Aynı numaralı|Ürün|Menü kategorisi|Yazıcı|Mutfak yönlendirmesi|Hesap yazıcısı|Kullanıcı|Masa|Varlık|Departman|Ödeme|Geçmiş|Adisyon)", RegexOptions.IgnoreCase)).Take(24).ToList();
-                MessageBox.Show("Aktarım tamam: " + tname + "\n\n" + string.Join("\n", secili.Count > 0 ? secili : lines.Take(24)) + "\n\nGiriş: kurulumdaki yönetici PIN'i (1234) ve SambaPOS'taki kullanıcı PIN'leri.", "MimeroPOS · Aktarım", MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1, MessageBoxOptions.DefaultDesktopOnly);
+                MessageBox.Show("Aktarım tamam: " + tenantName + "\n\n" + string.Join("\n", secili.Count > 0 ? secili : lines.Take(24)) + "\n\nGiriş: kurulumdaki yönetici PIN'i (1234) ve SambaPOS'taki kullanıcı PIN'leri.", "MimeroPOS · Aktarım", MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1, MessageBoxOptions.DefaultDesktopOnly);
             }
         }
 
@@ -694,23 +694,23 @@ namespace VelreNex
         {
             using (var f = new Form { Text = "MimeroPOS · Gelişmiş Web'e bağlan", StartPosition = FormStartPosition.CenterScreen, Size = new Size(470, hata == null ? 290 : 350), FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, TopMost = true, ShowInTaskbar = true, Font = new Font("Segoe UI", 9.5f) })
             {
-                var k = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(16, 12, 16, 4) };
-                if (hata != null) k.Controls.Add(new Label { Text = hata, AutoSize = true, MaximumSize = new Size(420, 0), ForeColor = Color.DarkRed, Padding = new Padding(0, 0, 0, 8) });
-                k.Controls.Add(new Label { Text = "MimeroPOS Gelişmiş Web adresi", AutoSize = true });
-                var tu = new TextBox { Text = adres, Width = 410 }; k.Controls.Add(tu);
-                k.Controls.Add(new Label { Text = "Yönetici PIN", AutoSize = true, Padding = new Padding(0, 8, 0, 0) });
-                var tp = new TextBox { Width = 160, UseSystemPasswordChar = true, Font = new Font("Segoe UI", 12) }; k.Controls.Add(tp);
-                k.Controls.Add(new Label { Text = "Kurulumdan sonraki ilk girişte yönetici PIN'i 1234'tür. Bu bilgisayar sunucuysa adres değişmez.", AutoSize = true, MaximumSize = new Size(420, 0), ForeColor = Color.DimGray, Padding = new Padding(0, 6, 0, 0) });
+                var akis = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(16, 12, 16, 4) };
+                if (hata != null) akis.Controls.Add(new Label { Text = hata, AutoSize = true, MaximumSize = new Size(420, 0), ForeColor = Color.DarkRed, Padding = new Padding(0, 0, 0, 8) });
+                akis.Controls.Add(new Label { Text = "MimeroPOS Gelişmiş Web adresi", AutoSize = true });
+                var adresKutusu = new TextBox { Text = adres, Width = 410 }; akis.Controls.Add(adresKutusu);
+                akis.Controls.Add(new Label { Text = "Yönetici PIN", AutoSize = true, Padding = new Padding(0, 8, 0, 0) });
+                var pinKutusu = new TextBox { Width = 160, UseSystemPasswordChar = true, Font = new Font("Segoe UI", 12) }; akis.Controls.Add(pinKutusu);
+                akis.Controls.Add(new Label { Text = "Kurulumdan sonraki ilk girişte yönetici PIN'i 1234'tür. Bu bilgisayar sunucuysa adres değişmez.", AutoSize = true, MaximumSize = new Size(420, 0), ForeColor = Color.DimGray, Padding = new Padding(0, 6, 0, 0) });
                 var alt = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 52, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(8) };
                 var tamam = new Button { Text = "Aktar", Width = 110, Height = 32, DialogResult = DialogResult.OK };
                 var vazgec = new Button { Text = "Vazgeç", Width = 90, Height = 32, DialogResult = DialogResult.Cancel };
                 alt.Controls.Add(tamam); alt.Controls.Add(vazgec);
-                f.Controls.Add(k); f.Controls.Add(alt); f.AcceptButton = tamam; f.CancelButton = vazgec;
-                f.Shown += (s, e) => { f.Activate(); tp.Focus(); };
+                f.Controls.Add(akis); f.Controls.Add(alt); f.AcceptButton = tamam; f.CancelButton = vazgec;
+                f.Shown += (s, e) => { f.Activate(); pinKutusu.Focus(); };
                 // Cancelling, or leaving the address blank, returns null, which Send treats as
                 // cancellation.
-                if (f.ShowDialog() != DialogResult.OK || tu.Text.Trim().Length == 0) return null;
-                return Tuple.Create(tu.Text.Trim(), tp.Text.Trim());
+                if (f.ShowDialog() != DialogResult.OK || adresKutusu.Text.Trim().Length == 0) return null;
+                return Tuple.Create(adresKutusu.Text.Trim(), pinKutusu.Text.Trim());
             }
         }
 
