@@ -1,139 +1,155 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
-using System.Drawing.Printing;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using System.Security.Cryptography.X509Certificates;
-using System.ServiceProcess;
-using System.Management;
-using System.Threading;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
+[assembly: InternalsVisibleTo("Tests")]
+
 namespace SolviNix
 {
-    internal class FindForm : Form
+    /// <summary>
+    /// MimeroPOS Gelişmiş Masaüstü. Kipler:
+    ///   (yok) ya da /sunucu:&lt;adres&gt;  sunucuyu bulur (gerekirse "sunucuyu bul" penceresi), kaydeder, müşteri ekranı
+    ///                              bekçisini başlatır, POS'u tarayıcıda açar ve yazıcı istasyonu olarak tepside kalır;
+    ///   /bul                       kayıtlı sunucu olsa da bulma penceresini açar;
+    ///   /istasyon                  yalnız tepsideki yazıcı / Caller ID istasyonu;
+    ///   /musteriekrani [/bekle] [/zorla]  müşteri ekranı bekçisi (/zorla: ikinci ekran yoksa birincil ekranda).
+    /// /sunucu: verilince bekçi de kayıtlı sunucu yerine onu yoklar.
+    /// </summary>
+    internal static class Program
     {
-        public string Url;
-        Label _st = new Label { Dock = DockStyle.Top, Height = 44, Padding = new Padding(10, 12, 10, 0), Font = new Font("Segoe UI", 10f) };
-        ListBox _list = new ListBox { Dock = DockStyle.Fill, Font = new Font("Segoe UI", 11f), IntegralHeight = false };
-        TextBox _addr = new TextBox { Font = new Font("Segoe UI", 11f), Width = 260 };
-        Button _scan = new Button { Text = "Tekrar ara", Width = 100, Height = 32 };
-        Button _ok = new Button { Text = "Bağlan", Width = 100, Height = 32 };
-        List<Tuple<string, string>> _found = new List<Tuple<string, string>>();
-        public FindForm(string last)
-        {
-            Text = "MimeroPOS Gelişmiş — sunucuyu bul";
-            Width = 560; Height = 400;
-            StartPosition = FormStartPosition.CenterScreen;
-            Font = new Font("Segoe UI", 9.5f);
-            var bar = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 92, Padding = new Padding(10, 6, 10, 6),
-                FlowDirection = FlowDirection.LeftToRight, WrapContents = true };
-            var l = new Label { Text = "Ya da sunucu adresini yazın (ör. 192.168.1.10):", AutoSize = true, Margin = new Padding(0, 6, 0, 2) };
-            bar.Controls.Add(l);
-            bar.SetFlowBreak(l, true);
-            bar.Controls.Add(_addr);
-            bar.Controls.Add(_ok);
-            bar.Controls.Add(_scan);
-            if (last != null) _addr.Text = last;
-            Controls.Add(_list); Controls.Add(bar); Controls.Add(_st);
-            _list.DoubleClick += (s, e) => Pick();
-            // _found and the list items are filled in the same order, so a list index also indexes
-            // _found.
-            _list.SelectedIndexChanged += (s, e) => { if (_list.SelectedIndex >= 0) _addr.Text = _found[_list.SelectedIndex].Item1; };
-            _ok.Click += (s, e) => Pick();
-            _scan.Click += (s, e) => StartScan();
-            AcceptButton = _ok;
-            Shown += (s, e) => StartScan();
-        }
-        void StartScan()
-        {
-            // The button stays disabled until results arrive, which prevents two scans from
-            // filling the list at once.
-            _scan.Enabled = false;
-            _list.Items.Clear(); _found.Clear();
-            _st.Text = "Yerel ağda MimeroPOS Gelişmiş Web sunucusu aranıyor…";
-            // The scan runs on a background thread so the form stays responsive and closing the
-            // app does not wait for it.
-            new Thread(() =>
-            {
-                // The progress callback runs on the scan thread, so each message is marshalled to
-                // the UI thread; the catch covers the form being closed or disposed before the
-                // scan ends.
-                var r = Program.Scan(m => { try { BeginInvoke(new Action(() => _st.Text = m)); } catch { } });
-                try
-                {
-                    // Results are applied on the UI thread; if the form has closed, BeginInvoke
-                    // throws and the results are dropped silently.
-                    BeginInvoke(new Action(() =>
-                    {
-                        // _found must be filled before SelectedIndex is set below, because the
-                        // selection handler reads _found at that index.
-                        _found.AddRange(r);
-                        foreach (var f in r) _list.Items.Add((f.Item2.Length > 0 ? f.Item2 + "  —  " : "") + f.Item1);
-                        _st.Text = r.Count == 0 ? "Sunucu bulunamadı. Sunucu bilgisayarı açık ve aynı ağda mı? Adresi aşağıya yazabilirsiniz."
-                            : r.Count == 1 ? "1 sunucu bulundu. Bağlan'a basın." : r.Count + " sunucu bulundu. Birini seçin.";
-                        if (r.Count > 0) _list.SelectedIndex = 0;
-                        _scan.Enabled = true;
-                    }));
-                }
-                catch { }
-            }) { IsBackground = true }.Start();
-        }
-        void Pick()
-        {
-            // A null result means the typed text could not be turned into an address, and the form
-            // stays open.
-            var addr = Program.Normalize(_addr.Text);
-            if (addr == null) { MessageBox.Show("Geçerli bir adres yazın (ör. 192.168.1.10).", "MimeroPOS"); return; }
-            this.Cursor = Cursors.WaitCursor;
-            // This check blocks the UI thread for up to 3000 ms; the wait cursor is the only
-            // feedback.
-            bool ok = Program.IsServer(addr, 3000);
-            this.Cursor = Cursors.Default;
-            if (!ok)
-            {
-                MessageBox.Show(addr + " adresinde MimeroPOS Gelişmiş Web bulunamadı.\n\nSunucu bilgisayarında programın çalıştığından ve güvenlik duvarında izin verildiğinden emin olun (Cihazlar ekranı).",
-                                "MimeroPOS", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                return;
-            }
-            Url = addr; DialogResult = DialogResult.OK; Close();
-        }
-    }
+        /// <summary>Web sunucusunun kapısı (WebPos App.Port).</summary>
+        internal static int Port = 8798;
+        const string Uygulama = "MimeroPOS Gelişmiş Web";
+        static string SunucuDosya { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MimeroPOS", "GelismisSunucu.txt"); } }
 
-    static class IstasyonAyar
-    {
-        public static readonly string Path_ = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            "MimeroPOS", "GelismisIstasyon.txt");
-        public static string Server, Token, Name;
-        public static bool Load()
+        [STAThread]
+        static void Main(string[] args)
+        {
+            Func<string, bool> sec = s => args.Any(a => a.Trim().Equals(s, StringComparison.OrdinalIgnoreCase));
+            string verilen = args.Select(a => a.Trim()).Where(a => a.StartsWith("/sunucu:", StringComparison.OrdinalIgnoreCase)).Select(a => a.Substring(8)).FirstOrDefault();
+            if (verilen != null) MusteriEkraniBekci.SunucuZorla = Normalize(verilen);
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            if (sec("/musteriekrani")) { MusteriEkraniBekci.Calistir(sec("/bekle"), sec("/zorla")); return; }
+            if (sec("/istasyon")) { IstasyonAjan.RunTray(); return; }
+
+            string sunucu = MusteriEkraniBekci.SunucuZorla ?? ReadServer();
+            // The finder opens when no server is known, when the known one does not answer, or on request.
+            if (sec("/bul") || sunucu == null || !IsServer(sunucu, 3000))
+            {
+                using (var f = new FindForm(sunucu ?? ReadServer()))
+                {
+                    if (f.ShowDialog() != DialogResult.OK) return;
+                    sunucu = f.Url;
+                }
+            }
+            SaveServer(sunucu);
+            MusteriEkraniBekci.Baslat();
+            try { Process.Start(sunucu); } catch (Exception ex) { IstasyonAjan.Log("POS açılamadı: " + ex.Message); }
+            IstasyonAjan.RunTray();
+        }
+
+        /// <summary>Kayıtlı sunucu adresi (sonu "/"), yoksa null.</summary>
+        public static string ReadServer()
+        {
+            try { return File.Exists(SunucuDosya) ? Normalize(File.ReadAllText(SunucuDosya)) : null; }
+            catch { return null; }
+        }
+
+        static void SaveServer(string url)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(SunucuDosya));
+            File.WriteAllText(SunucuDosya, url);
+        }
+
+        /// <summary>
+        /// Yazılan adresi "http://host:kapı/" biçimine getirir; kapı yazılmadıysa 8798. Adres değilse null.
+        /// Örnek: "192.168.1.10" → "http://192.168.1.10:8798/".
+        /// </summary>
+        public static string Normalize(string typed)
+        {
+            string s = (typed ?? "").Trim();
+            if (s.Length == 0) return null;
+            if (!s.Contains("://")) s = "http://" + s;
+            Uri u;
+            if (!Uri.TryCreate(s, UriKind.Absolute, out u) || (u.Scheme != "http" && u.Scheme != "https") || u.Host.Length == 0) return null;
+            bool kapiVar = Regex.IsMatch(s, @"^[a-z]+://(\[[^\]]*\]|[^/:?#@]*):\d+", RegexOptions.IgnoreCase);
+            return u.Scheme + "://" + u.Host + ":" + (kapiVar ? u.Port : Port) + "/";
+        }
+
+        /// <summary>Adreste MimeroPOS Gelişmiş Web yanıt veriyor mu (herkese açık /api/tenant).</summary>
+        public static bool IsServer(string url, int timeoutMs) { return Tenant(url, timeoutMs) != null; }
+
+        /// <summary>Sunucunun /api/tenant yanıtı; bizim sunucumuz değilse ya da yanıt yoksa null.</summary>
+        static Dictionary<string, object> Tenant(string url, int timeoutMs)
         {
             try
             {
-                var d = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Path_));
-                Server = Convert.ToString(d["server"]); Token = Convert.ToString(d["token"]);
-                Name = d.ContainsKey("name") ? Convert.ToString(d["name"]) : "";
-                // A settings file without a server or token counts as not loaded; a missing file,
-                // bad JSON or a missing key also returns false.
-                return Server.Length > 0 && Token.Length > 0;
+                var req = (HttpWebRequest)WebRequest.Create(url + "api/tenant");
+                req.Timeout = timeoutMs; req.ReadWriteTimeout = timeoutMs; req.Proxy = null;
+                using (var r = req.GetResponse())
+                using (var sr = new StreamReader(r.GetResponseStream(), Encoding.UTF8))
+                {
+                    var d = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(sr.ReadToEnd());
+                    object app;
+                    return d != null && d.TryGetValue("app", out app) && Convert.ToString(app) == Uygulama ? d : null;
+                }
             }
-            catch { return false; }
+            catch { return null; }
         }
-        public static void Save()
+
+        /// <summary>
+        /// Bu bilgisayarı ve yerel ağ(lar)ın /24 bloğunu sunucu kapısında tarar; açık kapıları /api/tenant ile doğrular.
+        /// Item1 adres (Normalize biçiminde), Item2 işletme adı (yoksa "").
+        /// </summary>
+        public static List<Tuple<string, string>> Scan(Action<string> progress)
         {
-            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path_));
-            File.WriteAllText(Path_, new JavaScriptSerializer().Serialize(new Dictionary<string, object>
+            var kendi = new HashSet<string>();
+            var adaylar = new List<string> { "127.0.0.1" };
+            try
             {
-                { "server", Server }, { "token", Token }, { "name", Name }
-            }));
-        }
-        public static void Clear()
-        {
-            // Only the token is reset in memory, so Server and Name keep their values after the
-            // file is deleted.
-            try { File.Delete(Path_); } catch { }
-            Token = null;
+                foreach (var ni in NetworkInterface.GetAllNetworkInterfaces())
+                {
+                    if (ni.OperationalStatus != OperationalStatus.Up || ni.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;
+                    foreach (var ua in ni.GetIPProperties().UnicastAddresses)
+                    {
+                        if (ua.Address.AddressFamily != AddressFamily.InterNetwork || IPAddress.IsLoopback(ua.Address)) continue;
+                        var b = ua.Address.GetAddressBytes();
+                        kendi.Add(ua.Address.ToString());
+                        for (int i = 1; i < 255; i++) adaylar.Add(b[0] + "." + b[1] + "." + b[2] + "." + i);
+                    }
+                }
+            }
+            catch { }
+            // This machine is reached as 127.0.0.1, so its own LAN addresses are not listed twice.
+            adaylar = adaylar.Distinct().Where(a => !kendi.Contains(a)).ToList();
+            progress("Yerel ağda " + adaylar.Count + " adres taranıyor (kapı " + Port + ")…");
+            var denemeler = adaylar.Select(a => { var c = new TcpClient(); return Tuple.Create(a, c, c.ConnectAsync(a, Port)); }).ToList();
+            try { Task.WaitAll(denemeler.Select(d => (Task)d.Item3).ToArray(), 1500); } catch (AggregateException) { }
+            var acik = denemeler.Where(d => d.Item3.Status == TaskStatus.RanToCompletion).Select(d => d.Item1).ToList();
+            foreach (var d in denemeler) try { d.Item2.Close(); } catch { }
+
+            var r = new List<Tuple<string, string>>();
+            foreach (var a in acik)
+            {
+                progress(a + " doğrulanıyor…");
+                string url = Normalize(a + ":" + Port);
+                var t = Tenant(url, 2000);
+                object ad;
+                if (t != null) r.Add(Tuple.Create(url, t.TryGetValue("name", out ad) ? Convert.ToString(ad) ?? "" : ""));
+            }
+            return r;
         }
     }
 }
