@@ -6,18 +6,18 @@ namespace EvteVik
     /// <summary>Fiş önizlemesindeki tek satır: metin, iki biçim bayrağı, hizalama ve ek alan.</summary>
     public sealed class FisSatir
     {
-        public bool B;
-        public bool D;
-        public string T = "";
-        public string A = "l";
-        public string K = "";
+        public bool Kalin;
+        public bool CiftBoy;
+        public string Yazi = "";
+        public string Hiza = "l";
+        public string Tur = "";
         /// <summary>
         /// Null text becomes empty, and a null or empty alignment falls back to "l".
         /// </summary>
-        public FisSatir(string t, bool b, bool d, string a) { T = t ?? ""; B = b; D = d; A = string.IsNullOrEmpty(a) ? "l" : a; }
+        public FisSatir(string yazi, bool kalin, bool ciftBoy, string hiza) { Yazi = yazi ?? ""; Kalin = kalin; CiftBoy = ciftBoy; Hiza = string.IsNullOrEmpty(hiza) ? "l" : hiza; }
         /// <summary>
         /// A null extra field becomes empty.
         /// </summary>
-        public FisSatir(string t, bool b, bool d, string a, string k) : this(t, b, d, a) { K = k ?? ""; }
+        public FisSatir(string yazi, bool kalin, bool ciftBoy, string hiza, string tur) : this(yazi, kalin, ciftBoy, hiza) { Tur = tur ?? ""; }
     }
 }

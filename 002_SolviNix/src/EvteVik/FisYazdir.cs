@@ -61,8 +61,8 @@ namespace EvteVik
 
         static Exception Hata(string m)
         {
-            int k = Marshal.GetLastWin32Error();
-            return new Win32Exception(k, m + " (" + new Win32Exception(k).Message + ")");
+            int hataKodu = Marshal.GetLastWin32Error();
+            return new Win32Exception(hataKodu, m + " (" + new Win32Exception(hataKodu).Message + ")");
         }
 
         /// <summary>ESC/POS baytları: her kopya başta sıfırlanır, sonda kesilir.</summary>
@@ -75,10 +75,10 @@ namespace EvteVik
                 Ek(o, Lira);
                 foreach (var l in lines)
                 {
-                    int w = l.D ? width / 2 : width;
-                    Ek(o, 0x1B, 0x61, (byte)(l.A == "c" ? 1 : l.A == "r" ? 2 : 0));
-                    Ek(o, 0x1B, 0x45, (byte)(l.B || l.K == "inv" ? 1 : 0), 0x1D, 0x21, (byte)(l.D ? 0x11 : 0));
-                    switch (l.K)
+                    int w = l.CiftBoy ? width / 2 : width;
+                    Ek(o, 0x1B, 0x61, (byte)(l.Hiza == "c" ? 1 : l.Hiza == "r" ? 2 : 0));
+                    Ek(o, 0x1B, 0x45, (byte)(l.Kalin || l.Tur == "inv" ? 1 : 0), 0x1D, 0x21, (byte)(l.CiftBoy ? 0x11 : 0));
+                    switch (l.Tur)
                     {
                         case "hr": Metin(o, new string('-', w)); break;
                         case "hr2": Metin(o, new string('=', w)); break;
@@ -86,17 +86,17 @@ namespace EvteVik
                         case "sp": break;
                         case "inv":
                             // The text is padded to the full width so the reversed band spans the paper.
-                            string t = l.T.Length >= w ? l.T : l.T.PadLeft((w + l.T.Length) / 2).PadRight(w);
+                            string t = l.Yazi.Length >= w ? l.Yazi : l.Yazi.PadLeft((w + l.Yazi.Length) / 2).PadRight(w);
                             Ek(o, 0x1D, 0x42, 1); Metin(o, t); Ek(o, 0x1D, 0x42, 0);
                             break;
                         case "bar":
                             // CODE128 set B, 80 dots high, module width 2, digits printed below.
                             var kod = new List<byte> { (byte)'{', (byte)'B' };
-                            foreach (char ch in l.T) kod.Add(ch >= 32 && ch < 127 ? (byte)ch : (byte)'?');
+                            foreach (char ch in l.Yazi) kod.Add(ch >= 32 && ch < 127 ? (byte)ch : (byte)'?');
                             Ek(o, 0x1D, 0x68, 80, 0x1D, 0x77, 2, 0x1D, 0x48, 2, 0x1D, 0x6B, 73, (byte)kod.Count);
                             Ek(o, kod.ToArray());
                             break;
-                        default: Metin(o, l.T); break;
+                        default: Metin(o, l.Yazi); break;
                     }
                     Ek(o, 0x0A);
                 }
