@@ -57,7 +57,7 @@ namespace SolviNix
                 // WebException is rethrown unchanged.
                 if (r == null) throw;
                 string msg = "";
-                try { using (var sr = new StreamReader(r.GetResponseStream(), Encoding.UTF8)) { var e2 = Js.Deserialize<Dictionary<string, object>>(sr.ReadToEnd()); msg = e2 != null && e2.ContainsKey("error") ? Convert.ToString(e2["error"]) : ""; } } catch { }
+                try { using (var sr = new StreamReader(r.GetResponseStream(), Encoding.UTF8)) { var hataGovde = Js.Deserialize<Dictionary<string, object>>(sr.ReadToEnd()); msg = hataGovde != null && hataGovde.ContainsKey("error") ? Convert.ToString(hataGovde["error"]) : ""; } } catch { }
                 // The status code is kept so the caller can tell a 401 (pairing revoked) apart
                 // from other errors. The server's "error" text is used when there is one.
                 throw new AjanHata((int)r.StatusCode, msg.Length > 0 ? msg : ex.Message);
@@ -147,7 +147,7 @@ namespace SolviNix
 
             public static List<string> Lines() { lock (_lines) return _lines.ToList(); }
 
-            static void Line(string s)
+            static void AddLine(string s)
             {
                 // Newest first, and at most 15 lines are kept; this history is sent to the server
                 // with every poll.
@@ -203,7 +203,7 @@ namespace SolviNix
                 // parsing and before the line goes into the history.
                 string line = new string((raw ?? "").Where(ch => ch >= 32).ToArray()).Trim();
                 if (line.Length == 0) return;
-                Line(line.Length > 120 ? line.Substring(0, 120) : line);
+                AddLine(line.Length > 120 ? line.Substring(0, 120) : line);
                 string num = EvteVik.CidAyristir.Numara(line);
                 if (num == null) return;
                 // Boxes and modems often repeat the same call; one number is forwarded at most
@@ -414,14 +414,13 @@ namespace SolviNix
                     int basilan = jobs == null ? 0 : jobs.Count;
                     if (jobs != null) foreach (Dictionary<string, object> j in jobs) PrintJob(j);
                     if (cevap.ContainsKey("cid")) Cid.Apply(cevap["cid"] as Dictionary<string, object>);
-                    var state = "Bağlı: " + IstasyonAyar.Server + (basilan > 0 ? " · " + basilan + " fiş basıldı" : "") + (Cid.Status.Length > 0 ? " · Caller ID: " + Cid.Status : "");
-                    Status = state;
+                    Status = "Bağlı: " + IstasyonAyar.Server + (basilan > 0 ? " · " + basilan + " fiş basıldı" : "") + (Cid.Status.Length > 0 ? " · Caller ID: " + Cid.Status : "");
                 }
                 catch (Exception ex)
                 {
                     // 401: eşleştirme sunucuda silinmiş; bu token hep 401 alır, yeniden denemek boşa.
-                    var ayak = ex as AjanHata;
-                    if (ayak != null && ayak.Code == 401)
+                    var ajanHata = ex as AjanHata;
+                    if (ajanHata != null && ajanHata.Code == 401)
                     {
                         Status = "İstasyon sunucuda silinmiş; yeniden eşleştirin.";
                         Log(Status + " (" + ex.Message + ")");

@@ -136,7 +136,7 @@ namespace SolviNix
             adaylar = adaylar.Distinct().Where(a => !kendi.Contains(a)).ToList();
             progress("Yerel ağda " + adaylar.Count + " adres taranıyor (kapı " + Port + ")…");
             var denemeler = adaylar.Select(a => { var c = new TcpClient(); return Tuple.Create(a, c, c.ConnectAsync(a, Port)); }).ToList();
-            try { Task.WaitAll(denemeler.Select(d => (Task)d.Item3).ToArray(), 1500); } catch (AggregateException) { }
+            try { Task.WaitAll(denemeler.Select(d => d.Item3).ToArray(), 1500); } catch (AggregateException) { }
             var acik = denemeler.Where(d => d.Item3.Status == TaskStatus.RanToCompletion).Select(d => d.Item1).ToList();
             foreach (var d in denemeler) try { d.Item2.Close(); } catch { }
 
