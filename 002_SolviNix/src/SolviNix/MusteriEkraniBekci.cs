@@ -70,8 +70,8 @@ namespace SolviNix
 
         private class Gozcu : Form
         {
-            private readonly System.Windows.Forms.Timer _t = new System.Windows.Forms.Timer { Interval = 5000 };
-            private readonly System.Windows.Forms.Timer _g = new System.Windows.Forms.Timer { Interval = 60000 };
+            private readonly System.Windows.Forms.Timer _yoklamaZamanlayici = new System.Windows.Forms.Timer { Interval = 5000 };
+            private readonly System.Windows.Forms.Timer _exeZamanlayici = new System.Windows.Forms.Timer { Interval = 60000 };
             private readonly JavaScriptSerializer _js = new JavaScriptSerializer();
             /// <summary>Tarayıcının ayrı profil klasörü; bekçinin açtığı süreçler komut satırındaki bu yoldan tanınır.</summary>
             private readonly string _profil = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MimeroPOS", "GelismisMusteriEkrani");
@@ -102,11 +102,11 @@ namespace SolviNix
                 // The handle is needed before the first poll, because BeginInvoke needs a window
                 // handle and the form is never shown.
                 CreateHandle();
-                _t.Tick += delegate { Yokla(); };
-                _t.Start();
+                _yoklamaZamanlayici.Tick += delegate { Yokla(); };
+                _yoklamaZamanlayici.Start();
                 try { _exeZaman = File.GetLastWriteTimeUtc(Exe); }
                 catch { }
-                _g.Tick += delegate
+                _exeZamanlayici.Tick += delegate
                 {
                     try
                     {
@@ -116,7 +116,7 @@ namespace SolviNix
                         Thread.Sleep(3000);
                         // /bekle: bu süreç mutex'i bırakana kadar yeni sürüm beklesin.
                         Process.Start(new ProcessStartInfo(Exe, "/musteriekrani /bekle") { UseShellExecute = false });
-                        _g.Stop();
+                        _exeZamanlayici.Stop();
                         // The browser is closed before exiting so the new process can open its own
                         // instance.
                         Kapat();
@@ -124,7 +124,7 @@ namespace SolviNix
                     }
                     catch { }
                 };
-                _g.Start();
+                _exeZamanlayici.Start();
                 // The browser also closes when the application exits for any other reason.
                 Application.ApplicationExit += delegate { Kapat(); };
                 Yokla();
@@ -223,10 +223,10 @@ namespace SolviNix
                 // The same value on later polls does nothing.
                 if (yerel && _klasorSira >= 0 && sira != _klasorSira)
                 {
-                    string tur = S(yol, S(d, "klasorTur"));
+                    string klasor = S(yol, S(d, "klasorTur"));
                     // An unknown or missing folder type falls back to the root folder.
-                    if (tur.Length == 0) { tur = S(yol, "kok"); }
-                    try { Process.Start("explorer.exe", "\"" + tur + "\""); }
+                    if (klasor.Length == 0) { klasor = S(yol, "kok"); }
+                    try { Process.Start("explorer.exe", "\"" + klasor + "\""); }
                     catch { }
                 }
                 _klasorSira = sira;
@@ -333,16 +333,16 @@ namespace SolviNix
                 if (tarayici == null) { _hata = "Chrome ya da Edge bulunamadı"; return; }
                 // Prefers any non-primary screen. The primary screen is used only in forced mode,
                 // and with neither there is nothing to open.
-                Screen ekranlar = Screen.AllScreens.FirstOrDefault(x => !x.Primary) ?? (_zorla ? Screen.PrimaryScreen : null);
-                if (ekranlar == null) { return; }
-                Rectangle r = ekranlar.Bounds;
+                Screen acilacakEkran = Screen.AllScreens.FirstOrDefault(x => !x.Primary) ?? (_zorla ? Screen.PrimaryScreen : null);
+                if (acilacakEkran == null) { return; }
+                Rectangle r = acilacakEkran.Bounds;
                 string adres = sunucu + "musteri-ekrani?ekran=" + Uri.EscapeDataString(Environment.MachineName);
                 // Açılış öncesindeki ön pencere; tarayıcı açıldıktan sonra odak ona geri verilir.
                 IntPtr onceki = GetForegroundWindow();
                 try
                 {
                     Directory.CreateDirectory(_profil);
-                    string bicim = "--kiosk --app=" + adres + " --window-position=" + r.X + "," + r.Y
+                    string argumanlar = "--kiosk --app=" + adres + " --window-position=" + r.X + "," + r.Y
                         + " --window-size=" + r.Width + "," + r.Height
                         + " --user-data-dir=\"" + _profil + "\""
                         + " --autoplay-policy=no-user-gesture-required --no-first-run --no-default-browser-check"
@@ -350,10 +350,10 @@ namespace SolviNix
                         + " --noerrdialogs --disable-session-crashed-bubble --disable-infobars"
                         + " --overscroll-history-navigation=0 --disable-pinch";
                     // Edge needs its own switch to open kiosk mode in full screen.
-                    if (tarayici.EndsWith("msedge.exe", StringComparison.OrdinalIgnoreCase)) { bicim += " --edge-kiosk-type=fullscreen"; }
-                    _p = Process.Start(new ProcessStartInfo(tarayici, bicim) { UseShellExecute = false });
+                    if (tarayici.EndsWith("msedge.exe", StringComparison.OrdinalIgnoreCase)) { argumanlar += " --edge-kiosk-type=fullscreen"; }
+                    _p = Process.Start(new ProcessStartInfo(tarayici, argumanlar) { UseShellExecute = false });
                     // This label is reported to the server on the next poll.
-                    _tarayici = Path.GetFileNameWithoutExtension(tarayici) + " · ekran " + r.Width + "x" + r.Height + (_zorla && ekranlar.Primary ? " (deneme: birincil)" : "");
+                    _tarayici = Path.GetFileNameWithoutExtension(tarayici) + " · ekran " + r.Width + "x" + r.Height + (_zorla && acilacakEkran.Primary ? " (deneme: birincil)" : "");
                     _hata = "";
                     // Focus is handed back to the previous window several times, every 700 ms for
                     // about 4 s, because the browser may take the foreground at any point during
@@ -385,13 +385,13 @@ namespace SolviNix
                     if (!IsWindow(h)) { return; }
                     IntPtr onde = GetForegroundWindow();
                     if (onde == h) { return; }
-                    uint ondeSurec = GetWindowThreadProcessId(onde, IntPtr.Zero);
-                    uint benSurec = GetCurrentThreadId();
+                    uint ondeIplik = GetWindowThreadProcessId(onde, IntPtr.Zero);
+                    uint benimIplik = GetCurrentThreadId();
                     // Attaching to the foreground thread's input lets SetForegroundWindow take the
                     // foreground. Detaching afterwards restores the normal input state.
-                    AttachThreadInput(benSurec, ondeSurec, true);
+                    AttachThreadInput(benimIplik, ondeIplik, true);
                     SetForegroundWindow(h);
-                    AttachThreadInput(benSurec, ondeSurec, false);
+                    AttachThreadInput(benimIplik, ondeIplik, false);
                 }
                 catch { }
             }
