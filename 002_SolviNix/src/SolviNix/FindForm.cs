@@ -16,7 +16,7 @@ namespace SolviNix
     internal class FindForm : Form
     {
         public string Url;
-        Label _st = new Label { Dock = DockStyle.Top, Height = 44, Padding = new Padding(10, 12, 10, 0), Font = new Font("Segoe UI", 10f) };
+        Label _status = new Label { Dock = DockStyle.Top, Height = 44, Padding = new Padding(10, 12, 10, 0), Font = new Font("Segoe UI", 10f) };
         ListBox _list = new ListBox { Dock = DockStyle.Fill, Font = new Font("Segoe UI", 11f), IntegralHeight = false };
         TextBox _addr = new TextBox { Font = new Font("Segoe UI", 11f), Width = 260 };
         Button _scan = new Button { Text = "Tekrar ara", Width = 100, Height = 32 };
@@ -37,7 +37,7 @@ namespace SolviNix
             bar.Controls.Add(_ok);
             bar.Controls.Add(_scan);
             if (last != null) _addr.Text = last;
-            Controls.Add(_list); Controls.Add(bar); Controls.Add(_st);
+            Controls.Add(_list); Controls.Add(bar); Controls.Add(_status);
             _list.DoubleClick += (s, e) => Pick();
             // _found and the list items are filled in the same order, so a list index also indexes
             // _found.
@@ -53,7 +53,7 @@ namespace SolviNix
             // filling the list at once.
             _scan.Enabled = false;
             _list.Items.Clear(); _found.Clear();
-            _st.Text = "Yerel ağda MimeroPOS Gelişmiş Web sunucusu aranıyor…";
+            _status.Text = "Yerel ağda MimeroPOS Gelişmiş Web sunucusu aranıyor…";
             // The scan runs on a background thread so the form stays responsive and closing the
             // app does not wait for it.
             new Thread(() =>
@@ -61,7 +61,7 @@ namespace SolviNix
                 // The progress callback runs on the scan thread, so each message is marshalled to
                 // the UI thread; the catch covers the form being closed or disposed before the
                 // scan ends.
-                var r = Program.Scan(m => { try { BeginInvoke(new Action(() => _st.Text = m)); } catch { } });
+                var r = Program.Scan(m => { try { BeginInvoke(new Action(() => _status.Text = m)); } catch { } });
                 try
                 {
                     // Results are applied on the UI thread; if the form has closed, BeginInvoke
@@ -72,7 +72,7 @@ namespace SolviNix
                         // selection handler reads _found at that index.
                         _found.AddRange(r);
                         foreach (var f in r) _list.Items.Add((f.Item2.Length > 0 ? f.Item2 + "  —  " : "") + f.Item1);
-                        _st.Text = r.Count == 0 ? "Sunucu bulunamadı. Sunucu bilgisayarı açık ve aynı ağda mı? Adresi aşağıya yazabilirsiniz."
+                        _status.Text = r.Count == 0 ? "Sunucu bulunamadı. Sunucu bilgisayarı açık ve aynı ağda mı? Adresi aşağıya yazabilirsiniz."
                             : r.Count == 1 ? "1 sunucu bulundu. Bağlan'a basın." : r.Count + " sunucu bulundu. Birini seçin.";
                         if (r.Count > 0) _list.SelectedIndex = 0;
                         _scan.Enabled = true;

@@ -7,14 +7,14 @@ namespace SolviNix
 {
     static class IstasyonAyar
     {
-        public static readonly string Path_ = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        public static readonly string FilePath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "MimeroPOS", "GelismisIstasyon.txt");
         public static string Server, Token, Name;
         public static bool Load()
         {
             try
             {
-                var d = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Path_));
+                var d = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(FilePath));
                 Server = Convert.ToString(d["server"]); Token = Convert.ToString(d["token"]);
                 Name = d.ContainsKey("name") ? Convert.ToString(d["name"]) : "";
                 // A settings file without a server or token counts as not loaded; a missing file,
@@ -25,8 +25,8 @@ namespace SolviNix
         }
         public static void Save()
         {
-            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path_));
-            File.WriteAllText(Path_, new JavaScriptSerializer().Serialize(new Dictionary<string, object>
+            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(FilePath));
+            File.WriteAllText(FilePath, new JavaScriptSerializer().Serialize(new Dictionary<string, object>
             {
                 { "server", Server }, { "token", Token }, { "name", Name }
             }));
@@ -35,7 +35,7 @@ namespace SolviNix
         {
             // Only the token is reset in memory, so Server and Name keep their values after the
             // file is deleted.
-            try { File.Delete(Path_); } catch { }
+            try { File.Delete(FilePath); } catch { }
             Token = null;
         }
     }
