@@ -48,18 +48,18 @@ namespace SolviNixTests
             {
                 if (_ekran != null) return _ekran;
                 // Its chatter goes to /dev/null rather than to a reader thread, which Mono cannot abort cleanly on unload.
-                var x = Process.Start(new ProcessStartInfo("sh", "-c 'exec Xvfb -displayfd 1 -nolisten tcp +xinerama -screen 0 1024x768x24 -screen 1 800x600x24 2>/dev/null'")
+                var xvfb = Process.Start(new ProcessStartInfo("sh", "-c 'exec Xvfb -displayfd 1 -nolisten tcp +xinerama -screen 0 1024x768x24 -screen 1 800x600x24 2>/dev/null'")
                     { UseShellExecute = false, RedirectStandardOutput = true });
-                _ekran = ":" + x.StandardOutput.ReadLine().Trim();
+                _ekran = ":" + xvfb.StandardOutput.ReadLine().Trim();
                 // The runner may run the tests in a second AppDomain, which is unloaded rather than exited.
-                EventHandler kapat = (s, e) => { try { x.Kill(); } catch { } };
+                EventHandler kapat = (s, e) => { try { xvfb.Kill(); } catch { } };
                 AppDomain.CurrentDomain.ProcessExit += kapat; AppDomain.CurrentDomain.DomainUnload += kapat;
                 if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"))) Environment.SetEnvironmentVariable("DISPLAY", _ekran);
                 return _ekran;
             }
         }
 
-        public static int Kapi() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
+        public static int Kapi() { var dinleyici = new TcpListener(IPAddress.Loopback, 0); dinleyici.Start(); int p = ((IPEndPoint)dinleyici.LocalEndpoint).Port; dinleyici.Stop(); return p; }
 
         public static bool Bekle(Func<bool> kosul, int ms = 20000)
         {
@@ -114,9 +114,9 @@ namespace SolviNixTests
         {
             string govde = new StreamReader(c.Request.InputStream, Encoding.UTF8).ReadToEnd();
             Istekler.Enqueue(c.Request.HttpMethod + " " + c.Request.Url.PathAndQuery + " " + govde);
-            string j = _yanit(c.Request.Url.AbsolutePath, govde);
-            c.Response.StatusCode = j == null ? 404 : j.StartsWith("{\"error\"") ? 401 : 200;
-            var b = Encoding.UTF8.GetBytes(j ?? "{\"error\":\"yok\"}");
+            string yanitJson = _yanit(c.Request.Url.AbsolutePath, govde);
+            c.Response.StatusCode = yanitJson == null ? 404 : yanitJson.StartsWith("{\"error\"") ? 401 : 200;
+            var b = Encoding.UTF8.GetBytes(yanitJson ?? "{\"error\":\"yok\"}");
             c.Response.ContentType = "application/json; charset=utf-8";
             c.Response.OutputStream.Write(b, 0, b.Length);
             c.Response.Close();

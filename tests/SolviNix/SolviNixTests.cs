@@ -19,7 +19,7 @@ namespace SolviNixTests
         static T Alan<T>(object o, string ad) { return (T)o.GetType().GetField(ad, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o); }
         // EvteVik.FisYazdir / FisSatir are compiled into both 002 and 004, so they are reached through 002's assembly.
         static readonly Assembly Masaustu = typeof(IstasyonAjan).Assembly;
-        static object Satir(string t, bool b, bool d, string a, string k = "") { return Activator.CreateInstance(Masaustu.GetType("EvteVik.FisSatir"), t, b, d, a, k); }
+        static object Satir(string yazi, bool kalin, bool ciftBoy, string hiza, string tur = "") { return Activator.CreateInstance(Masaustu.GetType("EvteVik.FisSatir"), yazi, kalin, ciftBoy, hiza, tur); }
         static object Fis(string ad, params object[] a)
         {
             try { return Masaustu.GetType("EvteVik.FisYazdir").GetMethod(ad).Invoke(null, a); }
