@@ -425,7 +425,7 @@ namespace SolviNix
             [DllImport("user32.dll")] private static extern IntPtr GetForegroundWindow();
             [DllImport("user32.dll")] private static extern bool SetForegroundWindow(IntPtr h);
             [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(IntPtr h, IntPtr pid);
-            [DllImport("user32.dll")] private static extern bool AttachThreadInput(uint a, uint b, bool ekle);
+            [DllImport("user32.dll")] private static extern bool AttachThreadInput(uint idAttach, uint idAttachTo, bool ekle);
             [DllImport("kernel32.dll")] private static extern uint GetCurrentThreadId();
             [DllImport("user32.dll")] private static extern bool IsWindow(IntPtr h);
         }
