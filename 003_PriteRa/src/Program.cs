@@ -30,7 +30,7 @@ namespace PriteRa
         /// A separate lock keeps each JSON reply or event on its own output line when the
         /// connection thread and the command loop write at the same time.
         /// </summary>
-        static readonly object _yaz = new object();
+        static readonly object _yazmaKilidi = new object();
         static TextWriter _out;
         static readonly JavaScriptSerializer _js = new JavaScriptSerializer { MaxJsonLength = 8 * 1024 * 1024 };
 
@@ -347,29 +347,29 @@ namespace PriteRa
                 }
 
                 // ödemeler (ana akışta son ödeme bitirmek içindir)
-                var od = new List<KeyValuePair<PaymentType, ulong>>();
+                var odemeSirasi = new List<KeyValuePair<PaymentType, ulong>>();
                 foreach (var o in odemeler)
                 {
-                    var om = o as Dictionary<string, object>;
+                    var odemeVerisi = o as Dictionary<string, object>;
                     // Payments with a missing, zero or negative amount are skipped.
-                    if (om == null || N(om, "tutar", 0) <= 0) continue;
-                    ulong tut = (ulong)N(om, "tutar", 0);
-                    od.Add(new KeyValuePair<PaymentType, ulong>((PaymentType)(int)N(om, "tip", 1), tut));
+                    if (odemeVerisi == null || N(odemeVerisi, "tutar", 0) <= 0) continue;
+                    ulong tut = (ulong)N(odemeVerisi, "tutar", 0);
+                    odemeSirasi.Add(new KeyValuePair<PaymentType, ulong>((PaymentType)(int)N(odemeVerisi, "tip", 1), tut));
                 }
                 // With no usable payment, a single cash entry of 0 is used so the sale can still
                 // be ended.
-                if (od.Count == 0) od.Add(new KeyValuePair<PaymentType, ulong>(PaymentType.Cash, 0));
+                if (odemeSirasi.Count == 0) odemeSirasi.Add(new KeyValuePair<PaymentType, ulong>(PaymentType.Cash, 0));
                 // Cash sorts before card and card before other types, so the card or other payment
                 // ends up last and finishes the sale; e.g. [card 50, cash 20] adds cash 20 and
                 // ends with card. List.Sort is unstable, so payments of the same type may change
                 // order.
-                od.Sort(delegate (KeyValuePair<PaymentType, ulong> a, KeyValuePair<PaymentType, ulong> b)
+                odemeSirasi.Sort(delegate (KeyValuePair<PaymentType, ulong> a, KeyValuePair<PaymentType, ulong> b)
                     { return Sira(a.Key).CompareTo(Sira(b.Key)); });
 
                 // Every payment but the last is added here; the last one finishes the sale below.
-                for (int i = 0; i < od.Count - 1; i++)
+                for (int i = 0; i < odemeSirasi.Count - 1; i++)
                 {
-                    r = InposExt.AddPayment(od[i].Key, od[i].Value);
+                    r = InposExt.AddPayment(odemeSirasi[i].Key, odemeSirasi[i].Value);
                     if (r != InposExtError.Success)
                     {
                         var m = "Ödeme eklenemedi: " + HataMetni(r) + SatisDurumMetni();
@@ -380,7 +380,7 @@ namespace PriteRa
                 if (fatura != null)
                 {
                     // faturalı satışta önce ödeme tamamlanmalı (kart işlemi bitsin), sonra EndSaleWithInvoice
-                    r = InposExt.AddPayment(od[od.Count - 1].Key, od[od.Count - 1].Value);
+                    r = InposExt.AddPayment(odemeSirasi[odemeSirasi.Count - 1].Key, odemeSirasi[odemeSirasi.Count - 1].Value);
                     if (r != InposExtError.Success) return Hata("Ödeme eklenemedi: " + HataMetni(r), (int)r);
 
                     // Waits up to 5 minutes, checking every 500 ms, for the register to reach
@@ -409,7 +409,7 @@ namespace PriteRa
                 }
                 else
                 {
-                    r = InposExt.EndSale(od[od.Count - 1].Key);
+                    r = InposExt.EndSale(odemeSirasi[odemeSirasi.Count - 1].Key);
                     if (r != InposExtError.Success)
                     {
                         var m = "Satış bitirilemedi: " + HataMetni(r) + SatisDurumMetni();
@@ -418,18 +418,18 @@ namespace PriteRa
                 }
 
                 // fiş bilgisi (fiş no, Z no, toplamlar)
-                var son2 = new InposEcrSaleTotals();
+                var fisToplami = new InposEcrSaleTotals();
                 var fis = slip;
                 // Waits up to 300000 ms (5 minutes) for the receipt data after the sale has ended.
-                r = InposExt.WaitReceiptData(300000, ref fis, ref son2);
+                r = InposExt.WaitReceiptData(300000, ref fis, ref fisToplami);
                 var d = Tamam("fisNo", (long)fis.receiptNo);
                 d["zNo"] = (long)fis.zNo;
                 d["ekuNo"] = (long)fis.eruNo;
                 d["tarih"] = (long)fis.dateTime;
-                d["toplam"] = (long)son2.totalAmount;
-                d["kdv"] = (long)son2.totalVat;
-                d["nakit"] = (long)son2.cashPaymentAmount;
-                d["kart"] = (long)son2.creditCardPaymentAmount;
+                d["toplam"] = (long)fisToplami.totalAmount;
+                d["kdv"] = (long)fisToplami.totalVat;
+                d["nakit"] = (long)fisToplami.cashPaymentAmount;
+                d["kart"] = (long)fisToplami.creditCardPaymentAmount;
                 // The sale may already be printed, so the reply keeps whatever receipt fields were
                 // read and sets "belirsiz" for the caller to check the register.
                 if (r != InposExtError.Success)
@@ -596,7 +596,7 @@ namespace PriteRa
         static void Yaz(Dictionary<string, object> d)
         {
             var satir = _js.Serialize(d);
-            lock (_yaz)
+            lock (_yazmaKilidi)
             {
                 // A failed write means the parent's pipe is gone, so both loops are told to stop.
                 try { _out.WriteLine(satir); } catch { _bitti = true; }
