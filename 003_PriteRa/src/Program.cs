@@ -48,10 +48,9 @@ namespace PriteRa
         [STAThread]
         static int Main(string[] args)
         {
-            var stdout = Console.OpenStandardOutput();
             // UTF-8 without a BOM keeps the first output line valid JSON, and AutoFlush makes each
             // reply reach the parent as soon as it is written.
-            _out = new StreamWriter(stdout, new UTF8Encoding(false)) { AutoFlush = true };
+            _out = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)) { AutoFlush = true };
 
             var stdin = new StreamReader(Console.OpenStandardInput(), new UTF8Encoding(false));
 
@@ -67,8 +66,7 @@ namespace PriteRa
             try { Olay("log", "m", "inposext " + InposExt.Version()); }
             catch (Exception ex) { Olay("log", "m", "Inpos kitaplığı yüklenemedi: " + ex.Message + " (inposext.dll, QtCore4.dll, QtNetwork4.dll, libeay32.dll, msvcr100.dll bu klasörde olmalı)"); }
 
-            var thr = new Thread(BaglantiDongusu) { IsBackground = true, Name = "baglanti" };
-            thr.Start();
+            new Thread(BaglantiDongusu) { IsBackground = true, Name = "baglanti" }.Start();
 
             string satir;
             while (!_bitti && (satir = stdin.ReadLine()) != null)
@@ -308,7 +306,7 @@ namespace PriteRa
                     for (int j = i; j < Math.Min(i + 10, kalemler.Count); j++)
                     {
                         var kal = kalemler[j] as Dictionary<string, object>;
-                        var kl = new InposEcrSaleItem
+                        grup.items[grup.count++] = new InposEcrSaleItem
                         {
                             name = Kisalt(S(kal, "ad"), 52),
                             unitPrice = (ulong)N(kal, "fiyat", 0),
@@ -318,7 +316,6 @@ namespace PriteRa
                             section = (byte)N(kal, "kisim", 1),
                             unit = (Unit)(int)N(kal, "birim", 0)
                         };
-                        grup.items[grup.count++] = kl;
                     }
                     r = InposExt.AddMultipleSaleItems(15000, ref grup, ref toplam);
                     if (r != InposExtError.Success)
@@ -332,17 +329,17 @@ namespace PriteRa
                 }
 
                 // kasada hesaplanan toplamı adisyon toplamıyla karşılaştır; tutmazsa satışı iptal et
-                var slip = new InposSaleReceipt(0, 0, 0, 0);
-                var son = new InposEcrSaleTotals();
-                InposExt.SaleState(5000, out InposEcrSaleState s2, ref son, ref slip);
+                var fis = new InposSaleReceipt(0, 0, 0, 0);
+                var kasaToplami = new InposEcrSaleTotals();
+                InposExt.SaleState(5000, out InposEcrSaleState _, ref kasaToplami, ref fis);
                 // Amounts are in kuruş, like the item prices.
                 ulong hedef = (ulong)N(k, "toplam", 0);  // POS'taki fiş toplamı
                 // The comparison is skipped when the caller sends no total or the register reports
                 // zero.
-                if (hedef > 0 && son.amountToPay > 0 && son.amountToPay != hedef)
+                if (hedef > 0 && kasaToplami.amountToPay > 0 && kasaToplami.amountToPay != hedef)
                 {
                     InposExt.CancelSale(10000);
-                    return Hata("Kasadaki toplam (" + TL(son.amountToPay) + ") adisyon toplamıyla ("
+                    return Hata("Kasadaki toplam (" + TL(kasaToplami.amountToPay) + ") adisyon toplamıyla ("
                         + TL(hedef) + ") tutmuyor; satış iptal edildi. Kısım / indirim ayarlarını kontrol edin.", -2);
                 }
 
@@ -353,8 +350,7 @@ namespace PriteRa
                     var odemeVerisi = o as Dictionary<string, object>;
                     // Payments with a missing, zero or negative amount are skipped.
                     if (odemeVerisi == null || N(odemeVerisi, "tutar", 0) <= 0) continue;
-                    ulong tut = (ulong)N(odemeVerisi, "tutar", 0);
-                    odemeSirasi.Add(new KeyValuePair<PaymentType, ulong>((PaymentType)(int)N(odemeVerisi, "tip", 1), tut));
+                    odemeSirasi.Add(new KeyValuePair<PaymentType, ulong>((PaymentType)(int)N(odemeVerisi, "tip", 1), (ulong)N(odemeVerisi, "tutar", 0)));
                 }
                 // With no usable payment, a single cash entry of 0 is used so the sale can still
                 // be ended.
@@ -372,8 +368,7 @@ namespace PriteRa
                     r = InposExt.AddPayment(odemeSirasi[i].Key, odemeSirasi[i].Value);
                     if (r != InposExtError.Success)
                     {
-                        var m = "Ödeme eklenemedi: " + HataMetni(r) + SatisDurumMetni();
-                        return Hata(m, (int)r);
+                        return Hata("Ödeme eklenemedi: " + HataMetni(r) + SatisDurumMetni(), (int)r);
                     }
                 }
 
@@ -412,14 +407,12 @@ namespace PriteRa
                     r = InposExt.EndSale(odemeSirasi[odemeSirasi.Count - 1].Key);
                     if (r != InposExtError.Success)
                     {
-                        var m = "Satış bitirilemedi: " + HataMetni(r) + SatisDurumMetni();
-                        return Hata(m, (int)r);
+                        return Hata("Satış bitirilemedi: " + HataMetni(r) + SatisDurumMetni(), (int)r);
                     }
                 }
 
                 // fiş bilgisi (fiş no, Z no, toplamlar)
                 var fisToplami = new InposEcrSaleTotals();
-                var fis = slip;
                 // Waits up to 300000 ms (5 minutes) for the receipt data after the sale has ended.
                 r = InposExt.WaitReceiptData(300000, ref fis, ref fisToplami);
                 var d = Tamam("fisNo", (long)fis.receiptNo);
