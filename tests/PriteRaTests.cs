@@ -53,16 +53,16 @@ public class PriteRaTests
         public Kopru Bagla()
         {
             Assert.Equal("bekleniyor", Komut("baslat", ",\"seri\":\"SD0012345678\",\"ip\":\"127.0.0.1\",\"port\":" + Port)["baglanti"]);
-            Assert.Contains("bekleniyor", (string)Bekle(d => O(d, "olay") == "baglanti")["mesaj"]);
+            Assert.Contains("bekleniyor", (string)Bekle(d => Metin(d, "olay") == "baglanti")["mesaj"]);
             Register = new TcpClient("127.0.0.1", Port);
-            Assert.True((bool)Bekle(d => O(d, "olay") == "baglanti")["bagli"]);
+            Assert.True((bool)Bekle(d => Metin(d, "olay") == "baglanti")["bagli"]);
             return this;
         }
         public void Kasa(string satir) { var b = Encoding.UTF8.GetBytes(satir + "\n"); Register.GetStream().Write(b, 0, b.Length); System.Threading.Thread.Sleep(100); }
         public void Dispose() { try { if (!P.HasExited) P.Kill(); } catch { } if (Register != null) Register.Close(); }
     }
 
-    static string O(Dictionary<string, object> d, string k) { object v; return d.TryGetValue(k, out v) ? v as string : null; }
+    static string Metin(Dictionary<string, object> d, string k) { object v; return d.TryGetValue(k, out v) ? v as string : null; }
     static int Ben { get { return Process.GetCurrentProcess().Id; } }
     const string Satis = ",\"kalemler\":[{\"ad\":\"Lahmacun\",\"fiyat\":12050,\"carpan\":1500,\"kisim\":1,\"birim\":0,\"indirim\":75},{\"ad\":\"Ayran\",\"fiyat\":2000,\"carpan\":1000,\"kisim\":3}]," +
         "\"odemeler\":[{\"tip\":0,\"tutar\":5000},{\"tip\":1,\"tutar\":15000}],\"toplam\":20000";
@@ -72,7 +72,7 @@ public class PriteRaTests
     {
         using (var k = new Kopru(Ben))
         {
-            Assert.StartsWith("inposext ", (string)k.Bekle(d => O(d, "olay") == "log")["m"]);
+            Assert.StartsWith("inposext ", (string)k.Bekle(d => Metin(d, "olay") == "log")["m"]);
             Assert.Equal("Kasa sicil numarası girilmedi", k.Komut("durum")["mesaj"]);
             Assert.Equal(2, k.Komut("satis", Satis)["kod"]);
             k.Bagla();
@@ -87,7 +87,7 @@ public class PriteRaTests
         using (var k = new Kopru(Ben).Bagla())
         {
             var s = k.Komut("satis", Satis);
-            Assert.True((bool)s["ok"], O(s, "hata"));
+            Assert.True((bool)s["ok"], Metin(s, "hata"));
             Assert.Equal(new object[] { 1, 1, 20000, 5000, 15000 }, new[] { "fisNo", "zNo", "toplam", "kart", "nakit" }.Select(x => s[x]).ToArray());
             Assert.Equal(1636 + 333, s["kdv"]);
             Assert.Equal(2, k.Komut("satis", Satis)["fisNo"]);
@@ -133,7 +133,7 @@ public class PriteRaTests
         using (var k = new Kopru(Ben).Bagla())
         {
             var s = k.Komut("satis", Satis.Replace("\"tip\":0,\"tutar\":5000},{\"tip\":1,\"tutar\":15000", "\"tip\":0,\"tutar\":25000},{\"tip\":2,\"tutar\":100"));
-            Assert.StartsWith("Ödeme eklenemedi: ödeme tutarı geçersiz", O(s, "hata"));
+            Assert.StartsWith("Ödeme eklenemedi: ödeme tutarı geçersiz", Metin(s, "hata"));
             Assert.Equal("UsageOpen", k.Komut("durum")["kasa"]);
             Assert.Equal("Satış iptal edildi.", k.Komut("iptal")["m"]);
             Assert.Equal("Open", k.Komut("durum")["kasa"]);
