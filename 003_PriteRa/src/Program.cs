@@ -633,10 +633,10 @@ namespace PriteRa
             return s;
         }
         // 1234 kuruş -> "12,34 TL"
-        static string TL(ulong k)
+        static string TL(ulong kurus)
         {
             // Turkish formatting uses a dot for thousands, e.g. 123456 becomes "1.234,56 TL".
-            return ((decimal)k / 100).ToString("N2", new CultureInfo("tr-TR")) + " TL";
+            return ((decimal)kurus / 100).ToString("N2", new CultureInfo("tr-TR")) + " TL";
         }
     }
 }
