@@ -21,7 +21,7 @@ namespace WebPos
         private static readonly ConcurrentDictionary<string, List<DateTime>> _fails = new ConcurrentDictionary<string, List<DateTime>>();
         public static int Port = 8798;
 
-        static readonly Dictionary<string, string> Types = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        static readonly Dictionary<string, string> ContentTypes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
             {".html","text/html; charset=utf-8"},{".js","application/javascript; charset=utf-8"},
             {".css","text/css; charset=utf-8"},{".png","image/png"},{".svg","image/svg+xml"},
@@ -48,8 +48,8 @@ namespace WebPos
             var kiraci = Program.Opt("kiraci"); // "kod:Ad"
             if (kiraci != null)
             {
-                var pp = kiraci.Split(new[] { ':' }, 2);
-                if (Tenants.Find(pp[0]) == null) { Tenants.Create(pp[0], pp.Length > 1 ? pp[1] : pp[0], false); Log.Write("[kiraci] oluşturuldu: " + pp[0]); }
+                var parca = kiraci.Split(new[] { ':' }, 2);
+                if (Tenants.Find(parca[0]) == null) { Tenants.Create(parca[0], parca.Length > 1 ? parca[1] : parca[0], false); Log.Write("[kiraci] oluşturuldu: " + parca[0]); }
             }
             if (Program.Opts.ContainsKey("ornek") && Tenants.Find("demo") == null)
             { Tenants.Create("demo", "Demo Restoran", true); Log.Write("[kiraci] demo restoran oluşturuldu"); }
@@ -146,25 +146,25 @@ namespace WebPos
                 Tenants.Init(DataDir, Root);
                 if (string.IsNullOrEmpty(dosya) || !File.Exists(dosya)) throw new Exception("Aktarım dosyası bulunamadı: " + dosya);
                 var isl = Program.Opt("isletme");
-                var tt = isl != null ? Tenants.Find(isl) : Tenants.Default();
-                if (tt == null && isl == null && Tenants.List().Count == 0)
+                var kiraci = isl != null ? Tenants.Find(isl) : Tenants.Default();
+                if (kiraci == null && isl == null && Tenants.List().Count == 0)
                 {
                     Tenants.Create("restoran", "Restoran", false);
-                    tt = Tenants.Find("restoran");
+                    kiraci = Tenants.Find("restoran");
                     Log.Write("[kiraci] ilk açılış (SambaPOS aktarımı): Restoran oluşturuldu (yönetici PIN 1234)");
                 }
-                if (tt == null) throw new Exception(isl != null ? "İşletme bulunamadı: " + isl : "Birden çok açık işletme var; /isletme:kod verin.");
-                var db = Tenants.Open(S(tt["code"]));
-                var yon = db.Get("SELECT u.id,u.name,u.role_id FROM users u JOIN roles r ON r.id=u.role_id WHERE r.is_admin=1 AND u.active=1 ORDER BY CASE WHEN u.pin='1234' THEN 0 WHEN u.name LIKE '%(MimeroPOS)' THEN 1 ELSE 2 END, u.id LIMIT 1");
-                if (yon == null) throw new Exception("İşletmede yönetici kullanıcı yok.");
-                var sess = new Session { T = db, UserId = L(yon["id"]), UserName = S(yon["name"]), RoleId = L(yon["role_id"]), Admin = true, Exp = DateTime.UtcNow.AddHours(1) };
+                if (kiraci == null) throw new Exception(isl != null ? "İşletme bulunamadı: " + isl : "Birden çok açık işletme var; /isletme:kod verin.");
+                var db = Tenants.Open(S(kiraci["code"]));
+                var yonetici = db.Get("SELECT u.id,u.name,u.role_id FROM users u JOIN roles r ON r.id=u.role_id WHERE r.is_admin=1 AND u.active=1 ORDER BY CASE WHEN u.pin='1234' THEN 0 WHEN u.name LIKE '%(MimeroPOS)' THEN 1 ELSE 2 END, u.id LIMIT 1");
+                if (yonetici == null) throw new Exception("İşletmede yönetici kullanıcı yok.");
+                var sess = new Session { T = db, UserId = L(yonetici["id"]), UserName = S(yonetici["name"]), RoleId = L(yonetici["role_id"]), Admin = true, Exp = DateTime.UtcNow.AddHours(1) };
                 var o = J.Parse(File.ReadAllText(dosya, Encoding.UTF8)) as Dictionary<string, object>;
                 if (o == null) throw new Exception("Aktarım dosyası okunamadı.");
                 var s = Aktarma.Import(sess, o);
-                var sm = J.Get(s, "summary") as Dictionary<string, object> ?? s;
-                var satirlar = sm.Select(kv => kv.Key + ": " + (kv.Value is string || kv.Value is int || kv.Value is long ? Convert.ToString(kv.Value, CultureInfo.InvariantCulture) : J.Str(kv.Value))).ToList();
-                File.WriteAllText(Path.Combine(DataDir, "samba-aktarim.txt"), DateTime.Now.ToString("yyyy-MM-dd HH:mm") + "  SambaPOS aktarımı · " + S(tt["name"]) + "\r\n" + string.Join("\r\n", satirlar) + "\r\n", Encoding.UTF8);
-                Log.Write("[samba] aktarım tamam (" + S(tt["code"]) + "): " + string.Join(" | ", satirlar.Take(14)));
+                var ozet = J.Get(s, "summary") as Dictionary<string, object> ?? s;
+                var satirlar = ozet.Select(kv => kv.Key + ": " + (kv.Value is string || kv.Value is int || kv.Value is long ? Convert.ToString(kv.Value, CultureInfo.InvariantCulture) : J.Str(kv.Value))).ToList();
+                File.WriteAllText(Path.Combine(DataDir, "samba-aktarim.txt"), DateTime.Now.ToString("yyyy-MM-dd HH:mm") + "  SambaPOS aktarımı · " + S(kiraci["name"]) + "\r\n" + string.Join("\r\n", satirlar) + "\r\n", Encoding.UTF8);
+                Log.Write("[samba] aktarım tamam (" + S(kiraci["code"]) + "): " + string.Join(" | ", satirlar.Take(14)));
                 Console.WriteLine("SambaPOS aktarımı tamam:\n  " + string.Join("\n  ", satirlar));
                 return 0;
             }
@@ -221,9 +221,9 @@ namespace WebPos
             // /qr/... ve /menu...: aynı istemci dosyası (qr.html)
             if (path.StartsWith("/qr/")) { Static(res, "qr.html"); return; }
             if (path == "/menu" || path.StartsWith("/menu/")) { Static(res, "qr.html"); return; }
-            var pinL = path.ToLowerInvariant();
+            var pathLower = path.ToLowerInvariant();
             foreach (var alias in new[] { "/qrmenu", "/qrmen%c3%bc", "/qr-menu" }) // kısayollar
-                if (pinL == alias || pinL.StartsWith(alias + "/")) { Static(res, "qr.html"); return; }
+                if (pathLower == alias || pathLower.StartsWith(alias + "/")) { Static(res, "qr.html"); return; }
             if (path.StartsWith("/qrmedya/") && (req.Method == "GET" || req.Method == "HEAD")) { QrVitrin.Serve(req, res, path); return; }
             if (path.StartsWith("/resim/")) { Resim.Serve(res, path); return; }
             if (path == "/kurye" || path == "/kurye/") { Static(res, "kurye.html"); return; }
@@ -242,9 +242,9 @@ namespace WebPos
             {
                 res.SetHeader("Access-Control-Allow-Origin", "*");
                 var code = req.Q("code");
-                var t0 = Tenants.Find(code) ?? Tenants.Default();
-                if (t0 == null || L(t0["active"]) != 1) { res.Json(404, J.Obj("error", "İşletme bulunamadı.")); return; }
-                res.Json(200, J.Obj("code", S(t0["code"]), "name", S(t0["name"]), "app", "MimeroPOS Gelişmiş Web"));
+                var kiraci = Tenants.Find(code) ?? Tenants.Default();
+                if (kiraci == null || L(kiraci["active"]) != 1) { res.Json(404, J.Obj("error", "İşletme bulunamadı.")); return; }
+                res.Json(200, J.Obj("code", S(kiraci["code"]), "name", S(kiraci["name"]), "app", "MimeroPOS Gelişmiş Web"));
                 return;
             }
             if (path == "/api/login" && isPost)
@@ -253,29 +253,29 @@ namespace WebPos
                 var body = req.JsonBody(1000000);
                 var tcode = J.S(body, "tenant").Trim();
                 var pin = J.S(body, "pin").Trim();
-                var fk = Ip(req) + "|" + tcode.ToLowerInvariant();
-                if (Fails(fk) >= 6 || Fails(Ip(req)) >= 20) throw new PosError(429, "Çok fazla hatalı deneme. 5 dakika sonra tekrar deneyin.");
+                var failKey = Ip(req) + "|" + tcode.ToLowerInvariant();
+                if (Fails(failKey) >= 6 || Fails(Ip(req)) >= 20) throw new PosError(429, "Çok fazla hatalı deneme. 5 dakika sonra tekrar deneyin.");
                 // İnternetten (tünel üzerinden) gelen istekler ayrı, daha sıkı bir sayaca düşer.
                 if (req.IsTunnel && FailsIn("tunel", 60) >= 40) throw new PosError(429, "İnternetten girişte çok fazla hatalı deneme. 1 saat sonra tekrar deneyin. (Restorandaki cihazlar etkilenmez.)");
-                var t2 = Tenants.Find(tcode) ?? (tcode.Length == 0 ? (Tenants.Default() ?? (req.IsTunnel ? Tenants.Find(Bulut.TenantCode) : null)) : null);
-                if (t2 == null || L(t2["active"]) != 1) { Fail(fk); Fail(Ip(req)); if (req.IsTunnel) Fail("tunel"); throw new PosError(404, "İşletme bulunamadı."); }
-                var db = Tenants.Open(S(t2["code"]));
+                var kiraci = Tenants.Find(tcode) ?? (tcode.Length == 0 ? (Tenants.Default() ?? (req.IsTunnel ? Tenants.Find(Bulut.TenantCode) : null)) : null);
+                if (kiraci == null || L(kiraci["active"]) != 1) { Fail(failKey); Fail(Ip(req)); if (req.IsTunnel) Fail("tunel"); throw new PosError(404, "İşletme bulunamadı."); }
+                var db = Tenants.Open(S(kiraci["code"]));
                 var u = db.Get("SELECT u.id,u.name,u.role_id,r.name AS role,r.is_admin,r.perms FROM users u LEFT JOIN roles r ON r.id=u.role_id WHERE u.pin=? AND u.active=1", pin);
-                if (pin.Length == 0 || u == null) { Fail(fk); Fail(Ip(req)); if (req.IsTunnel) Fail("tunel"); throw new PosError(401, "PIN hatalı."); }
+                if (pin.Length == 0 || u == null) { Fail(failKey); Fail(Ip(req)); if (req.IsTunnel) Fail("tunel"); throw new PosError(401, "PIN hatalı."); }
                 var sess = new Session { T = db, UserId = L(u["id"]), UserName = S(u["name"]), RoleId = L(u["role_id"]), RoleName = S(u["role"]), Admin = L(u["is_admin"]) == 1, Token = Crypto.RandomHex(24), Exp = DateTime.UtcNow.AddHours(16) };
                 foreach (var p in S(u["perms"]).Split(',')) if (p.Trim().Length > 0) sess.Perms.Add(p.Trim());
                 _sessions[sess.Token] = sess;
                 foreach (var old in _sessions.Where(x => x.Value.Exp < DateTime.UtcNow).ToList()) { Session dummy; _sessions.TryRemove(old.Key, out dummy); }
-                res.Json(200, J.Obj("token", sess.Token, "tenant", S(t2["code"]), "tenantName", S(t2["name"]), "me", Me(sess)));
+                res.Json(200, J.Obj("token", sess.Token, "tenant", S(kiraci["code"]), "tenantName", S(kiraci["name"]), "me", Me(sess)));
                 return;
             }
             // Caller ID programı: oturumsuz; işletmenin Caller ID anahtarıyla doğrulanır.
             if (path == "/api/callerid" && (isPost || req.Method == "GET"))
             {
                 var body = isPost ? req.JsonBody(1000000) : J.Obj("tenant", req.Q("tenant") ?? "", "key", req.Q("key") ?? "", "phone", req.Q("phone") ?? req.Q("numara") ?? "", "device", req.Q("device") ?? "Caller ID programı");
-                var t0 = Tenants.Find(J.S(body, "tenant")) ?? (J.S(body, "tenant").Trim().Length == 0 ? Tenants.Default() : null);
-                if (t0 == null) throw new PosError(404, "İşletme bulunamadı.");
-                var db = Tenants.Open(S(t0["code"]));
+                var kiraci = Tenants.Find(J.S(body, "tenant")) ?? (J.S(body, "tenant").Trim().Length == 0 ? Tenants.Default() : null);
+                if (kiraci == null) throw new PosError(404, "İşletme bulunamadı.");
+                var db = Tenants.Open(S(kiraci["code"]));
                 var key = db.Setting("callerid_key", "");
                 if (key.Length == 0 || !Crypto.FixedEquals(J.S(body, "key"), key)) throw new PosError(401, "Caller ID anahtarı hatalı.");
                 res.Json(200, CallerId(db, J.S(body, "phone"), J.S(body, "device")));
@@ -383,12 +383,12 @@ namespace WebPos
             {
                 var body = req.JsonBody(1000000);
                 var pin = J.S(body, "pin").Trim();
-                var fk = "anamenu|" + T.Code;
+                var failKey = "anamenu|" + T.Code;
                 if (!s.Can("manage"))
                 {
-                    if (Fails(fk) >= 6) throw new PosError(429, "Çok fazla hatalı PIN. 5 dakika sonra tekrar deneyin.");
+                    if (Fails(failKey) >= 6) throw new PosError(429, "Çok fazla hatalı PIN. 5 dakika sonra tekrar deneyin.");
                     var ok = pin.Length > 0 && T.Get("SELECT u.id FROM users u JOIN roles r ON r.id=u.role_id WHERE u.pin=? AND u.active=1 AND r.is_admin=1", pin) != null;
-                    if (!ok) { Fail(fk); throw new PosError(403, "Yönetici PIN'i hatalı."); }
+                    if (!ok) { Fail(failKey); throw new PosError(403, "Yönetici PIN'i hatalı."); }
                 }
                 if (path == "/api/anamenu") { T.SetSetting("anamenu", J.Clip(J.S(body, "anamenu"), 20000)); Adisyon.Audit(T, s, "Ana Menü düzeni", "değiştirildi"); Hub.Publish(T.Code, "config", J.Obj("table", "settings")); }
                 res.Json(200, J.Obj("ok", true)); return;
@@ -401,18 +401,18 @@ namespace WebPos
                 var body = req.JsonBody(1000000);
                 var acik = J.IsTrue(body, "on");
                 T.SetSetting("samba_ui", acik ? "1" : "0");
-                if (!acik) { var kap = Paket.CourierType(T); var cust = CustomerType(T); if (kap != null && cust > 0)
+                if (!acik) { var kuryeTipi = Paket.CourierType(T); var musteriTipi = CustomerType(T); if (kuryeTipi != null && musteriTipi > 0)
                 {
                     var pre = new HashSet<long>(T.All("SELECT id FROM entity_screens").Select(r => L(r["id"])));
                     foreach (var t in T.All("SELECT id, entity_types FROM ticket_types"))
-                        if (!Kural.Yerlesik(T, L(t["id"])) && T.Get("SELECT id FROM departments WHERE ticket_type_id=?", L(t["id"])) != null && ("," + S(t["entity_types"]) + ",").Contains("," + L(kap["id"]) + ","))
-                            if (T.Get("SELECT id FROM entity_screens WHERE ticket_type_id=? AND mode='paket'", L(t["id"])) == null) Seed.PaketScreens(T, L(t["id"]), cust, L(kap["id"]));
+                        if (!Kural.Yerlesik(T, L(t["id"])) && T.Get("SELECT id FROM departments WHERE ticket_type_id=?", L(t["id"])) != null && ("," + S(t["entity_types"]) + ",").Contains("," + L(kuryeTipi["id"]) + ","))
+                            if (T.Get("SELECT id FROM entity_screens WHERE ticket_type_id=? AND mode='paket'", L(t["id"])) == null) Seed.PaketScreens(T, L(t["id"]), musteriTipi, L(kuryeTipi["id"]));
                     var yeni = T.All("SELECT id FROM entity_screens").Select(r => L(r["id"])).Where(i => !pre.Contains(i)).ToList();
-                    foreach (var cid in yeni)
+                    foreach (var ekranId in yeni)
                     {
-                        var pt = L(T.Get("SELECT ticket_type_id FROM entity_screens WHERE id=?", cid)["ticket_type_id"]);
-                        var deps = T.All("SELECT departments FROM entity_screens WHERE ticket_type_id=? AND mode IN ('dashboard','custom')", pt).SelectMany(r => S(r["departments"]).Split(',')).Select(v => v.Trim()).Where(v => v.Length > 0).Distinct().ToList();
-                        if (deps.Count > 0) T.Run("UPDATE entity_screens SET departments=? WHERE id=?", string.Join(",", deps), cid);
+                        var tipId = L(T.Get("SELECT ticket_type_id FROM entity_screens WHERE id=?", ekranId)["ticket_type_id"]);
+                        var deps = T.All("SELECT departments FROM entity_screens WHERE ticket_type_id=? AND mode IN ('dashboard','custom')", tipId).SelectMany(r => S(r["departments"]).Split(',')).Select(v => v.Trim()).Where(v => v.Length > 0).Distinct().ToList();
+                        if (deps.Count > 0) T.Run("UPDATE entity_screens SET departments=? WHERE id=?", string.Join(",", deps), ekranId);
                     }
                     if (yeni.Count > 0) { var lst = T.Setting("samba_ui_native", ""); T.SetSetting("samba_ui_native", string.Join(",", lst.Split(',').Where(v => v.Trim().Length > 0).Concat(yeni.Select(i => i.ToString(CultureInfo.InvariantCulture))).Distinct())); }
                 } }
@@ -523,11 +523,11 @@ namespace WebPos
             if (path == "/api/print/ticket") { if (isPost)
             {
                 var body = req.JsonBody(1000000);
-                var tk = Adisyon.Load(T, (long)J.Num(body, "ticketId"));
+                var ticket = Adisyon.Load(T, (long)J.Num(body, "ticketId"));
                 var kind = J.S(body, "kind");
                 var ok = kind == "kitchen"
-                    ? Yazici.Kitchen(T, tk, tk.Orders.Where(o => o.Locked).ToList(), s.UserName) > 0
-                    : Yazici.Bill(T, tk, s.UserName, kind == "receipt");
+                    ? Yazici.Kitchen(T, ticket, ticket.Orders.Where(o => o.Locked).ToList(), s.UserName) > 0
+                    : Yazici.Bill(T, ticket, s.UserName, kind == "receipt");
                 res.Json(200, J.Obj("ok", ok)); return;
             } }
             // ----- cari/varlık hareket geçmişi -----
@@ -555,21 +555,21 @@ namespace WebPos
                 var toEx = DateTime.ParseExact(to, "yyyy-MM-dd", CultureInfo.InvariantCulture).AddDays(1).ToString("yyyy-MM-dd");
                 if (kind == "void" || kind == "gift") // sipariş düzeyi
                 {
-                    var ors = T.All("SELECT o.id,o.ticket_id,o.name,o.portion,o.qty,o.price,o.states,o.user,o.date,t.number FROM orders o JOIN tickets t ON t.id=o.ticket_id WHERE o.states LIKE ? AND t.date>=? AND t.date<? ORDER BY o.id DESC LIMIT 500", kind == "void" ? "%\"Void\"%" : "%\"Gift\"%", from, toEx);
-                    res.Json(200, J.Obj("kind", kind, "from", from, "to", to, "orders", ors.Select(o =>
+                    var orders = T.All("SELECT o.id,o.ticket_id,o.name,o.portion,o.qty,o.price,o.states,o.user,o.date,t.number FROM orders o JOIN tickets t ON t.id=o.ticket_id WHERE o.states LIKE ? AND t.date>=? AND t.date<? ORDER BY o.id DESC LIMIT 500", kind == "void" ? "%\"Void\"%" : "%\"Gift\"%", from, toEx);
+                    res.Json(200, J.Obj("kind", kind, "from", from, "to", to, "orders", orders.Select(o =>
                     {
-                        var gs = J.LL(J.Parse(S(o["states"]).Length > 0 ? S(o["states"]) : "[]")).Select(J.DD).FirstOrDefault(x => J.S(x, "s") == "GStatus");
+                        var gStatus = J.LL(J.Parse(S(o["states"]).Length > 0 ? S(o["states"]) : "[]")).Select(J.DD).FirstOrDefault(x => J.S(x, "s") == "GStatus");
                         return J.Obj("id", L(o["id"]), "ticketId", L(o["ticket_id"]), "number", L(o["number"]), "name", S(o["name"]), "portion", S(o["portion"]), "qty", D(o["qty"]),
-                            "amount", Math.Round(D(o["qty"]) * D(o["price"]), 2), "reason", gs == null ? "" : J.S(gs, "sv"), "user", S(o["user"]), "date", S(o["date"]));
+                            "amount", Math.Round(D(o["qty"]) * D(o["price"]), 2), "reason", gStatus == null ? "" : J.S(gStatus, "sv"), "user", S(o["user"]), "date", S(o["date"]));
                     }).ToList())); return;
                 }
-                var tw = kind == "open" ? "t.is_closed=0"
+                var where = kind == "open" ? "t.is_closed=0"
                     : kind == "closed" ? "t.is_closed=1 AND t.states NOT LIKE '%Cancelled%' AND t.date>=? AND t.date<?"
                     : kind == "cancel" ? "t.states LIKE '%Cancelled%' AND t.date>=? AND t.date<?"
                     : "(t.is_closed=0 OR (t.date>=? AND t.date<?))";
                 var rows = kind == "open"
-                    ? T.All("SELECT t.id,t.number,t.date,t.total,t.remaining,t.is_closed,t.last_modified_user,tt.name AS tname FROM tickets t LEFT JOIN ticket_types tt ON tt.id=t.ticket_type_id WHERE " + tw + " ORDER BY t.id DESC LIMIT 500")
-                    : T.All("SELECT t.id,t.number,t.date,t.total,t.remaining,t.is_closed,t.last_modified_user,tt.name AS tname FROM tickets t LEFT JOIN ticket_types tt ON tt.id=t.ticket_type_id WHERE " + tw + " ORDER BY t.id DESC LIMIT 500", from, toEx);
+                    ? T.All("SELECT t.id,t.number,t.date,t.total,t.remaining,t.is_closed,t.last_modified_user,tt.name AS tname FROM tickets t LEFT JOIN ticket_types tt ON tt.id=t.ticket_type_id WHERE " + where + " ORDER BY t.id DESC LIMIT 500")
+                    : T.All("SELECT t.id,t.number,t.date,t.total,t.remaining,t.is_closed,t.last_modified_user,tt.name AS tname FROM tickets t LEFT JOIN ticket_types tt ON tt.id=t.ticket_type_id WHERE " + where + " ORDER BY t.id DESC LIMIT 500", from, toEx);
                 var ids = rows.Count == 0 ? "0" : String.Join(",", rows.Select(r => L(r["id"])));
                 var ents = T.All("SELECT ticket_id,name FROM ticket_entities WHERE ticket_id IN (" + ids + ")").GroupBy(r => L(r["ticket_id"])).ToDictionary(g => g.Key, g => String.Join(", ", g.Select(x => S(x["name"])).ToArray()));
                 var pays = T.All("SELECT ticket_id,name FROM payments WHERE ticket_id IN (" + ids + ")").GroupBy(r => L(r["ticket_id"])).ToDictionary(g => g.Key, g => String.Join(", ", g.Select(x => S(x["name"])).Distinct().ToArray()));
@@ -665,8 +665,8 @@ namespace WebPos
                 var q = (req.Q("q") ?? "").Trim();
                 // "Alan:değer" biçimindeki aramada alan öneki atılır; çoğunluğu rakam olan
                 // arama telefon araması sayılır (boşluk/tire/parantez/nokta yok sayılır).
-                var fm = Regex.Match(q, @"^[^:\d]{2,30}:(.+)$");
-                if (fm.Success) q = fm.Groups[1].Value.Trim();
+                var fieldPrefix = Regex.Match(q, @"^[^:\d]{2,30}:(.+)$");
+                if (fieldPrefix.Success) q = fieldPrefix.Groups[1].Value.Trim();
                 var digits = new string((q).Where(char.IsDigit).ToArray());
                 var phoneQuery = digits.Length >= 3 && digits.Length >= q.Replace(" ", "").Length - 3;
                 var rows = q.Length == 0
@@ -752,8 +752,7 @@ namespace WebPos
         {
             var d = Digits(phone);
             if (d.Length < 10) return null;
-            var col = "custom";
-            var cols = new[] { col, "name" }.Select(c => "REPLACE(REPLACE(REPLACE(REPLACE(REPLACE(" + c + ",' ',''),'-',''),'(',''),')',''),'.','')").ToList();
+            var cols = new[] { "custom", "name" }.Select(c => "REPLACE(REPLACE(REPLACE(REPLACE(REPLACE(" + c + ",' ',''),'-',''),'(',''),')',''),'.','')").ToList();
             return db.Get("SELECT id,name,custom FROM entities WHERE type_id=? AND (" + cols[0] + " LIKE ? OR " + cols[1] + " LIKE ?) ORDER BY id DESC LIMIT 1",
                 typeId, "%" + d + "%", "%" + d + "%");
         }
@@ -820,8 +819,8 @@ namespace WebPos
                 "customer", c == null ? null : J.Obj("id", entityId, "name", ad, "phone", gosterilenTelefon, "custom", J.Parse(S(c["custom"]))));
             if (c != null)
             {
-                var lt = db.All("SELECT t.id,t.number,t.date,t.total FROM tickets t JOIN ticket_entities te ON te.ticket_id=t.id WHERE te.entity_id=? ORDER BY t.id DESC LIMIT 5", entityId);
-                payload["lastTickets"] = lt.Cast<object>().ToList();
+                var lastTickets = db.All("SELECT t.id,t.number,t.date,t.total FROM tickets t JOIN ticket_entities te ON te.ticket_id=t.id WHERE te.entity_id=? ORDER BY t.id DESC LIMIT 5", entityId);
+                payload["lastTickets"] = lastTickets.Cast<object>().ToList();
                 payload["ticketCount"] = L(db.Get("SELECT COUNT(*) AS n FROM ticket_entities WHERE entity_id=?", entityId)["n"]);
             }
             if (Kural.HasRules(db))
@@ -890,7 +889,7 @@ namespace WebPos
                 }).ToList();
                 menus[S(m["id"])] = J.Obj("id", L(m["id"]), "name", S(m["name"]), "categories", catsLi);
             }
-            var me = T.Get("SELECT id,start_at,start_by FROM work_periods WHERE end_at IS NULL ORDER BY id DESC LIMIT 1");
+            var workPeriod = T.Get("SELECT id,start_at,start_by FROM work_periods WHERE end_at IS NULL ORDER BY id DESC LIMIT 1");
             return J.Obj(
                 "settings", J.Obj("name", T.Setting("name", ""), "currency", T.Setting("currency", "₺"),
                     "receiptFooter", T.Setting("receipt_footer", ""), "receiptHeader", T.Setting("receipt_header", ""),
@@ -927,7 +926,7 @@ namespace WebPos
                 "calcSelectors", rows("SELECT id,name,header,calc_types AS calcTypes FROM calc_selectors ORDER BY sort,id"),
                 "paymentTypes", rows("SELECT id,name,color,is_cash AS isCash,account_entity AS accountEntity FROM payment_types WHERE active=1 ORDER BY sort,id"),
                 "printing", J.Obj("bill", Yazici.BillPrinterId(T) > 0, "receipt", T.Setting("print_receipt", "") == "1"),
-                "workPeriod", me == null ? null : J.Obj("id", L(me["id"]), "start", S(me["start_at"]), "by", S(me["start_by"])));
+                "workPeriod", workPeriod == null ? null : J.Obj("id", L(workPeriod["id"]), "start", S(workPeriod["start_at"]), "by", S(workPeriod["start_by"])));
         }
 
         // ---------------- statik ----------------
@@ -938,8 +937,8 @@ namespace WebPos
             try { full = Path.GetFullPath(Path.Combine(basePath, Uri.UnescapeDataString(rel).Replace('/', Path.DirectorySeparatorChar))); }
             catch { res.Text(400, "Geçersiz yol"); return; }
             if (!full.StartsWith(basePath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !File.Exists(full)) { res.Text(404, "Bulunamadı"); return; }
-            string ct; if (!Types.TryGetValue(Path.GetExtension(full), out ct)) ct = "application/octet-stream";
-            res.Send(200, ct, File.ReadAllBytes(full), "no-cache");
+            string contentType; if (!ContentTypes.TryGetValue(Path.GetExtension(full), out contentType)) contentType = "application/octet-stream";
+            res.Send(200, contentType, File.ReadAllBytes(full), "no-cache");
         }
     }
 }
