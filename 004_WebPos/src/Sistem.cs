@@ -45,7 +45,7 @@ namespace WebPos {
 
         public static Dictionary<string, object> Info(Alfa.Req r) {
             var act = Tenants.List().Where(t => System.Convert.ToInt64(t["active"]) == 1).ToList();
-            return J.Obj("version", "2.9.4", "setup", act.Count == 0, "local", IsLocal(r),
+            return J.Obj("version", App.Version, "setup", act.Count == 0, "local", IsLocal(r),
                 "demo", act.Any(t => System.Convert.ToString(t["code"]) == "demo"),
                 "single", act.Count == 1 ? J.Obj("code", System.Convert.ToString(act[0]["code"]), "name", System.Convert.ToString(act[0]["name"])) : null,
                 "db", Tenants.Cfg.Mssql ? "SQL Server" : "Dahili",
@@ -98,8 +98,8 @@ namespace WebPos {
             var c = new DbCfg { Mode = J.S(b, "mode") == "mssql" ? "mssql" : "sqlite", Server = J.Clip(J.S(b, "server").Trim(), 200), Auth = J.S(b, "auth") == "sql" ? "sql" : "windows", User = J.Clip(J.S(b, "user").Trim(), 120) };
             string px = J.S(b, "prefix").Trim(); c.Prefix = px.Length > 0 ? px : "MimeroPOS";
             if (!DbCfg.ValidPrefix(c.Prefix)) throw new PosError(400, "Veritabanı adı harfle başlamalı; harf, rakam ve _ içerebilir.");
-            var np = J.S(b, "pass");
-            if (np.Length > 0) c.Pass = np;
+            var newPass = J.S(b, "pass");
+            if (newPass.Length > 0) c.Pass = newPass;
             else if (cur != null && cur.Mssql && cur.Server == c.Server && cur.User == c.User) c.PassProt = cur.PassProt;
             if (c.Mssql && c.Server.Length == 0) throw new PosError(400, "SQL Server adresini yazın (ör. .\\SQLEXPRESS veya 192.168.1.10).");
             if (c.Mssql && c.Auth == "sql" && c.User.Length == 0) throw new PosError(400, "SQL kullanıcı adını yazın.");
@@ -128,9 +128,9 @@ namespace WebPos {
             if (pin.Length < 4 || pin.Length > 12 || !pin.All(char.IsDigit)) throw new PosError(400, "Yönetici PIN'i 4-12 rakam olmalı.");
             if (admin.Length == 0) admin = "Yönetici";
 
-            var dbq = J.DD(J.Get(b, "db"));
-            if (J.S(dbq, "mode") == "mssql") {
-                var cfg = CfgFrom(dbq, null);
+            var dbAyar = J.DD(J.Get(b, "db"));
+            if (J.S(dbAyar, "mode") == "mssql") {
+                var cfg = CfgFrom(dbAyar, null);
                 // The server is reached first, so connection and login errors come back as 400
                 // before any storage switch.
                 try { MssqlVt.ServerVersion(cfg.ServerCs()); } catch (Exception ex) { throw new PosError(400, SqlMsg(ex)); }
@@ -218,12 +218,12 @@ namespace WebPos {
                 if (!c.Mssql) { res.Json(200, J.Obj("ok", true, "version", "Dahili (SQLite)")); return; }
                 try {
                     string ver = MssqlVt.ServerVersion(c.ServerCs());
-                    bool cre = MssqlVt.CanCreateDb(c.ServerCs());
-                    bool ex = MssqlVt.DbExists(c.ServerCs(), c.MasterDb);
+                    bool canCreate = MssqlVt.CanCreateDb(c.ServerCs());
+                    bool exists = MssqlVt.DbExists(c.ServerCs(), c.MasterDb);
                     int n = 0;
                     // A count failure still reports the server as reachable, with zero businesses.
-                    if (ex) { try { n = new MssqlVt(c.Cs(c.MasterDb)).All("SELECT COUNT(*) AS n FROM tenants").Select(r => System.Convert.ToInt32(r["n"])).FirstOrDefault(); } catch { } }
-                    res.Json(200, J.Obj("ok", true, "version", ver, "canCreate", cre, "exists", ex, "tenants", n));
+                    if (exists) { try { n = new MssqlVt(c.Cs(c.MasterDb)).All("SELECT COUNT(*) AS n FROM tenants").Select(r => System.Convert.ToInt32(r["n"])).FirstOrDefault(); } catch { } }
+                    res.Json(200, J.Obj("ok", true, "version", ver, "canCreate", canCreate, "exists", exists, "tenants", n));
                 } catch (Exception ex) { res.Json(200, J.Obj("ok", false, "error", SqlMsg(ex))); }
                 return;
             }
@@ -273,25 +273,25 @@ namespace WebPos {
             var details = new List<object>();
             foreach (var t in tenants) {
                 string code = System.Convert.ToString(t["code"]);
-                var td = Tenants.Open(code);
+                var source = Tenants.Open(code);
                 MssqlVt.EnsureDb(cfg.ServerCs(), cfg.TenantDbName(code));
-                var tv = new MssqlVt(cfg.Cs(cfg.TenantDbName(code)));
+                var target = new MssqlVt(cfg.Cs(cfg.TenantDbName(code)));
                 // Building a TenantDb on the new connection creates the schema before any rows are
                 // copied into it.
-                new TenantDb(code, tv); // şemayı kur
+                new TenantDb(code, target); // şemayı kur
                 int rows = 0; var skipped = new List<object>();
                 // Holding the tenant's W lock while copying keeps the row set and the schema
                 // version taken from one consistent state.
-                lock (td.W) {
-                    foreach (string tb in td.Db.Tables()) {
-                        var data = td.All("SELECT * FROM " + tb);
+                lock (source.W) {
+                    foreach (string tb in source.Db.Tables()) {
+                        var data = source.All("SELECT * FROM " + tb);
                         // CopyFrom returning a negative value means the table was not copied; it
                         // is listed under skipped and not added to the row count.
-                        int cp = tv.CopyFrom(tb, data); if (cp < 0) skipped.Add(tb + " (atlandı)"); else rows += cp;
+                        int copied = target.CopyFrom(tb, data); if (copied < 0) skipped.Add(tb + " (atlandı)"); else rows += copied;
                     }
                     // Carrying the schema version over lets the target be treated as already on
                     // the same schema level.
-                    tv.UserVersion = td.Db.UserVersion;
+                    target.UserVersion = source.Db.UserVersion;
                 }
                 details.Add(J.Obj("code", code, "rows", rows, "skipped", skipped));
             }
