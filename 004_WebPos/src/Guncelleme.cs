@@ -89,8 +89,8 @@ namespace WebPos
             catch { }
             try
             {
-                var pb = System.IO.Path.Combine(App.Root, "public");
-                foreach (var eski in System.IO.Directory.GetFiles(pb, "*.old*", System.IO.SearchOption.AllDirectories))
+                var publicKlasor = System.IO.Path.Combine(App.Root, "public");
+                foreach (var eski in System.IO.Directory.GetFiles(publicKlasor, "*.old*", System.IO.SearchOption.AllDirectories))
                     try { System.IO.File.Delete(eski); } catch { }
             }
             catch { }   // temizleme başarısız olsa da sorun değil
@@ -120,8 +120,8 @@ namespace WebPos
         {
             int kirli = Terminal.Kirli();
             int acik = Terminal.Acik(20);
-            long ss = Interlocked.Read(ref _sonIslem);
-            double dk = ss == 0 ? 9999 : (DateTime.UtcNow - new DateTime(ss, DateTimeKind.Utc)).TotalMinutes;
+            long sonIslem = Interlocked.Read(ref _sonIslem);
+            double dk = sonIslem == 0 ? 9999 : (DateTime.UtcNow - new DateTime(sonIslem, DateTimeKind.Utc)).TotalMinutes;
             if (kirli > 0) { neden = kirli + " adisyonda kaydedilmemiş sipariş var"; return false; }
             if (acik > 0) { neden = acik + " adisyon ekranı açık"; return false; }
             if (dk < 15) { neden = "son işlem " + Math.Max(1, (int)dk) + " dk önce"; return false; }
@@ -245,7 +245,7 @@ namespace WebPos
                     var rel = J.S(f, "path").Replace('/', Path.DirectorySeparatorChar);
                     var hedef = Canli(rel); var kaynak = Path.Combine(_hazirKlasor, rel);
                     if (!File.Exists(kaynak)) throw new Exception("indirilen dosya yok: " + rel);
-                    if (File.Exists(hedef)) { var yb = Path.Combine(yedek, rel); Directory.CreateDirectory(Path.GetDirectoryName(yb)); File.Copy(hedef, yb, true); }
+                    if (File.Exists(hedef)) { var yedekDosya = Path.Combine(yedek, rel); Directory.CreateDirectory(Path.GetDirectoryName(yedekDosya)); File.Copy(hedef, yedekDosya, true); }
                 }
 
                 // 2) Kopyala. Çalışan exe silinmiyor, .old adıyla kenara alınıyor
@@ -277,16 +277,16 @@ namespace WebPos
                 // Çıkış kodu 3 ile kapanınca Windows hizmeti yeniden başlatsın diye kurtarma ayarı
                 var hizmetAdi = (Program.Opt("hizmetadi") ?? "DalnoTecWeb").Replace("\"", "");
                 Sc("failure \"" + hizmetAdi + "\" reset= 86400 actions= restart/5000/restart/5000/restart/5000");
-                var t = new Thread(() => { Thread.Sleep(1500); Environment.Exit(3); }) { IsBackground = true }; t.Start();
+                new Thread(() => { Thread.Sleep(1500); Environment.Exit(3); }) { IsBackground = true }.Start();
                 return J.Obj("ok", true, "surum", yeni, "yeniden", true);
             }
             catch (Exception e)
             {
                 foreach (var rel in degisenler)
                 {
-                    try { var yb = Path.Combine(yedek, rel); if (File.Exists(yb)) File.Copy(yb, Canli(rel), true); else if (!rel.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) File.Delete(Canli(rel)); } catch { }
+                    try { var yedekDosya = Path.Combine(yedek, rel); if (File.Exists(yedekDosya)) File.Copy(yedekDosya, Canli(rel), true); else if (!rel.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) File.Delete(Canli(rel)); } catch { }
                 }
-                foreach (var gg in yerDegs) { try { if (File.Exists(gg.Key)) File.Delete(gg.Key); File.Move(gg.Value, gg.Key); } catch { } }
+                foreach (var yerDeg in yerDegs) { try { if (File.Exists(yerDeg.Key)) File.Delete(yerDeg.Key); File.Move(yerDeg.Value, yerDeg.Key); } catch { } }
                 _hata = "Kurulum başarısız, eski sürüm korundu: " + e.Message;
                 L("kurulum basarisiz, GERI ALINDI (" + App.Version + " devam): " + e.Message);
                 throw new PosError(500, _hata);
@@ -304,11 +304,11 @@ namespace WebPos
         /// (32 ve 64 bit kayıt ağaçlarının ikisinde de).</summary>
         static void KayitSurumu(string v)
         {
-            foreach (var v32 in new[] { Microsoft.Win32.RegistryView.Registry32, Microsoft.Win32.RegistryView.Registry64 })
+            foreach (var gorunum in new[] { Microsoft.Win32.RegistryView.Registry32, Microsoft.Win32.RegistryView.Registry64 })
             {
                 try
                 {
-                    using (var baz = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, v32))
+                    using (var baz = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, gorunum))
                     using (var k = baz.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{6B3E9D27-4C1A-4E8F-A2B5-ENSARIGELISMIS}_is1", true))
                     {
                         if (k == null) continue;                 // kurulum kaydı yoksa yazmayız
