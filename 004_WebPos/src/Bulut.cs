@@ -254,10 +254,10 @@ namespace WebPos {
                 if (Key.Length == 0 || Tenants.Cfg.Mssql || !Tunnel.Connected) return;
                 // With no readable lastBackup the age counts as 999 hours, so a first backup goes
                 // out on the next tick.
-                DateTime son; double s = DateTime.TryParse(J.S(Ayar(), "lastBackup"), CultureInfo.InvariantCulture, DateTimeStyles.None, out son) ? (DateTime.Now - son).TotalHours : 999;
+                DateTime son; double gecenSaat = DateTime.TryParse(J.S(Ayar(), "lastBackup"), CultureInfo.InvariantCulture, DateTimeStyles.None, out son) ? (DateTime.Now - son).TotalHours : 999;
                 // Example: last backup at 06:00 yesterday, now 04:00 is 22 hours and inside 03-07,
                 // so it sends; at 10:00 it would wait until 26 hours had passed.
-                if (s >= 26 || (s >= 20 && DateTime.Now.Hour >= 3 && DateTime.Now.Hour < 7)) YedekGonder();
+                if (gecenSaat >= 26 || (gecenSaat >= 20 && DateTime.Now.Hour >= 3 && DateTime.Now.Hour < 7)) YedekGonder();
             } catch (Exception e) { Log.Write("[bulut] yedek zamanlayıcı: " + e.Message); }
         }
 
@@ -284,12 +284,12 @@ namespace WebPos {
                 // literal.
                 t.Run("VACUUM INTO '" + dosya.Replace("'", "''") + "'"); // sıcak kopya
                 byte[] raw;
-                using (var bas = new MemoryStream()) {
+                using (var arsiv = new MemoryStream()) {
                     // leaveOpen is true so disposing the GZipStream flushes the gzip trailer
                     // without closing the MemoryStream; ToArray must come after that dispose or
                     // the archive is truncated.
-                    using (var gz = new GZipStream(bas, CompressionMode.Compress, true)) using (var fs = File.OpenRead(dosya)) fs.CopyTo(gz);
-                    raw = bas.ToArray();
+                    using (var gz = new GZipStream(arsiv, CompressionMode.Compress, true)) using (var fs = File.OpenRead(dosya)) fs.CopyTo(gz);
+                    raw = arsiv.ToArray();
                 }
                 var rq = (HttpWebRequest)WebRequest.Create(Cloud + "/gw-yedek?key=" + Uri.EscapeDataString(Key) + "&tenant=" + Uri.EscapeDataString(code) + "&version=2.9.4");
                 rq.Method = "POST"; rq.ContentType = "application/gzip"; rq.Timeout = 600000; rq.ReadWriteTimeout = 600000; rq.ContentLength = raw.Length;

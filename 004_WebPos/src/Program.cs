@@ -80,11 +80,11 @@ namespace WebPos
             try { using (var svc = new ServiceController(ServiceName)) if (svc.Status == ServiceControllerStatus.Stopped) svc.Start(); }
             catch { }   // hizmet başlatılamasa da uygulama açılsın.
             string url = "http://127.0.0.1:" + Port() + "/";
-            string ws = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DalnoTecMasaustu.exe");
+            string masaustuExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DalnoTecMasaustu.exe");
             try
             {
-                if (File.Exists(ws))
-                    Process.Start(new ProcessStartInfo(ws, "/sunucu:" + url) { UseShellExecute = false });
+                if (File.Exists(masaustuExe))
+                    Process.Start(new ProcessStartInfo(masaustuExe, "/sunucu:" + url) { UseShellExecute = false });
                 else Process.Start(url);   // masaüstü uygulaması yoksa tarayıcıda aç.
             }
             catch { }

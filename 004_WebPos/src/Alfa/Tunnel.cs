@@ -111,11 +111,11 @@ namespace Alfa {
             var res = new Res();
             try { _isle(req, res); } catch (Exception e) { Log.Write("[tunel] işleyici: " + e.Message); res.Json(500, J.Obj("error", e.Message)); }
             int durum = res.Streamer != null && !Streaming ? 501 : res.Streamer == null && !res.Handled ? 404 : res.Status;
-            var bas = new Dictionary<string, object>();
-            foreach (var kv in res.Headers) bas[kv.Key] = kv.Value;
+            var basliklar = new Dictionary<string, object>();
+            foreach (var kv in res.Headers) basliklar[kv.Key] = kv.Value;
             string url = _taban + "/yanit?oturum=" + Uri.EscapeDataString(oturum) + "&id=" + Uri.EscapeDataString(J.S(m, "id"));
             try {
-                Action<HttpWebRequest> ek = x => { x.Headers["X-Durum"] = durum.ToString(); x.Headers["X-Basliklar"] = Uri.EscapeDataString(J.Str(bas)); };
+                Action<HttpWebRequest> ek = x => { x.Headers["X-Durum"] = durum.ToString(); x.Headers["X-Basliklar"] = Uri.EscapeDataString(J.Str(basliklar)); };
                 if (res.Streamer != null && Streaming) {
                     // Akış (SSE) parça parça gider; panel bağlantıyı kapatınca yazma hata verir ve biter.
                     var rq = (HttpWebRequest)WebRequest.Create(url);
