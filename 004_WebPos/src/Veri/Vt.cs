@@ -162,7 +162,7 @@ namespace WebPos
         public int UserVersion
         {
             get { return Convert.ToInt32(All("PRAGMA user_version")[0].Values.First()); }
-            set { lock (_sync) using (var cmd = Cmd("PRAGMA user_version=" + (int)value, null)) cmd.ExecuteNonQuery(); }
+            set { lock (_sync) using (var cmd = Cmd("PRAGMA user_version=" + value, null)) cmd.ExecuteNonQuery(); }
         }
 
         public bool InTx { get { return _tx != null; } }
