@@ -49,7 +49,7 @@ namespace WebPos
         static string Kok { get { return Path.Combine(App.DataDir, "guncelleme"); } } // DATA DIR — GÜNCELLEMEDEN SAĞ ÇIKAR
         static string AyarDosya { get { return Path.Combine(Kok, "ayar.json"); } }
         static string Kanal { get { return Bulut.Cloud + "/gelismis-update"; } }
-        static void L(string m) { Log.Write("[guncelleme] " + m); }
+        static void Logla(string m) { Log.Write("[guncelleme] " + m); }
 
         /// <summary>İşletme sahibi isterse kapatabilsin diye.</summary>
         public static bool Otomatik
@@ -111,7 +111,7 @@ namespace WebPos
                 if (_hazir != null && Bosta(out neden)) Uygula(false);
                 else if (_hazir != null) _durum = "Sürüm " + _uzak + " indirildi; restoran boşta kalınca kurulacak (" + neden + ").";
             }
-            catch (Exception e) { L("tur hatasi: " + e.Message); }
+            catch (Exception e) { Logla("tur hatasi: " + e.Message); }
         }
 
         // ---- Boşta mı
@@ -173,7 +173,7 @@ namespace WebPos
                     if (!r.Ok) throw new Exception("HTTP " + r.Status);
                     m = J.Parse(r.Text) as Dictionary<string, object>;
                 }
-                catch (Exception e) { _hata = "Güncelleme sunucusuna ulaşılamadı (" + e.Message + ")."; L("surum bilgisi alinamadi: " + e.Message); return Durum(); }
+                catch (Exception e) { _hata = "Güncelleme sunucusuna ulaşılamadı (" + e.Message + ")."; Logla("surum bilgisi alinamadi: " + e.Message); return Durum(); }
                 if (m == null) { _hata = "Sürüm bilgisi okunamadı."; return Durum(); }
 
                 var uzak = J.S(m, "version");
@@ -187,14 +187,14 @@ namespace WebPos
                 if (izinli.Count == 0 || !izinli.Any(f => J.S(f, "path").Equals("DalnoTec.exe", StringComparison.OrdinalIgnoreCase)))
                 {
                     _hata = "Sürüm " + uzak + " bilgisi eksik (sunucu programı yok); atlandı.";
-                    L(_hata); return Durum();
+                    Logla(_hata); return Durum();
                 }
 
                 // Yalnız değişenleri alıyoruz.
                 var farkli = izinli.Where(f => Sha(Canli(J.S(f, "path"))) != J.S(f, "sha256")).ToList();
                 if (farkli.Count == 0) { _durum = "Güncel (dosyalar " + uzak + " ile aynı)."; _hazir = null; return Durum(); }
 
-                L("yeni surum " + App.Version + " -> " + uzak + ": " + farkli.Count + " dosya değişmiş, indiriliyor...");
+                Logla("yeni surum " + App.Version + " -> " + uzak + ": " + farkli.Count + " dosya değişmiş, indiriliyor...");
                 _durum = "Sürüm " + uzak + " indiriliyor (" + farkli.Count + " dosya)...";
                 Directory.CreateDirectory(Kok);
                 foreach (var eski in Directory.GetDirectories(Kok, "indirilen-*")) { try { Directory.Delete(eski, true); } catch { } }
@@ -211,10 +211,10 @@ namespace WebPos
                 }
                 _hazirKlasor = indirilen; indirilen = null; _hazir = farkli;
                 _durum = "Sürüm " + uzak + " indirildi, kurulmaya hazır.";
-                L("surum " + uzak + " indirildi ve dogrulandi (" + farkli.Count + " dosya); bosta uygulanacak.");
+                Logla("surum " + uzak + " indirildi ve dogrulandi (" + farkli.Count + " dosya); bosta uygulanacak.");
                 return Durum();
             }
-            catch (Exception e) { _hata = "İndirme başarısız: " + e.Message; L("indirme basarisiz, MEVCUT SURUM DEGISMEDI: " + e.Message); _hazir = null; return Durum(); }
+            catch (Exception e) { _hata = "İndirme başarısız: " + e.Message; Logla("indirme basarisiz, MEVCUT SURUM DEGISMEDI: " + e.Message); _hazir = null; return Durum(); }
             finally { if (indirilen != null) { try { Directory.Delete(indirilen, true); } catch { } } Interlocked.Exchange(ref _calisiyor, 0); }
         }
 
@@ -236,7 +236,7 @@ namespace WebPos
             try
             {
                 _sonDeneme = DateTime.UtcNow;
-                L("surum " + App.Version + " -> " + _uzak + " kuruluyor (" + _hazir.Count + " dosya)" + (zorla ? " · yönetici başlattı" : " · restoran boşta"));
+                Logla("surum " + App.Version + " -> " + _uzak + " kuruluyor (" + _hazir.Count + " dosya)" + (zorla ? " · yönetici başlattı" : " · restoran boşta"));
 
                 // 1) Geri alınacak yedek
                 Directory.CreateDirectory(yedek);
@@ -273,7 +273,7 @@ namespace WebPos
                 try { foreach (var d in Directory.GetDirectories(Kok, "yedek-*").OrderByDescending(d => Directory.GetCreationTimeUtc(d)).Skip(2)) Directory.Delete(d, true); } catch { }
                 _hazir = null;
 
-                L("guncelleme basarili: " + eski + " -> " + yeni + ". Hizmet yeniden baslatiliyor...");
+                Logla("guncelleme basarili: " + eski + " -> " + yeni + ". Hizmet yeniden baslatiliyor...");
                 // Çıkış kodu 3 ile kapanınca Windows hizmeti yeniden başlatsın diye kurtarma ayarı
                 var hizmetAdi = (Program.Opt("hizmetadi") ?? "DalnoTecWeb").Replace("\"", "");
                 Sc("failure \"" + hizmetAdi + "\" reset= 86400 actions= restart/5000/restart/5000/restart/5000");
@@ -288,7 +288,7 @@ namespace WebPos
                 }
                 foreach (var yerDeg in yerDegs) { try { if (File.Exists(yerDeg.Key)) File.Delete(yerDeg.Key); File.Move(yerDeg.Value, yerDeg.Key); } catch { } }
                 _hata = "Kurulum başarısız, eski sürüm korundu: " + e.Message;
-                L("kurulum basarisiz, GERI ALINDI (" + App.Version + " devam): " + e.Message);
+                Logla("kurulum basarisiz, GERI ALINDI (" + App.Version + " devam): " + e.Message);
                 throw new PosError(500, _hata);
             }
             finally { Interlocked.Exchange(ref _calisiyor, 0); }
@@ -297,7 +297,7 @@ namespace WebPos
         static void Sc(string args)
         {
             try { using (var p = Process.Start(new ProcessStartInfo("sc.exe", args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true })) { p.StandardOutput.ReadToEnd(); p.WaitForExit(5000); } }
-            catch (Exception e) { L("sc " + args + ": " + e.Message); }
+            catch (Exception e) { Logla("sc " + args + ": " + e.Message); }
         }
 
         /// <summary>Windows'un Program ekle/kaldır listesinde görünen sürümü günceller
