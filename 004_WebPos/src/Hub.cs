@@ -14,7 +14,7 @@ namespace WebPos
     /// </summary>
     public static class Hub
     {
-        static readonly List<Client> _c = new List<Client>();
+        static readonly List<Client> _clients = new List<Client>();
 
         class Client
         {
@@ -32,8 +32,8 @@ namespace WebPos
             // Each frame ends with a blank line, which closes one event in the server-sent events
             // format.
             var frame = "event: " + type + "\ndata: " + J.Str(data) + "\n\n";
-            lock (_c)
-                foreach (var c in _c.Where(x => x.Tenant == tenant))
+            lock (_clients)
+                foreach (var c in _clients.Where(x => x.Tenant == tenant))
                     c.Q.TryAdd(frame);
         }
 
@@ -41,7 +41,7 @@ namespace WebPos
         public static void Serve(string tenant, Stream s)
         {
             var c = new Client { Tenant = tenant };
-            lock (_c) _c.Add(c);
+            lock (_clients) _clients.Add(c);
             try
             {
                 // The retry field asks the browser to reconnect after 3 seconds; the hello event
@@ -61,9 +61,9 @@ namespace WebPos
                 }
             }
             catch { }
-            finally { lock (_c) _c.Remove(c); }
+            finally { lock (_clients) _clients.Remove(c); }
         }
 
-        public static int Count(string tenant) { lock (_c) return _c.Count(x => x.Tenant == tenant); }
+        public static int Count(string tenant) { lock (_clients) return _clients.Count(x => x.Tenant == tenant); }
     }
 }

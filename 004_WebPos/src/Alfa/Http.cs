@@ -110,10 +110,10 @@ namespace Alfa
     public class LocalHost
     {
         readonly int _port; readonly Action<Req, Res> _handler; readonly string _bind;
-        TcpListener _l; volatile bool _run;
+        TcpListener _listener; volatile bool _run;
         public Func<string, long> BodyLimit = p => 14L << 20;
         public bool LanOk { get; private set; }
-        public int Port { get { return _l != null ? ((IPEndPoint)_l.LocalEndpoint).Port : _port; } }
+        public int Port { get { return _listener != null ? ((IPEndPoint)_listener.LocalEndpoint).Port : _port; } }
 
         public LocalHost(int port, Action<Req, Res> handler, string bind) { _port = port; _handler = handler; _bind = (bind ?? "").Trim(); }
 
@@ -123,27 +123,27 @@ namespace Alfa
             if (_bind.Length == 0 || _bind == "*" || _bind == "+" || _bind == "0.0.0.0") ip = IPAddress.Any;
             else if (_bind.Equals("localhost", StringComparison.OrdinalIgnoreCase)) ip = IPAddress.Loopback;
             else ip = IPAddress.Parse(_bind.Trim('[', ']'));
-            try { _l = new TcpListener(ip, _port); _l.Start(); }
+            try { _listener = new TcpListener(ip, _port); _listener.Start(); }
             catch (SocketException ex)
             {
                 // All interfaces could not be opened: serve this computer only.
                 if (!ip.Equals(IPAddress.Any)) throw;
                 Log.Write("[http] tüm ağ arayüzleri açılamadı (" + ex.Message + "); yalnızca 127.0.0.1 dinleniyor");
-                ip = IPAddress.Loopback; _l = new TcpListener(ip, _port); _l.Start();
+                ip = IPAddress.Loopback; _listener = new TcpListener(ip, _port); _listener.Start();
             }
             LanOk = !IPAddress.IsLoopback(ip);
             _run = true;
             new Thread(Accept) { IsBackground = true, Name = "http-accept" }.Start();
         }
 
-        public void Stop() { _run = false; try { _l.Stop(); } catch { } }
+        public void Stop() { _run = false; try { _listener.Stop(); } catch { } }
 
         void Accept()
         {
             while (_run)
             {
                 TcpClient c;
-                try { c = _l.AcceptTcpClient(); }
+                try { c = _listener.AcceptTcpClient(); }
                 catch { if (!_run) return; Thread.Sleep(50); continue; }
                 // A thread per connection: server-sent events and long polls hold theirs for a long time.
                 new Thread(() => Serve(c)) { IsBackground = true, Name = "http" }.Start();
@@ -181,18 +181,18 @@ namespace Alfa
                         int i = h.IndexOf(':'); if (i > 0) hdr.Add(new KeyValuePair<string, string>(h.Substring(0, i).Trim(), h.Substring(i + 1).Trim()));
                     }
                     if (h == null) return;
-                    string Hd(string n) { foreach (var kv in hdr) if (string.Equals(kv.Key, n, StringComparison.OrdinalIgnoreCase)) return kv.Value; return null; }
+                    string Header(string n) { foreach (var kv in hdr) if (string.Equals(kv.Key, n, StringComparison.OrdinalIgnoreCase)) return kv.Value; return null; }
                     bool http10 = parts[2].EndsWith("/1.0");
-                    string conn = (Hd("Connection") ?? "").ToLowerInvariant();
+                    string conn = (Header("Connection") ?? "").ToLowerInvariant();
                     bool keep = http10 ? conn.Contains("keep-alive") : !conn.Contains("close");
                     var method = parts[0].ToUpperInvariant();
                     var probe = new Req(method, parts[1], null, null, peer, false);
                     long limit = BodyLimit != null ? BodyLimit(probe.Path) : long.MaxValue;
                     byte[] body;
-                    bool chunked = (Hd("Transfer-Encoding") ?? "").IndexOf("chunked", StringComparison.OrdinalIgnoreCase) >= 0;
-                    long len; long.TryParse(Hd("Content-Length") ?? "0", NumberStyles.None, CultureInfo.InvariantCulture, out len);
+                    bool chunked = (Header("Transfer-Encoding") ?? "").IndexOf("chunked", StringComparison.OrdinalIgnoreCase) >= 0;
+                    long len; long.TryParse(Header("Content-Length") ?? "0", NumberStyles.None, CultureInfo.InvariantCulture, out len);
                     if (!chunked && len > limit) { TooLarge(c, ns); return; }
-                    if ((Hd("Expect") ?? "").Equals("100-continue", StringComparison.OrdinalIgnoreCase)) { var cb = Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n"); ns.Write(cb, 0, cb.Length); }
+                    if ((Header("Expect") ?? "").Equals("100-continue", StringComparison.OrdinalIgnoreCase)) { var cb = Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n"); ns.Write(cb, 0, cb.Length); }
                     if (chunked) { body = ReadChunked(inp, limit); if (body == null) { TooLarge(c, ns); return; } }
                     else { body = new byte[len]; int got = 0; while (got < len) { int n = inp.Read(body, got, (int)Math.Min(len - got, 1 << 20)); if (n <= 0) return; got += n; } }
                     var req = new Req(method, parts[1], hdr, body, peer, false);
