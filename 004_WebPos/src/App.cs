@@ -215,9 +215,9 @@ namespace WebPos
             if (MusteriEkrani.Isle(req, res)) return;
             // ---------------- statik ----------------
             if (path == "/" || path == "/index.html") { Static(res, "index.html"); return; }
-            var ls = path.LastIndexOf('/');
-            var fileLeaf = path.Substring(ls + 1);
-            if (ls > 0 && (fileLeaf == "onek.js" || fileLeaf == "qr.js")) { Static(res, fileLeaf); return; }
+            var lastSlash = path.LastIndexOf('/');
+            var fileLeaf = path.Substring(lastSlash + 1);
+            if (lastSlash > 0 && (fileLeaf == "onek.js" || fileLeaf == "qr.js")) { Static(res, fileLeaf); return; }
             // /qr/... ve /menu...: aynı istemci dosyası (qr.html)
             if (path.StartsWith("/qr/")) { Static(res, "qr.html"); return; }
             if (path == "/menu" || path.StartsWith("/menu/")) { Static(res, "qr.html"); return; }
@@ -873,7 +873,7 @@ namespace WebPos
                         var mid = L(it["id"]);
                         string gc = S(it["group_code"]);
                         List<Dictionary<string, object>> pl; portions.TryGetValue(mid, out pl);
-                        string iv; var img = imgs.TryGetValue(mid, out iv) ? Resim.Url(T, mid, iv) : null;
+                        string imgVersion; var img = imgs.TryGetValue(mid, out imgVersion) ? Resim.Url(T, mid, imgVersion) : null;
 
                         var tgs = maps.Where(mp => L(mp["menu_item_id"]) == mid || (L(mp["menu_item_id"]) == 0 && (S(mp["group_code"]) == "" || S(mp["group_code"]) == gc))).Select(mp => (object)L(mp["group_id"])).Distinct().ToList();
                         return (object)J.Obj("menuItemId", mid, "name", S(i["name"]).Length > 0 ? S(i["name"]) : S(it["name"]), "color", S(i["color"]), "groupCode", gc, "image", img,
@@ -881,8 +881,8 @@ namespace WebPos
                             "portions", (pl ?? new List<Dictionary<string, object>>()).Select(p =>
                             {
                                 List<Dictionary<string, object>> pr; tagPrices.TryGetValue(L(p["id"]), out pr);
-                                var by = new Dictionary<string, object>(); if (pr != null) foreach (var e in pr) by[S(e["price_tag"])] = D(e["price"]);
-                                return (object)J.Obj("name", S(p["name"]), "price", D(p["price"]), "prices", by);
+                                var pricesByTag = new Dictionary<string, object>(); if (pr != null) foreach (var e in pr) pricesByTag[S(e["price_tag"])] = D(e["price"]);
+                                return (object)J.Obj("name", S(p["name"]), "price", D(p["price"]), "prices", pricesByTag);
                             }).ToList(), "tagGroups", tgs);
                     }).ToList();
                     return (object)J.Obj("id", L(c["id"]), "name", S(c["name"]), "color", S(c["color"]), "items", its);

@@ -139,12 +139,12 @@ namespace WebPos {
             var t = Tenants.Create(code, name, J.IsTrue(b, "sample"));
             // Sample data may already contain an admin user. The first admin is renamed and given
             // the setup PIN instead of adding a new admin.
-            var a = t.Get("SELECT u.id FROM users u JOIN roles r ON r.id=u.role_id WHERE r.is_admin=1 ORDER BY u.id LIMIT 1");
-            if (a != null) {
+            var firstAdmin = t.Get("SELECT u.id FROM users u JOIN roles r ON r.id=u.role_id WHERE r.is_admin=1 ORDER BY u.id LIMIT 1");
+            if (firstAdmin != null) {
                 // The PIN must not match another sample user, because a PIN shared by two users
                 // would be ambiguous.
-                if (t.Get("SELECT id FROM users WHERE pin=? AND id<>?", pin, a["id"]) != null) throw new PosError(400, "Bu PIN örnek verideki başka bir kullanıcıda var; farklı bir PIN seçin.");
-                t.Run("UPDATE users SET name=?, pin=? WHERE id=?", admin, pin, a["id"]);
+                if (t.Get("SELECT id FROM users WHERE pin=? AND id<>?", pin, firstAdmin["id"]) != null) throw new PosError(400, "Bu PIN örnek verideki başka bir kullanıcıda var; farklı bir PIN seçin.");
+                t.Run("UPDATE users SET name=?, pin=? WHERE id=?", admin, pin, firstAdmin["id"]);
             }
             t.SetSetting("name", name);
             Alfa.Log.Write("[kurulum] işletme oluşturuldu: " + code + " (" + (Tenants.Cfg.Mssql ? "SQL Server" : "dahili") + ")");
