@@ -366,9 +366,9 @@ namespace WebPos
             var cols = new List<string>();
             if (i < x.Count && S(x[i], "(")) { int c = Close(x, i); cols = SplitArgs(x, i + 1, c).Select(a => Bare(Txt(a))).ToList(); i = c + 1; }
             // the tail: VALUES(...) or SELECT …, then an optional ON CONFLICT clause
-            int oc = -1, dd = 0;
-            for (int k = i; k < x.Count; k++) { if (S(x[k], "(")) dd++; else if (S(x[k], ")")) dd--; else if (dd == 0 && W(x[k], "ON") && k + 1 < x.Count && W(x[k + 1], "CONFLICT")) { oc = k; break; } }
-            var src = x.GetRange(i, (oc < 0 ? x.Count : oc) - i);
+            int onConflict = -1, dd = 0;
+            for (int k = i; k < x.Count; k++) { if (S(x[k], "(")) dd++; else if (S(x[k], ")")) dd--; else if (dd == 0 && W(x[k], "ON") && k + 1 < x.Count && W(x[k + 1], "CONFLICT")) { onConflict = k; break; } }
+            var src = x.GetRange(i, (onConflict < 0 ? x.Count : onConflict) - i);
             List<string> vals = null;
             if (src.Count > 0 && W(src[0], "VALUES") && S(src[1], "("))
             {
@@ -378,10 +378,10 @@ namespace WebPos
             string srcTxt = vals != null ? "VALUES(" + string.Join(", ", vals) + ")" : Txt(Expr(Spaced(src)));
             string colTxt = cols.Count > 0 ? "(" + string.Join(", ", cols.Select(Br)) + ")" : "";
             string ins = "INSERT INTO " + Br(tb) + colTxt + " " + srcTxt;
-            int idi = cols.FindIndex(c => c.Equals("id", StringComparison.OrdinalIgnoreCase));
-            if (idi >= 0)
+            int idIndex = cols.FindIndex(c => c.Equals("id", StringComparison.OrdinalIgnoreCase));
+            if (idIndex >= 0)
             {
-                if (vals != null && idi < vals.Count) st.IdExpr = vals[idi];
+                if (vals != null && idIndex < vals.Count) st.IdExpr = vals[idIndex];
                 string q = Br(tb);
                 ins = "DECLARE @__ii INT = COALESCE(OBJECTPROPERTY(OBJECT_ID(" + NStr("dbo." + q) + "), 'TableHasIdentity'), 0); IF @__ii=1 SET IDENTITY_INSERT " + q + " ON; "
                     + "BEGIN TRY " + ins + "; END TRY BEGIN CATCH IF @__ii=1 SET IDENTITY_INSERT " + q + " OFF; THROW; END CATCH; IF @__ii=1 SET IDENTITY_INSERT " + q + " OFF";
@@ -393,9 +393,9 @@ namespace WebPos
                 return keys(tb).FirstOrDefault(ks => ks.All(k => cols.Contains(k, StringComparer.OrdinalIgnoreCase)));
             };
             string ignore = "BEGIN TRY " + ins + "; END TRY BEGIN CATCH IF ERROR_NUMBER() NOT IN (2601, 2627) THROW; END CATCH";
-            if (oc >= 0)
+            if (onConflict >= 0)
             {
-                int k = oc + 2; List<string> target = null;
+                int k = onConflict + 2; List<string> target = null;
                 if (k < x.Count && S(x[k], "(")) { int c = Close(x, k); target = SplitArgs(x, k + 1, c).Select(a => Bare(a[0].s)).ToList(); k = c + 1; }
                 if (target == null) target = keyOf();
                 if (!W(x[k], "DO")) throw new NotSupportedException("SQL Server çevirisi: ON CONFLICT biçimi");
@@ -404,19 +404,19 @@ namespace WebPos
                 if (vals == null || target == null) throw new NotSupportedException("SQL Server çevirisi: ON CONFLICT DO UPDATE için VALUES ve anahtar gerekli");
                 // DO UPDATE SET a=excluded.a, … [WHERE …]: excluded.c becomes the inserted value of c
                 var set = x.Skip(k + 3).ToList();
-                var sx = new List<Tok>();
+                var updateTokens = new List<Tok>();
                 for (int j = 0; j < set.Count; j++)
                 {
                     if (W(set[j], "excluded") && j + 2 < set.Count && S(set[j + 1], "."))
                     {
                         int ci = cols.FindIndex(c => c.Equals(Bare(set[j + 2].s), StringComparison.OrdinalIgnoreCase));
-                        sx.Add(new Tok(K.Word, ci >= 0 ? "(" + vals[ci] + ")" : "NULL")); j += 2; continue;
+                        updateTokens.Add(new Tok(K.Word, ci >= 0 ? "(" + vals[ci] + ")" : "NULL")); j += 2; continue;
                     }
-                    sx.Add(set[j]);
+                    updateTokens.Add(set[j]);
                 }
-                int wi = -1; dd = 0;
-                for (int j = 0; j < sx.Count; j++) { if (S(sx[j], "(")) dd++; else if (S(sx[j], ")")) dd--; else if (dd == 0 && W(sx[j], "WHERE")) { wi = j; break; } }
-                string sets = Txt(Expr(Spaced(wi < 0 ? sx : sx.Take(wi)))), cond = wi < 0 ? "" : " AND (" + Txt(Expr(Spaced(sx.Skip(wi + 1)))) + ")";
+                int whereIndex = -1; dd = 0;
+                for (int j = 0; j < updateTokens.Count; j++) { if (S(updateTokens[j], "(")) dd++; else if (S(updateTokens[j], ")")) dd--; else if (dd == 0 && W(updateTokens[j], "WHERE")) { whereIndex = j; break; } }
+                string sets = Txt(Expr(Spaced(whereIndex < 0 ? updateTokens : updateTokens.Take(whereIndex)))), cond = whereIndex < 0 ? "" : " AND (" + Txt(Expr(Spaced(updateTokens.Skip(whereIndex + 1)))) + ")";
                 return "IF EXISTS (SELECT 1 FROM " + Br(tb) + " WITH (UPDLOCK, HOLDLOCK) WHERE " + match(target) + ") UPDATE " + Br(tb) + " SET " + sets + " WHERE " + match(target) + cond + " ELSE BEGIN " + ins + "; END";
             }
             if (mode == "IGNORE") return ignore;
