@@ -114,21 +114,21 @@ namespace WebPos
                 int c = Close(t, p);
                 if (c < 0) { r.Add(x); continue; }
                 var args = SplitArgs(t, p + 1, c).Select(a => Expr(a)).ToList();
-                var at = args.Select(a => Txt(a)).ToList();
+                var argTexts = args.Select(a => Txt(a)).ToList();
                 string rep = null;
                 switch (u)
                 {
-                    case "IFNULL": rep = "COALESCE(" + string.Join(", ", at) + ")"; break;
-                    case "SUBSTR": rep = "SUBSTRING(" + at[0] + ", " + (at.Count > 1 ? at[1] : "1") + ", " + (at.Count > 2 ? at[2] : "1000000000") + ")"; break;
-                    case "LENGTH": rep = "LEN(" + at[0] + ")"; break;
-                    case "INSTR": if (at.Count == 2) rep = "CHARINDEX(" + at[1] + ", " + at[0] + ")"; break;
-                    case "ROUND": if (at.Count == 1) rep = "ROUND(" + at[0] + ", 0)"; break;
-                    case "GROUP_CONCAT": rep = "STRING_AGG(" + at[0] + ", " + (at.Count > 1 ? at[1] : "N','") + ")"; break;
-                    case "MAX": case "MIN": if (at.Count > 1) rep = "(SELECT " + u + "(_v) FROM (VALUES " + string.Join(", ", at.Select(a => "(" + a + ")")) + ") AS _m(_v))"; break;
+                    case "IFNULL": rep = "COALESCE(" + string.Join(", ", argTexts) + ")"; break;
+                    case "SUBSTR": rep = "SUBSTRING(" + argTexts[0] + ", " + (argTexts.Count > 1 ? argTexts[1] : "1") + ", " + (argTexts.Count > 2 ? argTexts[2] : "1000000000") + ")"; break;
+                    case "LENGTH": rep = "LEN(" + argTexts[0] + ")"; break;
+                    case "INSTR": if (argTexts.Count == 2) rep = "CHARINDEX(" + argTexts[1] + ", " + argTexts[0] + ")"; break;
+                    case "ROUND": if (argTexts.Count == 1) rep = "ROUND(" + argTexts[0] + ", 0)"; break;
+                    case "GROUP_CONCAT": rep = "STRING_AGG(" + argTexts[0] + ", " + (argTexts.Count > 1 ? argTexts[1] : "N','") + ")"; break;
+                    case "MAX": case "MIN": if (argTexts.Count > 1) rep = "(SELECT " + u + "(_v) FROM (VALUES " + string.Join(", ", argTexts.Select(a => "(" + a + ")")) + ") AS _m(_v))"; break;
                     case "DATETIME": case "DATE":
-                        if (at.Count >= 1 && at[0].Equals("N'now'", StringComparison.OrdinalIgnoreCase))
+                        if (argTexts.Count >= 1 && argTexts[0].Equals("N'now'", StringComparison.OrdinalIgnoreCase))
                         {
-                            string now = at.Skip(1).Any(a => a.Equals("N'localtime'", StringComparison.OrdinalIgnoreCase)) ? "GETDATE()" : "GETUTCDATE()";
+                            string now = argTexts.Skip(1).Any(a => a.Equals("N'localtime'", StringComparison.OrdinalIgnoreCase)) ? "GETDATE()" : "GETUTCDATE()";
                             rep = u == "DATE" ? "CONVERT(NVARCHAR(10), " + now + ", 23)" : "CONVERT(NVARCHAR(19), " + now + ", 120)";
                         }
                         break;
@@ -268,8 +268,8 @@ namespace WebPos
 
         static string CreateTable(List<Tok> t, HashSet<string> ctx)
         {
-            int i = 2; bool ifne = false;
-            if (W(t[i], "IF")) { ifne = true; i += 3; }
+            int i = 2; bool ifNotExists = false;
+            if (W(t[i], "IF")) { ifNotExists = true; i += 3; }
             string name = Bare(t[i].s); i++;
             if (!S(t[i], "(")) throw new NotSupportedException("SQL Server çevirisi: CREATE TABLE biçimi");
             int c = Close(t, i);
@@ -296,7 +296,7 @@ namespace WebPos
                 outDefs.Add(Column(name, d, keyCols, ctx));
             }
             string body = "CREATE TABLE " + Br(name) + " (" + string.Join(", ", outDefs) + ")";
-            return ifne ? "IF OBJECT_ID(" + NStr("dbo." + Br(name)) + ", N'U') IS NULL " + body : body;
+            return ifNotExists ? "IF OBJECT_ID(" + NStr("dbo." + Br(name)) + ", N'U') IS NULL " + body : body;
         }
 
         static string Column(string table, List<Tok> d, HashSet<string> keyCols, HashSet<string> ctx)
@@ -320,23 +320,23 @@ namespace WebPos
                 keep.Add(x);
             }
             bool key = pk || uniq || keyCols.Contains(col) || KeyText.Contains(table + "." + col) || (ctx != null && ctx.Contains(table + "." + col));
-            string mt = MapType(type, key);
-            if (mt == "BIGINT" && pk && col.Equals("id", StringComparison.OrdinalIgnoreCase)) mt = "BIGINT IDENTITY(1,1)";
+            string mappedType = MapType(type, key);
+            if (mappedType == "BIGINT" && pk && col.Equals("id", StringComparison.OrdinalIgnoreCase)) mappedType = "BIGINT IDENTITY(1,1)";
             var r = Txt(Expr(Spaced(keep)));
-            return Br(col) + " " + mt + (r.Length > 0 ? " " + r : "");
+            return Br(col) + " " + mappedType + (r.Length > 0 ? " " + r : "");
         }
 
         static string CreateIndex(List<Tok> t)
         {
-            bool uniq = W(t[1], "UNIQUE"); int i = uniq ? 3 : 2; bool ifne = false;
-            if (W(t[i], "IF")) { ifne = true; i += 3; }
+            bool uniq = W(t[1], "UNIQUE"); int i = uniq ? 3 : 2; bool ifNotExists = false;
+            if (W(t[i], "IF")) { ifNotExists = true; i += 3; }
             string ix = Bare(t[i].s); i++;
             if (!W(t[i], "ON")) throw new NotSupportedException("SQL Server çevirisi: CREATE INDEX biçimi");
             string tb = Bare(t[i + 1].s); int o = i + 2, c = Close(t, o);
             var cols = SplitArgs(t, o + 1, c).Select(a => Br(Bare(a[0].s)) + (a.Any(x => W(x, "DESC")) ? " DESC" : "")).ToList();
             string where = c + 1 < t.Count && W(t[c + 1], "WHERE") ? " " + Txt(Expr(Spaced(t.Skip(c + 1)))) : "";
             string body = "CREATE " + (uniq ? "UNIQUE " : "") + "INDEX " + Br(ix) + " ON " + Br(tb) + " (" + string.Join(", ", cols) + ")" + where;
-            return ifne ? "IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE name=" + NStr(ix) + " AND object_id=OBJECT_ID(" + NStr("dbo." + Br(tb)) + ")) " + body : body;
+            return ifNotExists ? "IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE name=" + NStr(ix) + " AND object_id=OBJECT_ID(" + NStr("dbo." + Br(tb)) + ")) " + body : body;
         }
         static List<Tok> Spaced(IEnumerable<Tok> t) { return t.SelectMany(x => new[] { x, new Tok(K.Ws, " ") }).ToList(); }
 
