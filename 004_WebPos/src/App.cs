@@ -35,8 +35,8 @@ namespace WebPos
         public static void Start()
         {
             Root = Path.GetFullPath(Program.Opt("root") ?? AppDomain.CurrentDomain.BaseDirectory).TrimEnd('\\');
-            var pd = Environment.GetEnvironmentVariable("PROGRAMDATA") ?? Root;
-            DataDir = Path.GetFullPath(Program.Opt("data") ?? Path.Combine(pd, "MimeroPOS", "GelismisWeb"));
+            var programData = Environment.GetEnvironmentVariable("PROGRAMDATA") ?? Root;
+            DataDir = Path.GetFullPath(Program.Opt("data") ?? Path.Combine(programData, "MimeroPOS", "GelismisWeb"));
             Directory.CreateDirectory(DataDir);
             Log.Init(Path.Combine(DataDir, "logs"));
             int p; if (int.TryParse(Program.Opt("port"), out p)) Port = p;
@@ -88,8 +88,8 @@ namespace WebPos
             try
             {
                 Root = Path.GetFullPath(Program.Opt("root") ?? AppDomain.CurrentDomain.BaseDirectory).TrimEnd('\\');
-                var pd = Environment.GetEnvironmentVariable("PROGRAMDATA") ?? Root;
-                DataDir = Path.GetFullPath(Program.Opt("data") ?? Path.Combine(pd, "MimeroPOS", "GelismisWeb"));
+                var programData = Environment.GetEnvironmentVariable("PROGRAMDATA") ?? Root;
+                DataDir = Path.GetFullPath(Program.Opt("data") ?? Path.Combine(programData, "MimeroPOS", "GelismisWeb"));
                 Directory.CreateDirectory(DataDir);
                 Log.Init(Path.Combine(DataDir, "logs"));
                 Tenants.Init(DataDir, Root);
@@ -120,8 +120,8 @@ namespace WebPos
             try
             {
                 Root = Path.GetFullPath(Program.Opt("root") ?? AppDomain.CurrentDomain.BaseDirectory).TrimEnd('\\');
-                var pd = Environment.GetEnvironmentVariable("PROGRAMDATA") ?? Root;
-                DataDir = Path.GetFullPath(Program.Opt("data") ?? Path.Combine(pd, "MimeroPOS", "GelismisWeb"));
+                var programData = Environment.GetEnvironmentVariable("PROGRAMDATA") ?? Root;
+                DataDir = Path.GetFullPath(Program.Opt("data") ?? Path.Combine(programData, "MimeroPOS", "GelismisWeb"));
                 Directory.CreateDirectory(DataDir);
                 Log.Init(Path.Combine(DataDir, "logs"));
                 Tenants.Init(DataDir, Root);
@@ -139,8 +139,8 @@ namespace WebPos
         {
             try { try { Console.OutputEncoding = Encoding.UTF8; } catch { } // Türkçe karakterler bozulmasın
                 Root = Path.GetFullPath(Program.Opt("root") ?? AppDomain.CurrentDomain.BaseDirectory).TrimEnd('\\');
-                var pd = Environment.GetEnvironmentVariable("PROGRAMDATA") ?? Root;
-                DataDir = Path.GetFullPath(Program.Opt("data") ?? Path.Combine(pd, "MimeroPOS", "GelismisWeb"));
+                var programData = Environment.GetEnvironmentVariable("PROGRAMDATA") ?? Root;
+                DataDir = Path.GetFullPath(Program.Opt("data") ?? Path.Combine(programData, "MimeroPOS", "GelismisWeb"));
                 Directory.CreateDirectory(DataDir);
                 Log.Init(Path.Combine(DataDir, "logs"));
                 Tenants.Init(DataDir, Root);

@@ -252,8 +252,8 @@ namespace Alfa
         static void Write(Stream ns, Res res, bool head, bool keep)
         {
             long n = res.Body.Length;
-            var hb = Encoding.UTF8.GetBytes(Head(res, "Content-Length: " + n + "\r\nConnection: " + (keep ? "keep-alive" : "close") + "\r\n"));
-            ns.Write(hb, 0, hb.Length);
+            var headBytes = Encoding.UTF8.GetBytes(Head(res, "Content-Length: " + n + "\r\nConnection: " + (keep ? "keep-alive" : "close") + "\r\n"));
+            ns.Write(headBytes, 0, headBytes.Length);
             if (!head && n > 0) ns.Write(res.Body.GetBuffer(), 0, (int)n);
             ns.Flush();
         }
@@ -273,8 +273,8 @@ namespace Alfa
 
         void Stream(Stream ns, Res res)
         {
-            var hb = Encoding.UTF8.GetBytes(Head(res, "Transfer-Encoding: chunked\r\nConnection: close\r\n"));
-            ns.Write(hb, 0, hb.Length); ns.Flush();
+            var headBytes = Encoding.UTF8.GetBytes(Head(res, "Transfer-Encoding: chunked\r\nConnection: close\r\n"));
+            ns.Write(headBytes, 0, headBytes.Length); ns.Flush();
             var ch = new ChunkedStream(ns);
             try { res.Streamer(ch); ch.End(); } catch { }
         }
