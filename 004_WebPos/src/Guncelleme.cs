@@ -49,7 +49,7 @@ namespace WebPos
         static string Kok { get { return Path.Combine(App.DataDir, "guncelleme"); } } // DATA DIR — GÜNCELLEMEDEN SAĞ ÇIKAR
         static string AyarDosya { get { return Path.Combine(Kok, "ayar.json"); } }
         static string Kanal { get { return Bulut.Cloud + "/gelismis-update"; } }
-        static void L(string m) { Log.Write("[guncelleme] " + m); }
+        static void Logla(string m) { Log.Write("[guncelleme] " + m); }
 
         /// <summary>İşletme sahibi isterse kapatabilsin diye.</summary>
         public static bool Otomatik
@@ -89,8 +89,8 @@ namespace WebPos
             catch { }
             try
             {
-                var pb = System.IO.Path.Combine(App.Root, "public");
-                foreach (var eski in System.IO.Directory.GetFiles(pb, "*.old*", System.IO.SearchOption.AllDirectories))
+                var publicKlasor = System.IO.Path.Combine(App.Root, "public");
+                foreach (var eski in System.IO.Directory.GetFiles(publicKlasor, "*.old*", System.IO.SearchOption.AllDirectories))
                     try { System.IO.File.Delete(eski); } catch { }
             }
             catch { }   // temizleme başarısız olsa da sorun değil
@@ -111,7 +111,7 @@ namespace WebPos
                 if (_hazir != null && Bosta(out neden)) Uygula(false);
                 else if (_hazir != null) _durum = "Sürüm " + _uzak + " indirildi; restoran boşta kalınca kurulacak (" + neden + ").";
             }
-            catch (Exception e) { L("tur hatasi: " + e.Message); }
+            catch (Exception e) { Logla("tur hatasi: " + e.Message); }
         }
 
         // ---- Boşta mı
@@ -120,8 +120,8 @@ namespace WebPos
         {
             int kirli = Terminal.Kirli();
             int acik = Terminal.Acik(20);
-            long ss = Interlocked.Read(ref _sonIslem);
-            double dk = ss == 0 ? 9999 : (DateTime.UtcNow - new DateTime(ss, DateTimeKind.Utc)).TotalMinutes;
+            long sonIslem = Interlocked.Read(ref _sonIslem);
+            double dk = sonIslem == 0 ? 9999 : (DateTime.UtcNow - new DateTime(sonIslem, DateTimeKind.Utc)).TotalMinutes;
             if (kirli > 0) { neden = kirli + " adisyonda kaydedilmemiş sipariş var"; return false; }
             if (acik > 0) { neden = acik + " adisyon ekranı açık"; return false; }
             if (dk < 15) { neden = "son işlem " + Math.Max(1, (int)dk) + " dk önce"; return false; }
@@ -173,7 +173,7 @@ namespace WebPos
                     if (!r.Ok) throw new Exception("HTTP " + r.Status);
                     m = J.Parse(r.Text) as Dictionary<string, object>;
                 }
-                catch (Exception e) { _hata = "Güncelleme sunucusuna ulaşılamadı (" + e.Message + ")."; L("surum bilgisi alinamadi: " + e.Message); return Durum(); }
+                catch (Exception e) { _hata = "Güncelleme sunucusuna ulaşılamadı (" + e.Message + ")."; Logla("surum bilgisi alinamadi: " + e.Message); return Durum(); }
                 if (m == null) { _hata = "Sürüm bilgisi okunamadı."; return Durum(); }
 
                 var uzak = J.S(m, "version");
@@ -187,14 +187,14 @@ namespace WebPos
                 if (izinli.Count == 0 || !izinli.Any(f => J.S(f, "path").Equals("DalnoTec.exe", StringComparison.OrdinalIgnoreCase)))
                 {
                     _hata = "Sürüm " + uzak + " bilgisi eksik (sunucu programı yok); atlandı.";
-                    L(_hata); return Durum();
+                    Logla(_hata); return Durum();
                 }
 
                 // Yalnız değişenleri alıyoruz.
                 var farkli = izinli.Where(f => Sha(Canli(J.S(f, "path"))) != J.S(f, "sha256")).ToList();
                 if (farkli.Count == 0) { _durum = "Güncel (dosyalar " + uzak + " ile aynı)."; _hazir = null; return Durum(); }
 
-                L("yeni surum " + App.Version + " -> " + uzak + ": " + farkli.Count + " dosya değişmiş, indiriliyor...");
+                Logla("yeni surum " + App.Version + " -> " + uzak + ": " + farkli.Count + " dosya değişmiş, indiriliyor...");
                 _durum = "Sürüm " + uzak + " indiriliyor (" + farkli.Count + " dosya)...";
                 Directory.CreateDirectory(Kok);
                 foreach (var eski in Directory.GetDirectories(Kok, "indirilen-*")) { try { Directory.Delete(eski, true); } catch { } }
@@ -211,10 +211,10 @@ namespace WebPos
                 }
                 _hazirKlasor = indirilen; indirilen = null; _hazir = farkli;
                 _durum = "Sürüm " + uzak + " indirildi, kurulmaya hazır.";
-                L("surum " + uzak + " indirildi ve dogrulandi (" + farkli.Count + " dosya); bosta uygulanacak.");
+                Logla("surum " + uzak + " indirildi ve dogrulandi (" + farkli.Count + " dosya); bosta uygulanacak.");
                 return Durum();
             }
-            catch (Exception e) { _hata = "İndirme başarısız: " + e.Message; L("indirme basarisiz, MEVCUT SURUM DEGISMEDI: " + e.Message); _hazir = null; return Durum(); }
+            catch (Exception e) { _hata = "İndirme başarısız: " + e.Message; Logla("indirme basarisiz, MEVCUT SURUM DEGISMEDI: " + e.Message); _hazir = null; return Durum(); }
             finally { if (indirilen != null) { try { Directory.Delete(indirilen, true); } catch { } } Interlocked.Exchange(ref _calisiyor, 0); }
         }
 
@@ -236,7 +236,7 @@ namespace WebPos
             try
             {
                 _sonDeneme = DateTime.UtcNow;
-                L("surum " + App.Version + " -> " + _uzak + " kuruluyor (" + _hazir.Count + " dosya)" + (zorla ? " · yönetici başlattı" : " · restoran boşta"));
+                Logla("surum " + App.Version + " -> " + _uzak + " kuruluyor (" + _hazir.Count + " dosya)" + (zorla ? " · yönetici başlattı" : " · restoran boşta"));
 
                 // 1) Geri alınacak yedek
                 Directory.CreateDirectory(yedek);
@@ -245,7 +245,7 @@ namespace WebPos
                     var rel = J.S(f, "path").Replace('/', Path.DirectorySeparatorChar);
                     var hedef = Canli(rel); var kaynak = Path.Combine(_hazirKlasor, rel);
                     if (!File.Exists(kaynak)) throw new Exception("indirilen dosya yok: " + rel);
-                    if (File.Exists(hedef)) { var yb = Path.Combine(yedek, rel); Directory.CreateDirectory(Path.GetDirectoryName(yb)); File.Copy(hedef, yb, true); }
+                    if (File.Exists(hedef)) { var yedekDosya = Path.Combine(yedek, rel); Directory.CreateDirectory(Path.GetDirectoryName(yedekDosya)); File.Copy(hedef, yedekDosya, true); }
                 }
 
                 // 2) Kopyala. Çalışan exe silinmiyor, .old adıyla kenara alınıyor
@@ -273,22 +273,22 @@ namespace WebPos
                 try { foreach (var d in Directory.GetDirectories(Kok, "yedek-*").OrderByDescending(d => Directory.GetCreationTimeUtc(d)).Skip(2)) Directory.Delete(d, true); } catch { }
                 _hazir = null;
 
-                L("guncelleme basarili: " + eski + " -> " + yeni + ". Hizmet yeniden baslatiliyor...");
+                Logla("guncelleme basarili: " + eski + " -> " + yeni + ". Hizmet yeniden baslatiliyor...");
                 // Çıkış kodu 3 ile kapanınca Windows hizmeti yeniden başlatsın diye kurtarma ayarı
                 var hizmetAdi = (Program.Opt("hizmetadi") ?? "DalnoTecWeb").Replace("\"", "");
                 Sc("failure \"" + hizmetAdi + "\" reset= 86400 actions= restart/5000/restart/5000/restart/5000");
-                var t = new Thread(() => { Thread.Sleep(1500); Environment.Exit(3); }) { IsBackground = true }; t.Start();
+                new Thread(() => { Thread.Sleep(1500); Environment.Exit(3); }) { IsBackground = true }.Start();
                 return J.Obj("ok", true, "surum", yeni, "yeniden", true);
             }
             catch (Exception e)
             {
                 foreach (var rel in degisenler)
                 {
-                    try { var yb = Path.Combine(yedek, rel); if (File.Exists(yb)) File.Copy(yb, Canli(rel), true); else if (!rel.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) File.Delete(Canli(rel)); } catch { }
+                    try { var yedekDosya = Path.Combine(yedek, rel); if (File.Exists(yedekDosya)) File.Copy(yedekDosya, Canli(rel), true); else if (!rel.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) File.Delete(Canli(rel)); } catch { }
                 }
-                foreach (var gg in yerDegs) { try { if (File.Exists(gg.Key)) File.Delete(gg.Key); File.Move(gg.Value, gg.Key); } catch { } }
+                foreach (var yerDeg in yerDegs) { try { if (File.Exists(yerDeg.Key)) File.Delete(yerDeg.Key); File.Move(yerDeg.Value, yerDeg.Key); } catch { } }
                 _hata = "Kurulum başarısız, eski sürüm korundu: " + e.Message;
-                L("kurulum basarisiz, GERI ALINDI (" + App.Version + " devam): " + e.Message);
+                Logla("kurulum basarisiz, GERI ALINDI (" + App.Version + " devam): " + e.Message);
                 throw new PosError(500, _hata);
             }
             finally { Interlocked.Exchange(ref _calisiyor, 0); }
@@ -297,18 +297,18 @@ namespace WebPos
         static void Sc(string args)
         {
             try { using (var p = Process.Start(new ProcessStartInfo("sc.exe", args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true })) { p.StandardOutput.ReadToEnd(); p.WaitForExit(5000); } }
-            catch (Exception e) { L("sc " + args + ": " + e.Message); }
+            catch (Exception e) { Logla("sc " + args + ": " + e.Message); }
         }
 
         /// <summary>Windows'un Program ekle/kaldır listesinde görünen sürümü günceller
         /// (32 ve 64 bit kayıt ağaçlarının ikisinde de).</summary>
         static void KayitSurumu(string v)
         {
-            foreach (var v32 in new[] { Microsoft.Win32.RegistryView.Registry32, Microsoft.Win32.RegistryView.Registry64 })
+            foreach (var gorunum in new[] { Microsoft.Win32.RegistryView.Registry32, Microsoft.Win32.RegistryView.Registry64 })
             {
                 try
                 {
-                    using (var baz = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, v32))
+                    using (var baz = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, gorunum))
                     using (var k = baz.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{6B3E9D27-4C1A-4E8F-A2B5-ENSARIGELISMIS}_is1", true))
                     {
                         if (k == null) continue;                 // kurulum kaydı yoksa yazmayız
