@@ -132,7 +132,7 @@ namespace WebPos
             d["UserRoleName"] = c.S == null ? "" : c.S.RoleName;
             d["TerminalName"] = "Server";
             // The database travels inside the data dictionary under a control-character key that
-            // field names cannot collide with, so Pre can run queries.
+            // field names cannot collide with, so ExpandBlocks can run queries.
             d[DbKey] = db;
             // Extra values are written last and overwrite computed fields of the same name.
             if (extra != null) foreach (var kv in extra) d[kv.Key] = kv.Value;
@@ -154,11 +154,11 @@ namespace WebPos
         /// key, and if absent it is itself expanded as an expression, so a literal or a block can
         /// stand on the left.
         /// </summary>
-        private static bool One(Dictionary<string, object> data, Dictionary<string, object> c)
+        private static bool ConstraintHolds(Dictionary<string, object> data, Dictionary<string, object> c)
         {
             string left = S(c, "L"), op = S(c, "O");
-            string right = Pre(S(c, "R"), data);
-            object lv = data.ContainsKey(left) ? data[left] : Pre(left, data); if (lv == null) lv = "";
+            string right = ExpandBlocks(S(c, "R"), data);
+            object lv = data.ContainsKey(left) ? data[left] : ExpandBlocks(left, data); if (lv == null) lv = "";
             // A numeric left side compares as decimal whatever the operator: only Greater, Less
             // and NotEquals are honoured, and every other operator, including Contains or IsNull,
             // falls back to equality. A right side that does not parse counts as 0.
@@ -207,13 +207,13 @@ namespace WebPos
             if (cons.Count > 0)
                 switch ((int)L(rule, "ConstraintMatch"))
                 {
-                    case 1: if (!cons.Any(x => One(data, x))) return false; break;   // herhangi biri
-                    case 2: if (!cons.All(x => One(data, x))) return false; break;   // tümü
-                    case 3: if (!cons.Any(x => !One(data, x))) return false; break;  // en az biri sağlanmıyor
-                    case 4: if (!cons.All(x => !One(data, x))) return false; break;  // hiçbiri
+                    case 1: if (!cons.Any(x => ConstraintHolds(data, x))) return false; break;   // herhangi biri
+                    case 2: if (!cons.All(x => ConstraintHolds(data, x))) return false; break;   // tümü
+                    case 3: if (!cons.Any(x => !ConstraintHolds(data, x))) return false; break;  // en az biri sağlanmıyor
+                    case 4: if (!cons.All(x => !ConstraintHolds(data, x))) return false; break;  // hiçbiri
                     // Example: constraints on A=1, A=2 and B=x pass when (A=1 or A=2) and B=x.
                     default: // küme tipi: aynı alandaki sınırlamalar herhangi, farklı alanlar hepsi
-                        if (!cons.GroupBy(x => S(x, "L")).All(g => g.Any(x => One(data, x)))) return false; break;
+                        if (!cons.GroupBy(x => S(x, "L")).All(g => g.Any(x => ConstraintHolds(data, x)))) return false; break;
                 }
             string ec = S(rule, "EventConstraints");
             if (ec.Length > 0)
@@ -224,7 +224,7 @@ namespace WebPos
                     var kv = p.Split(';');
                     // Olay kısıtı yalnız alan bağlam verisinde varsa denetlenir.
                     if (kv.Length >= 2 && data.ContainsKey(kv[0]))
-                        if (!One(data, J.Obj("L", kv[0], "O", kv[1] == "Equal" || kv[1] == "=" ? "Equal" : kv[1], "R", kv.Length > 2 ? kv[2] : "")))
+                        if (!ConstraintHolds(data, J.Obj("L", kv[0], "O", kv[1] == "Equal" || kv[1] == "=" ? "Equal" : kv[1], "R", kv.Length > 2 ? kv[2] : "")))
                             return false;
                 }
             return true;
@@ -247,12 +247,12 @@ namespace WebPos
         }
 
         // ---------- ifade/parametre genişletme ----------
-        private static string Dv(Dictionary<string, object> data, string k)
+        private static string DataValue(Dictionary<string, object> data, string k)
         { object v; return data.TryGetValue(k, out v) && v != null ? Convert.ToString(v, CultureInfo.InvariantCulture) : ""; }
 
         // [:Alan] → {:Alan} (yerel ayar) → {ETİKET:arg} blokları → ayrıntı blokları;
         // metin değişmeyene dek en çok 4 tur.
-        private static string Pre(string s, Dictionary<string, object> data)
+        private static string ExpandBlocks(string s, Dictionary<string, object> data)
         {
             // Fast path: text without '{' or "[:" is returned unchanged, and null becomes "".
             if (string.IsNullOrEmpty(s) || (s.IndexOf('{') < 0 && s.IndexOf("[:", System.StringComparison.Ordinal) < 0)) return s ?? "";
@@ -269,7 +269,7 @@ namespace WebPos
                 var before = s;
                 // {:X} reads the "Local:X" key. An unknown local resolves to an empty string,
                 // unlike unknown upper-case tags, which are kept.
-                s = Regex.Replace(s, @"\{:([^{}]+)\}", m => Dv(data, "Local:" + m.Groups[1].Value));
+                s = Regex.Replace(s, @"\{:([^{}]+)\}", m => DataValue(data, "Local:" + m.Groups[1].Value));
                 // Only tags made of upper-case letters and spaces match here, so lower-case braces
                 // and numeric placeholders such as {0} are left alone.
                 s = Regex.Replace(s, @"\{([A-Z][A-Z ]*)(?::([^{}]*))?\}", m =>
@@ -277,13 +277,13 @@ namespace WebPos
                     string tag = m.Groups[1].Value.Trim(), arg = m.Groups[2].Value;
                     switch (tag)
                     {
-                        case "TICKET TOTAL": return Dv(data, "TicketTotal");
-                        case "REMAINING": case "TICKET REMAINING": case "REMAINING TOTAL": return Dv(data, "RemainingAmount");
-                        case "TICKET QUANTITY SUM": return Dv(data, "TicketQuantitySum");
-                        case "TICKET NO": case "TICKET NUMBER": return Dv(data, "TicketNumber");
-                        case "TICKET ID": return Dv(data, "TicketId");
-                        case "TICKET NOTE": return Dv(data, "TicketNote");
-                        case "USER NAME": return Dv(data, "UserName");
+                        case "TICKET TOTAL": return DataValue(data, "TicketTotal");
+                        case "REMAINING": case "TICKET REMAINING": case "REMAINING TOTAL": return DataValue(data, "RemainingAmount");
+                        case "TICKET QUANTITY SUM": return DataValue(data, "TicketQuantitySum");
+                        case "TICKET NO": case "TICKET NUMBER": return DataValue(data, "TicketNumber");
+                        case "TICKET ID": return DataValue(data, "TicketId");
+                        case "TICKET NOTE": return DataValue(data, "TicketNote");
+                        case "USER NAME": return DataValue(data, "UserName");
                         case "DATE":
                             // An invalid custom format falls back to the default pattern, and that
                             // fallback uses the current culture rather than tr-TR.
@@ -292,15 +292,15 @@ namespace WebPos
                         case "TIME":
                             try { return DateTime.Now.ToString(arg.Length > 0 ? arg : "HH:mm", Tr); }
                             catch { return DateTime.Now.ToString("HH:mm"); }
-                        case "TICKET TAG": return Dv(data, "TicketTag:" + arg);
-                        case "TICKET STATE": return Dv(data, "TicketState:" + arg);
+                        case "TICKET TAG": return DataValue(data, "TicketTag:" + arg);
+                        case "TICKET STATE": return DataValue(data, "TicketState:" + arg);
                         case "ENTITY NAME":
-                            if (data.ContainsKey("Entity:" + arg)) return Dv(data, "Entity:" + arg);
+                            if (data.ContainsKey("Entity:" + arg)) return DataValue(data, "Entity:" + arg);
                             // Without a type argument the last entity written by Data is used. A
                             // type that is not on the ticket yields an empty string.
-                            return arg.Length == 0 ? Dv(data, "EntityName") : "";
+                            return arg.Length == 0 ? DataValue(data, "EntityName") : "";
                         case "ENTITY DATA":
-                            { int i = arg.IndexOf(':'); return i <= 0 ? "" : Dv(data, "EntityData:" + arg.Substring(0, i) + ":" + arg.Substring(i + 1)); }
+                            { int i = arg.IndexOf(':'); return i <= 0 ? "" : DataValue(data, "EntityData:" + arg.Substring(0, i) + ":" + arg.Substring(i + 1)); }
                         case "ENTITY STATE BY NAME":
                             { // "{ENTITY STATE BY NAME:Tür.Ad:Durum}"
                               // The greedy middle group lets entity names contain dots and colons.
@@ -318,7 +318,7 @@ namespace WebPos
                         // Without a database the block is kept as-is so a later expansion can
                         // still resolve it.
                         case "REPORT TICKET COUNT": return db == null ? m.Value : Etiket.TicketCount(db, arg).ToString(CultureInfo.InvariantCulture);
-                        case "LOCAL SETTING": return Dv(data, "Local:" + arg);
+                        case "LOCAL SETTING": return DataValue(data, "Local:" + arg);
                         default: return m.Value; // tanımlanmayan {BAŞKA} bloğu olduğu gibi kalır
                     }
                 });
@@ -338,7 +338,7 @@ namespace WebPos
         {
             var data = new Dictionary<string, object>(StringComparer.Ordinal) { [DbKey] = db };
             if (extra != null) foreach (var kv in extra) data[kv.Key] = kv.Value;
-            return Pre(s, data);
+            return ExpandBlocks(s, data);
         }
 
         // Eylem parametreleri: JSON nesnesi ya da {Key, Value} dizisi; kap değerleri
@@ -354,7 +354,7 @@ namespace WebPos
                     if (J.IsArray(root)) foreach (var en in J.LL(root).Select(J.DD)) map[S(en, "Key")] = J.Get(en, "Value") == null ? "" : S(en, "Value");
                     else foreach (var kv in J.DD(root)) map[kv.Key] = Convert.ToString(kv.Value, CultureInfo.InvariantCulture); }
                 catch { }
-            string expanded = Pre(containerValues ?? "", data);
+            string expanded = ExpandBlocks(containerValues ?? "", data);
             var vals = new Dictionary<string, string>();
             // The backtick form splits plainly. Otherwise a '#' splits only when the next segment
             // contains "Key=", so values holding '#' survive. Example: "A=1#2#B=3" gives A="1#2"
@@ -372,7 +372,7 @@ namespace WebPos
                     : (data.ContainsKey(m.Groups[1].Value) ? Convert.ToString(data[m.Groups[1].Value], CultureInfo.InvariantCulture) : ""));
                 // Blocks are expanded before Expr.Blocks evaluates inline expressions, so
                 // expressions see substituted values.
-                res[kv.Key] = Expr.Blocks(Pre(resolved, data));
+                res[kv.Key] = Expr.Blocks(ExpandBlocks(resolved, data));
             }
             return res;
         }
@@ -435,7 +435,7 @@ namespace WebPos
                             string cn = Regex.Replace(cc, @"\[:([^\]]+)\]", mm =>
                                 !Kural.Data(c, extra).ContainsKey(mm.Groups[1].Value) ? ""
                                 : Convert.ToString(Kural.Data(c, extra)[mm.Groups[1].Value], CultureInfo.InvariantCulture));
-                            string res = Pre(cn, Data(c, extra));
+                            string res = ExpandBlocks(cn, Data(c, extra));
                             bool ok;
                             object v = Expr.Eval(Expr.Blocks(res), out ok);
                             // An unparsable condition skips only this action, and the rest of the
@@ -520,9 +520,9 @@ namespace WebPos
                         var cp = Bool(P(p, "CalculatePrice")); if (cp != null) o.CalculatePrice = cp.Value;
                         var di = Bool(P(p, "DecreaseInventory")); if (di != null) o.DecreaseInventory = di.Value;
                         var lk = Bool(P(p, "Locked")); if (lk != null) o.Locked = lk.Value;
-                        decimal qn, pn2;
+                        decimal qn, price;
                         if (decimal.TryParse(P(p, "Quantity"), NumberStyles.Any, CultureInfo.InvariantCulture, out qn) && qn > 0) o.Qty = (double)qn;
-                        if (decimal.TryParse(P(p, "Price"), NumberStyles.Any, CultureInfo.InvariantCulture, out pn2) && P(p, "Price").Length > 0) o.Price = (double)pn2;
+                        if (decimal.TryParse(P(p, "Price"), NumberStyles.Any, CultureInfo.InvariantCulture, out price) && P(p, "Price").Length > 0) o.Price = (double)price;
                         if (P(p, "PriceTag").Length > 0) o.PriceTag = P(p, "PriceTag");
                     }
                     return;
@@ -580,7 +580,7 @@ namespace WebPos
                     c.PaymentRequested = true; c.UiAdd("payment"); return;
                 case "CreateTicket": case "DisplayTicket":
                     if (type == "CreateTicket") c.UiAdd("newTicket", "ticketType", P(p, "TicketTypeName"));
-                    else { var tid2 = P(p, "TicketId"); if (tid2.Length > 0) c.UiAdd("displayTicket", "id", tid2); }
+                    else { var ticketId = P(p, "TicketId"); if (ticketId.Length > 0) c.UiAdd("displayTicket", "id", ticketId); }
                     return;
                 case "LoadTicket":
                 {
@@ -623,17 +623,17 @@ namespace WebPos
                 {
                     if (t == null) return;
                     string etn = P(p, "EntityTypeName"), en = P(p, "EntityName");
-                    var tr0 = db.Get("SELECT id,name FROM entity_types WHERE name=?", etn);
-                    if (tr0 == null) return;
-                    long tid0 = Convert.ToInt64(tr0["id"]);
+                    var typeRow = db.Get("SELECT id,name FROM entity_types WHERE name=?", etn);
+                    if (typeRow == null) return;
+                    long typeId = Convert.ToInt64(typeRow["id"]);
                     // Entities of the type are removed even if the new entity is not found, so a
                     // missing or unknown name leaves the ticket without that type.
-                    t.Entities.RemoveAll(e => e.TypeId == tid0);
+                    t.Entities.RemoveAll(e => e.TypeId == typeId);
                     if (en.Length > 0)
                     {
-                        var er = db.Get("SELECT id,name,custom FROM entities WHERE type_id=? AND name=?", tid0, en)
-                              ?? App.MusteriNumarayla(db, tid0, en);
-                        if (er != null) t.Entities.Add(new TEnt { TypeId = tid0, TypeName = Convert.ToString(tr0["name"]),
+                        var er = db.Get("SELECT id,name,custom FROM entities WHERE type_id=? AND name=?", typeId, en)
+                              ?? App.MusteriNumarayla(db, typeId, en);
+                        if (er != null) t.Entities.Add(new TEnt { TypeId = typeId, TypeName = Convert.ToString(typeRow["name"]),
                             EntityId = Convert.ToInt64(er["id"]), Name = Convert.ToString(er["name"]), Custom = Convert.ToString(er["custom"]) });
                     }
                     return;
