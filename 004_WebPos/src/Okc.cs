@@ -12,7 +12,6 @@ using System.Globalization;
 using System.Threading;
 using Alfa;
 using Schema = WebPos.Schema;
-using M = System.Math;
 
 namespace WebPos
 {
@@ -120,7 +119,7 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
       double v = J.Num(o);
       if (!J.Finite(v)) return def;
       // Rounded to the nearest whole rate, e.g. 9.6 becomes 10. Only 0, 1, 10 and 20 are accepted.
-      int k = (int)M.Round(v);
+      int k = (int)Math.Round(v);
       return Oranlar.Contains(k) ? k : def;
     }
 
@@ -281,7 +280,7 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
       // toplam is in kuruş and the table stores TL.
       double tutar = satis == null ? 0 : J.Num(satis, "toplam") / 100.0;
       db.Run("UPDATE okc_fis SET durum=?, hata=?, fis_no=?, z_no=?, eku_no=?, tutar=?, guncelleme=? WHERE ticket_id=?",
-             durum, hata ?? "", fis, z, eku, M.Round(tutar, 2), Schema.Now(), id);
+             durum, hata ?? "", fis, z, eku, Math.Round(tutar, 2), Schema.Now(), id);
       if (durum != "basildi") Log.Write("[okc] " + db.Code + " adisyon " + id + ": " + durum + " " + hata);
       Olay(db, id, durum, hata, fis);
     }
@@ -314,30 +313,30 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
         if (turu == "gonderme" || turu == "online") { atla = "\"" + p.Name + "\" ödeme tipi yazar kasaya gönderilmiyor (Ayarlar → Ödeme tipleri)."; return null; }
         // Register payment keys: 0 card, 1 cash, 2 meal card. Every type except kart and yemek is
         // sent as cash.
-        int eku = turu == "kart" ? 0 : (turu == "yemek" ? 2 : 1);
+        int odemeTipi = turu == "kart" ? 0 : (turu == "yemek" ? 2 : 1);
         long k = Kurus(p.Amount);
-        kasa[eku] = (kasa.ContainsKey(eku) ? kasa[eku] : 0) + k;
+        kasa[odemeTipi] = (kasa.ContainsKey(odemeTipi) ? kasa[odemeTipi] : 0) + k;
       }
       List<Dictionary<string, object>> satirlar = new List<Dictionary<string, object>>();
-      List<long> sat = new List<long>();   // her satırın tutarı (indirim dağıtımı için)
+      List<long> tutarlar = new List<long>();   // her satırın tutarı (indirim dağıtımı için)
       foreach (TOrder o in t.Orders)
       {
         if (o.Total <= 0) continue;
-        long f = Kurus(o.UnitPrice);
+        long fiyat = Kurus(o.UnitPrice);
         // Quantity is sent in thousandths. Example: 1.5 portions becomes 1500.
-        long c = (long)M.Round(o.Qty * 1000.0, MidpointRounding.AwayFromZero);
-        if (c <= 0) continue;
+        long carpan = (long)Math.Round(o.Qty * 1000.0, MidpointRounding.AwayFromZero);
+        if (carpan <= 0) continue;
         string ad = o.Name + (o.Portion != "" && o.Portion != "Normal" ? " " + o.Portion : "");
         int kdv = UrunKdvOrani(a, o.MenuItemId, o.GroupCode);
         int kisim = Kisim(a, kdv);
         // Names are cut to 52 characters.
-        satirlar.Add(new Dictionary<string, object> { { "ad", Kisalt(ad, 52) }, { "fiyat", f }, { "carpan", c }, { "kisim", kisim }, { "birim", 0 }, { "indirim", 0L }, { "kdv", kdv } });
-        sat.Add(Satir(f, c));
+        satirlar.Add(new Dictionary<string, object> { { "ad", Kisalt(ad, 52) }, { "fiyat", fiyat }, { "carpan", carpan }, { "kisim", kisim }, { "birim", 0 }, { "indirim", 0L }, { "kdv", kdv } });
+        tutarlar.Add(Satir(fiyat, carpan));
       }
       if (satirlar.Count == 0) { atla = "Adisyonda ücretli ürün yok."; return null; }
       // Only product lines, captured before service charges are appended.
-      long tur = sat.Sum();
-      int urunSayisi = sat.Count;
+      long urunToplami = tutarlar.Sum();
+      int urunSayisi = tutarlar.Count;
       long indirim = 0;
       foreach (TCalc ca in t.Calcs)
       {
@@ -350,14 +349,14 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
         {
           satirlar.Add(new Dictionary<string, object> { { "ad", Kisalt(ca.Name == "" ? "Servis" : ca.Name, 52) }, { "fiyat", tutar }, { "carpan", 1000L },
                                     { "kisim", Kisim(a, a.Kdv) }, { "birim", 0 }, { "indirim", 0L }, { "kdv", a.Kdv } });
-          sat.Add(tutar);
+          tutarlar.Add(tutar);
         }
       }
       // güvenlik: kuruş yuvarlama farkı kapatılır (en fazla 1 TL)
       long hedef = Kurus(t.Sum);
       // Lines minus discount should equal the ticket sum in kuruş. Example: lines 10001, no
       // discount, Sum 100.00 gives fark 1.
-      long fark = sat.Sum() - indirim - hedef;
+      long fark = tutarlar.Sum() - indirim - hedef;
       // Only a surplus of 1 to 100 kuruş is absorbed into the discount, so the line total matches
       // the ticket sum. A shortfall, or a gap over 1 TL, is left as it is.
       if (fark > 0 && fark <= 100) indirim += fark;
@@ -369,13 +368,13 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
         // Each line's discount share is proportional to its amount over all line amounts, capped
         // so every line keeps at least 1 kuruş. Example: indirim 300 on lines 1000 and 2000 gives
         // 100 and 200.
-        for (int i = 0; i < n; i++) { pay[i] = (long)M.Floor((double)indirim * sat[i] / M.Max(1, tur + sat.Skip(urunSayisi).Sum())); pay[i] = M.Min(pay[i], sat[i] - 1); dagit += pay[i]; }   // her ücretli satır en az 1 kr kalmalı
+        for (int i = 0; i < n; i++) { pay[i] = (long)Math.Floor((double)indirim * tutarlar[i] / Math.Max(1, urunToplami + tutarlar.Skip(urunSayisi).Sum())); pay[i] = Math.Min(pay[i], tutarlar[i] - 1); dagit += pay[i]; }   // her ücretli satır en az 1 kr kalmalı
         // yuvarlama artığı: en büyük satıra
         long artik = indirim - dagit;
         // The kuruş left over from flooring is given to the lines with the most room left first,
         // still keeping 1 kuruş on each line.
-        foreach (int i in Enumerable.Range(0, n).OrderByDescending(x => sat[x] - pay[x]))
-        { if (artik <= 0) break; long en = M.Min(artik, sat[i] - 1 - pay[i]); if (en > 0) { pay[i] += en; artik -= en; } }
+        foreach (int i in Enumerable.Range(0, n).OrderByDescending(x => tutarlar[x] - pay[x]))
+        { if (artik <= 0) break; long en = Math.Min(artik, tutarlar[i] - 1 - pay[i]); if (en > 0) { pay[i] += en; artik -= en; } }
         // If the discount cannot fit while keeping 1 kuruş per line, the sale cannot be sent at
         // all, so this throws instead of skipping.
         if (artik > 0) { atla = null; throw new PosError(400, "İndirim adisyon toplamından büyük; yazar kasaya gönderilemez."); }
@@ -383,13 +382,13 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
       }
       // This is the amount the receipt must total. The bridge and the test register check the line
       // totals against it exactly.
-      long beklenen = sat.Sum() - indirim;
+      long beklenen = tutarlar.Sum() - indirim;
       // ödeme toplamı = indirimden sonraki tutar; ödeme tipi haritalanmadıysa nakit say
       if (kasa.Count == 0) kasa[1] = beklenen;
       long fark2 = beklenen - kasa.Values.Sum();
       // The payment total is forced to equal the receipt total. The gap goes to card first, then
       // meal card, then cash, and the result is never pushed below zero.
-      if (fark2 != 0) { int eku = kasa.ContainsKey(0) ? 0 : (kasa.ContainsKey(2) ? 2 : 1); kasa[eku] = M.Max(0, kasa[eku] + fark2); }
+      if (fark2 != 0) { int odemeTipi = kasa.ContainsKey(0) ? 0 : (kasa.ContainsKey(2) ? 2 : 1); kasa[odemeTipi] = Math.Max(0, kasa[odemeTipi] + fark2); }
       // Payment types that end up at zero are left out of the command.
       List<object> odeme = kasa.Where(x => x.Value > 0).Select(x => (object)J.Obj("tip", x.Key, "tutar", x.Value)).ToList();
       return J.Obj("op", "satis", "kalemler", satirlar.Cast<object>().ToList(), "odemeler", odeme, "toplam", beklenen, "adisyon", t.Number);
@@ -813,12 +812,12 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
     }
 
     // ── yardımcılar ──
-    static long Kurus(double tl) { return (long)M.Round(tl * 100.0, MidpointRounding.AwayFromZero); }
+    static long Kurus(double tl) { return (long)Math.Round(tl * 100.0, MidpointRounding.AwayFromZero); }
     /// <summary>
     /// Line amount in kuruş is price times quantity-thousandths over 1000, with .5 rounded away
     /// from zero. Example: 1250 × 1500 / 1000 = 1875.
     /// </summary>
-    static long Satir(long fiyat, long carpan) { return (long)M.Round(fiyat * (double)carpan / 1000.0, MidpointRounding.AwayFromZero); }
+    static long Satir(long fiyat, long carpan) { return (long)Math.Round(fiyat * (double)carpan / 1000.0, MidpointRounding.AwayFromZero); }
     static string TL(long k) { return ((decimal)k / 100).ToString("N2", new CultureInfo("tr-TR")) + " TL"; }
     static string Kisalt(string s, int n) { s = (s ?? "").Trim(); return s.Length <= n ? s : s.Substring(0, n); }
     static int I(object o, int def)
