@@ -15,29 +15,29 @@ namespace WebPos
     // Kurallar Kural.Fire ile çalışır; RuleCtx'in arayüz komutları (ui) sonuçla döner.
     public static class Terminal
     {
-        static readonly ConcurrentDictionary<string, Draft> _d = new ConcurrentDictionary<string, Draft>();
-        static readonly ConcurrentDictionary<string, Dictionary<string, TOrder>> _tmp = new ConcurrentDictionary<string, Dictionary<string, TOrder>>();
+        static readonly ConcurrentDictionary<string, Draft> _taslaklar = new ConcurrentDictionary<string, Draft>();
+        static readonly ConcurrentDictionary<string, Dictionary<string, TOrder>> _tmpSatirlar = new ConcurrentDictionary<string, Dictionary<string, TOrder>>();
         static long L(object o) { return o == null || o is DBNull ? 0 : Convert.ToInt64(o, CultureInfo.InvariantCulture); }
         static double D(object o) { return o == null || o is DBNull ? 0 : Convert.ToDouble(o, CultureInfo.InvariantCulture); }
         static string S(object o) { return o == null || o is DBNull ? "" : Convert.ToString(o, CultureInfo.InvariantCulture); }
         static long N(Dictionary<string, object> d, string k) { double n = J.Num(d, k); return J.Finite(n) ? (long)n : 0; }
 
         // ---------- güncelleyici / veritabanı değişimi ----------
-        public static int Kirli() { return _d.Values.Count(x => x.Dirty); }
-        public static int Acik(int minutes) { var sin = DateTime.UtcNow.AddMinutes(-minutes); return _d.Values.Count(x => x.Touched >= sin); }
-        public static void ClearAll() { _d.Clear(); _tmp.Clear(); }
+        public static int Kirli() { return _taslaklar.Values.Count(x => x.Dirty); }
+        public static int Acik(int minutes) { var esik = DateTime.UtcNow.AddMinutes(-minutes); return _taslaklar.Values.Count(x => x.Touched >= esik); }
+        public static void ClearAll() { _taslaklar.Clear(); _tmpSatirlar.Clear(); }
 
         // ---------- taslak ----------
         static Draft Bul(Session s, Dictionary<string, object> b)
         {
             Draft d;
-            if (!_d.TryGetValue(J.S(b, "draftId"), out d) || d.Tenant != s.T.Code) throw new PosError(404, "Adisyon ekranı bulunamadı (süresi dolmuş olabilir); yeniden açın.");
+            if (!_taslaklar.TryGetValue(J.S(b, "draftId"), out d) || d.Tenant != s.T.Code) throw new PosError(404, "Adisyon ekranı bulunamadı (süresi dolmuş olabilir); yeniden açın.");
             d.Touched = DateTime.UtcNow;
             if (J.IsTrue(b, "mutfakYok")) d.MutfakYok = true;
             return d;
         }
-        static void Birak(Draft d) { Draft x; _d.TryRemove(d.Id, out x); Dictionary<string, TOrder> m; _tmp.TryRemove(d.Id, out m); }
-        static Dictionary<string, TOrder> Tmp(Draft d) { return _tmp.GetOrAdd(d.Id, _ => new Dictionary<string, TOrder>()); }
+        static void Birak(Draft d) { Draft x; _taslaklar.TryRemove(d.Id, out x); Dictionary<string, TOrder> m; _tmpSatirlar.TryRemove(d.Id, out m); }
+        static Dictionary<string, TOrder> TmpSatirlar(Draft d) { return _tmpSatirlar.GetOrAdd(d.Id, _ => new Dictionary<string, TOrder>()); }
         static RuleCtx Ctx(Session s, Draft d) { return new RuleCtx { Db = s.T, S = s, T = d.T, MutfakYok = d.MutfakYok }; }
 
         static Dictionary<string, object> Durum(Session s, Draft d, RuleCtx c)
@@ -46,7 +46,7 @@ namespace WebPos
             Adisyon.Recalc(t);
             var tj = Adisyon.ToJson(t);
             Dictionary<string, TOrder> m;
-            var ters = _tmp.TryGetValue(d.Id, out m) ? m.ToDictionary(kv => kv.Value, kv => kv.Key) : new Dictionary<TOrder, string>();
+            var ters = _tmpSatirlar.TryGetValue(d.Id, out m) ? m.ToDictionary(kv => kv.Value, kv => kv.Key) : new Dictionary<TOrder, string>();
             var ol = J.LL(tj["orders"]);
             for (int i = 0; i < ol.Count && i < t.Orders.Count; i++)
             { string k; var od = J.DD(ol[i]); od["index"] = i; if (ters.TryGetValue(t.Orders[i], out k)) od["tmp"] = k; }
@@ -59,7 +59,7 @@ namespace WebPos
         public static Dictionary<string, object> Open(Session s, Dictionary<string, object> b)
         {
             var db = s.T;
-            foreach (var eski in _d.Values.Where(x => (DateTime.UtcNow - x.Touched).TotalHours > 12).ToList()) Birak(eski);
+            foreach (var eski in _taslaklar.Values.Where(x => (DateTime.UtcNow - x.Touched).TotalHours > 12).ToList()) Birak(eski);
             long id = N(b, "ticketId");
             Ticket t;
             if (id > 0)
@@ -67,7 +67,7 @@ namespace WebPos
                 t = Adisyon.Load(db, id);
                 if (t.IsClosed) throw new PosError(409, "Adisyon kapalı.");
                 // Aynı kullanıcının aynı adisyondaki değişmemiş eski ekranı bırakılır.
-                foreach (var x in _d.Values.Where(x => x.Tenant == db.Code && x.UserId == s.UserId && s.UserId > 0 && !x.Dirty && x.T.Id == id).ToList()) Birak(x);
+                foreach (var x in _taslaklar.Values.Where(x => x.Tenant == db.Code && x.UserId == s.UserId && s.UserId > 0 && !x.Dirty && x.T.Id == id).ToList()) Birak(x);
             }
             else
             {
@@ -79,7 +79,7 @@ namespace WebPos
                 t = new Ticket { DepartmentId = dep, TypeId = tt };
             }
             var d = new Draft { Id = Crypto.RandomHex(12), Tenant = db.Code, UserId = s.UserId, T = t, BaseVersion = t.Version, MutfakYok = J.IsTrue(b, "mutfakYok") };
-            _d[d.Id] = d;
+            _taslaklar[d.Id] = d;
             var c = Ctx(s, d);
             lock (d)
             {
@@ -192,7 +192,7 @@ namespace WebPos
         public static Dictionary<string, object> Discard(Session s, Dictionary<string, object> b)
         {
             Draft d;
-            if (_d.TryGetValue(J.S(b, "draftId"), out d) && d.Tenant == s.T.Code) Birak(d);
+            if (_taslaklar.TryGetValue(J.S(b, "draftId"), out d) && d.Tenant == s.T.Code) Birak(d);
             return J.Obj("ok", true);
         }
 
@@ -273,7 +273,7 @@ namespace WebPos
         // Satır başvuruları: "tmp", "orderId", "index" ya da "lines"/"orders" listesi (tmp metni ya da sipariş id'si).
         static List<TOrder> Satirlar(Draft d, Dictionary<string, object> x, bool gerekli)
         {
-            var t = d.T; var m = Tmp(d); var l = new List<TOrder>();
+            var t = d.T; var m = TmpSatirlar(d); var l = new List<TOrder>();
             Action<object> ekle = r =>
             {
                 TOrder o = null;
@@ -339,7 +339,7 @@ namespace WebPos
                             GroupCode = S(mi["group_code"]), User = s.UserName ?? "", Note = J.S(x, "note").Clip(300) };
                         foreach (var tg in J.LL(J.Get(x, "tags"))) { double ek; var v = SipEtiketi(db, tg, out ek); if (v != null) { o.Tags.Add(v); o.Price += ek; } }
                         t.Orders.Add(o);
-                        var m = Tmp(d); string k = J.S(x, "tmp"); if (k.Length == 0) k = "n" + (m.Count + 1);
+                        var m = TmpSatirlar(d); string k = J.S(x, "tmp"); if (k.Length == 0) k = "n" + (m.Count + 1);
                         m[k] = o;
                         d.Dirty = true;
                         c.Selected.Clear(); c.Selected.Add(o);
@@ -405,7 +405,7 @@ namespace WebPos
                         Kilitli(t);
                         var l = Satirlar(d, x, true); Gonderilmemis(l, " silinemez");
                         foreach (var o in l) t.Orders.Remove(o);
-                        foreach (var kv in Tmp(d).Where(kv => l.Contains(kv.Value)).ToList()) Tmp(d).Remove(kv.Key);
+                        foreach (var kv in TmpSatirlar(d).Where(kv => l.Contains(kv.Value)).ToList()) TmpSatirlar(d).Remove(kv.Key);
                         d.Dirty = true; break;
                     }
                     case "gift": case "void":
@@ -429,13 +429,13 @@ namespace WebPos
                         string perm = S(J.Get(ct, "perm"));
                         if (perm.Length > 0) s.Need(perm, S(ct["name"]));
                         var cur = t.Calcs.FirstOrDefault(z => z.TypeId == ctId);
-                        double a = J.Has(x, "amount") ? J.Num(x, "amount") : D(ct["amount"]), max = D(J.Get(ct, "max_amount"));
-                        if (!J.Finite(a)) throw new PosError(400, "Tutar geçersiz.");
+                        double tutar = J.Has(x, "amount") ? J.Num(x, "amount") : D(ct["amount"]), max = D(J.Get(ct, "max_amount"));
+                        if (!J.Finite(tutar)) throw new PosError(400, "Tutar geçersiz.");
                         // toggle: aynı tip yeniden seçilince kalkar; tutarı 0 olan hesaplama tutulmaz.
-                        if (J.IsTrue(x, "remove") || a == 0 || (cur != null && L(J.Get(ct, "toggle")) == 1 && !J.Has(x, "amount"))) { if (cur != null) t.Calcs.Remove(cur); d.Dirty = true; break; }
-                        if (max > 0 && Math.Abs(a) > max) throw new PosError(400, "\"" + S(ct["name"]) + "\" en çok " + max.ToString("0.##", CultureInfo.InvariantCulture) + " olabilir.");
+                        if (J.IsTrue(x, "remove") || tutar == 0 || (cur != null && L(J.Get(ct, "toggle")) == 1 && !J.Has(x, "amount"))) { if (cur != null) t.Calcs.Remove(cur); d.Dirty = true; break; }
+                        if (max > 0 && Math.Abs(tutar) > max) throw new PosError(400, "\"" + S(ct["name"]) + "\" en çok " + max.ToString("0.##", CultureInfo.InvariantCulture) + " olabilir.");
                         if (cur == null) { cur = new TCalc { TypeId = ctId }; t.Calcs.Add(cur); }
-                        cur.Name = S(ct["name"]); cur.Method = (int)L(ct["method"]); cur.Amount = a; cur.Decrease = L(ct["decrease"]) == 1;
+                        cur.Name = S(ct["name"]); cur.Method = (int)L(ct["method"]); cur.Amount = tutar; cur.Decrease = L(ct["decrease"]) == 1;
                         cur.UsePlainSum = L(J.Get(ct, "use_plain_sum")) == 1; cur.Sort = (int)L(ct["sort"]);
                         d.Dirty = true; break;
                     }
@@ -462,55 +462,55 @@ namespace WebPos
             s.Need("move", "satır taşıma");
             Kilitli(t);
             var l = Satirlar(d, x, true);
-            long hid = N(x, "ticketId"), eid = N(x, "entityId");
+            long hedefId = N(x, "ticketId"), eid = N(x, "entityId");
             if (t.Id > 0)
             {
                 var row = db.Get("SELECT version FROM tickets WHERE id=?", t.Id);
                 if (row == null || (int)L(row["version"]) != d.BaseVersion) throw new PosError(409, "Adisyon başka bir yerde değişti; yeniden açın.");
             }
-            Ticket h;
-            if (hid == 0 && eid > 0)
+            Ticket hedef;
+            if (hedefId == 0 && eid > 0)
             {
                 var ac = db.Get("SELECT t.id FROM tickets t JOIN ticket_entities te ON te.ticket_id=t.id WHERE t.is_closed=0 AND te.entity_id=? ORDER BY t.id DESC LIMIT 1", eid);
-                if (ac != null) hid = L(ac["id"]);
+                if (ac != null) hedefId = L(ac["id"]);
             }
-            if (hid > 0)
+            if (hedefId > 0)
             {
-                if (hid == t.Id) throw new PosError(400, "Satırlar aynı adisyona taşınamaz.");
-                h = Adisyon.Load(db, hid);
-                if (h.IsClosed) throw new PosError(409, "Hedef adisyon kapalı.");
+                if (hedefId == t.Id) throw new PosError(400, "Satırlar aynı adisyona taşınamaz.");
+                hedef = Adisyon.Load(db, hedefId);
+                if (hedef.IsClosed) throw new PosError(409, "Hedef adisyon kapalı.");
             }
             else if (eid > 0)
             {
                 var er = db.Get("SELECT e.id,e.name,e.type_id,e.custom,IFNULL(et.name,'') AS tname FROM entities e LEFT JOIN entity_types et ON et.id=e.type_id WHERE e.id=?", eid);
                 if (er == null) throw new PosError(404, "Kayıt bulunamadı.");
-                h = new Ticket { TypeId = t.TypeId, DepartmentId = t.DepartmentId };
-                h.Entities.Add(new TEnt { TypeId = L(er["type_id"]), TypeName = S(er["tname"]), EntityId = eid, Name = S(er["name"]), Custom = S(er["custom"]) });
+                hedef = new Ticket { TypeId = t.TypeId, DepartmentId = t.DepartmentId };
+                hedef.Entities.Add(new TEnt { TypeId = L(er["type_id"]), TypeName = S(er["tname"]), EntityId = eid, Name = S(er["name"]), Custom = S(er["custom"]) });
             }
             else throw new PosError(400, "Hedef adisyon ya da masa seçilmedi.");
             var yeni = l.Where(o => !o.Locked).ToList();
             var once = yeni.Select(o => o.OrderNumber).ToList();
             var liste = t.Orders.ToList();
-            int g = h.Orders.Select(o => o.OrderNumber).DefaultIfEmpty(0).Max() + 1;
-            foreach (var o in l) { t.Orders.Remove(o); h.Orders.Add(o); }
+            int g = hedef.Orders.Select(o => o.OrderNumber).DefaultIfEmpty(0).Max() + 1;
+            foreach (var o in l) { t.Orders.Remove(o); hedef.Orders.Add(o); }
             foreach (var o in yeni) { o.Locked = true; o.OrderNumber = g; }
             bool bos = t.Id > 0 && t.Orders.Count == 0 && t.Payments.Count == 0;
             var tasinan = l.Where(o => o.Id > 0).Select(o => o.Id).ToList();
             try
             {
-                Adisyon.Store(db, s, h, () =>
+                Adisyon.Store(db, s, hedef, () =>
                 {
-                    if (tasinan.Count > 0) try { db.Run("UPDATE kds_items SET ticket_id=? WHERE order_id IN (" + string.Join(",", tasinan) + ")", h.Id); } catch (Exception) { }
+                    if (tasinan.Count > 0) try { db.Run("UPDATE kds_items SET ticket_id=? WHERE order_id IN (" + string.Join(",", tasinan) + ")", hedef.Id); } catch (Exception) { }
                     if (bos) { db.Run("DELETE FROM calculations WHERE ticket_id=?", t.Id); db.Run("DELETE FROM ticket_entities WHERE ticket_id=?", t.Id); db.Run("DELETE FROM tickets WHERE id=?", t.Id); }
                 });
             }
             catch { t.Orders.Clear(); t.Orders.AddRange(liste); for (int i = 0; i < yeni.Count; i++) { yeni[i].Locked = false; yeni[i].OrderNumber = once[i]; } throw; }
-            foreach (var kv in Tmp(d).Where(kv => l.Contains(kv.Value)).ToList()) Tmp(d).Remove(kv.Key);
+            foreach (var kv in TmpSatirlar(d).Where(kv => l.Contains(kv.Value)).ToList()) TmpSatirlar(d).Remove(kv.Key);
             var gonder = yeni.Where(o => o.State("GStatus") != "Void").ToList();
-            if (gonder.Count > 0 && !d.MutfakYok) try { Yazici.Kitchen(db, h, gonder, s.UserName); } catch (Exception ex) { Log.Write("[terminal] mutfak fişi: " + ex.Message); }
-            Hub.Publish(db.Code, "tickets", J.Obj("by", s.UserName, "ticket", h.Id));
-            Adisyon.Audit(db, s, "Satır taşıma", (t.Id > 0 ? "#" + t.Number : "yeni adisyon") + " → #" + h.Number + ": " + string.Join(", ", l.Select(o => o.Qty.ToString("0.##", CultureInfo.InvariantCulture) + " " + o.Name)));
-            if (bos) { Birak(d); return J.Obj("draftId", null, "closed", true, "moved", l.Count, "targetId", h.Id, "ui", new List<object>()); }
+            if (gonder.Count > 0 && !d.MutfakYok) try { Yazici.Kitchen(db, hedef, gonder, s.UserName); } catch (Exception ex) { Log.Write("[terminal] mutfak fişi: " + ex.Message); }
+            Hub.Publish(db.Code, "tickets", J.Obj("by", s.UserName, "ticket", hedef.Id));
+            Adisyon.Audit(db, s, "Satır taşıma", (t.Id > 0 ? "#" + t.Number : "yeni adisyon") + " → #" + hedef.Number + ": " + string.Join(", ", l.Select(o => o.Qty.ToString("0.##", CultureInfo.InvariantCulture) + " " + o.Name)));
+            if (bos) { Birak(d); return J.Obj("draftId", null, "closed", true, "moved", l.Count, "targetId", hedef.Id, "ui", new List<object>()); }
             if (t.Id > 0) { Adisyon.Store(db, s, t); d.BaseVersion = t.Version; d.Dirty = t.Orders.Any(o => !o.Locked); }
             return null;
         }
