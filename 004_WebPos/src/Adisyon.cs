@@ -33,14 +33,14 @@ namespace WebPos {
             double plain = R2(t.Orders.Sum(o => o.Total)), run = plain;
             int n = 0;
             foreach (var c in t.Calcs.Select(x => new { c = x, i = n++ }).OrderBy(x => x.c.Sort).ThenBy(x => x.i).Select(x => x.c).ToList()) {
-                double bas = c.UsePlainSum ? plain : run, v = 0, st = Math.Abs(c.Amount);
+                double taban = c.UsePlainSum ? plain : run, v = 0, adim = Math.Abs(c.Amount);
                 switch (c.Method) {
                     case 0: v = plain * c.Amount / 100; break;          // ara toplamın yüzdesi
-                    case 1: v = bas * c.Amount / 100; break;            // o ana kadarki toplamın yüzdesi
+                    case 1: v = taban * c.Amount / 100; break;            // o ana kadarki toplamın yüzdesi
                     case 2: v = c.Amount; break;                        // sabit tutar
-                    case 3: v = c.Amount - bas; break;                  // hedef toplam
+                    case 3: v = c.Amount - taban; break;                  // hedef toplam
                     case 4:                                             // adıma yuvarlama (indirim ya da eksi adım: aşağı)
-                        if (st > 0) v = (c.Decrease || c.Amount < 0 ? Math.Floor(run / st + 1e-9) : Math.Ceiling(run / st - 1e-9)) * st - run;
+                        if (adim > 0) v = (c.Decrease || c.Amount < 0 ? Math.Floor(run / adim + 1e-9) : Math.Ceiling(run / adim - 1e-9)) * adim - run;
                         break;
                 }
                 v = R2(v);
@@ -214,10 +214,10 @@ namespace WebPos {
                     foreach (var o in t.Orders) {
                         if (o.Date.Length == 0) o.Date = now;
                         if (o.User.Length == 0) o.User = user;
-                        var a = new object[] { t.Id, o.MenuItemId, o.Name ?? "", o.Portion ?? "", o.Price, o.Qty, o.PriceTag ?? "", o.CalculatePrice ? 1 : 0, o.DecreaseInventory ? 1 : 0, o.Locked ? 1 : 0,
+                        var degerler = new object[] { t.Id, o.MenuItemId, o.Name ?? "", o.Portion ?? "", o.Price, o.Qty, o.PriceTag ?? "", o.CalculatePrice ? 1 : 0, o.DecreaseInventory ? 1 : 0, o.Locked ? 1 : 0,
                             o.OrderNumber, o.GroupCode ?? "", J.Str(TagsJ(o.Tags)), J.Str(StatesJ(o.States, true)), o.Note ?? "", o.User, o.Date };
-                        if (o.Id > 0) db.Run("UPDATE orders SET ticket_id=?,menu_item_id=?,name=?,portion=?,price=?,qty=?,price_tag=?,calculate_price=?,decrease_inventory=?,locked=?,order_number=?,group_code=?,tags=?,states=?,note=?,user=?,date=? WHERE id=?", a.Concat(new object[] { o.Id }).ToArray());
-                        else { var ox = o; o.Id = db.Insert("INSERT INTO orders(ticket_id,menu_item_id,name,portion,price,qty,price_tag,calculate_price,decrease_inventory,locked,order_number,group_code,tags,states,note,user,date) VALUES(?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?)", a); eklenen.Add(() => ox.Id = 0); }
+                        if (o.Id > 0) db.Run("UPDATE orders SET ticket_id=?,menu_item_id=?,name=?,portion=?,price=?,qty=?,price_tag=?,calculate_price=?,decrease_inventory=?,locked=?,order_number=?,group_code=?,tags=?,states=?,note=?,user=?,date=? WHERE id=?", degerler.Concat(new object[] { o.Id }).ToArray());
+                        else { o.Id = db.Insert("INSERT INTO orders(ticket_id,menu_item_id,name,portion,price,qty,price_tag,calculate_price,decrease_inventory,locked,order_number,group_code,tags,states,note,user,date) VALUES(?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?)", degerler); eklenen.Add(() => o.Id = 0); }
                     }
                     varOlan = db.All("SELECT id FROM payments WHERE ticket_id=?", t.Id).Select(r => L(r["id"])).ToList();
                     foreach (var id in varOlan.Where(i => !t.Payments.Any(p => p.Id == i))) db.Run("DELETE FROM payments WHERE id=?", id);
@@ -225,7 +225,7 @@ namespace WebPos {
                         if (p.Date.Length == 0) p.Date = now;
                         if (p.User.Length == 0) p.User = user;
                         if (p.Id > 0) db.Run("UPDATE payments SET ticket_id=?,payment_type_id=?,name=?,amount=?,tendered=? WHERE id=?", t.Id, p.TypeId, p.Name ?? "", p.Amount, p.Tendered, p.Id);
-                        else { var px = p; p.Id = db.Insert("INSERT INTO payments(ticket_id,payment_type_id,name,amount,tendered,date,user,wp_id) VALUES(?,?,?,?,?,?,?,?)", t.Id, p.TypeId, p.Name ?? "", p.Amount, p.Tendered, p.Date, p.User, wp); eklenen.Add(() => px.Id = 0); }
+                        else { p.Id = db.Insert("INSERT INTO payments(ticket_id,payment_type_id,name,amount,tendered,date,user,wp_id) VALUES(?,?,?,?,?,?,?,?)", t.Id, p.TypeId, p.Name ?? "", p.Amount, p.Tendered, p.Date, p.User, wp); eklenen.Add(() => p.Id = 0); }
                     }
                     db.Run("DELETE FROM calculations WHERE ticket_id=?", t.Id);
                     foreach (var c in t.Calcs)
@@ -241,7 +241,7 @@ namespace WebPos {
                     return 0;
                 });
             }
-            catch { foreach (var a in eklenen) a(); if (yeni) t.Id = 0; throw; }
+            catch { foreach (var geriAl in eklenen) geriAl(); if (yeni) t.Id = 0; throw; }
             t.Version++;
             return t.Id;
         }
@@ -406,9 +406,9 @@ namespace WebPos {
             t.SetState("Hesap", yeni);
             if (onceki != yeni) Kural.Fire(new RuleCtx { Db = db, S = s, T = t }, "TicketStateUpdated", J.Obj("StateName", "Hesap", "State", yeni, "PreviousState", onceki));
             Store(db, s, t);
-            bool bas = false;
-            if (on) try { bas = Yazici.Bill(db, t, s.UserName, false); } catch (Exception ex) { Log.Write("[adisyon] hesap fişi: " + ex.Message); }
-            var r = ToJson(t); r["printed"] = bas;
+            bool basildi = false;
+            if (on) try { basildi = Yazici.Bill(db, t, s.UserName, false); } catch (Exception ex) { Log.Write("[adisyon] hesap fişi: " + ex.Message); }
+            var r = ToJson(t); r["printed"] = basildi;
             return r;
         }
 
