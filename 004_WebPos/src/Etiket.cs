@@ -31,18 +31,18 @@ namespace WebPos
             var sb = new StringBuilder(); int i = 0;
             while (i < s.Length)
             {
-                int a = s.IndexOf('{', i);
-                if (a < 0) { sb.Append(s, i, s.Length - i); break; }
-                sb.Append(s, i, a - i);
-                int d = 0, j = a;
-                for (; j < s.Length; j++) { if (s[j] == '{') d++; else if (s[j] == '}' && --d == 0) break; }
-                if (j >= s.Length) { sb.Append(s, a, s.Length - a); break; }
-                var m = Regex.Match(s.Substring(a + 1, j - a - 1), @"^([A-Z][A-Z ]*?)\s*(?::([\s\S]*))?$");
+                int bas = s.IndexOf('{', i);
+                if (bas < 0) { sb.Append(s, i, s.Length - i); break; }
+                sb.Append(s, i, bas - i);
+                int derinlik = 0, j = bas;
+                for (; j < s.Length; j++) { if (s[j] == '{') derinlik++; else if (s[j] == '}' && --derinlik == 0) break; }
+                if (j >= s.Length) { sb.Append(s, bas, s.Length - bas); break; }
+                var m = Regex.Match(s.Substring(bas + 1, j - bas - 1), @"^([A-Z][A-Z ]*?)\s*(?::([\s\S]*))?$");
                 string r = m.Success ? repl(m.Groups[1].Value, m.Groups[2].Value) : null;
                 if (r != null) { sb.Append(r); i = j + 1; }
                 // Etiket olmayan blokta içteki bloklar yine aranır.
-                else if (!m.Success) { sb.Append('{'); i = a + 1; }
-                else { sb.Append(s, a, j - a + 1); i = j + 1; }
+                else if (!m.Success) { sb.Append('{'); i = bas + 1; }
+                else { sb.Append(s, bas, j - bas + 1); i = j + 1; }
             }
             return sb.ToString();
         }
@@ -65,7 +65,7 @@ namespace WebPos
             return "";
         }
 
-        class Satir { public Dictionary<string, object> R; public List<Dictionary<string, object>> E = new List<Dictionary<string, object>>(); }
+        class Satir { public Dictionary<string, object> R; public List<Dictionary<string, object>> Varliklar = new List<Dictionary<string, object>>(); }
 
         // Süzgeçten geçen adisyon satırları (tip/bölüm adları ve varlıklarıyla).
         static List<Satir> Adisyonlar(TenantDb db, List<KeyValuePair<string, string>> f)
@@ -84,7 +84,7 @@ namespace WebPos
             if (list.Count == 0) return list;
             var by = list.ToDictionary(x => L(x.R["id"]));
             foreach (var e in db.All("SELECT te.ticket_id,te.name,IFNULL(et.name,'') AS tname FROM ticket_entities te LEFT JOIN entity_types et ON et.id=te.type_id WHERE te.ticket_id IN (" + string.Join(",", by.Keys) + ")"))
-            { Satir x; if (by.TryGetValue(L(e["ticket_id"]), out x)) x.E.Add(e); }
+            { Satir x; if (by.TryGetValue(L(e["ticket_id"]), out x)) x.Varliklar.Add(e); }
             return list.Where(x => f.All(k => Uyar(x, k.Key, k.Value))).ToList();
         }
 
@@ -98,8 +98,8 @@ namespace WebPos
             if (Esit(k, "IsClosed")) return (L(r["is_closed"]) == 1) == (Esit(v, "true") || v == "1");
             if (k.StartsWith("TS.", StringComparison.OrdinalIgnoreCase)) return Esit(Durum(S(r["states"]), k.Substring(3)), v);
             if (k.StartsWith("TG.", StringComparison.OrdinalIgnoreCase)) return Esit(Durum(S(r["tags"]), k.Substring(3)), v);
-            if (Esit(k, "E") || Esit(k, "EN")) return x.E.Any(e => Esit(S(e["name"]), v));
-            if (k.StartsWith("E.", StringComparison.OrdinalIgnoreCase)) return x.E.Any(e => Esit(S(e["tname"]), k.Substring(2)) && Esit(S(e["name"]), v));
+            if (Esit(k, "E") || Esit(k, "EN")) return x.Varliklar.Any(e => Esit(S(e["name"]), v));
+            if (k.StartsWith("E.", StringComparison.OrdinalIgnoreCase)) return x.Varliklar.Any(e => Esit(S(e["tname"]), k.Substring(2)) && Esit(S(e["name"]), v));
             return true; // sipariş/ödeme anahtarları aşağıda
         }
 
@@ -121,7 +121,7 @@ namespace WebPos
             var tks = Adisyonlar(db, f);
             var kayit = new List<Func<string, object>>();
             string ids = tks.Count == 0 ? "0" : string.Join(",", tks.Select(x => L(x.R["id"])));
-            var tby = tks.ToDictionary(x => L(x.R["id"]));
+            var adisyonById = tks.ToDictionary(x => L(x.R["id"]));
             if (tag == "REPORT TICKET DETAILS")
                 foreach (var x in tks) kayit.Add(a => Alan(x, null, null, a));
             else if (tag == "REPORT ORDER DETAILS")
@@ -132,16 +132,16 @@ namespace WebPos
                     if (!durumlu && Durum(S(o["states"]), "GStatus") == "Void") continue;
                     if (!f.All(k => (!Esit(k.Key, "M") || Esit(S(o["name"]), k.Value)) && (!Esit(k.Key, "MG") || Esit(S(o["group_code"]), k.Value))
                         && (!k.Key.StartsWith("OS.", StringComparison.OrdinalIgnoreCase) || Esit(Durum(S(o["states"]), k.Key.Substring(3)), k.Value)))) continue;
-                    var x = tby[L(o["ticket_id"])]; var oo = o;
-                    kayit.Add(a => Alan(x, oo, null, a));
+                    var x = adisyonById[L(o["ticket_id"])];
+                    kayit.Add(a => Alan(x, o, null, a));
                 }
             }
             else if (tag == "REPORT PAYMENT DETAILS")
                 foreach (var p in db.All("SELECT ticket_id,name,amount,date,user FROM payments WHERE ticket_id IN (" + ids + ") ORDER BY ticket_id,id"))
                 {
                     if (!f.All(k => !Esit(k.Key, "PT") || Esit(S(p["name"]), k.Value))) continue;
-                    var x = tby[L(p["ticket_id"])]; var pp = p;
-                    kayit.Add(a => Alan(x, null, pp, a));
+                    var x = adisyonById[L(p["ticket_id"])];
+                    kayit.Add(a => Alan(x, null, p, a));
                 }
             else return new List<List<string>>();
             // ".Sum"/".Count" ile biten alanlar toplanır; diğer alanlar gruplar (ilk görülme sırasıyla).
@@ -178,12 +178,12 @@ namespace WebPos
         static object Alan(Satir x, Dictionary<string, object> o, Dictionary<string, object> p, string a)
         {
             var r = x.R;
-            int i = a.IndexOf('.'); string on = i < 0 ? "T" : a.Substring(0, i), ad = i < 0 ? a : a.Substring(i + 1);
-            switch (on)
+            int i = a.IndexOf('.'); string onek = i < 0 ? "T" : a.Substring(0, i), ad = i < 0 ? a : a.Substring(i + 1);
+            switch (onek)
             {
                 case "TS": return Durum(S(r["states"]), ad);
                 case "TG": return Durum(S(r["tags"]), ad);
-                case "E": return string.Join(", ", x.E.Where(e => Esit(S(e["tname"]), ad)).Select(e => S(e["name"])));
+                case "E": return string.Join(", ", x.Varliklar.Where(e => Esit(S(e["tname"]), ad)).Select(e => S(e["name"])));
                 case "O":
                     if (o == null) return "";
                     switch (ad)
@@ -222,7 +222,7 @@ namespace WebPos
                         case "TicketTypeName": case "TicketType": return S(r["tname"]);
                         case "DepartmentName": case "Department": return S(r["dname"]);
                         case "User": return S(r["last_modified_user"]);
-                        case "Entities": return string.Join(", ", x.E.Select(e => S(e["name"])));
+                        case "Entities": return string.Join(", ", x.Varliklar.Select(e => S(e["name"])));
                         default: return "";
                     }
             }
@@ -246,7 +246,7 @@ namespace WebPos
                 if (bm.Success)
                 {
                     yeni(); bol["title"] = Kural.Expand(db, bm.Groups[1].Value.Trim(), locals);
-                    bol["widths"] = bm.Groups[2].Value.Split(',').Select(w => w.Trim()).Where(w => w.Length > 0).Select(w => (object)Sayi2(w)).ToList();
+                    bol["widths"] = bm.Groups[2].Value.Split(',').Select(w => w.Trim()).Where(w => w.Length > 0).Select(w => (object)SutunGenisligi(w)).ToList();
                     continue;
                 }
                 if (bol == null) yeni();
@@ -263,6 +263,6 @@ namespace WebPos
             }
             return J.Obj("name", J.S(rep, "Name"), "page", J.S(rep, "PageName"), "sections", bolumler);
         }
-        static double Sayi2(string w) { double d; return double.TryParse(w, NumberStyles.Float, CultureInfo.InvariantCulture, out d) ? d : 1; }
+        static double SutunGenisligi(string w) { double d; return double.TryParse(w, NumberStyles.Float, CultureInfo.InvariantCulture, out d) ? d : 1; }
     }
 }
