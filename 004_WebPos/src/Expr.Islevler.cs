@@ -9,7 +9,7 @@ namespace WebPos
     // (F, FF), Math.*, parseInt/parseFloat/Number/isNaN. Bilinmeyen ad false döner.
     public static partial class Expr
     {
-        static double A(List<object> a, int i) { return a != null && a.Count > i ? Sayi(a[i]) : double.NaN; }
+        static double SayiArg(List<object> a, int i) { return a != null && a.Count > i ? Sayi(a[i]) : double.NaN; }
 
         // JS Number(): boş metin 0, sayı olmayan metin NaN.
         static double JsNum(object v)
@@ -22,7 +22,7 @@ namespace WebPos
         }
 
         // parseFloat/parseInt: baştaki sayı kısmı okunur ("12.5 TL" → 12.5), yoksa NaN.
-        static double Bas(object v, bool tam)
+        static double BastakiSayi(object v, bool tam)
         {
             var s = Str(v).TrimStart();
             var m = System.Text.RegularExpressions.Regex.Match(s, tam ? @"^[+-]?\d+" : @"^[+-]?(\d+(\.\d*)?|\.\d+)([eE][+-]?\d+)?");
@@ -41,14 +41,14 @@ namespace WebPos
                 case "F": result = (a.Count > 0 ? Sayi(a[0]) : 0).ToString("#,0.00", Tr); return true;
                 case "FF": result = (a.Count > 0 ? Sayi(a[0]) : 0).ToString(a.Count > 1 ? Str(a[1]) : "#,0.00", Tr); return true;
                 case "Number": result = a.Count > 0 ? JsNum(a[0]) : 0.0; return true;
-                case "parseFloat": result = a.Count > 0 ? Bas(a[0], false) : double.NaN; return true;
-                case "parseInt": result = a.Count > 0 ? Bas(a[0], true) : double.NaN; return true;
+                case "parseFloat": result = a.Count > 0 ? BastakiSayi(a[0], false) : double.NaN; return true;
+                case "parseInt": result = a.Count > 0 ? BastakiSayi(a[0], true) : double.NaN; return true;
                 case "isNaN": result = a.Count == 0 || double.IsNaN(JsNum(a[0])); return true;
                 // Math.round JS gibi yarımları yukarı yuvarlar: -2.5 → -2.
-                case "Math.round": result = Math.Floor(A(a, 0) + 0.5); return true;
-                case "Math.floor": result = Math.Floor(A(a, 0)); return true;
-                case "Math.ceil": result = Math.Ceiling(A(a, 0)); return true;
-                case "Math.abs": result = Math.Abs(A(a, 0)); return true;
+                case "Math.round": result = Math.Floor(SayiArg(a, 0) + 0.5); return true;
+                case "Math.floor": result = Math.Floor(SayiArg(a, 0)); return true;
+                case "Math.ceil": result = Math.Ceiling(SayiArg(a, 0)); return true;
+                case "Math.abs": result = Math.Abs(SayiArg(a, 0)); return true;
                 case "Math.min": result = a.Count == 0 ? double.PositiveInfinity : a.Select(Sayi).Min(); return true;
                 case "Math.max": result = a.Count == 0 ? double.NegativeInfinity : a.Select(Sayi).Max(); return true;
             }
