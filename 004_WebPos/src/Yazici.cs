@@ -188,9 +188,9 @@ namespace WebPos
                 var dongu = Regex.Match(r.Trim(), @"^\{([^{}]+)\}$");
                 if (dongu.Success)
                 {
-                    string bck = Anahtar(dongu.Groups[1].Value);
-                    if (bck == "SİPARİŞLER" || bck == "ETİKETLER" || bck == "ÖDEMELER" || bck == "HESAPLAMALAR")
-                    { Genislet(f, b, bol, bck, yerel, ref kalin, derinlik); continue; }
+                    string bolumAdi = Anahtar(dongu.Groups[1].Value);
+                    if (bolumAdi == "SİPARİŞLER" || bolumAdi == "ETİKETLER" || bolumAdi == "ÖDEMELER" || bolumAdi == "HESAPLAMALAR")
+                    { Genislet(f, b, bol, bolumAdi, yerel, ref kalin, derinlik); continue; }
                 }
                 // Blank template lines print as blank lines; Ciz later merges consecutive ones.
                 if (r.Trim().Length == 0) { f.Sp(); continue; }
@@ -204,7 +204,7 @@ namespace WebPos
                 // Only a size digit starting with 1 or 2 turns on large text; "<L3>" stays normal.
                 bool buyuk = boyut.StartsWith("1") || boyut.StartsWith("2");
                 // Line bold is on if <EB> is active or the line tag ends in B.
-                bool kn = kalin || (mb.Success && mb.Groups[3].Value.Length > 0);
+                bool satirKalin = kalin || (mb.Success && mb.Groups[3].Value.Length > 0);
                 if (bic == "EB") { kalin = true; continue; }
                 if (bic == "DB") { kalin = false; continue; }
                 if (bic == "SP") { f.Sp(); continue; }
@@ -236,18 +236,18 @@ namespace WebPos
                         // <T> is always large, bold and centred, whatever flags follow it.
                         case "T": f.T(s.Trim(), true, true, "c"); break;
                         case "INV": f.Inv(s.Trim(), buyuk); break;
-                        case "C": f.T(s.Trim(), kn, buyuk, "c"); break;
-                        case "R": f.T(s.Trim(), kn, buyuk, "r"); break;
+                        case "C": f.T(s.Trim(), satirKalin, buyuk, "c"); break;
+                        case "R": f.T(s.Trim(), satirKalin, buyuk, "r"); break;
                         case "J":
                             // Split only at the first "|", so the right part may contain "|".
                             var j = s.Split(new[] { '|' }, 2);
-                            f.Two(j[0].Trim(), j.Length > 1 ? j[1].Trim() : "", kn, buyuk);
+                            f.Two(j[0].Trim(), j.Length > 1 ? j[1].Trim() : "", satirKalin, buyuk);
                             break;
                         case "U":
                             var u = s.Split('|');
-                            f.Item(u[0].Trim(), u.Length > 1 ? u[1].Trim() : "", u.Length > 2 ? u[2].Trim() : "", kn);
+                            f.Item(u[0].Trim(), u.Length > 1 ? u[1].Trim() : "", u.Length > 2 ? u[2].Trim() : "", satirKalin);
                             break;
-                        default: f.T(s, kn, buyuk); break;
+                        default: f.T(s, satirKalin, buyuk); break;
                     }
                 }
             }
@@ -353,13 +353,13 @@ namespace WebPos
             Adisyon.Recalc(t);
             var g = b.Genel;
             string para = db.Setting("currency", "₺");
-            long cut = App.CustomerType(db);
-            var ck = Paket.CourierType(db);
+            long musteriTipi = App.CustomerType(db);
+            var kuryeTipi = Paket.CourierType(db);
             // 0 when no courier type is configured. The ctrId > 0 checks then make courier
             // matching never succeed.
-            long ctrId = ck == null ? 0 : L(ck["id"]);
-            var mu = t.Entities.FirstOrDefault(e => e.TypeId == cut && e.Name.Length > 0);
-            var ku = t.Entities.FirstOrDefault(e => ctrId > 0 && e.TypeId == ctrId && e.Name.Length > 0);
+            long ctrId = kuryeTipi == null ? 0 : L(kuryeTipi["id"]);
+            var musteriVarligi = t.Entities.FirstOrDefault(e => e.TypeId == musteriTipi && e.Name.Length > 0);
+            var kuryeVarligi = t.Entities.FirstOrDefault(e => ctrId > 0 && e.TypeId == ctrId && e.Name.Length > 0);
             var dep = db.Get("SELECT name FROM departments WHERE id=?", t.DepartmentId);
             g["İŞLETME"] = db.Setting("name", "Restoran").ToUpper(Tr);
             // Header and footer keep their line breaks but drop blank and padded lines. Satirlar
@@ -374,17 +374,17 @@ namespace WebPos
             g["TÜR"] = Kind(db, t);
             // Table or place names: every named entity that is neither the customer nor the
             // courier.
-            g["MASA"] = string.Join(", ", t.Entities.Where(e => e.Name.Length > 0 && e.TypeId != cut && (ctrId == 0 || e.TypeId != ctrId)).Select(e => e.Name));
+            g["MASA"] = string.Join(", ", t.Entities.Where(e => e.Name.Length > 0 && e.TypeId != musteriTipi && (ctrId == 0 || e.TypeId != ctrId)).Select(e => e.Name));
             g["DEPARTMAN"] = dep == null ? "" : S(dep["name"]);
             g["GARSON"] = t.CreatedBy ?? "";
             g["KULLANICI"] = b.User;
             g["YAZICI"] = b.Yazici.ToUpper(Tr);
-            g["MÜŞTERİ"] = mu == null ? "" : mu.Name;
-            g["KURYE"] = ku == null ? "" : ku.Name;
+            g["MÜŞTERİ"] = musteriVarligi == null ? "" : musteriVarligi.Name;
+            g["KURYE"] = kuryeVarligi == null ? "" : kuryeVarligi.Name;
             string tel = "", adres = "", tarif = "";
-            if (mu != null)
+            if (musteriVarligi != null)
             {
-                var cus = Cust(mu.Custom);
+                var cus = Cust(musteriVarligi.Custom);
                 var tk = cus.Keys.FirstOrDefault(k => k.IndexOf("tel", StringComparison.OrdinalIgnoreCase) >= 0);
                 if (tk != null) tel = S(cus[tk]);
                 var st = t.Tags.FirstOrDefault(x => x.S == "Adres");
@@ -409,15 +409,15 @@ namespace WebPos
             g["KALAN"] = t.Paid > 0 && t.Remaining > 0.004 ? M(t.Remaining) : "";
             // Each payment counts the larger of handed-over and applied amount. Example: 945,00
             // paid with 1000 gives change 55,00.
-            double tt = t.Payments.Sum(px => px.Tendered > px.Amount ? px.Tendered : px.Amount);
-            g["PARA ÜSTÜ"] = tt - t.Paid > 0.004 ? M(tt - t.Paid) : "";
+            double verilenToplam = t.Payments.Sum(px => px.Tendered > px.Amount ? px.Tendered : px.Amount);
+            g["PARA ÜSTÜ"] = verilenToplam - t.Paid > 0.004 ? M(verilenToplam - t.Paid) : "";
             g["KALEM"] = orders.Count.ToString(CultureInfo.InvariantCulture);
             g["ÜRÜN SAYISI"] = orders.Sum(o => o.Qty).ToString("0.##", Tr);
             // Highest send number among the printed orders, or 0 when there are none.
             g["GÖNDERİM NO"] = orders.Select(o => o.OrderNumber).DefaultIfEmpty(0).Max().ToString(CultureInfo.InvariantCulture);
             // The barcode is the ticket id, only for a saved ticket with a customer, a courier
             // type configured and the setting not "0".
-            g["PAKET BARKOD"] = mu != null && ctrId > 0 && t.Id > 0 && db.Setting("print_barcode", "1") != "0" ? t.Id.ToString(CultureInfo.InvariantCulture) : "";
+            g["PAKET BARKOD"] = musteriVarligi != null && ctrId > 0 && t.Id > 0 && db.Setting("print_barcode", "1") != "0" ? t.Id.ToString(CultureInfo.InvariantCulture) : "";
             return b;
         }
 
@@ -520,16 +520,16 @@ namespace WebPos
         // Fişin başlığı: masa / paket servis / departman ya da adisyon türü.
         static string Kind(TenantDb db, Ticket t)
         {
-            long cu = App.CustomerType(db);
-            var ck = Paket.CourierType(db);
-            long ctId = ck == null ? 0 : L(ck["id"]);
-            var mu = t.Entities.FirstOrDefault(e => e.Name.Length > 0 && e.TypeId != cu && !(e.TypeId == ctId));
+            long musteriTipi = App.CustomerType(db);
+            var kuryeTipi = Paket.CourierType(db);
+            long ctId = kuryeTipi == null ? 0 : L(kuryeTipi["id"]);
+            var yerVarligi = t.Entities.FirstOrDefault(e => e.Name.Length > 0 && e.TypeId != musteriTipi && !(e.TypeId == ctId));
             var tp = db.Get("SELECT name, entity_types FROM ticket_types WHERE id=?", t.TypeId);
             // Commas are added around the list so id 12 does not match inside "112".
             bool courier = ctId > 0 && tp != null && ("," + S(tp["entity_types"]) + ",").Contains("," + ctId + ",");
             // A named place such as a table wins unless the ticket type uses couriers, e.g. "MASA
             // S5".
-            if (mu != null && !courier) return (Singular(mu.TypeName).Length > 0 ? Singular(mu.TypeName).ToUpper(Tr) + " " : "") + mu.Name.ToUpper(Tr);
+            if (yerVarligi != null && !courier) return (Singular(yerVarligi.TypeName).Length > 0 ? Singular(yerVarligi.TypeName).ToUpper(Tr) + " " : "") + yerVarligi.Name.ToUpper(Tr);
             if (courier) return "PAKET SERVİS";
             var dep = db.Get("SELECT name FROM departments WHERE id=?", t.DepartmentId);
             string dn = dep == null ? "" : S(dep["name"]);
@@ -601,8 +601,8 @@ namespace WebPos
                 var f = new Fis((int)L(pr["width"]));
                 f.Inv(S(pr["name"]).ToUpper(Tr), true); // şerit: istasyon (bar/mutfak)
                 f.T(Kind(db, t), true, true, "c");
-                var mu = t.Entities.FirstOrDefault(e => e.TypeId == App.CustomerType(db) && e.Name.Length > 0);
-                if (mu != null) f.T(mu.Name, true, false, "c");
+                var musteriVarligi = t.Entities.FirstOrDefault(e => e.TypeId == App.CustomerType(db) && e.Name.Length > 0);
+                if (musteriVarligi != null) f.T(musteriVarligi.Name, true, false, "c");
                 f.Two("#" + t.Number + (dept == null ? "" : " · " + S(dept["name"])), DateTime.Now.ToString("HH:mm"), true);
                 if ((user ?? "").Length > 0) f.T("Garson: " + user, false, false, "l");
                 f.Hr2();
@@ -656,17 +656,17 @@ namespace WebPos
             f.Inv(Kind(db, t), true);
             f.Two("Fiş No: " + t.Number, DateTime.Now.ToString("dd.MM.yyyy  HH:mm"));
             f.Two(!string.IsNullOrEmpty(t.CreatedBy) ? "Garson: " + t.CreatedBy : "", receipt ? "ÖDEME FİŞİ" : "HESAP");
-            long cut = App.CustomerType(db);
-            var ck2 = Paket.CourierType(db);
-            long ctrId = ck2 == null ? 0 : L(ck2["id"]);
-            var mu = t.Entities.FirstOrDefault(e => e.TypeId == cut && e.Name.Length > 0);
+            long musteriTipi = App.CustomerType(db);
+            var kuryeTipi = Paket.CourierType(db);
+            long ctrId = kuryeTipi == null ? 0 : L(kuryeTipi["id"]);
+            var musteriVarligi = t.Entities.FirstOrDefault(e => e.TypeId == musteriTipi && e.Name.Length > 0);
             var py = t.Tags.FirstOrDefault(x => x.S == "Ödeme");
-            if (mu != null)
+            if (musteriVarligi != null)
             {
                 f.Hr();
                 f.T("MÜŞTERİ", true, false, "l");
-                f.T(mu.Name, true, false, "l");
-                var cust = Cust(mu.Custom);
+                f.T(musteriVarligi.Name, true, false, "l");
+                var cust = Cust(musteriVarligi.Custom);
                 var telKey = cust.Keys.FirstOrDefault(k => k.IndexOf("tel", StringComparison.OrdinalIgnoreCase) >= 0);
                 if (telKey != null && S(cust[telKey]).Length > 0) f.T("Tel  : " + S(cust[telKey]), true, false, "l");
                 var adresTag = t.Tags.FirstOrDefault(x => x.S == "Adres");
@@ -676,8 +676,8 @@ namespace WebPos
                 var notKey = cust.Keys.FirstOrDefault(k => k.StartsWith("Not", StringComparison.OrdinalIgnoreCase));
                 if (notKey != null && S(cust[notKey]).Length > 0) f.T("Tarif: " + S(cust[notKey]), false, false, "l");
             }
-            var ku = t.Entities.FirstOrDefault(e => ctrId > 0 && e.TypeId == ctrId && e.Name.Length > 0);
-            if (ku != null) f.T("Kurye: " + ku.Name, false, false, "l");
+            var kuryeVarligi = t.Entities.FirstOrDefault(e => ctrId > 0 && e.TypeId == ctrId && e.Name.Length > 0);
+            if (kuryeVarligi != null) f.T("Kurye: " + kuryeVarligi.Name, false, false, "l");
             if (py != null && py.V.Length > 0) { f.Inv("KAPIDA ÖDEME: " + py.V.ToUpper(Tr)); }
             if (!string.IsNullOrEmpty(t.Note)) f.T("Not: " + t.Note, true, false, "l");
             f.Hr();
@@ -706,7 +706,7 @@ namespace WebPos
             f.Inv("TOPLAM  " + M(t.Sum) + " " + para, true);
             f.Sp();             // toplam ile alttaki satırlar arasına boşluk
             double tendered = 0;
-            foreach (var py2 in t.Payments) { f.Two(py2.Name, M(py2.Amount)); tendered += py2.Tendered > py2.Amount ? py2.Tendered : py2.Amount; }
+            foreach (var odemeSatiri in t.Payments) { f.Two(odemeSatiri.Name, M(odemeSatiri.Amount)); tendered += odemeSatiri.Tendered > odemeSatiri.Amount ? odemeSatiri.Tendered : odemeSatiri.Amount; }
             // Same 0.004 margin as in the template fields.
             if (tendered - t.Paid > 0.004) f.Two("Para Üstü", M(tendered - t.Paid), true);
             if (t.Paid > 0 && t.Remaining > 0.004) f.Two("KALAN", M(t.Remaining), true, true);
@@ -715,7 +715,7 @@ namespace WebPos
             foreach (var h in (db.Setting("receipt_footer", "").Replace("\r", "").Split('\n')).Where(x => x.Trim().Length > 0)) f.T(h.Trim(), true, false, "c");
             f.T("Mali değeri yoktur", false, false, "c");
             // Paket servis fişlerinde barkod (kurye okutur)
-            if (mu != null && ctrId > 0 && db.Setting("print_barcode", "1") != "0")
+            if (musteriVarligi != null && ctrId > 0 && db.Setting("print_barcode", "1") != "0")
             {
                 f.Sp(); // barkod ile diğer metin arasında boşluk
                 f.Bar(t.Id.ToString(CultureInfo.InvariantCulture));
