@@ -269,14 +269,14 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
       db.Run("UPDATE okc_fis SET durum='gonderiliyor', deneme=deneme+1, guncelleme=?, gonderilen=?, mod=? WHERE ticket_id=?",
              Schema.Now(), J.Str(satis), a.Mod, tid);
       Olay(db, tid, "gonderiliyor", "", 0);
-      Dictionary<string, object> y = bag.Komut(satis, 360000);
-      if (J.IsTrue(y, "ok")) Yaz(db, tid, "basildi", "", y, satis);
-      else Yaz(db, tid, J.IsTrue(y, "belirsiz") ? "belirsiz" : "hata", J.S(y, "hata"), y, satis);
+      Dictionary<string, object> kasaYaniti = bag.Komut(satis, 360000);
+      if (J.IsTrue(kasaYaniti, "ok")) Yaz(db, tid, "basildi", "", kasaYaniti, satis);
+      else Yaz(db, tid, J.IsTrue(kasaYaniti, "belirsiz") ? "belirsiz" : "hata", J.S(kasaYaniti, "hata"), kasaYaniti, satis);
     }
 
-    static void Yaz(TenantDb db, long id, string durum, string hata, Dictionary<string, object> y, Dictionary<string, object> satis)
+    static void Yaz(TenantDb db, long id, string durum, string hata, Dictionary<string, object> kasaYaniti, Dictionary<string, object> satis)
     {
-      long fis = y == null ? 0 : (long)J.Num(y, "fisNo"), z = y == null ? 0 : (long)J.Num(y, "zNo"), eku = y == null ? 0 : (long)J.Num(y, "ekuNo");
+      long fis = kasaYaniti == null ? 0 : (long)J.Num(kasaYaniti, "fisNo"), z = kasaYaniti == null ? 0 : (long)J.Num(kasaYaniti, "zNo"), eku = kasaYaniti == null ? 0 : (long)J.Num(kasaYaniti, "ekuNo");
       // toplam is in kuruş and the table stores TL.
       double tutar = satis == null ? 0 : J.Num(satis, "toplam") / 100.0;
       db.Run("UPDATE okc_fis SET durum=?, hata=?, fis_no=?, z_no=?, eku_no=?, tutar=?, guncelleme=? WHERE ticket_id=?",
@@ -543,8 +543,8 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
       {
         s.Need("manage", "yazar kasa ayarları");
         long tid = (long)J.Num(req.Q("id"));
-        Dictionary<string, object> s1 = Hazirla(db, Adisyon.Load(db, tid), Oku(db), out string atla);
-        return J.Obj("satis", s1, "atla", atla);
+        Dictionary<string, object> satis = Hazirla(db, Adisyon.Load(db, tid), Oku(db), out string atla);
+        return J.Obj("satis", satis, "atla", atla);
       }
       if (path == "/api/okc/islem" && post)
       {
@@ -559,9 +559,9 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
         if (islem == "zrapor" && db.Get("SELECT 1 FROM okc_fis WHERE durum IN ('bekliyor','gonderiliyor')") != null)
           throw new PosError(409, "Kuyrukta yazar kasaya gidecek adisyon var; bitince Z raporu alın.");
         // Reports get 120 s and other commands 20 s. A sale in Isle gets 360 s.
-        Dictionary<string, object> y = bag.Komut(J.Obj("op", islem), islem == "zrapor" || islem == "xrapor" ? 120000 : 20000);
-        Log.Write("[okc] " + db.Code + ": " + islem + " -> " + (J.IsTrue(y, "ok") ? "tamam" : J.S(y, "hata")) + " (" + s.UserName + ")");
-        return y;
+        Dictionary<string, object> kasaYaniti = bag.Komut(J.Obj("op", islem), islem == "zrapor" || islem == "xrapor" ? 120000 : 20000);
+        Log.Write("[okc] " + db.Code + ": " + islem + " -> " + (J.IsTrue(kasaYaniti, "ok") ? "tamam" : J.S(kasaYaniti, "hata")) + " (" + s.UserName + ")");
+        return kasaYaniti;
       }
       throw new PosError(404, "Bulunamadı");
     }
@@ -613,8 +613,8 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
       volatile string _mesaj = "Köprü başlatılıyor…";
       Process _p;
       int _id;
-      readonly object _wl = new object();
-      readonly ConcurrentDictionary<int, Tuple<ManualResetEvent, Dictionary<string, object>[]>> _bek = new ConcurrentDictionary<int, Tuple<ManualResetEvent, Dictionary<string, object>[]>>();
+      readonly object _yazmaKilidi = new object();
+      readonly ConcurrentDictionary<int, Tuple<ManualResetEvent, Dictionary<string, object>[]>> _bekleyenler = new ConcurrentDictionary<int, Tuple<ManualResetEvent, Dictionary<string, object>[]>>();
 
       public bool Bagli { get { return _bagli; } }
       public string Mesaj { get { return _mesaj; } }
@@ -660,13 +660,13 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
               Tuple<ManualResetEvent, Dictionary<string, object>[]> bek;
               if (olay == "baglanti") Durum(J.IsTrue(c, "bagli"), J.S(c, "mesaj"));
               else if (olay == "log") Log.Write("[okc] " + _t + ": " + J.S(c, "m"));
-              else if (_bek.TryRemove((int)J.Num(c, "id"), out bek)) { bek.Item2[0] = c; bek.Item1.Set(); }
+              else if (_bekleyenler.TryRemove((int)J.Num(c, "id"), out bek)) { bek.Item2[0] = c; bek.Item1.Set(); }
             }
           }
           catch (Exception ex) { Durum(false, "Köprü hatası: " + ex.Message); }
           // cevap bekleyenler serbest bırakılır (cevapsız → belirsiz)
-          foreach (var b in _bek.Values) b.Item1.Set();
-          _bek.Clear();
+          foreach (var b in _bekleyenler.Values) b.Item1.Set();
+          _bekleyenler.Clear();
           if (!_dur)
           {
             Durum(false, "Köprü kapandı; yeniden başlatılıyor…");
@@ -692,7 +692,7 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
         var d = new Dictionary<string, object>(k);
         // The write lock keeps JSON lines from different threads from interleaving on stdin, and
         // hands out the ids in the order the lines are written.
-        lock (_wl)
+        lock (_yazmaKilidi)
         {
           int id = Interlocked.Increment(ref _id);
           d["id"] = id;
@@ -708,20 +708,20 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
         int id;
         // The waiter is registered under the id Gonder uses before writing, so a fast reply finds
         // it; the write lock is held until Gonder has taken that id.
-        lock (_wl)
+        lock (_yazmaKilidi)
         {
-          id = _id + 1; _bek[id] = bek;
+          id = _id + 1; _bekleyenler[id] = bek;
           try { Gonder(k); }
           catch (Exception ex)
           {
-            _bek.TryRemove(id, out bek);
+            _bekleyenler.TryRemove(id, out bek);
             return J.Obj("ok", false, "hata", "Köprüye yazılamadı: " + ex.Message);
           }
         }
         // A timeout is treated as belirsiz, because the register may still have printed.
         if (!bek.Item1.WaitOne(ms))
         {
-          _bek.TryRemove(id, out bek);
+          _bekleyenler.TryRemove(id, out bek);
           return J.Obj("ok", false, "hata", "Yazar kasa yanıt vermedi (zaman aşımı).", "belirsiz", true);
         }
         return bek.Item2[0] ?? J.Obj("ok", false, "hata", "Köprü kapandı.", "belirsiz", true);
@@ -735,7 +735,7 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
           if (_p != null && !_p.HasExited)
           {
             // The shutdown command uses id 0, which no caller waits on.
-            lock (_wl) _p.StandardInput.WriteLine("{\"id\":0,\"op\":\"kapat\"}");
+            lock (_yazmaKilidi) _p.StandardInput.WriteLine("{\"id\":0,\"op\":\"kapat\"}");
             if (!_p.WaitForExit(3000)) _p.Kill();
           }
         }
