@@ -144,13 +144,13 @@ CREATE INDEX IF NOT EXISTS ix_kds_ticket ON kds_items(ticket_id);";
                     if (station > 0 && !sts.Contains(station)) continue;                    // başka istasyonun ürünü
                     string kds = S(o["kstate"]);
                     if (kds == "Servis") continue;                                          // servis edilen mutfaktan çıkar
-                    bool vd = StateOf(S(o["states"]), "GStatus") == "Void";
+                    bool iptalMi = StateOf(S(o["states"]), "GStatus") == "Void";
                     // The "Normal" portion is sent as empty so that only non-default portions
                     // show. An item counts as a gift when calculate_price is 0 and it is not void.
                     items.Add(J.Obj("id", L(o["id"]), "name", S(o["name"]), "portion", S(o["portion"]) == "Normal" ? "" : S(o["portion"]),
                         "qty", D(o["qty"]), "tags", TagList(S(o["tags"])), "note", S(o["note"]),
-                        "state", kds, "ready", S(o["ready_at"]), "void", vd,
-                        "gift", L(o["calculate_price"]) == 0 && !vd, "stations", sts));
+                        "state", kds, "ready", S(o["ready_at"]), "void", iptalMi,
+                        "gift", L(o["calculate_price"]) == 0 && !iptalMi, "stations", sts));
                 }
                 // Void items stay in the card's item list for display, but they do not count as
                 // live. A card whose items are all void, served or filtered out is dropped.
@@ -165,9 +165,9 @@ CREATE INDEX IF NOT EXISTS ix_kds_ticket ON kds_items(ticket_id);";
                 if (worst == "Hazır")
                 {
                     // son hazır olma zamanından bu yana ReadyKeepMinutes geçtiyse kart düşer
-                    string ra = live.Select(i => S(((Dictionary<string, object>)i)["ready"])).Where(x => x.Length > 0).DefaultIfEmpty("").Max();
-                    DateTime ra0;
-                    if (DateTime.TryParse(ra, CultureInfo.InvariantCulture, DateTimeStyles.None, out ra0) && ra0 < cutoff) continue;
+                    string sonHazirlanma = live.Select(i => S(((Dictionary<string, object>)i)["ready"])).Where(x => x.Length > 0).DefaultIfEmpty("").Max();
+                    DateTime sonHazirlanmaZamani;
+                    if (DateTime.TryParse(sonHazirlanma, CultureInfo.InvariantCulture, DateTimeStyles.None, out sonHazirlanmaZamani) && sonHazirlanmaZamani < cutoff) continue;
                 }
                 cards.Add(J.Obj("key", tg.Key, "ticketId", L(item["ticket_id"]), "number", L(item["number"]),
                     "orderNo", L(item["order_number"]), "ents", ents.ContainsKey(L(item["ticket_id"])) ? ents[L(item["ticket_id"])] : "",
