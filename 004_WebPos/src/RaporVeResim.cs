@@ -20,9 +20,9 @@ namespace WebPos
             if (wp == null) return Alfa.J.Obj("error", "Gün bulunamadı.");
             // Closed, non-cancelled tickets form the sales total; open tickets and cancelled ones
             // are counted separately below and never mixed into it.
-            var tk = db.Get("SELECT COUNT(*) AS n, IFNULL(SUM(total),0) AS total, IFNULL(SUM(plain_sum),0) AS plain FROM tickets t WHERE t.wp_id=? AND t.is_closed=1 AND t.states NOT LIKE '%Cancelled%'", id);
-            var op = db.Get("SELECT COUNT(*) AS n, IFNULL(SUM(remaining),0) AS amount FROM tickets t WHERE t.wp_id=? AND t.is_closed=0", id);
-            var cn = db.Get("SELECT COUNT(*) AS n FROM tickets t WHERE t.wp_id=? AND t.states LIKE '%Cancelled%'", id);
+            var kapananlar = db.Get("SELECT COUNT(*) AS n, IFNULL(SUM(total),0) AS total, IFNULL(SUM(plain_sum),0) AS plain FROM tickets t WHERE t.wp_id=? AND t.is_closed=1 AND t.states NOT LIKE '%Cancelled%'", id);
+            var acikAdisyonlar = db.Get("SELECT COUNT(*) AS n, IFNULL(SUM(remaining),0) AS amount FROM tickets t WHERE t.wp_id=? AND t.is_closed=0", id);
+            var iptalEdilenler = db.Get("SELECT COUNT(*) AS n FROM tickets t WHERE t.wp_id=? AND t.states LIKE '%Cancelled%'", id);
             var payments = db.All("SELECT name, COUNT(*) AS n, ROUND(SUM(amount),2) AS amount FROM payments WHERE wp_id=? GROUP BY name ORDER BY amount DESC", id);
             var calcs = db.All("SELECT c.name, COUNT(*) AS n, ROUND(SUM(c.calc_amount),2) AS amount FROM calculations c JOIN tickets t ON t.id=c.ticket_id WHERE t.wp_id=? AND t.is_closed=1 AND t.states NOT LIKE '%Cancelled%' GROUP BY c.name", id);
             // Void orders are excluded here and listed in voids; gift orders stay in quantity but
@@ -44,8 +44,8 @@ namespace WebPos
             // Expected cash is cash payments minus cash expenses plus cash account collections
             // minus cash account payments; for example 1000 - 150 + 200 - 50 gives 1000.
             return Alfa.J.Obj("workPeriod", wp,
-                "ticketCount", L(tk["n"]), "total", R2(D(tk["total"])), "plainSum", R2(D(tk["plain"])),
-                "openCount", L(op["n"]), "openAmount", R2(D(op["amount"])), "cancelledCount", L(cn["n"]),
+                "ticketCount", L(kapananlar["n"]), "total", R2(D(kapananlar["total"])), "plainSum", R2(D(kapananlar["plain"])),
+                "openCount", L(acikAdisyonlar["n"]), "openAmount", R2(D(acikAdisyonlar["amount"])), "cancelledCount", L(iptalEdilenler["n"]),
                 "payments", Rows(payments), "calculations", Rows(calcs), "products", Rows(products),
                 "groups", Rows(groups), "users", Rows(users), "gifts", Rows(gifts), "voids", Rows(voids), "ticketTypes", Rows(ttypes),
                 "giftTotal", R2(gifts.Sum(x => D(x["amount"]))), "voidTotal", R2(voids.Sum(x => D(x["amount"]))),

@@ -53,13 +53,13 @@ namespace WebPos
                 {
                     // After the third failure the job becomes 'error' and is not retried. The last
                     // message is kept, clipped to 400 characters.
-                    int tr = (int)L(j["tries"]) + 1;
+                    int denemeSayisi = (int)L(j["tries"]) + 1;
                     db.Run("UPDATE print_queue SET status=?, tries=?, error=? WHERE id=?",
-                        tr >= 3 ? "error" : "pending", tr, J.Clip(ex.Message, 400), j["id"]);
+                        denemeSayisi >= 3 ? "error" : "pending", denemeSayisi, J.Clip(ex.Message, 400), j["id"]);
                     Log.Write("[yazici] " + S(j["pname"]) + " (" + S(j["device"]) + "): " + ex.Message);
                     // The short pause comes only before a retry, so a failing printer is not
                     // hammered.
-                    if (tr < 3) Thread.Sleep(1500);
+                    if (denemeSayisi < 3) Thread.Sleep(1500);
                 }
             }
         }
