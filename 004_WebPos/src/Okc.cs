@@ -12,7 +12,6 @@ using System.Globalization;
 using System.Threading;
 using Alfa;
 using Schema = WebPos.Schema;
-using M = System.Math;
 
 namespace WebPos
 {
@@ -120,7 +119,7 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
       double v = J.Num(o);
       if (!J.Finite(v)) return def;
       // Rounded to the nearest whole rate, e.g. 9.6 becomes 10. Only 0, 1, 10 and 20 are accepted.
-      int k = (int)M.Round(v);
+      int k = (int)Math.Round(v);
       return Oranlar.Contains(k) ? k : def;
     }
 
@@ -270,18 +269,18 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
       db.Run("UPDATE okc_fis SET durum='gonderiliyor', deneme=deneme+1, guncelleme=?, gonderilen=?, mod=? WHERE ticket_id=?",
              Schema.Now(), J.Str(satis), a.Mod, tid);
       Olay(db, tid, "gonderiliyor", "", 0);
-      Dictionary<string, object> y = bag.Komut(satis, 360000);
-      if (J.IsTrue(y, "ok")) Yaz(db, tid, "basildi", "", y, satis);
-      else Yaz(db, tid, J.IsTrue(y, "belirsiz") ? "belirsiz" : "hata", J.S(y, "hata"), y, satis);
+      Dictionary<string, object> kasaYaniti = bag.Komut(satis, 360000);
+      if (J.IsTrue(kasaYaniti, "ok")) Yaz(db, tid, "basildi", "", kasaYaniti, satis);
+      else Yaz(db, tid, J.IsTrue(kasaYaniti, "belirsiz") ? "belirsiz" : "hata", J.S(kasaYaniti, "hata"), kasaYaniti, satis);
     }
 
-    static void Yaz(TenantDb db, long id, string durum, string hata, Dictionary<string, object> y, Dictionary<string, object> satis)
+    static void Yaz(TenantDb db, long id, string durum, string hata, Dictionary<string, object> kasaYaniti, Dictionary<string, object> satis)
     {
-      long fis = y == null ? 0 : (long)J.Num(y, "fisNo"), z = y == null ? 0 : (long)J.Num(y, "zNo"), eku = y == null ? 0 : (long)J.Num(y, "ekuNo");
+      long fis = kasaYaniti == null ? 0 : (long)J.Num(kasaYaniti, "fisNo"), z = kasaYaniti == null ? 0 : (long)J.Num(kasaYaniti, "zNo"), eku = kasaYaniti == null ? 0 : (long)J.Num(kasaYaniti, "ekuNo");
       // toplam is in kuruş and the table stores TL.
       double tutar = satis == null ? 0 : J.Num(satis, "toplam") / 100.0;
       db.Run("UPDATE okc_fis SET durum=?, hata=?, fis_no=?, z_no=?, eku_no=?, tutar=?, guncelleme=? WHERE ticket_id=?",
-             durum, hata ?? "", fis, z, eku, M.Round(tutar, 2), Schema.Now(), id);
+             durum, hata ?? "", fis, z, eku, Math.Round(tutar, 2), Schema.Now(), id);
       if (durum != "basildi") Log.Write("[okc] " + db.Code + " adisyon " + id + ": " + durum + " " + hata);
       Olay(db, id, durum, hata, fis);
     }
@@ -314,30 +313,30 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
         if (turu == "gonderme" || turu == "online") { atla = "\"" + p.Name + "\" ödeme tipi yazar kasaya gönderilmiyor (Ayarlar → Ödeme tipleri)."; return null; }
         // Register payment keys: 0 card, 1 cash, 2 meal card. Every type except kart and yemek is
         // sent as cash.
-        int eku = turu == "kart" ? 0 : (turu == "yemek" ? 2 : 1);
+        int odemeTipi = turu == "kart" ? 0 : (turu == "yemek" ? 2 : 1);
         long k = Kurus(p.Amount);
-        kasa[eku] = (kasa.ContainsKey(eku) ? kasa[eku] : 0) + k;
+        kasa[odemeTipi] = (kasa.ContainsKey(odemeTipi) ? kasa[odemeTipi] : 0) + k;
       }
       List<Dictionary<string, object>> satirlar = new List<Dictionary<string, object>>();
-      List<long> sat = new List<long>();   // her satırın tutarı (indirim dağıtımı için)
+      List<long> tutarlar = new List<long>();   // her satırın tutarı (indirim dağıtımı için)
       foreach (TOrder o in t.Orders)
       {
         if (o.Total <= 0) continue;
-        long f = Kurus(o.UnitPrice);
+        long fiyat = Kurus(o.UnitPrice);
         // Quantity is sent in thousandths. Example: 1.5 portions becomes 1500.
-        long c = (long)M.Round(o.Qty * 1000.0, MidpointRounding.AwayFromZero);
-        if (c <= 0) continue;
+        long carpan = (long)Math.Round(o.Qty * 1000.0, MidpointRounding.AwayFromZero);
+        if (carpan <= 0) continue;
         string ad = o.Name + (o.Portion != "" && o.Portion != "Normal" ? " " + o.Portion : "");
         int kdv = UrunKdvOrani(a, o.MenuItemId, o.GroupCode);
         int kisim = Kisim(a, kdv);
         // Names are cut to 52 characters.
-        satirlar.Add(new Dictionary<string, object> { { "ad", Kisalt(ad, 52) }, { "fiyat", f }, { "carpan", c }, { "kisim", kisim }, { "birim", 0 }, { "indirim", 0L }, { "kdv", kdv } });
-        sat.Add(Satir(f, c));
+        satirlar.Add(new Dictionary<string, object> { { "ad", Kisalt(ad, 52) }, { "fiyat", fiyat }, { "carpan", carpan }, { "kisim", kisim }, { "birim", 0 }, { "indirim", 0L }, { "kdv", kdv } });
+        tutarlar.Add(Satir(fiyat, carpan));
       }
       if (satirlar.Count == 0) { atla = "Adisyonda ücretli ürün yok."; return null; }
       // Only product lines, captured before service charges are appended.
-      long tur = sat.Sum();
-      int urunSayisi = sat.Count;
+      long urunToplami = tutarlar.Sum();
+      int urunSayisi = tutarlar.Count;
       long indirim = 0;
       foreach (TCalc ca in t.Calcs)
       {
@@ -350,14 +349,14 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
         {
           satirlar.Add(new Dictionary<string, object> { { "ad", Kisalt(ca.Name == "" ? "Servis" : ca.Name, 52) }, { "fiyat", tutar }, { "carpan", 1000L },
                                     { "kisim", Kisim(a, a.Kdv) }, { "birim", 0 }, { "indirim", 0L }, { "kdv", a.Kdv } });
-          sat.Add(tutar);
+          tutarlar.Add(tutar);
         }
       }
       // güvenlik: kuruş yuvarlama farkı kapatılır (en fazla 1 TL)
       long hedef = Kurus(t.Sum);
       // Lines minus discount should equal the ticket sum in kuruş. Example: lines 10001, no
       // discount, Sum 100.00 gives fark 1.
-      long fark = sat.Sum() - indirim - hedef;
+      long fark = tutarlar.Sum() - indirim - hedef;
       // Only a surplus of 1 to 100 kuruş is absorbed into the discount, so the line total matches
       // the ticket sum. A shortfall, or a gap over 1 TL, is left as it is.
       if (fark > 0 && fark <= 100) indirim += fark;
@@ -369,13 +368,13 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
         // Each line's discount share is proportional to its amount over all line amounts, capped
         // so every line keeps at least 1 kuruş. Example: indirim 300 on lines 1000 and 2000 gives
         // 100 and 200.
-        for (int i = 0; i < n; i++) { pay[i] = (long)M.Floor((double)indirim * sat[i] / M.Max(1, tur + sat.Skip(urunSayisi).Sum())); pay[i] = M.Min(pay[i], sat[i] - 1); dagit += pay[i]; }   // her ücretli satır en az 1 kr kalmalı
+        for (int i = 0; i < n; i++) { pay[i] = (long)Math.Floor((double)indirim * tutarlar[i] / Math.Max(1, urunToplami + tutarlar.Skip(urunSayisi).Sum())); pay[i] = Math.Min(pay[i], tutarlar[i] - 1); dagit += pay[i]; }   // her ücretli satır en az 1 kr kalmalı
         // yuvarlama artığı: en büyük satıra
         long artik = indirim - dagit;
         // The kuruş left over from flooring is given to the lines with the most room left first,
         // still keeping 1 kuruş on each line.
-        foreach (int i in Enumerable.Range(0, n).OrderByDescending(x => sat[x] - pay[x]))
-        { if (artik <= 0) break; long en = M.Min(artik, sat[i] - 1 - pay[i]); if (en > 0) { pay[i] += en; artik -= en; } }
+        foreach (int i in Enumerable.Range(0, n).OrderByDescending(x => tutarlar[x] - pay[x]))
+        { if (artik <= 0) break; long en = Math.Min(artik, tutarlar[i] - 1 - pay[i]); if (en > 0) { pay[i] += en; artik -= en; } }
         // If the discount cannot fit while keeping 1 kuruş per line, the sale cannot be sent at
         // all, so this throws instead of skipping.
         if (artik > 0) { atla = null; throw new PosError(400, "İndirim adisyon toplamından büyük; yazar kasaya gönderilemez."); }
@@ -383,13 +382,13 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
       }
       // This is the amount the receipt must total. The bridge and the test register check the line
       // totals against it exactly.
-      long beklenen = sat.Sum() - indirim;
+      long beklenen = tutarlar.Sum() - indirim;
       // ödeme toplamı = indirimden sonraki tutar; ödeme tipi haritalanmadıysa nakit say
       if (kasa.Count == 0) kasa[1] = beklenen;
       long fark2 = beklenen - kasa.Values.Sum();
       // The payment total is forced to equal the receipt total. The gap goes to card first, then
       // meal card, then cash, and the result is never pushed below zero.
-      if (fark2 != 0) { int eku = kasa.ContainsKey(0) ? 0 : (kasa.ContainsKey(2) ? 2 : 1); kasa[eku] = M.Max(0, kasa[eku] + fark2); }
+      if (fark2 != 0) { int odemeTipi = kasa.ContainsKey(0) ? 0 : (kasa.ContainsKey(2) ? 2 : 1); kasa[odemeTipi] = Math.Max(0, kasa[odemeTipi] + fark2); }
       // Payment types that end up at zero are left out of the command.
       List<object> odeme = kasa.Where(x => x.Value > 0).Select(x => (object)J.Obj("tip", x.Key, "tutar", x.Value)).ToList();
       return J.Obj("op", "satis", "kalemler", satirlar.Cast<object>().ToList(), "odemeler", odeme, "toplam", beklenen, "adisyon", t.Number);
@@ -544,8 +543,8 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
       {
         s.Need("manage", "yazar kasa ayarları");
         long tid = (long)J.Num(req.Q("id"));
-        Dictionary<string, object> s1 = Hazirla(db, Adisyon.Load(db, tid), Oku(db), out string atla);
-        return J.Obj("satis", s1, "atla", atla);
+        Dictionary<string, object> satis = Hazirla(db, Adisyon.Load(db, tid), Oku(db), out string atla);
+        return J.Obj("satis", satis, "atla", atla);
       }
       if (path == "/api/okc/islem" && post)
       {
@@ -560,9 +559,9 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
         if (islem == "zrapor" && db.Get("SELECT 1 FROM okc_fis WHERE durum IN ('bekliyor','gonderiliyor')") != null)
           throw new PosError(409, "Kuyrukta yazar kasaya gidecek adisyon var; bitince Z raporu alın.");
         // Reports get 120 s and other commands 20 s. A sale in Isle gets 360 s.
-        Dictionary<string, object> y = bag.Komut(J.Obj("op", islem), islem == "zrapor" || islem == "xrapor" ? 120000 : 20000);
-        Log.Write("[okc] " + db.Code + ": " + islem + " -> " + (J.IsTrue(y, "ok") ? "tamam" : J.S(y, "hata")) + " (" + s.UserName + ")");
-        return y;
+        Dictionary<string, object> kasaYaniti = bag.Komut(J.Obj("op", islem), islem == "zrapor" || islem == "xrapor" ? 120000 : 20000);
+        Log.Write("[okc] " + db.Code + ": " + islem + " -> " + (J.IsTrue(kasaYaniti, "ok") ? "tamam" : J.S(kasaYaniti, "hata")) + " (" + s.UserName + ")");
+        return kasaYaniti;
       }
       throw new PosError(404, "Bulunamadı");
     }
@@ -614,8 +613,8 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
       volatile string _mesaj = "Köprü başlatılıyor…";
       Process _p;
       int _id;
-      readonly object _wl = new object();
-      readonly ConcurrentDictionary<int, Tuple<ManualResetEvent, Dictionary<string, object>[]>> _bek = new ConcurrentDictionary<int, Tuple<ManualResetEvent, Dictionary<string, object>[]>>();
+      readonly object _yazmaKilidi = new object();
+      readonly ConcurrentDictionary<int, Tuple<ManualResetEvent, Dictionary<string, object>[]>> _bekleyenler = new ConcurrentDictionary<int, Tuple<ManualResetEvent, Dictionary<string, object>[]>>();
 
       public bool Bagli { get { return _bagli; } }
       public string Mesaj { get { return _mesaj; } }
@@ -661,13 +660,13 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
               Tuple<ManualResetEvent, Dictionary<string, object>[]> bek;
               if (olay == "baglanti") Durum(J.IsTrue(c, "bagli"), J.S(c, "mesaj"));
               else if (olay == "log") Log.Write("[okc] " + _t + ": " + J.S(c, "m"));
-              else if (_bek.TryRemove((int)J.Num(c, "id"), out bek)) { bek.Item2[0] = c; bek.Item1.Set(); }
+              else if (_bekleyenler.TryRemove((int)J.Num(c, "id"), out bek)) { bek.Item2[0] = c; bek.Item1.Set(); }
             }
           }
           catch (Exception ex) { Durum(false, "Köprü hatası: " + ex.Message); }
           // cevap bekleyenler serbest bırakılır (cevapsız → belirsiz)
-          foreach (var b in _bek.Values) b.Item1.Set();
-          _bek.Clear();
+          foreach (var b in _bekleyenler.Values) b.Item1.Set();
+          _bekleyenler.Clear();
           if (!_dur)
           {
             Durum(false, "Köprü kapandı; yeniden başlatılıyor…");
@@ -693,7 +692,7 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
         var d = new Dictionary<string, object>(k);
         // The write lock keeps JSON lines from different threads from interleaving on stdin, and
         // hands out the ids in the order the lines are written.
-        lock (_wl)
+        lock (_yazmaKilidi)
         {
           int id = Interlocked.Increment(ref _id);
           d["id"] = id;
@@ -709,20 +708,20 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
         int id;
         // The waiter is registered under the id Gonder uses before writing, so a fast reply finds
         // it; the write lock is held until Gonder has taken that id.
-        lock (_wl)
+        lock (_yazmaKilidi)
         {
-          id = _id + 1; _bek[id] = bek;
+          id = _id + 1; _bekleyenler[id] = bek;
           try { Gonder(k); }
           catch (Exception ex)
           {
-            _bek.TryRemove(id, out bek);
+            _bekleyenler.TryRemove(id, out bek);
             return J.Obj("ok", false, "hata", "Köprüye yazılamadı: " + ex.Message);
           }
         }
         // A timeout is treated as belirsiz, because the register may still have printed.
         if (!bek.Item1.WaitOne(ms))
         {
-          _bek.TryRemove(id, out bek);
+          _bekleyenler.TryRemove(id, out bek);
           return J.Obj("ok", false, "hata", "Yazar kasa yanıt vermedi (zaman aşımı).", "belirsiz", true);
         }
         return bek.Item2[0] ?? J.Obj("ok", false, "hata", "Köprü kapandı.", "belirsiz", true);
@@ -736,7 +735,7 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
           if (_p != null && !_p.HasExited)
           {
             // The shutdown command uses id 0, which no caller waits on.
-            lock (_wl) _p.StandardInput.WriteLine("{\"id\":0,\"op\":\"kapat\"}");
+            lock (_yazmaKilidi) _p.StandardInput.WriteLine("{\"id\":0,\"op\":\"kapat\"}");
             if (!_p.WaitForExit(3000)) _p.Kill();
           }
         }
@@ -813,12 +812,12 @@ CREATE INDEX IF NOT EXISTS ix_okc_fis_durum ON okc_fis(durum);";
     }
 
     // ── yardımcılar ──
-    static long Kurus(double tl) { return (long)M.Round(tl * 100.0, MidpointRounding.AwayFromZero); }
+    static long Kurus(double tl) { return (long)Math.Round(tl * 100.0, MidpointRounding.AwayFromZero); }
     /// <summary>
     /// Line amount in kuruş is price times quantity-thousandths over 1000, with .5 rounded away
     /// from zero. Example: 1250 × 1500 / 1000 = 1875.
     /// </summary>
-    static long Satir(long fiyat, long carpan) { return (long)M.Round(fiyat * (double)carpan / 1000.0, MidpointRounding.AwayFromZero); }
+    static long Satir(long fiyat, long carpan) { return (long)Math.Round(fiyat * (double)carpan / 1000.0, MidpointRounding.AwayFromZero); }
     static string TL(long k) { return ((decimal)k / 100).ToString("N2", new CultureInfo("tr-TR")) + " TL"; }
     static string Kisalt(string s, int n) { s = (s ?? "").Trim(); return s.Length <= n ? s : s.Substring(0, n); }
     static int I(object o, int def)
