@@ -103,23 +103,23 @@ namespace WebPos
         }
     }
 
-    static long qy(Dictionary<string, object> r) { return L(r["Id"]); }
-    static bool qz(Dictionary<string, object> p)
+    static long KaynakKimligi(Dictionary<string, object> r) { return L(r["Id"]); }
+    static bool GercekYaziciMi(Dictionary<string, object> p)
     {
       long t = L(p["PrinterType"]); string sh = S(p["ShareName"]).Trim();
       // Printer types 4 and 6, and empty or "." share names, count as not printable.
       return t != 4 && t != 6 && sh.Length > 0 && sh != ".";
     }
-    static bool rb(Dictionary<string, object> a) { return S(a["ActionType"]) == "ExecutePrintJob"; }
+    static bool YazdirmaEylemiMi(Dictionary<string, object> a) { return S(a["ActionType"]) == "ExecutePrintJob"; }
     /// <summary>
     /// Names starting with "_" rank 1, the others 0.
     /// </summary>
-    static int rd(Dictionary<string, object> j) { return S(j["Name"]).StartsWith("_") ? 1 : 0; }
-    static int rf(Dictionary<string, object> j) { return S(j["Name"]).Length; }
-    static bool rg(Dictionary<string, object> m) { return L(m["TicketTypeId"]) > 0; }
-    static bool rh(Dictionary<string, object> m) { return L(m["TicketTypeId"]) <= 0; }
-    static int ri(Dictionary<string, object> x) { return L(x["TicketTypeId"]) > 0 ? 1 : 0; }
-    static int rj(Dictionary<string, object> x) { return L(x["DepartmentId"]) > 0 ? 1 : 0; }
+    static int AltCizgiSirasi(Dictionary<string, object> j) { return S(j["Name"]).StartsWith("_") ? 1 : 0; }
+    static int AdUzunlugu(Dictionary<string, object> j) { return S(j["Name"]).Length; }
+    static bool BiletTurluEsleme(Dictionary<string, object> m) { return L(m["TicketTypeId"]) > 0; }
+    static bool GenelEsleme(Dictionary<string, object> m) { return L(m["TicketTypeId"]) <= 0; }
+    static int BiletTuruSirasi(Dictionary<string, object> x) { return L(x["TicketTypeId"]) > 0 ? 1 : 0; }
+    static int DepartmanSirasi(Dictionary<string, object> x) { return L(x["DepartmentId"]) > 0 ? 1 : 0; }
 
     // İçe aktarım girişi: komut satırı (/iceaktar:<dosya>) ve POST /api/admin/import. Gövde paketin
     // kendisi ya da 001_VelreNex'in gönderdiği {"mode":"replace","package":{...}}.
@@ -182,19 +182,19 @@ namespace WebPos
         sira = (int)L(T.Get("SELECT COUNT(*) AS n FROM printers")["n"]),
         isinEslemeleri = jid => haritalar.Where(m => L(m["PrintJobId"]) == jid).ToList()
       };
-      foreach (var p in Rows(tb, "Printers")) y.printers[qy(p)] = p;
+      foreach (var p in Rows(tb, "Printers")) y.printers[KaynakKimligi(p)] = p;
       var isler = Rows(tb, "PrintJobs");
       // cagri: for each job, how many ExecutePrintJob actions name it in their parameters.
-      foreach (var a in Rows(tb, "AppActions").Where(rb))
+      foreach (var a in Rows(tb, "AppActions").Where(YazdirmaEylemiMi))
         foreach (var j in isler.Where(j => S(j["Name"]).Length > 0 && S(Field(a, "Parameter")).Contains(S(j["Name"]))))
         { int n; y.cagri.TryGetValue(S(j["Name"]), out n); y.cagri[S(j["Name"])] = n + 1; }
       // Jobs that actions call come first, "_" names last, then those with more item maps, then shorter names.
-      Func<IEnumerable<Dictionary<string, object>>, List<Dictionary<string, object>>> sirala = l => l.OrderByDescending(y.CagriYontemi).ThenBy(rd).ThenByDescending(y.UrunEslemeSayisi).ThenBy(rf).ToList();
+      Func<IEnumerable<Dictionary<string, object>>, List<Dictionary<string, object>>> sirala = l => l.OrderByDescending(y.CagriYontemi).ThenBy(AltCizgiSirasi).ThenByDescending(y.UrunEslemeSayisi).ThenBy(AdUzunlugu).ToList();
       // General maps (no ticket type) are used when a job has them, else the ticket-type ones.
       Func<Dictionary<string, object>, List<Dictionary<string, object>>> eslemeler = j =>
       {
         var ms = y.isinEslemeleri(L(j["Id"])).Where(y.EslemeGercekYaziciya).ToList();
-        return (ms.Any(rh) ? ms.Where(rh) : ms.Where(rg)).OrderBy(ri).ThenBy(rj).ToList();
+        return (ms.Any(GenelEsleme) ? ms.Where(GenelEsleme) : ms.Where(BiletTurluEsleme)).OrderBy(BiletTuruSirasi).ThenBy(DepartmanSirasi).ToList();
       };
       var sum = new Dictionary<string, object>(); int yon = 0;
       foreach (var j in sirala(isler.Where(y.MutfakYazicisiMi)))
@@ -296,7 +296,7 @@ namespace WebPos
       var entityTypeMap = new Dictionary<long, long>();
       var entityMap = new Dictionary<long, long>();
       var entityScreenMap = new Dictionary<long, long>();
-      var c = new bv { T = T, sum = sum, me = me, entityTypeMap = entityTypeMap, entityMap = entityMap, entityScreenMap = entityScreenMap, tb = tb, selected = selected, includeCustomers = includeCustomers, nativeUi = nativeUi, sourceKey = sourceKey, backupId = backupId, ham = ham };
+      var aktarim = new SambaAktarimi { T = T, sum = sum, me = me, entityTypeMap = entityTypeMap, entityMap = entityMap, entityScreenMap = entityScreenMap, tb = tb, selected = selected, includeCustomers = includeCustomers, nativeUi = nativeUi, sourceKey = sourceKey, backupId = backupId, ham = ham };
       T.Tx(() =>
       {
         // A source key that already has a batch is imported again over clean ground: its earlier
@@ -304,7 +304,7 @@ namespace WebPos
         // history is imported again).
         if (!string.IsNullOrEmpty(sourceKey) && TableSelected(selected, "Tickets") && T.Get("SELECT source_key FROM samba_import_batches WHERE source_key=?", sourceKey) != null)
           DeleteImportedHistory(T, sourceKey);
-        return c.bpj();
+        return aktarim.AktarimiYap();
       });
       return sum;
     }

@@ -10,9 +10,9 @@ namespace WebPos
 {
     public static partial class Aktarma
     {
-        private sealed partial class bv
+        private sealed partial class SambaAktarimi
         {
-            public int bpj()
+            public int AktarimiYap()
             {
                 // Refuses with 409 while any ticket is still open, so nothing below runs against
                 // live orders; the message carries the open count.

@@ -6,7 +6,7 @@ namespace WebPos
 {
     public static partial class Aktarma
     {
-        private sealed partial class bv {
+        private sealed partial class SambaAktarimi {
             private static bool HasNoPriceTag(Dictionary<string, object> x) {
                 return Aktarma.S(x["PriceTag"]).Length == 0;
             }
@@ -81,7 +81,7 @@ namespace WebPos
             }
 
             internal sealed class PortionMatch {
-                public bv owner;
+                public SambaAktarimi owner;
                 public long pid;
 
                 public bool Matches(Dictionary<string, object> x) {
@@ -90,7 +90,7 @@ namespace WebPos
             }
 
             internal sealed class TagGroupMatch {
-                public bv owner;
+                public SambaAktarimi owner;
                 public Dictionary<string, object> r;
 
                 public bool Matches(Dictionary<string, object> x) {
@@ -99,7 +99,7 @@ namespace WebPos
             }
 
             internal sealed class EntityFieldBuilder {
-                public bv owner;
+                public SambaAktarimi owner;
                 public List<Dictionary<string, object>> fields;
                 public HashSet<long> buAktarim;
 
@@ -136,7 +136,7 @@ namespace WebPos
 
             internal sealed class CustomFieldMatch {
                 public EntityFieldBuilder builder;
-                public bv owner;
+                public SambaAktarimi owner;
                 public Dictionary<string, object> r;
 
                 public bool Matches(Dictionary<string, object> x) {
@@ -148,7 +148,7 @@ namespace WebPos
             }
 
             internal sealed class TicketTypeMatch {
-                public bv owner;
+                public SambaAktarimi owner;
                 public Dictionary<string, object> r;
 
                 public bool Matches(Dictionary<string, object> x) {
@@ -157,7 +157,7 @@ namespace WebPos
             }
 
             internal sealed class CalculationSelectorMatch {
-                public bv owner;
+                public SambaAktarimi owner;
                 public Dictionary<string, object> r;
 
                 public bool Matches(Dictionary<string, object> x) {
@@ -166,7 +166,7 @@ namespace WebPos
             }
 
             internal sealed class NameMap {
-                public bv owner;
+                public SambaAktarimi owner;
                 public Dictionary<string, string> map;
 
                 /// <summary>
@@ -180,7 +180,7 @@ namespace WebPos
 
             internal sealed class RolePermissionMatch {
                 public NameMap names;
-                public bv owner;
+                public SambaAktarimi owner;
                 public long rid;
 
                 public bool Matches(Dictionary<string, object> x) {

@@ -16,7 +16,7 @@ namespace WebPos
             public Dictionary<string, int> cagri;
             public int portYazici, sira, eklenen;
             public Func<long, List<Dictionary<string, object>>> isinEslemeleri;
-            static bool gercek(Dictionary<string, object> p) { return qz(p); }
+            static bool gercek(Dictionary<string, object> p) { return GercekYaziciMi(p); }
             bool gercekYaziciVar(long jid) { return GercekYaziciEslemesiVar(jid); }
             static string sade(string s) { return MusteriAyristir.Sade(s); }
 
@@ -146,7 +146,7 @@ namespace WebPos
             }
         }
 
-        private sealed partial class bv
+        private sealed partial class SambaAktarimi
         {
             public TenantDb T;
             public Dictionary<string, object> sum;
