@@ -16,14 +16,14 @@ namespace WebPos
             {
                 // Refuses with 409 while any ticket is still open, so nothing below runs against
                 // live orders; the message carries the open count.
-                var a = T.Get("SELECT COUNT(*) AS n FROM tickets WHERE is_closed=0"); if (L(a["n"]) > 0) throw new PosError(409, "Açık adisyonlar var (" + L(a["n"]) + "). İçe aktarmadan önce kapatın.");
+                var acikAdisyon = T.Get("SELECT COUNT(*) AS n FROM tickets WHERE is_closed=0"); if (L(acikAdisyon["n"]) > 0) throw new PosError(409, "Açık adisyonlar var (" + L(acikAdisyon["n"]) + "). İçe aktarmadan önce kapatın.");
                 // In native screen mode every imported table is wiped up front, whatever the
                 // selection, so later inserts with source ids never hit leftover rows.
-                if (nativeUi) foreach (string tb2 in new[] { "ticket_entities", "payments", "calculations", "orders", "tickets", "tasks", "entity_states", "screen_entities", "entity_screens", "entities", "entity_types", "tag_maps", "tags", "tag_groups", "ticket_tag_groups", "calc_selectors", "calc_types", "payment_types", "states", "departments", "ticket_types", "sm_items", "sm_categories", "screen_menus", "portions", "portion_prices", "menu_items", "work_periods", "samba_cfg", "samba_imported_tickets", "samba_imported_periods", "samba_import_batches" }) T.Run("DELETE FROM " + tb2);
-                int c = 0;
+                if (nativeUi) foreach (string silinecekTablo in new[] { "ticket_entities", "payments", "calculations", "orders", "tickets", "tasks", "entity_states", "screen_entities", "entity_screens", "entities", "entity_types", "tag_maps", "tags", "tag_groups", "ticket_tag_groups", "calc_selectors", "calc_types", "payment_types", "states", "departments", "ticket_types", "sm_items", "sm_categories", "screen_menus", "portions", "portion_prices", "menu_items", "work_periods", "samba_cfg", "samba_imported_tickets", "samba_imported_periods", "samba_import_batches" }) T.Run("DELETE FROM " + silinecekTablo);
+                int hamSatirSayisi = 0;
                 // Raw settings are copied only outside native mode and only when ham is set;
                 // otherwise the loop runs over an empty dictionary and the count stays 0.
-                foreach (var tab in (nativeUi || !ham) ? new Dictionary<string, object>() : tb as Dictionary<string, object>)
+                foreach (var tab in (nativeUi || !ham) ? new Dictionary<string, object>() : tb)
                 {
                     if (!TableSelected(selected, tab.Key)) continue;
                     // Clears earlier rows for this table only, so a re-import replaces them
@@ -36,10 +36,10 @@ namespace WebPos
                         // within one table.
                         long id = J.Has(d, "Id") ? L(d["Id"]) : ++ord;
                         T.Upsert("samba_cfg", new[] { "tbl", "id" }, new[] { "tbl", "id", "data" }, tab.Key, id, J.Str(d));
-                        c++; }
+                        hamSatirSayisi++; }
                 }
-                sum["Ham ayar satırı"] = c;
-                if (!nativeUi && TableSelected(selected, "ProgramSettingValues")) { int ps = ProgramAyarlari(T, tb as Dictionary<string, object>, true); if (ps > 0) sum["Program ayarı"] = ps; }
+                sum["Ham ayar satırı"] = hamSatirSayisi;
+                if (!nativeUi && TableSelected(selected, "ProgramSettingValues")) { int ps = ProgramAyarlari(T, tb, true); if (ps > 0) sum["Program ayarı"] = ps; }
                 if (nativeUi) sum["Yerel ekran modu"] = "MimeroPOS yerel ekranları; SambaPOS kuralları ve panoları kullanılmadı";
                 // All deletes for the selected groups run before any insert, because later
                 // sections read ids written by earlier ones (entity types feed ticket types and
@@ -185,17 +185,16 @@ namespace WebPos
                     foreach (var sv in Rows(tb, "EntityStateValues"))
                     {
                         // State values for entities not imported in this run are skipped.
-                        long es; if(!entityMap.TryGetValue(L(sv["EntityId"]), out es))continue;
-                        var durum=J.LL(J.Parse(S(sv["EntityStates"])));
-                        foreach(var o in durum){var d=J.DD(o);T.Upsert("entity_states",new[]{"entity_id","state_name"},new[]{"entity_id","state_name","state"},es,J.S(d,"S"),J.S(d,"V"));}
+                        long varlikId; if(!entityMap.TryGetValue(L(sv["EntityId"]), out varlikId))continue;
+                        foreach(var o in J.LL(J.Parse(S(sv["EntityStates"])))){var d=J.DD(o);T.Upsert("entity_states",new[]{"entity_id","state_name"},new[]{"entity_id","state_name","state"},varlikId,J.S(d,"S"),J.S(d,"V"));}
                     }
                     if(!nativeUi&&entityScreenMap.Count>0){
-                        string eskiSil=string.Join(",",entityScreenMap.Values);
+                        string aktarilanEkranlar=string.Join(",",entityScreenMap.Values);
                         // Older grid screens are closed rather than deleted, and only when at
                         // least one mapped screen is itself a grid. Screens with a samba_id or
                         // already closed are left alone.
-                        if(T.Get("SELECT id FROM entity_screens WHERE mode='grid' AND id IN ("+eskiSil+")")!=null){
-                            var eski=T.All("SELECT id FROM entity_screens WHERE mode='grid' AND IFNULL(samba_id,0)=0 AND IFNULL(kapali,0)=0 AND id NOT IN ("+eskiSil+")");
+                        if(T.Get("SELECT id FROM entity_screens WHERE mode='grid' AND id IN ("+aktarilanEkranlar+")")!=null){
+                            var eski=T.All("SELECT id FROM entity_screens WHERE mode='grid' AND IFNULL(samba_id,0)=0 AND IFNULL(kapali,0)=0 AND id NOT IN ("+aktarilanEkranlar+")");
                             foreach(var e in eski)T.Run("UPDATE entity_screens SET kapali=1 WHERE id=?",L(e["id"]));
                             if(eski.Count>0)sum["Kurulum örneği masa ekranı (kapatıldı, silinmedi)"]=eski.Count;
                         }
@@ -250,21 +249,21 @@ namespace WebPos
                         if(!adm&&assigned.Count==0)assigned=new List<string>{"pay","gift","move"};
                         if(!adm)assigned.Add("gift");
                         T.Run("INSERT INTO roles(id,name,is_admin,perms) VALUES(?,?,?,?)",rid,S(r["Name"]),adm?1:0,adm?Seed.AllPerms:string.Join(",",assigned.Distinct()));}
-                    int n=0;var telefonlar=new HashSet<string>(StringComparer.Ordinal);
+                    int n=0;var alinanPinler=new HashSet<string>(StringComparer.Ordinal);
                     foreach(var u in Rows(tb,"Users")){string pin=S(u["PinCode"]);long rid=L(u["UserRole_Id"]);
                         // A user is skipped when the PIN is empty, when it equals the current
                         // user's PIN, when it repeats an earlier PIN (first user wins), or when
                         // its role was not inserted.
-                        if(pin.Length>0&&(me==null||pin!=S(me["pin"]))&&telefonlar.Add(pin)&&T.Get("SELECT id FROM roles WHERE id=?",rid)!=null){T.Run("INSERT INTO users(id,name,pin,role_id,active) VALUES(?,?,?,?,1)",L(u["Id"]),S(u["Name"]),pin,rid);n++;} }
+                        if(pin.Length>0&&(me==null||pin!=S(me["pin"]))&&alinanPinler.Add(pin)&&T.Get("SELECT id FROM roles WHERE id=?",rid)!=null){T.Run("INSERT INTO users(id,name,pin,role_id,active) VALUES(?,?,?,?,1)",L(u["Id"]),S(u["Name"]),pin,rid);n++;} }
                     // Runs after the user loop so it can see which PINs are already taken.
-                    Aktarma.EnsureAdminUser(T, me, telefonlar);
+                    Aktarma.EnsureAdminUser(T, me, alinanPinler);
                     sum["Kullanıcı"] = n;
                 }
                 if(nativeUi)sum["Eski otomasyon, yazıcı ve özel raporlar"]="Yeni MimeroPOS akışına taşınmadı";else foreach (string t in new[] { "AppRules", "AppActions", "AutomationCommands", "PrinterTemplates", "PrintJobs", "Printers", "Scripts", "CustomReports", "States" }) sum[t] = Rows(tb,t).Count;
                 if (TableSelected(selected, "Printers")) {if(Rows(tb,"Printers").Count>0)foreach(var kv in YazicilariAktar(T,tb))sum[kv.Key]=kv.Value;}
                 if (TableSelected(selected, "Tickets"))
                 {
-                    var h=ImportHistory(T,tb,sourceKey,backupId,includeCustomers,nativeUi,entityTypeMap,entityMap);foreach(var kv in h)sum[kv.Key]=kv.Value;
+                    foreach(var kv in ImportHistory(T,tb,sourceKey,backupId,includeCustomers,nativeUi,entityTypeMap,entityMap))sum[kv.Key]=kv.Value;
                 }
                 // sıra no
                 var sayac = Rows(tb,"Numerators").FirstOrDefault(x=>S(x["Name"])=="Adisyon Sayacı") ?? Rows(tb,"Numerators").FirstOrDefault(IsTicketType);

@@ -42,9 +42,9 @@ namespace WebPos
             /// Returns 0 for a source entity with no mapped local id, so callers must treat 0 as
             /// unmapped rather than as a valid id.
             /// </summary>
-            public long MapEntity(long x) {
-                long a;
-                return entityMap.TryGetValue(x, out a) ? a : 0L;
+            public long MapEntity(long kaynakId) {
+                long hedef;
+                return entityMap.TryGetValue(kaynakId, out hedef) ? hedef : 0L;
             }
 
             private static long SortOrderOf(Dictionary<string, object> x) {
@@ -55,8 +55,8 @@ namespace WebPos
             /// Same rule as MapEntity: an unknown EntityTypeId maps to 0.
             /// </summary>
             public long MapEntityType(Dictionary<string, object> x) {
-                long a;
-                return entityTypeMap.TryGetValue(Aktarma.L(x["EntityTypeId"]), out a) ? a : 0L;
+                long hedef;
+                return entityTypeMap.TryGetValue(Aktarma.L(x["EntityTypeId"]), out hedef) ? hedef : 0L;
             }
 
             private static bool IsPositive(long id) {
@@ -106,7 +106,7 @@ namespace WebPos
                 public List<object> BuildFields(Dictionary<string, object> r) {
                     // Hidden source fields are dropped, and each remaining field becomes a
                     // name/type pair whose type is "phone" only when the name contains "tel".
-                    List<Dictionary<string, object>> a = fields
+                    List<Dictionary<string, object>> alanlar = fields
                         .Where(x => Aktarma.L(x["EntityTypeId"]) == Aktarma.L(r["Id"]) && !Aktarma.B(x["Hidden"]))
                         .Select(x => Alfa.J.Obj(new object[]{"name", Aktarma.S(x["Name"]), "type", Aktarma.S(x["Name"]).IndexOf("tel", StringComparison.OrdinalIgnoreCase) >= 0 ? "phone" : "text"}))
                         .ToList();
@@ -115,15 +115,15 @@ namespace WebPos
                     if (Aktarma.IsCustomerType(r)) {
                         // An existing field counts as a phone when its name contains "tel" in any
                         // case, so a source "Telefon" or "Cep Tel" suppresses the added one.
-                        if (!a.Any(x => Alfa.J.S(x, "type") == "phone"))
-                            a.Insert(0, Alfa.J.Obj(new object[]{"name", "Telefon", "type", "phone"}));
+                        if (!alanlar.Any(x => Alfa.J.S(x, "type") == "phone"))
+                            alanlar.Insert(0, Alfa.J.Obj(new object[]{"name", "Telefon", "type", "phone"}));
                         // The address check compares names through MusteriAyristir.Sade, so an
                         // existing address field written in a different form is kept instead of
                         // being duplicated.
-                        if (!a.Any(x => MusteriAyristir.Sade(Alfa.J.S(x, "name")) == "adres"))
-                            a.Insert(1, Alfa.J.Obj(new object[]{"name", "Adres", "type", "text"}));
+                        if (!alanlar.Any(x => MusteriAyristir.Sade(Alfa.J.S(x, "name")) == "adres"))
+                            alanlar.Insert(1, Alfa.J.Obj(new object[]{"name", "Adres", "type", "text"}));
                     }
-                    return a.Cast<object>().ToList();
+                    return alanlar.Cast<object>().ToList();
                 }
 
                 /// <summary>
