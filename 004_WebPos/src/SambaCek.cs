@@ -58,7 +58,7 @@ public static class SambaCek{
   int d;if(!int.TryParse(J.S(b,"dk"),out d)||d<0)d=0;if(d>0&&d<5)d=5;T.SetSetting("samba_cek_dk",d.ToString(CultureInfo.InvariantCulture));}
 
  static List<object> Oku(SqlConnection c,string sql){
-  var S=new List<object>();
+  var satirlar=new List<object>();
   using(var cmd=new SqlCommand(sql,c){CommandTimeout=120})using(var r=cmd.ExecuteReader())while(r.Read()){
    var d=new Dictionary<string,object>();
    for(var i=0;i<r.FieldCount;i++){var v=r.IsDBNull(i)?(object)null:r.GetValue(i);
@@ -68,8 +68,8 @@ public static class SambaCek{
     else if(v is Guid)v=v.ToString();
     else if(v is byte[])v=null;
     d[r.GetName(i)]=v;}
-   S.Add(d);}
-  return S;}
+   satirlar.Add(d);}
+  return satirlar;}
  /// <summary>
  /// OBJECT_ID returns NULL when the table is missing; the name is bracket-escaped because it is
  /// placed inside the SQL text.
@@ -81,34 +81,34 @@ public static class SambaCek{
   var T=s.T;
   bool cM=T.Setting("samba_cek_musteri","1")=="1",cU=T.Setting("samba_cek_urun","1")=="1",cMa=T.Setting("samba_cek_masa","1")=="1";
   if(!cM&&!cU&&!cMa)throw new PosError(400,"Müşteriler, ürünler ya da masalardan en az birini seçin.");
-  List<object> etler=new List<object>(),ekler=new List<object>(),yerEkranlari=new List<object>(),yerOgeleri=new List<object>();
-  var i=Baglanti(T);
-  if(i==null)throw new PosError(400,"SambaPOS veritabanı bulunamadı. SambaPOS başka bilgisayardaysa bağlantıyı elle girin (sunucu, veritabanı, kullanıcı, parola).");
+  List<object> masaTurleri=new List<object>(),masalar=new List<object>(),yerEkranlari=new List<object>(),yerOgeleri=new List<object>();
+  var baglanti=Baglanti(T);
+  if(baglanti==null)throw new PosError(400,"SambaPOS veritabanı bulunamadı. SambaPOS başka bilgisayardaysa bağlantıyı elle girin (sunucu, veritabanı, kullanıcı, parola).");
   // A zero timeout means a second pull, manual or scheduled, fails at once with 409 instead of
   // waiting; the lock is shared by every tenant in this process.
   if(!Monitor.TryEnter(_kilit,0))throw new PosError(409,"Bir çekme işlemi zaten sürüyor.");
   try{
-   var D=new Dictionary<string,object>();var A=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+   var tablolar=new Dictionary<string,object>();var okunanTablolar=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
    try{
-    using(var c=new SqlConnection(i)){c.Open();
+    using(var c=new SqlConnection(baglanti)){c.Open();
      if(!Var(c,"MenuItems")||!Var(c,"Entities"))throw new PosError(400,"Bağlanılan veritabanı SambaPOS'a benzemiyor (MenuItems / Entities yok).");
-     if(cU)foreach(var t in MenuTablolari)if(Var(c,t)){D[t]=Oku(c,"SELECT * FROM dbo.["+t+"]");A.Add(t);}
-     if(cM){var ln=Oku(c,"SELECT * FROM dbo.EntityTypes").Cast<Dictionary<string,object>>().Where(Aktarma.IsCustomerType).ToList();
+     if(cU)foreach(var t in MenuTablolari)if(Var(c,t)){tablolar[t]=Oku(c,"SELECT * FROM dbo.["+t+"]");okunanTablolar.Add(t);}
+     if(cM){var musteriTurleri=Oku(c,"SELECT * FROM dbo.EntityTypes").Cast<Dictionary<string,object>>().Where(Aktarma.IsCustomerType).ToList();
       // Ids come from the source database and are joined as integers, so the IN list holds only
       // numbers; an empty list skips the customer queries entirely.
-      var inl=string.Join(",",ln.Select(x=>Convert.ToInt64(x["Id"],CultureInfo.InvariantCulture)));
+      var inl=string.Join(",",musteriTurleri.Select(x=>Convert.ToInt64(x["Id"],CultureInfo.InvariantCulture)));
       if(inl.Length>0){
-       D["EntityTypes"]=ln.Cast<object>().ToList();
-       D["EntityCustomFields"]=Var(c,"EntityCustomFields")?Oku(c,"SELECT * FROM dbo.EntityCustomFields WHERE EntityTypeId IN ("+inl+")"):new List<object>();
-       D["Entities"]=Oku(c,"SELECT * FROM dbo.Entities WHERE EntityTypeId IN ("+inl+")");
-       A.Add("EntityTypes");A.Add("EntityCustomFields");A.Add("Entities");}}
+       tablolar["EntityTypes"]=musteriTurleri.Cast<object>().ToList();
+       tablolar["EntityCustomFields"]=Var(c,"EntityCustomFields")?Oku(c,"SELECT * FROM dbo.EntityCustomFields WHERE EntityTypeId IN ("+inl+")"):new List<object>();
+       tablolar["Entities"]=Oku(c,"SELECT * FROM dbo.Entities WHERE EntityTypeId IN ("+inl+")");
+       okunanTablolar.Add("EntityTypes");okunanTablolar.Add("EntityCustomFields");okunanTablolar.Add("Entities");}}
      if(cMa){
       // Table types are matched by name, and customer types are excluded first so a customer type
       // whose name also contains one of the words is not read as tables.
-      etler=Oku(c,"SELECT * FROM dbo.EntityTypes").Cast<Dictionary<string,object>>().Where(x=>!Aktarma.IsCustomerType(x)&&Regex.IsMatch(Convert.ToString(x["Name"])+" "+Convert.ToString(x["EntityName"]),"masa|table|oda|room",RegexOptions.IgnoreCase)).Cast<object>().ToList();
-      var mIn=string.Join(",",etler.Cast<Dictionary<string,object>>().Select(x=>Convert.ToInt64(x["Id"],CultureInfo.InvariantCulture)));
+      masaTurleri=Oku(c,"SELECT * FROM dbo.EntityTypes").Cast<Dictionary<string,object>>().Where(x=>!Aktarma.IsCustomerType(x)&&Regex.IsMatch(Convert.ToString(x["Name"])+" "+Convert.ToString(x["EntityName"]),"masa|table|oda|room",RegexOptions.IgnoreCase)).Cast<object>().ToList();
+      var mIn=string.Join(",",masaTurleri.Cast<Dictionary<string,object>>().Select(x=>Convert.ToInt64(x["Id"],CultureInfo.InvariantCulture)));
       if(mIn.Length>0){
-       ekler=Oku(c,"SELECT * FROM dbo.Entities WHERE EntityTypeId IN ("+mIn+")");
+       masalar=Oku(c,"SELECT * FROM dbo.Entities WHERE EntityTypeId IN ("+mIn+")");
        // Only screens with DisplayMode 0 are read, and their items are read only when at least one
        // such screen exists.
        if(Var(c,"EntityScreens"))yerEkranlari=Oku(c,"SELECT * FROM dbo.EntityScreens WHERE DisplayMode=0 AND EntityTypeId IN ("+mIn+")");
@@ -117,22 +117,22 @@ public static class SambaCek{
    }catch(SqlException e){throw new PosError(400,"SambaPOS veritabanına bağlanılamadı: "+e.Message);}
    // The fingerprint covers every pulled row plus the three selection flags, so switching a
    // category on or off forces a scheduled run to re-import even when the source data is the same.
-   string iz;using(var sha=SHA256.Create()){var h=sha.ComputeHash(Encoding.UTF8.GetBytes(J.Str(D)+J.Str(ekler)+J.Str(yerEkranlari)+J.Str(yerOgeleri)+"|"+(cM?1:0)+(cU?1:0)+(cMa?1:0)));
+   string iz;using(var sha=SHA256.Create()){var h=sha.ComputeHash(Encoding.UTF8.GetBytes(J.Str(tablolar)+J.Str(masalar)+J.Str(yerEkranlari)+J.Str(yerOgeleri)+"|"+(cM?1:0)+(cU?1:0)+(cMa?1:0)));
     iz=string.Concat(h.Select(x=>x.ToString("x2")));}
    // A scheduled run with an unchanged fingerprint returns before any import and clears the last
    // error; Baslat then writes the run time itself so the interval restarts.
    if(!elle&&iz==T.Setting("samba_cek_iz","")){T.SetSetting("samba_cek_hata","");return J.Obj("ok",true,"degisiklik",false);}
-   var A2=A.Count>0?Aktarma.ImportSamba(s,D,A,true,false,"",null,false):new Dictionary<string,object>();
-   var R=new Dictionary<string,object>();
+   var aktarimOzeti=okunanTablolar.Count>0?Aktarma.ImportSamba(s,tablolar,okunanTablolar,true,false,"",null,false):new Dictionary<string,object>();
+   var ozet=new Dictionary<string,object>();
    // Only the customer, duplicate-number, product and menu-category lines of the import result are
    // kept in the summary.
-   foreach(var kv in A2)if(Regex.IsMatch(kv.Key,"^(Müşteri|Aynı numaralı|Ürün|Menü kategorisi)"))R[kv.Key]=kv.Value;
-   if(cMa&&etler.Count>0)foreach(var kv in Aktarma.SambaMasalari(T,etler,ekler,yerEkranlari,yerOgeleri))R[kv.Key]=kv.Value;
-   if(cU)R["Porsiyon"]=J.LL(J.Get(D,"MenuItemPortions")).Count;
-   T.SetSetting("samba_cek_iz",iz);T.SetSetting("samba_cek_son",Schema.Now());T.SetSetting("samba_cek_ozet",J.Str(R));T.SetSetting("samba_cek_hata","");
+   foreach(var kv in aktarimOzeti)if(Regex.IsMatch(kv.Key,"^(Müşteri|Aynı numaralı|Ürün|Menü kategorisi)"))ozet[kv.Key]=kv.Value;
+   if(cMa&&masaTurleri.Count>0)foreach(var kv in Aktarma.SambaMasalari(T,masaTurleri,masalar,yerEkranlari,yerOgeleri))ozet[kv.Key]=kv.Value;
+   if(cU)ozet["Porsiyon"]=J.LL(J.Get(tablolar,"MenuItemPortions")).Count;
+   T.SetSetting("samba_cek_iz",iz);T.SetSetting("samba_cek_son",Schema.Now());T.SetSetting("samba_cek_ozet",J.Str(ozet));T.SetSetting("samba_cek_hata","");
    Kural.Invalidate(T.Code);Hub.Publish(T.Code,"config",J.Obj("table","*"));// listeler açık istemcilerde kendiliğinden yenilensin
-   Log.Write("[sambacek] "+T.Code+(elle?" (elle)":" (otomatik)")+": "+J.Str(R));
-   return J.Obj("ok",true,"degisiklik",true,"ozet",R);
+   Log.Write("[sambacek] "+T.Code+(elle?" (elle)":" (otomatik)")+": "+J.Str(ozet));
+   return J.Obj("ok",true,"degisiklik",true,"ozet",ozet);
   }catch(Exception e){if(!(e is PosError) || ((PosError)e).Status!=409) try{T.SetSetting("samba_cek_hata",Schema.Now()+" "+e.Message);}catch{}throw;}
   finally{if(Monitor.IsEntered(_kilit))Monitor.Exit(_kilit);}
  }
