@@ -190,9 +190,9 @@ namespace WebPos
                 Match t = RxTamTel.Match(Deger(kv.Value));
                 if (t.Success)
                 {
-                    string tu = t.Groups[1].Value + t.Groups[2].Value
+                    string tamTelefon = t.Groups[1].Value + t.Groups[2].Value
                         + t.Groups[3].Value + t.Groups[4].Value;
-                    if (!sonuc.Telefonlar.Contains(tu)) sonuc.Telefonlar.Add(tu);
+                    if (!sonuc.Telefonlar.Contains(tamTelefon)) sonuc.Telefonlar.Add(tamTelefon);
                 }
             }
 
@@ -235,7 +235,7 @@ namespace WebPos
                     .Distinct());
             }
 
-            var cikarir = new Dictionary<string, object>();
+            var yeniOzel = new Dictionary<string, object>();
 
             // 4) Telefon / Telefon 2 ..., Adres, sonra diger alanlar.
             // The "Telefon" field is rewritten below with the first phone alone, so its own value
@@ -246,20 +246,20 @@ namespace WebPos
                 .ToList();
 
             if (sonuc.Telefonlar.Count > 0)
-                cikarir["Telefon"] = Goster(sonuc.Telefonlar[0]);
+                yeniOzel["Telefon"] = Goster(sonuc.Telefonlar[0]);
 
             int sira = 2;
             foreach (string ekTel in sonuc.Telefonlar.Skip(1))
             {
                 // Ek telefon zaten bir ozel alan degerinde geciyorsa yeniden basilmaz.
                 if (digitValues.Any(v => v.EndsWith(ekTel))) continue;
-                while (cikarir.ContainsKey("Telefon " + sira) || ozel.ContainsKey("Telefon " + sira)) sira++;
-                cikarir["Telefon " + sira] = Goster(ekTel);
+                while (yeniOzel.ContainsKey("Telefon " + sira) || ozel.ContainsKey("Telefon " + sira)) sira++;
+                yeniOzel["Telefon " + sira] = Goster(ekTel);
                 sira++;
             }
 
             if (adresMetni.Length > 0)
-                cikarir["Adres"] = adresMetni;
+                yeniOzel["Adres"] = adresMetni;
 
             foreach (KeyValuePair<string, object> kv in ozel)
             {
@@ -267,32 +267,32 @@ namespace WebPos
                 // This only happens for keys already written above, such as "Telefon", "Telefon 2"
                 // or "Adres"; the input value then goes under "<key> (SambaPOS)" unless it is
                 // empty or repeats known data.
-                if (cikarir.ContainsKey(kv.Key))
+                if (yeniOzel.ContainsKey(kv.Key))
                 {
                     // Ayni adli alan zaten yazildiysa: deger bos ya da ayni
                     // bilgiyi tasiyorsa atlanir, aksi halde ayri alan olarak eklenir.
                     var numaralar = Numaralar(deger);
-                    bool sohbet;
+                    bool tekrarMi;
                     // An address is compared as whole text, while other keys count as duplicates
                     // only when every number they hold is already among the extracted phones.
                     if (Sade(kv.Key) == "adres")
-                        sohbet = deger.Length == 0 || deger == Deger(cikarir[kv.Key]);
+                        tekrarMi = deger.Length == 0 || deger == Deger(yeniOzel[kv.Key]);
                     else
-                        sohbet = deger.Length == 0
+                        tekrarMi = deger.Length == 0
                             || (numaralar.Count > 0 && numaralar.All(sonuc.Telefonlar.Contains));
-                    if (!sohbet)
+                    if (!tekrarMi)
                     {
                         string ekAnahtar = kv.Key + " (SambaPOS)";
-                        if (!cikarir.ContainsKey(ekAnahtar)) cikarir[ekAnahtar] = deger;
+                        if (!yeniOzel.ContainsKey(ekAnahtar)) yeniOzel[ekAnahtar] = deger;
                     }
                 }
                 else
                 {
-                    cikarir[kv.Key] = deger;
+                    yeniOzel[kv.Key] = deger;
                 }
             }
 
-            sonuc.Ozel = cikarir;
+            sonuc.Ozel = yeniOzel;
             return sonuc;
         }
 
@@ -320,8 +320,7 @@ namespace WebPos
         /// Numara yoksa liste bos gelir.</summary>
         public static List<string> KayitNumaralari(string ad, Dictionary<string, object> ozel)
         {
-            Sonuc s = Coz(ad, ozel);
-            return s.Telefonlar;
+            return Coz(ad, ozel).Telefonlar;
         }
 
         /// <summary>True: ad metninde hic harf yok ve en az bir telefon
