@@ -34,8 +34,8 @@ public static class Gecis {
   public static Dictionary<string, object> Run(string srcDir, bool force) {
     srcDir = Path.GetFullPath(string.IsNullOrEmpty(srcDir) ? DefaultSource() : srcDir);
     // Trailing backslashes are trimmed so "C:\x\" and "C:\x" compare equal.
-    string a = srcDir.TrimEnd('\\'), b = Tenants.DataDir.TrimEnd('\\');
-    if (string.Equals(a, b, StringComparison.OrdinalIgnoreCase)) {
+    string kaynak = srcDir.TrimEnd('\\'), hedef = Tenants.DataDir.TrimEnd('\\');
+    if (string.Equals(kaynak, hedef, StringComparison.OrdinalIgnoreCase)) {
       throw new PosError(400, "Kaynak ve hedef aynı klasör.");
     }
     bool looks = File.Exists(Path.Combine(srcDir, "master.db")) ||
@@ -82,11 +82,11 @@ public static class Gecis {
             "skipped", new List<object> { "veritabanı dosyası yok" }));
           continue;
         }
-        IVt from2 = scfg.Mssql ? (IVt)new MssqlVt(scfg.Cs(scfg.TenantDbName(code)))
+        IVt kaynakVt = scfg.Mssql ? (IVt)new MssqlVt(scfg.Cs(scfg.TenantDbName(code)))
                                : (IVt)new SqliteVt(dbPath, Tenants.BaseDir);
         try {
           TenantDb t = Tenants.Open(code);   // hedef kiracı
-          int ver = from2.UserVersion;
+          int ver = kaynakVt.UserVersion;
           int copied = 0; List<object> skippedTables = new List<object>();
           // Schemas newer than 3 are refused before any table is copied, so this tenant's target
           // tables are not partly overwritten.
@@ -95,11 +95,11 @@ public static class Gecis {
               + "); önce Gelişmiş Web'i güncelleyin.");
           }
           HashSet<string> have = new HashSet<string>(t.Db.Tables(), StringComparer.OrdinalIgnoreCase);
-          foreach (string tbl in from2.Tables()) {
+          foreach (string tbl in kaynakVt.Tables()) {
             // Tables absent from the target schema are listed as skipped rather than failing the
             // run; "__meta" is never copied, so the target keeps its own bookkeeping.
             if (!have.Contains(tbl) || tbl == "__meta") { skippedTables.Add(tbl); continue; }
-            List<Dictionary<string, object>> rows = from2.All("SELECT * FROM " + tbl);
+            List<Dictionary<string, object>> rows = kaynakVt.All("SELECT * FROM " + tbl);
             copied += Copy(t, tbl, rows);
           }
           // The upgrade runs after the copy because the copied v1 rows replace whatever the target
@@ -110,7 +110,7 @@ public static class Gecis {
           report.Add(J.Obj("code", code, "name", S(r["name"]), "rows", copied, "skipped", skippedTables));
           Log.Write("[gecis] " + code + ": " + copied + " satır kopyalandı" + (skippedTables.Count>0 ? " (atlanan: "+string.Join(",", skippedTables.Cast<string>())+")" : ""));
         } finally {
-          if (from2 != null) from2.Dispose();
+          if (kaynakVt != null) kaynakVt.Dispose();
         }
       }
     } finally {
@@ -140,7 +140,7 @@ public static class Gecis {
         + string.Join(",", use.Select(c => "?")) + ")";
       foreach (Dictionary<string, object> r in rows) {
         // DBNull is passed as plain null so the parameter binds as SQL NULL.
-        t.Db.Run(sql, use.Select(c => !(r[c] is DBNull) ? r[c] : (object)null).ToArray());
+        t.Db.Run(sql, use.Select(c => !(r[c] is DBNull) ? r[c] : null).ToArray());
       }
       return rows.Count;
     });

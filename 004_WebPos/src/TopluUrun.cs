@@ -38,9 +38,9 @@ namespace WebPos
             // A missing or unknown menu id falls back to the menu with the lowest id.
             if (menuId <= 0 || db.Get("SELECT id FROM screen_menus WHERE id=?", menuId) == null)
             {
-                var m0 = db.Get("SELECT id FROM screen_menus ORDER BY id LIMIT 1");
-                if (m0 == null) throw new PosError(400, "Menü tanımlı değil.");
-                menuId = L(m0["id"]);
+                var ilkMenu = db.Get("SELECT id FROM screen_menus ORDER BY id LIMIT 1");
+                if (ilkMenu == null) throw new PosError(400, "Menü tanımlı değil.");
+                menuId = L(ilkMenu["id"]);
             }
             // satırlar: sekme (Excel kopyala-yapıştır) ya da ; ile; ilk satır isteğe bağlı başlık
             var text = (J.S(b, "text") ?? "").Replace("\r", "");
@@ -53,8 +53,8 @@ namespace WebPos
                 if (ham.Trim().Length == 0) continue;
                 // A line containing a tab is split on tabs, as in an Excel paste; otherwise it is
                 // split on semicolons.
-                char ay = ham.Contains('\t') ? '\t' : ';';
-                var f = ham.Split(ay).Select(x => x.Trim().Trim('"').Trim()).ToList();
+                char ayrac = ham.Contains('\t') ? '\t' : ';';
+                var f = ham.Split(ayrac).Select(x => x.Trim().Trim('"').Trim()).ToList();
                 while (f.Count < 5) f.Add("");
                 string kat = f[0], urun = f[1], fiyatS = f[2], porsiyon = f[3].Length > 0 ? f[3] : "Normal", barkod = f[4];
                 // Only the first line is skipped as a header, and only when both the category and
@@ -62,9 +62,9 @@ namespace WebPos
                 if (ln == 1 && kat.ToLower(Tr).StartsWith("kategori") && urun.ToLower(Tr).Contains("ürün")) continue; // başlık
                 if (kat.Length == 0) { errs.Add(J.Obj("line", ln, "error", "Kategori boş")); continue; }
                 if (urun.Length == 0) { errs.Add(J.Obj("line", ln, "error", "Ürün adı boş")); continue; }
-                double fi;
-                if (!Fiyat(fiyatS, out fi)) { errs.Add(J.Obj("line", ln, "error", "Fiyat okunamadı: \"" + fiyatS + "\"")); continue; }
-                rows.Add(J.Obj("line", ln, "category", J.Clip(kat, 60), "name", J.Clip(urun, 80), "price", Math.Round(fi, 2), "portion", J.Clip(porsiyon, 40), "barcode", J.Clip(barkod, 40)));
+                double fiyat;
+                if (!Fiyat(fiyatS, out fiyat)) { errs.Add(J.Obj("line", ln, "error", "Fiyat okunamadı: \"" + fiyatS + "\"")); continue; }
+                rows.Add(J.Obj("line", ln, "category", J.Clip(kat, 60), "name", J.Clip(urun, 80), "price", Math.Round(fiyat, 2), "portion", J.Clip(porsiyon, 40), "barcode", J.Clip(barkod, 40)));
             }
             // This runs after every line is parsed, so an oversized paste is rejected before
             // anything is read or written.
@@ -79,13 +79,13 @@ namespace WebPos
                 var items = new Dictionary<string, long>();
                 // Product names can repeat in the table, so ascending id order keeps the lowest id
                 // for each lowercased name.
-                foreach (var r in db.All("SELECT id,name FROM menu_items ORDER BY id")) { var k0 = S(r["name"]).ToLower(Tr); if (!items.ContainsKey(k0)) items[k0] = L(r["id"]); }
+                foreach (var r in db.All("SELECT id,name FROM menu_items ORDER BY id")) { var ad = S(r["name"]).ToLower(Tr); if (!items.ContainsKey(ad)) items[ad] = L(r["id"]); }
                 // New categories continue the sort order after existing ones, and their colours
                 // cycle through the nine-colour list from that same position.
                 int sirKat = cats.Count;
                 foreach (var r in rows)
                 {
-                    string kat = S(r["category"]), urun = S(r["name"]), pad = S(r["portion"]); double price = Convert.ToDouble(r["price"], CultureInfo.InvariantCulture);
+                    string kat = S(r["category"]), urun = S(r["name"]), porsiyon = S(r["portion"]); double price = Convert.ToDouble(r["price"], CultureInfo.InvariantCulture);
                     // In preview nothing is inserted, so new categories get negative ids (-1, -2,
                     // ...) that stay distinct and are never taken for stored rows.
                     long catId; if (!cats.TryGetValue(kat.ToLower(Tr), out catId)) { newCat++; catId = dry ? -newCat : db.Insert("INSERT INTO sm_categories(menu_id,name,color,sort) VALUES(?,?,?,?)", menuId, kat, Renk(sirKat), sirKat); sirKat++; cats[kat.ToLower(Tr)] = catId; }
@@ -93,10 +93,10 @@ namespace WebPos
                     else if (!dry && S(r["barcode"]).Length > 0) db.Run("UPDATE menu_items SET barcode=? WHERE id=?", S(r["barcode"]), itemId);
                     // A negative preview id has no portions yet, so every portion of a new product
                     // counts as new without a query.
-                    var por = itemId > 0 ? db.Get("SELECT id,price FROM portions WHERE menu_item_id=? AND name=?", itemId, pad) : null;
+                    var por = itemId > 0 ? db.Get("SELECT id,price FROM portions WHERE menu_item_id=? AND name=?", itemId, porsiyon) : null;
                     // The new portion's sort is the count of existing portions, which puts it
                     // after them: 3 existing give sort 3.
-                    if (por == null) { newPor++; if (!dry) { long sira = L(db.Get("SELECT COUNT(*) AS n FROM portions WHERE menu_item_id=?", itemId)["n"]); db.Insert("INSERT INTO portions(menu_item_id,name,price,sort) VALUES(?,?,?,?)", itemId, pad, price, sira); } }
+                    if (por == null) { newPor++; if (!dry) { long sira = L(db.Get("SELECT COUNT(*) AS n FROM portions WHERE menu_item_id=?", itemId)["n"]); db.Insert("INSERT INTO portions(menu_item_id,name,price,sort) VALUES(?,?,?,?)", itemId, porsiyon, price, sira); } }
                     else if (Math.Abs(Convert.ToDouble(por["price"], CultureInfo.InvariantCulture) - price) > 0.004) { updPrice++; if (!dry) db.Run("UPDATE portions SET price=? WHERE id=?", price, L(por["id"])); }
                     // POS ekranında (konsol) sektöre de göster
                     if (!dry && catId > 0 && itemId > 0)
