@@ -46,10 +46,10 @@ namespace WebPos {
                 var period=periods.Where(r=>{var s=ParseDate(Field(r,"StartDate"));var e=ParseDate(Field(r,"EndDate"));return ticketDate.HasValue&&s.HasValue&&ticketDate.Value>=s.Value&&(!e.HasValue||ticketDate.Value<=e.Value);}).OrderByDescending(r=>ParseDate(Field(r,"StartDate"))).FirstOrDefault();
                 // Zero means the ticket has no work period.
                 long periodTarget=period==null?0:periodMap.TryGetValue(L(period["Id"]),out long p)?p:0;
-                List<Dictionary<string,object>> tr=paymentsByTicket.ContainsKey(oldId)?paymentsByTicket[oldId]:new List<Dictionary<string,object>>();
+                List<Dictionary<string,object>> ticketPayments=paymentsByTicket.ContainsKey(oldId)?paymentsByTicket[oldId]:new List<Dictionary<string,object>>();
                 // The paid amount is summed from the imported payments, while remaining is copied
                 // from the source. Paid plus remaining therefore need not equal the total.
-                double paymentTotal=tr.Sum(r=>D(Field(r,"Amount"))),total=D(Field(old,"TotalAmount")),remaining=D(Field(old,"RemainingAmount"));
+                double paymentTotal=ticketPayments.Sum(r=>D(Field(r,"Amount"))),total=D(Field(old,"TotalAmount")),remaining=D(Field(old,"RemainingAmount"));
                 bool closed=B(Field(old,"IsClosed")),active=closed || closeOpenTickets;
                 // A still-open ticket that is closed on import takes its last order date as its
                 // close date, or the ticket date if that is empty. Tickets left open get an empty

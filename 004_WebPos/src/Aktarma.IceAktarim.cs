@@ -96,9 +96,9 @@ namespace WebPos
           long rid = role == null ? T.Insert("INSERT INTO roles(name,is_admin,perms) VALUES('Yönetici',1,?)", Seed.AllPerms) : L(role["id"]);
           // A restored user holding the same PIN is promoted to the admin role and activated
           // instead of adding a duplicate.
-          var ux = T.Get("SELECT id FROM users WHERE pin=?", S(me["pin"]));
-          if (ux == null) T.Insert("INSERT INTO users(name,pin,role_id,active) VALUES(?,?,?,1)", S(me["name"]) + " (MimeroPOS)", S(me["pin"]), rid);
-          else T.Run("UPDATE users SET role_id=?,active=1 WHERE id=?", rid, L(ux["id"]));
+          var pinUser = T.Get("SELECT id FROM users WHERE pin=?", S(me["pin"]));
+          if (pinUser == null) T.Insert("INSERT INTO users(name,pin,role_id,active) VALUES(?,?,?,1)", S(me["name"]) + " (MimeroPOS)", S(me["pin"]), rid);
+          else T.Run("UPDATE users SET role_id=?,active=1 WHERE id=?", rid, L(pinUser["id"]));
           if (takenPins != null) takenPins.Add(S(me["pin"]));
         }
     }
