@@ -79,8 +79,8 @@ public static class SambaCek{
  /// <param name="elle">Arayüzden basıldıysa değişiklik yoksa da aktarılır; otomatikse aynı veri atlanır.</param>
  public static Dictionary<string,object> Cek(Session s,bool elle){
   var T=s.T;
-  bool cM=T.Setting("samba_cek_musteri","1")=="1",cU=T.Setting("samba_cek_urun","1")=="1",cMa=T.Setting("samba_cek_masa","1")=="1";
-  if(!cM&&!cU&&!cMa)throw new PosError(400,"Müşteriler, ürünler ya da masalardan en az birini seçin.");
+  bool musteriCek=T.Setting("samba_cek_musteri","1")=="1",urunCek=T.Setting("samba_cek_urun","1")=="1",masaCek=T.Setting("samba_cek_masa","1")=="1";
+  if(!musteriCek&&!urunCek&&!masaCek)throw new PosError(400,"Müşteriler, ürünler ya da masalardan en az birini seçin.");
   List<object> masaTurleri=new List<object>(),masalar=new List<object>(),yerEkranlari=new List<object>(),yerOgeleri=new List<object>();
   var baglanti=Baglanti(T);
   if(baglanti==null)throw new PosError(400,"SambaPOS veritabanı bulunamadı. SambaPOS başka bilgisayardaysa bağlantıyı elle girin (sunucu, veritabanı, kullanıcı, parola).");
@@ -92,8 +92,8 @@ public static class SambaCek{
    try{
     using(var c=new SqlConnection(baglanti)){c.Open();
      if(!Var(c,"MenuItems")||!Var(c,"Entities"))throw new PosError(400,"Bağlanılan veritabanı SambaPOS'a benzemiyor (MenuItems / Entities yok).");
-     if(cU)foreach(var t in MenuTablolari)if(Var(c,t)){tablolar[t]=Oku(c,"SELECT * FROM dbo.["+t+"]");okunanTablolar.Add(t);}
-     if(cM){var musteriTurleri=Oku(c,"SELECT * FROM dbo.EntityTypes").Cast<Dictionary<string,object>>().Where(Aktarma.IsCustomerType).ToList();
+     if(urunCek)foreach(var t in MenuTablolari)if(Var(c,t)){tablolar[t]=Oku(c,"SELECT * FROM dbo.["+t+"]");okunanTablolar.Add(t);}
+     if(musteriCek){var musteriTurleri=Oku(c,"SELECT * FROM dbo.EntityTypes").Cast<Dictionary<string,object>>().Where(Aktarma.IsCustomerType).ToList();
       // Ids come from the source database and are joined as integers, so the IN list holds only
       // numbers; an empty list skips the customer queries entirely.
       var inl=string.Join(",",musteriTurleri.Select(x=>Convert.ToInt64(x["Id"],CultureInfo.InvariantCulture)));
@@ -102,7 +102,7 @@ public static class SambaCek{
        tablolar["EntityCustomFields"]=Var(c,"EntityCustomFields")?Oku(c,"SELECT * FROM dbo.EntityCustomFields WHERE EntityTypeId IN ("+inl+")"):new List<object>();
        tablolar["Entities"]=Oku(c,"SELECT * FROM dbo.Entities WHERE EntityTypeId IN ("+inl+")");
        okunanTablolar.Add("EntityTypes");okunanTablolar.Add("EntityCustomFields");okunanTablolar.Add("Entities");}}
-     if(cMa){
+     if(masaCek){
       // Table types are matched by name, and customer types are excluded first so a customer type
       // whose name also contains one of the words is not read as tables.
       masaTurleri=Oku(c,"SELECT * FROM dbo.EntityTypes").Cast<Dictionary<string,object>>().Where(x=>!Aktarma.IsCustomerType(x)&&Regex.IsMatch(Convert.ToString(x["Name"])+" "+Convert.ToString(x["EntityName"]),"masa|table|oda|room",RegexOptions.IgnoreCase)).Cast<object>().ToList();
@@ -117,7 +117,7 @@ public static class SambaCek{
    }catch(SqlException e){throw new PosError(400,"SambaPOS veritabanına bağlanılamadı: "+e.Message);}
    // The fingerprint covers every pulled row plus the three selection flags, so switching a
    // category on or off forces a scheduled run to re-import even when the source data is the same.
-   string iz;using(var sha=SHA256.Create()){var h=sha.ComputeHash(Encoding.UTF8.GetBytes(J.Str(tablolar)+J.Str(masalar)+J.Str(yerEkranlari)+J.Str(yerOgeleri)+"|"+(cM?1:0)+(cU?1:0)+(cMa?1:0)));
+   string iz;using(var sha=SHA256.Create()){var h=sha.ComputeHash(Encoding.UTF8.GetBytes(J.Str(tablolar)+J.Str(masalar)+J.Str(yerEkranlari)+J.Str(yerOgeleri)+"|"+(musteriCek?1:0)+(urunCek?1:0)+(masaCek?1:0)));
     iz=string.Concat(h.Select(x=>x.ToString("x2")));}
    // A scheduled run with an unchanged fingerprint returns before any import and clears the last
    // error; Baslat then writes the run time itself so the interval restarts.
@@ -127,8 +127,8 @@ public static class SambaCek{
    // Only the customer, duplicate-number, product and menu-category lines of the import result are
    // kept in the summary.
    foreach(var kv in aktarimOzeti)if(Regex.IsMatch(kv.Key,"^(Müşteri|Aynı numaralı|Ürün|Menü kategorisi)"))ozet[kv.Key]=kv.Value;
-   if(cMa&&masaTurleri.Count>0)foreach(var kv in Aktarma.SambaMasalari(T,masaTurleri,masalar,yerEkranlari,yerOgeleri))ozet[kv.Key]=kv.Value;
-   if(cU)ozet["Porsiyon"]=J.LL(J.Get(tablolar,"MenuItemPortions")).Count;
+   if(masaCek&&masaTurleri.Count>0)foreach(var kv in Aktarma.SambaMasalari(T,masaTurleri,masalar,yerEkranlari,yerOgeleri))ozet[kv.Key]=kv.Value;
+   if(urunCek)ozet["Porsiyon"]=J.LL(J.Get(tablolar,"MenuItemPortions")).Count;
    T.SetSetting("samba_cek_iz",iz);T.SetSetting("samba_cek_son",Schema.Now());T.SetSetting("samba_cek_ozet",J.Str(ozet));T.SetSetting("samba_cek_hata","");
    Kural.Invalidate(T.Code);Hub.Publish(T.Code,"config",J.Obj("table","*"));// listeler açık istemcilerde kendiliğinden yenilensin
    Log.Write("[sambacek] "+T.Code+(elle?" (elle)":" (otomatik)")+": "+J.Str(ozet));
