@@ -174,7 +174,7 @@ public class FrameworkTests : Kiraci
         Assert.Equal("IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE name=N'ix_order_date' AND object_id=OBJECT_ID(N'dbo.[orders]')) CREATE INDEX [ix_order_date] ON [orders] ([date])",
             T("CREATE INDEX IF NOT EXISTS ix_order_date ON orders(date)"));
         Assert.Equal("ALTER TABLE [entity_screens] ADD [kapali] BIGINT DEFAULT 0", T("ALTER TABLE entity_screens ADD COLUMN kapali INTEGER DEFAULT 0"));
-        // Aktarma.5.cs: açık id ile ekleme → IDENTITY_INSERT, Insert o id'yi döndürür
+        // Aktarma.SambaAktarimi.cs: açık id ile ekleme → IDENTITY_INSERT, Insert o id'yi döndürür
         st = MssqlSql.Translate("INSERT INTO menu_items(id,name,group_code,barcode,tag,active) VALUES(?,?,?,?,?,1)");
         Assert.Equal("@p0", st.IdExpr);
         Assert.Contains("SET IDENTITY_INSERT [menu_items] ON", st.Text);
