@@ -26,29 +26,29 @@ namespace EvteVik
             if (line == null) return null;
             // Parentheses are removed so a number like "(0212) 555 12 34" still matches.
             string U = line.Trim().ToUpperInvariant().Replace("(", "").Replace(")", "");
-            string hadde = null;
+            string secilen = null;
             Match m;
-            if ((m = RxNmbr.Match(U)).Success) hadde = m.Groups[1].Value;
+            if ((m = RxNmbr.Match(U)).Success) secilen = m.Groups[1].Value;
             else
             {
                 // Without an NMBR field, modem status and header lines return null, so their
                 // digits are never taken as a number.
                 if (U.StartsWith("AT") || U == "OK" || U == "RING" || U.StartsWith("ERROR")
                     || U.StartsWith("DATE") || U.StartsWith("TIME") || U.StartsWith("NAME")) return null;
-                if ((m = RxTr.Match(U)).Success) hadde = m.Value;
+                if ((m = RxTr.Match(U)).Success) secilen = m.Value;
                 else
                 {
                     // As a last resort the longest 7 to 13 digit token wins, and on a tie the
                     // first one is kept.
                     foreach (Match t in RxTok.Matches(U))
-                        if (hadde == null || t.Value.Length > hadde.Length) hadde = t.Value;
+                        if (secilen == null || t.Value.Length > secilen.Length) secilen = t.Value;
                 }
             }
-            if (hadde == null) return null;
+            if (secilen == null) return null;
             // Only digits are kept, and the result must be 7 to 13 long. For example, "+90 212 555
             // 12 34" gives "902125551234", which is 12 digits.
-            string dg = Regex.Replace(hadde, @"\D", "");
-            return dg.Length >= 7 && dg.Length <= 13 ? dg : null;
+            string rakamlar = Regex.Replace(secilen, @"\D", "");
+            return rakamlar.Length >= 7 && rakamlar.Length <= 13 ? rakamlar : null;
         }
     }
 
