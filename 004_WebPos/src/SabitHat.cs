@@ -23,7 +23,7 @@ namespace WebPos
         // aynı anda birden fazla tarama isteği parsayı silkelemesin
         static int _tarama;
 
-        static readonly Dictionary<string, Okuyucu> _r = new Dictionary<string, Okuyucu>();
+        static readonly Dictionary<string, Okuyucu> _okuyucular = new Dictionary<string, Okuyucu>();
         static readonly Dictionary<string, LinkedList<string>> _lines = new Dictionary<string, LinkedList<string>>();
 
         class Okuyucu
@@ -219,10 +219,10 @@ namespace WebPos
                 // finally block it is restarted only if the tenant has a port or bridge mode
                 // configured.
                 Okuyucu eski;
-                lock (_r)
+                lock (_okuyucular)
                 {
-                    if (_r.TryGetValue(db.Code, out eski))
-                        _r.Remove(db.Code);
+                    if (_okuyucular.TryGetValue(db.Code, out eski))
+                        _okuyucular.Remove(db.Code);
                 }
                 if (eski != null) Kapat(eski);
 
@@ -337,10 +337,10 @@ namespace WebPos
         public static void StopAll()
         {
             List<Okuyucu> hepsi;
-            lock (_r)
+            lock (_okuyucular)
             {
-                hepsi = _r.Values.ToList();
-                _r.Clear();
+                hepsi = _okuyucular.Values.ToList();
+                _okuyucular.Clear();
             }
             foreach (Okuyucu o in hepsi)
                 Kapat(o);
@@ -353,10 +353,10 @@ namespace WebPos
         public static void Restart(TenantDb db)
         {
             Okuyucu eski;
-            lock (_r)
+            lock (_okuyucular)
             {
-                if (_r.TryGetValue(db.Code, out eski))
-                    _r.Remove(db.Code);
+                if (_okuyucular.TryGetValue(db.Code, out eski))
+                    _okuyucular.Remove(db.Code);
             }
             if (eski != null) Kapat(eski);
 
@@ -385,9 +385,9 @@ namespace WebPos
             }) { IsBackground = true, Name = "sabithat-" + port };
             // The reader is registered before its thread starts so Kapat can always find and stop
             // it.
-            lock (_r)
+            lock (_okuyucular)
             {
-                _r[db.Code] = o;
+                _okuyucular[db.Code] = o;
             }
             o.Th.Start();
         }
@@ -395,15 +395,15 @@ namespace WebPos
         public static Dictionary<string, object> State(TenantDb db)
         {
             Okuyucu o;
-            lock (_r)
+            lock (_okuyucular)
             {
-                _r.TryGetValue(db.Code, out o);
+                _okuyucular.TryGetValue(db.Code, out o);
             }
             List<object> satirlar;
-            LinkedList<string> kiraci;
+            LinkedList<string> kiraciSatirlari;
             lock (_lines)
             {
-                satirlar = _lines.TryGetValue(db.Code, out kiraci) ? kiraci.Cast<object>().ToList() : new List<object>();
+                satirlar = _lines.TryGetValue(db.Code, out kiraciSatirlari) ? kiraciSatirlari.Cast<object>().ToList() : new List<object>();
             }
             Dictionary<string, string> adlar = PortNames();
             var portAdlari = new Dictionary<string, object>();
@@ -452,16 +452,16 @@ namespace WebPos
             catch { }
         }
 
-        static void Satir(string tenant, string port, string s)
+        static void SatirKaydet(string tenant, string port, string s)
         {
             lock (_lines)
             {
-                LinkedList<string> kiraci;
-                if (!_lines.TryGetValue(tenant, out kiraci)) _lines[tenant] = kiraci = new LinkedList<string>();
-                kiraci.AddFirst(DateTime.Now.ToString("HH:mm:ss") + "  " + port + "  " + s);
+                LinkedList<string> kiraciSatirlari;
+                if (!_lines.TryGetValue(tenant, out kiraciSatirlari)) _lines[tenant] = kiraciSatirlari = new LinkedList<string>();
+                kiraciSatirlari.AddFirst(DateTime.Now.ToString("HH:mm:ss") + "  " + port + "  " + s);
                 // Each tenant's log holds its 30 newest lines, newest first.
-                while (kiraci.Count > 30)
-                    kiraci.RemoveLast();
+                while (kiraciSatirlari.Count > 30)
+                    kiraciSatirlari.RemoveLast();
             }
         }
 
@@ -576,7 +576,7 @@ namespace WebPos
             kaynak = kaynak ?? o.Port;
             // Every non-empty line is logged (cut to 120 chars) before parsing, so lines without a
             // number are visible in State too.
-            Satir(o.Tenant, kaynak, line.Length > 120 ? line.Substring(0, 120) : line);
+            SatirKaydet(o.Tenant, kaynak, line.Length > 120 ? line.Substring(0, 120) : line);
             string num = Numara(line);
             if (num == null) return;
             // The same number is dropped if seen again within 30 seconds, since devices often
