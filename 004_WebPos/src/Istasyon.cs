@@ -149,10 +149,10 @@ CREATE TABLE IF NOT EXISTS print_agents(id TEXT PRIMARY KEY, name TEXT DEFAULT '
 
         static Dictionary<string, object> CidCfg(Dictionary<string, object> a)
         {
-            var ct = a.ContainsKey("cid_type") ? S(a["cid_type"]) : "";
+            var cidType = a.ContainsKey("cid_type") ? S(a["cid_type"]) : "";
             // Eski şema: cid_com + cid_mode vardı — tipi oradan türet.
-            if (ct.Length == 0 && S(a["cid_com"]).Length > 0) ct = S(a["cid_mode"]) == "modem" ? "modem" : "seri";
-            return J.Obj("type", ct, "com", S(a["cid_com"]),
+            if (cidType.Length == 0 && S(a["cid_com"]).Length > 0) cidType = S(a["cid_mode"]) == "modem" ? "modem" : "seri";
+            return J.Obj("type", cidType, "com", S(a["cid_com"]),
                 "baud", L(a["cid_baud"]) > 0 ? L(a["cid_baud"]) : 9600,
                 "init", a.ContainsKey("cid_init") ? S(a["cid_init"]) : "",
                 "udp", a.ContainsKey("cid_udp") && L(a["cid_udp"]) > 0 ? L(a["cid_udp"]) : 3520,
@@ -241,12 +241,12 @@ CREATE TABLE IF NOT EXISTS print_agents(id TEXT PRIMARY KEY, name TEXT DEFAULT '
             s.Need("manage", "yazıcı istasyonu ayarı");
             var sid = J.S(b, "id").Trim();
             if (!Exists(s.T, sid)) throw new PosError(404, "İstasyon bulunamadı.");
-            var ct = J.S(b, "cidType").Trim();
-            if (!new[] { "", "seri", "modem", "udp", "dosya", "cidshow", "gcid" }.Contains(ct))
+            var cidType = J.S(b, "cidType").Trim();
+            if (!new[] { "", "seri", "modem", "udp", "dosya", "cidshow", "gcid" }.Contains(cidType))
                 throw new PosError(400, "Geçersiz Caller ID cihaz türü.");
             // Seri/modem'de girilen port gerçek bir port adı olmalı (COM1, COM3…).
             var com = J.S(b, "cidCom").Trim().ToUpperInvariant();
-            if ((ct == "seri" || ct == "modem") && !Regex.IsMatch(com, "^COM\\d{1,3}$"))
+            if ((cidType == "seri" || cidType == "modem") && !Regex.IsMatch(com, "^COM\\d{1,3}$"))
                 throw new PosError(400, "Port adı COM1, COM3 gibi olmalı.");
             // Missing or out-of-range baud or UDP values fall back to the defaults instead of
             // rejecting the request.
@@ -254,14 +254,14 @@ CREATE TABLE IF NOT EXISTS print_agents(id TEXT PRIMARY KEY, name TEXT DEFAULT '
             int udp; if (!int.TryParse(J.S(b, "cidUdp"), out udp) || udp < 1 || udp > 65535) udp = 3520;
             var file = J.Clip(J.S(b, "cidFile").Trim(), 260);
             var init = J.Clip(J.S(b, "cidInit").Trim(), 200);
-            if (ct == "dosya" && file.Length == 0) throw new PosError(400, "Kayıt dosyasının yolunu yazın.");
+            if (cidType == "dosya" && file.Length == 0) throw new PosError(400, "Kayıt dosyasının yolunu yazın.");
             // The port is stored only for serial and modem types, and is blank for the others.
-            if (ct != "seri" && ct != "modem") com = "";
-            var nm = J.Clip(J.S(b, "name").Trim(), 40);
+            if (cidType != "seri" && cidType != "modem") com = "";
+            var name = J.Clip(J.S(b, "name").Trim(), 40);
             // An empty name leaves the current name unchanged.
-            if (nm.Length > 0) s.T.Run("UPDATE print_agents SET name=? WHERE id=?", nm, sid);
+            if (name.Length > 0) s.T.Run("UPDATE print_agents SET name=? WHERE id=?", name, sid);
             s.T.Run("UPDATE print_agents SET cid_type=?, cid_com=?, cid_baud=?, cid_mode=?, cid_init=?, cid_udp=?, cid_file=? WHERE id=?",
-                    ct, com, baud, ct == "modem" ? "modem" : "kutu", init, udp, file, sid);
+                    cidType, com, baud, cidType == "modem" ? "modem" : "kutu", init, udp, file, sid);
             Hub.Publish(s.T.Code, "config", J.Obj("table", "print_agents"));
             return J.Obj("ok", true);
         }
@@ -275,12 +275,12 @@ CREATE TABLE IF NOT EXISTS print_agents(id TEXT PRIMARY KEY, name TEXT DEFAULT '
             return db.All("SELECT * FROM print_agents ORDER BY name").Select(a =>
             {
                 DateTime t; bool online = DateTime.TryParse(S(a["last_seen"]), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out t) && t >= cut;
-                Tuple<string, List<object>> cs; _cidState.TryGetValue(db.Code + "|" + S(a["id"]), out cs);
+                Tuple<string, List<object>> cidState; _cidState.TryGetValue(db.Code + "|" + S(a["id"]), out cidState);
                 return (object)J.Obj("id",S(a["id"]),"name",S(a["name"]),"printers",J.Parse(S(a["printers"]).Length>0?S(a["printers"]):"[]"),
                     "online",online,"lastSeen",S(a["last_seen"]),"ip",S(a["last_ip"]),"version",S(a["version"]),"created",S(a["created_at"]),
                     "ports", J.Parse(a.ContainsKey("ports") && S(a["ports"]).Length > 0 ? S(a["ports"]) : "[]"),
                     "cid", CidCfg(a),
-                    "cidStatus", cs == null ? "" : cs.Item1, "cidLines", cs == null ? new List<object>() : cs.Item2);
+                    "cidStatus", cidState == null ? "" : cidState.Item1, "cidLines", cidState == null ? new List<object>() : cidState.Item2);
             }).ToList();
         }
 
@@ -289,7 +289,7 @@ CREATE TABLE IF NOT EXISTS print_agents(id TEXT PRIMARY KEY, name TEXT DEFAULT '
             s.Need("manage", "yazıcı istasyonu kaldırma");
             var sid = J.S(b, "id").Trim();
             // İstasyon silinince ona bağlı yazıcılar pasife alınır.
-            var ht = s.T.All("SELECT id FROM printers WHERE station=?", sid).Count;
+            var disabledPrinters = s.T.All("SELECT id FROM printers WHERE station=?", sid).Count;
             // Printers are deactivated and the agent is deleted together, so no printer stays
             // pointed at a station that is gone.
             s.T.Tx(() =>
@@ -299,7 +299,7 @@ CREATE TABLE IF NOT EXISTS print_agents(id TEXT PRIMARY KEY, name TEXT DEFAULT '
                 return 0;
             });
             Hub.Publish(s.T.Code, "config", J.Obj("table", "print_agents"));
-            return J.Obj("ok", true, "printersDisabled", ht);
+            return J.Obj("ok", true, "printersDisabled", disabledPrinters);
         }
 
         public static bool Exists(TenantDb db, string id) { return db.Get("SELECT id FROM print_agents WHERE id=?", id) != null; }
