@@ -93,7 +93,7 @@ CREATE TABLE IF NOT EXISTS devices(id TEXT PRIMARY KEY, name TEXT DEFAULT '', st
                 "agents", Istasyon.Agents(t),
                 "stations", Mutfak.Stations(t).Select(p => (object)J.Obj("id", L(p["id"]), "name", S(p["name"]))).ToList(),
                 "server", J.Obj("host", Environment.MachineName, "port", port, "urls", Sistem.LanUrls(port).Cast<object>().ToList(),
-                    "lanOk", lanOk, "firewall", local ? (object)FirewallOpen() : null, "local", local),
+                    "lanOk", lanOk, "firewall", local ? FirewallOpen() : null, "local", local),
                 "canManage", s.Can("manage"));
         }
 
@@ -110,11 +110,11 @@ CREATE TABLE IF NOT EXISTS devices(id TEXT PRIMARY KEY, name TEXT DEFAULT '', st
             if (name.Length == 0) throw new PosError(400, "Cihaz adı gerekli.");
             // The empty string is an allowed start view.
             if (!Views.Contains(view)) throw new PosError(400, "Geçersiz açılış ekranı.");
-            long st = (long)J.Num(b, "stationId");
+            long stationId = (long)J.Num(b, "stationId");
             // A station id of 0 or less is stored as given without a lookup. Only positive ids
             // must match an existing kitchen station.
-            if (st > 0 && !Mutfak.Stations(t).Any(p => L(p["id"]) == st)) throw new PosError(400, "Mutfak istasyonu bulunamadı.");
-            t.Run("UPDATE devices SET name=?, start_view=?, station_id=? WHERE id=?", name, view, st, id);
+            if (stationId > 0 && !Mutfak.Stations(t).Any(p => L(p["id"]) == stationId)) throw new PosError(400, "Mutfak istasyonu bulunamadı.");
+            t.Run("UPDATE devices SET name=?, start_view=?, station_id=? WHERE id=?", name, view, stationId, id);
             // This is published after the update, so listeners that reread the device see the new
             // settings.
             Hub.Publish(t.Code, "cihaz", J.Obj("id", id));
@@ -146,9 +146,8 @@ CREATE TABLE IF NOT EXISTS devices(id TEXT PRIMARY KEY, name TEXT DEFAULT '', st
         {
             s.Need("manage", "güvenlik duvarı");
             if (!Sistem.IsLocal(req)) throw new PosError(403, "Güvenlik duvarı yalnızca sunucu bilgisayarının kendisinden açılabilir.");
-            bool? open = FirewallOpen();
             // Returning early avoids adding a second rule with the same name.
-            if (open == true) return J.Obj("ok", true, "already", true);
+            if (FirewallOpen() == true) return J.Obj("ok", true, "already", true);
             // The rule opens inbound TCP on the given port for the private and domain profiles
             // only, not public networks.
             var r = Netsh("advfirewall firewall add rule name=\"" + FirewallRule + "\" dir=in action=allow protocol=TCP localport=" + port + " profile=private,domain");
@@ -164,9 +163,9 @@ CREATE TABLE IF NOT EXISTS devices(id TEXT PRIMARY KEY, name TEXT DEFAULT '', st
             {
                 // Both streams are read to the end before waiting, so netsh cannot block on a full
                 // output pipe.
-                string o = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+                string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
                 p.WaitForExit(8000);
-                return Tuple.Create(p.ExitCode, o);
+                return Tuple.Create(p.ExitCode, output);
             }
         }
     }
