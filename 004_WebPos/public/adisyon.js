@@ -173,16 +173,16 @@ function etiketSec(gruplar, sonra) {
   };
 }
 function satirIslemi(ne) {
-  var ss = seciliSatirlar();
-  if (!ss.length) return bildir('Önce satır seçin.', true);
-  var her = function (f) { return islem(ss.map(f)); };
-  var hepsi = function (op) { op.orders = ss.map(satirKimlik); return islem([op]); };
-  if (ne === 'az' || ne === 'cok') her(function (o) { var r = satirRef(o); r.op = 'qty'; r.qty = Math.max(1, (+o.qty || 1) + (ne === 'cok' ? 1 : -1)); return r; });
-  else if (ne === 'adet') sor('Adet', [['qty', 'Adet', 'n']], { qty: ss[0].qty }).then(function (v) { if (v) her(function (o) { var r = satirRef(o); r.op = 'qty'; r.qty = v.qty; return r; }); });
-  else if (ne === 'not') sor('Sipariş notu', [['note', 'Not', 'a']], { note: ss[0].note }).then(function (v) { if (v) hepsi({ op: 'note', note: v.note }); });
-  else if (ne === 'etiket') { var it = null; Object.keys(S.B.menus).forEach(function (m) { S.B.menus[m].categories.forEach(function (c) { c.items.forEach(function (i) { if (i.menuItemId === ss[0].menuItemId) it = i; }); }); }); var gr = S.B.tagGroups.filter(function (g) { return !it || (it.tagGroups || []).indexOf(g.id) >= 0; }); etiketSec(gr, function (tags) { islem(tags.map(function (g) { return { op: 'orderTag', orders: ss.map(satirKimlik), tagName: g.tagName, tag: g.tag }; })); }); }
+  var secili = seciliSatirlar();
+  if (!secili.length) return bildir('Önce satır seçin.', true);
+  var herBirine = function (f) { return islem(secili.map(f)); };
+  var hepsi = function (op) { op.orders = secili.map(satirKimlik); return islem([op]); };
+  if (ne === 'az' || ne === 'cok') herBirine(function (o) { var r = satirRef(o); r.op = 'qty'; r.qty = Math.max(1, (+o.qty || 1) + (ne === 'cok' ? 1 : -1)); return r; });
+  else if (ne === 'adet') sor('Adet', [['qty', 'Adet', 'n']], { qty: secili[0].qty }).then(function (v) { if (v) herBirine(function (o) { var r = satirRef(o); r.op = 'qty'; r.qty = v.qty; return r; }); });
+  else if (ne === 'not') sor('Sipariş notu', [['note', 'Not', 'a']], { note: secili[0].note }).then(function (v) { if (v) hepsi({ op: 'note', note: v.note }); });
+  else if (ne === 'etiket') { var it = null; Object.keys(S.B.menus).forEach(function (m) { S.B.menus[m].categories.forEach(function (c) { c.items.forEach(function (i) { if (i.menuItemId === secili[0].menuItemId) it = i; }); }); }); var uygunGruplar = S.B.tagGroups.filter(function (g) { return !it || (it.tagGroups || []).indexOf(g.id) >= 0; }); etiketSec(uygunGruplar, function (tags) { islem(tags.map(function (g) { return { op: 'orderTag', orders: secili.map(satirKimlik), tagName: g.tagName, tag: g.tag }; })); }); }
   else if (ne === 'ikram' || ne === 'iade') {
-    var op = ne === 'ikram' ? 'gift' : 'void', geri = ss.every(function (o) { return durumVar(o, op === 'gift' ? 'Gift' : 'Void'); });
+    var op = ne === 'ikram' ? 'gift' : 'void', geri = secili.every(function (o) { return durumVar(o, op === 'gift' ? 'Gift' : 'Void'); });
     if (geri) return hepsi({ op: op, on: false });
     sor(ne === 'ikram' ? 'İkram' : 'İade / iptal', [['reason', 'Neden']], {}).then(function (v) { if (v) hepsi({ op: op, reason: v.reason }); });
   }
@@ -192,9 +192,9 @@ function satirIslemi(ne) {
 // Taşıma / birleştirme hedefi: açık adisyon ya da masa.
 function hedefSec(baslik, sonra) {
   api('/api/tickets/open').then(function (r) {
-    var ls = (r.tickets || []).filter(function (t) { return t.id !== D.t.id; });
+    var digerleri = (r.tickets || []).filter(function (t) { return t.id !== D.t.id; });
     var izgara = S.B.screens.filter(function (s) { return s.mode === 'grid' && !s.kapali; })[0];
-    modal('<h3>' + esc(baslik) + '</h3><h4>Açık adisyonlar</h4>' + ls.map(function (t) { return '<button data-h="' + t.id + '">#' + esc(t.number) + ' ' + esc(t.entities ? (typeof t.entities === 'string' ? t.entities : (t.entities || []).map(function (e) { return e.name; }).join(', ')) : '') + ' ' + para(t.total != null ? t.total : t.sum) + '</button> '; }).join('') +
+    modal('<h3>' + esc(baslik) + '</h3><h4>Açık adisyonlar</h4>' + digerleri.map(function (t) { return '<button data-h="' + t.id + '">#' + esc(t.number) + ' ' + esc(t.entities ? (typeof t.entities === 'string' ? t.entities : (t.entities || []).map(function (e) { return e.name; }).join(', ')) : '') + ' ' + para(t.total != null ? t.total : t.sum) + '</button> '; }).join('') +
       (izgara ? '<h4>Masaya (yeni adisyon)</h4><div id="hedefMasa">…</div>' : '') + '<p><button onclick="modalKapat()">Vazgeç</button></p>');
     [].forEach.call($('modalIc').querySelectorAll('[data-h]'), function (b) { b.onclick = function () { modalKapat(); sonra({ ticketId: +b.dataset.h }); }; });
     if (izgara) api('/api/screen?id=' + izgara.id).then(function (d) {
@@ -216,10 +216,10 @@ function odeme() {
     b.onclick = function () {
       var v = formOku(m); modalKapat();
       api('/api/terminal/pay', { draftId: D.draftId, paymentTypeId: +b.dataset.ot, amount: v.amount, tendered: v.tendered || v.amount }).then(function (r) {
-        var tk = biletAl(r);
+        var bilet = biletAl(r);
         bildir('Ödeme alındı.' + (r.change > 0 ? ' Para üstü: ' + para(r.change) : ''));
         if (r.closed) { D.draftId = null; adisyonKapandi(); }
-        else { if (r.draftId) D.draftId = r.draftId; D.t = tk.orders ? tk : D.t; adisyonCiz(); }
+        else { if (r.draftId) D.draftId = r.draftId; D.t = bilet.orders ? bilet : D.t; adisyonCiz(); }
         uiKomutlari(r.ui);
       }).catch(hata);
     };
@@ -236,16 +236,16 @@ function adisyonIslemi(ne) {
   else if (ne === 'anot') sor('Adisyon notu', [['note', 'Not', 'a']], { note: t.note }).then(function (v) { if (v) islem([{ op: 'ticketNote', note: v.note }]); });
   else if (ne === 'musteri') musteriSec(function (m) { islem([{ op: 'entity', typeId: musteriTipi(), entityId: m.id }]); });
   else if (ne === 'aetiket') {
-    var gs = S.B.ticketTagGroups || [];
-    if (!gs.length) return sor('Adisyon etiketi', [['tagName', 'Etiket adı'], ['tag', 'Değer']], {}).then(function (v) { if (v) islem([{ op: 'ticketTag', tagName: v.tagName, tag: v.tag }]); });
-    modal('<h3>Adisyon etiketi</h3>' + gs.map(function (g) { var tg = String(g.tags || '').split(/[,\n|]/).map(function (x) { return x.trim(); }).filter(Boolean); return '<div><b>' + esc(g.name) + '</b><br>' + tg.map(function (x) { return '<button data-at="' + esc(g.name) + '|' + esc(x) + '">' + esc(x) + '</button> '; }).join('') + '<input data-atf="' + esc(g.name) + '" placeholder="Değer"></div>'; }).join('') + '<p><button class="ana" id="atTamam">Tamam</button> <button onclick="modalKapat()">Vazgeç</button></p>');
+    var gruplar = S.B.ticketTagGroups || [];
+    if (!gruplar.length) return sor('Adisyon etiketi', [['tagName', 'Etiket adı'], ['tag', 'Değer']], {}).then(function (v) { if (v) islem([{ op: 'ticketTag', tagName: v.tagName, tag: v.tag }]); });
+    modal('<h3>Adisyon etiketi</h3>' + gruplar.map(function (g) { var etiketler = String(g.tags || '').split(/[,\n|]/).map(function (x) { return x.trim(); }).filter(Boolean); return '<div><b>' + esc(g.name) + '</b><br>' + etiketler.map(function (x) { return '<button data-at="' + esc(g.name) + '|' + esc(x) + '">' + esc(x) + '</button> '; }).join('') + '<input data-atf="' + esc(g.name) + '" placeholder="Değer"></div>'; }).join('') + '<p><button class="ana" id="atTamam">Tamam</button> <button onclick="modalKapat()">Vazgeç</button></p>');
     [].forEach.call($('modalIc').querySelectorAll('[data-at]'), function (b) { b.onclick = function () { var p = b.dataset.at.split('|'); modalKapat(); islem([{ op: 'ticketTag', tagName: p[0], tag: p.slice(1).join('|') }]); }; });
     $('atTamam').onclick = function () { var ops = [].filter.call($('modalIc').querySelectorAll('[data-atf]'), function (x) { return x.value.trim(); }).map(function (x) { return { op: 'ticketTag', tagName: x.dataset.atf, tag: x.value.trim() }; }); modalKapat(); if (ops.length) islem(ops); };
   }
   else if (ne === 'indirim') {
-    var cs = S.B.calcTypes || [];
-    if (!cs.length) return bildir('Hesaplama tipi tanımlı değil.', true);
-    modal('<h3>İndirim / servis</h3><div class="form">' + formHtml([['amount', 'Tutar / oran (boşsa tanımlı değer)', 'n']], {}) + '</div>' + cs.map(function (c) { return '<button data-calc="' + c.id + '">' + esc(c.name) + '</button> '; }).join('') + '<p><button onclick="modalKapat()">Vazgeç</button></p>');
+    var hesaplamalar = S.B.calcTypes || [];
+    if (!hesaplamalar.length) return bildir('Hesaplama tipi tanımlı değil.', true);
+    modal('<h3>İndirim / servis</h3><div class="form">' + formHtml([['amount', 'Tutar / oran (boşsa tanımlı değer)', 'n']], {}) + '</div>' + hesaplamalar.map(function (c) { return '<button data-calc="' + c.id + '">' + esc(c.name) + '</button> '; }).join('') + '<p><button onclick="modalKapat()">Vazgeç</button></p>');
     [].forEach.call($('modalIc').querySelectorAll('[data-calc]'), function (b) { b.onclick = function () { var v = formOku($('modalIc')); modalKapat(); var op = { op: 'calc', typeId: +b.dataset.calc }; if (v.amount) op.amount = v.amount; islem([op]); }; });
   }
   else if (ne === 'birlestir') { if (!t.id) return bildir('Önce adisyonu kaydedin.', true); hedefSec('Birleştirilecek adisyon', function (h) { if (!h.ticketId) return; var id = t.id; adisyonBirak(); api('/api/tickets/merge', { ids: [h.ticketId, id] }).then(function (r) { bildir('Adisyonlar birleştirildi.'); adisyonAc({ ticketId: r.id || h.ticketId }); }).catch(hata); }); }

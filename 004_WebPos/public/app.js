@@ -111,8 +111,8 @@ function girisEkrani(ileti) {
       (ileti ? '<p style="color:#991b1b">' + esc(ileti) + '</p>' : '') +
       '<p><small>Sürüm ' + esc(inf.version) + ' · Veritabanı: ' + esc(inf.db) + (inf.demo ? ' · Demo' : '') + '</small></p>' +
       '<p><a href="#" id="lisansBag">Lisans</a></p></div>';
-    var kd = $('isletmeKod');
-    if (kd) kd.onchange = function () { api('/api/tenant?code=' + encodeURIComponent(kd.value.trim())).then(function (t) { $('isletmeAd').textContent = t.name; }).catch(hata); };
+    var kodKutusu = $('isletmeKod');
+    if (kodKutusu) kodKutusu.onchange = function () { api('/api/tenant?code=' + encodeURIComponent(kodKutusu.value.trim())).then(function (t) { $('isletmeAd').textContent = t.name; }).catch(hata); };
     $('lisansBag').onclick = function (e) { e.preventDefault(); lisansEkrani(); };
     [].forEach.call(document.querySelectorAll('[data-pin]'), function (b) {
       b.onclick = function () { var p = $('pin'), x = b.dataset.pin; if (x === 'Sil') p.value = p.value.slice(0, -1); else if (x === 'Giriş') girisYap(); else p.value += x; };
@@ -122,7 +122,7 @@ function girisEkrani(ileti) {
   }).catch(hata);
 }
 function girisYap() {
-  var kd = $('isletmeKod'), kod = kd ? kd.value.trim() : (S.info && S.info.single ? S.info.single.code : '');
+  var kodKutusu = $('isletmeKod'), kod = kodKutusu ? kodKutusu.value.trim() : (S.info && S.info.single ? S.info.single.code : '');
   api('/api/login', { tenant: kod, pin: $('pin').value.trim() }).then(function (r) {
     S.tok = r.token; localStorage.setItem('tok', r.token); localStorage.setItem('isletme', r.tenant);
     return oturumAc();
@@ -209,7 +209,7 @@ function cagriGeldi(c) {
     if (r.rezervasyonlar && r.rezervasyonlar.length && $('modal').style.display === 'block') $('modalIc').insertAdjacentHTML('beforeend', '<h4>Yaklaşan rezervasyonlar</h4>' + tablo(r.rezervasyonlar, ['tarih', 'saat', 'kisi', 'masa', 'notu', 'durum']));
   }).catch(function () { });
   if (m) {
-    $('cagriAdisyon').onclick = function () { modalKapat(); var ps = S.B.screens.filter(function (s) { return s.mode === 'paket' && !s.kapali; })[0], tt = S.B.ticketTypes.filter(function (t) { return t.id === (S.B.yerlesik.paket || (ps && ps.ticketTypeId)); })[0] || S.B.ticketTypes[0], dep = S.B.departments.filter(function (d) { return tt && d.ticketTypeId === tt.id; })[0]; var ct = S.B.entityTypes.filter(function (e) { return e.id === musteriTipi(); })[0]; adisyonAc({ departmentId: dep ? dep.id : 0, ticketTypeId: tt ? tt.id : 0, entity: { typeId: ct ? ct.id : 0, entityId: m.id } }); };
+    $('cagriAdisyon').onclick = function () { modalKapat(); var paketEkran = S.B.screens.filter(function (s) { return s.mode === 'paket' && !s.kapali; })[0], tt = S.B.ticketTypes.filter(function (t) { return t.id === (S.B.yerlesik.paket || (paketEkran && paketEkran.ticketTypeId)); })[0] || S.B.ticketTypes[0], dep = S.B.departments.filter(function (d) { return tt && d.ticketTypeId === tt.id; })[0]; var musteriTur = S.B.entityTypes.filter(function (e) { return e.id === musteriTipi(); })[0]; adisyonAc({ departmentId: dep ? dep.id : 0, ticketTypeId: tt ? tt.id : 0, entity: { typeId: musteriTur ? musteriTur.id : 0, entityId: m.id } }); };
     $('cagriGecmis').onclick = function () { musteriGecmisi(m.id); };
   }
 }

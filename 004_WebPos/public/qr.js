@@ -114,12 +114,12 @@
   function adisyon() {
     onekApi('/api/qr/adisyon?' + qs({ i: I, t: T })).then(function (a) {
       var cur = a.currency || '';
-      var p2 = function (v) { return v == null ? '' : Number(v).toFixed(2) + ' ' + cur; };
+      var tutar = function (v) { return v == null ? '' : Number(v).toFixed(2) + ' ' + cur; };
       var h = '<h3>Adisyonum</h3>';
       if (a.bill) {
         h += '<div>No: ' + esc(a.bill.number) + '</div><table>' + a.bill.items.map(function (o) {
-          return '<tr><td>' + esc(o.qty) + ' × ' + esc(o.name) + (o.portion ? ' (' + esc(o.portion) + ')' : '') + (o.tags && o.tags.length ? '<br><small>' + esc(o.tags.join(', ')) + '</small>' : '') + (o.gift ? ' <i>ikram</i>' : '') + '</td><td>' + (o.sent ? '' : 'gönderilmedi') + '</td><td>' + p2(o.total) + '</td></tr>';
-        }).join('') + '</table>' + (a.showPrices ? '<p>Toplam: ' + p2(a.bill.total) + ' · Ödenen: ' + p2(a.bill.paid) + ' · <b>Kalan: ' + p2(a.bill.remaining) + '</b></p>' : '');
+          return '<tr><td>' + esc(o.qty) + ' × ' + esc(o.name) + (o.portion ? ' (' + esc(o.portion) + ')' : '') + (o.tags && o.tags.length ? '<br><small>' + esc(o.tags.join(', ')) + '</small>' : '') + (o.gift ? ' <i>ikram</i>' : '') + '</td><td>' + (o.sent ? '' : 'gönderilmedi') + '</td><td>' + tutar(o.total) + '</td></tr>';
+        }).join('') + '</table>' + (a.showPrices ? '<p>Toplam: ' + tutar(a.bill.total) + ' · Ödenen: ' + tutar(a.bill.paid) + ' · <b>Kalan: ' + tutar(a.bill.remaining) + '</b></p>' : '');
       } else h += '<p>Açık adisyon yok.</p>';
       if (a.pending && a.pending.length) h += '<h4>Onay bekleyen siparişler</h4>' + a.pending.map(function (p) { return '<div>' + (p.items || []).map(function (x) { return esc(x.qty) + ' × ' + esc(x.name); }).join(', ') + '</div>'; }).join('');
       panel(h + '<p><button data-kapat="1">Kapat</button></p>');
@@ -129,9 +129,9 @@
     var b = ev.target.closest ? ev.target.closest('button') : null; if (!b) { if (ev.target === $('panel')) panel(''); return; }
     if (b.dataset.k != null) { var k = $('k' + b.dataset.k); if (k) k.scrollIntoView(); }
     else if (b.dataset.ekle) {
-      var pp = b.dataset.ekle.split('|'), id = +pp[0], por = pp.slice(1).join('|');
-      var it = urunBul(id), var0 = sepet.filter(function (x) { return x.id === id && x.portion === por && !x.note; })[0];
-      if (var0) var0.qty = Math.min(20, var0.qty + 1); else sepet.push({ id: id, portion: por, qty: 1, note: '', name: it ? it.name : '' });
+      var parca = b.dataset.ekle.split('|'), id = +parca[0], por = parca.slice(1).join('|');
+      var it = urunBul(id), ayni = sepet.filter(function (x) { return x.id === id && x.portion === por && !x.note; })[0];
+      if (ayni) ayni.qty = Math.min(20, ayni.qty + 1); else sepet.push({ id: id, portion: por, qty: 1, note: '', name: it ? it.name : '' });
       sepetSay(); ileti(it ? it.name + ' sepete eklendi.' : '');
     }
     else if (b.dataset.az != null) { var x = sepet[+b.dataset.az]; x.qty--; if (x.qty < 1) sepet.splice(+b.dataset.az, 1); sepetSay(); sepetGoster(); }
