@@ -25,22 +25,22 @@ namespace EvteVik
         {
             if (line == null) return null;
             // Parentheses are removed so a number like "(0212) 555 12 34" still matches.
-            string U = line.Trim().ToUpperInvariant().Replace("(", "").Replace(")", "");
+            string temiz = line.Trim().ToUpperInvariant().Replace("(", "").Replace(")", "");
             string secilen = null;
             Match m;
-            if ((m = RxNmbr.Match(U)).Success) secilen = m.Groups[1].Value;
+            if ((m = RxNmbr.Match(temiz)).Success) secilen = m.Groups[1].Value;
             else
             {
                 // Without an NMBR field, modem status and header lines return null, so their
                 // digits are never taken as a number.
-                if (U.StartsWith("AT") || U == "OK" || U == "RING" || U.StartsWith("ERROR")
-                    || U.StartsWith("DATE") || U.StartsWith("TIME") || U.StartsWith("NAME")) return null;
-                if ((m = RxTr.Match(U)).Success) secilen = m.Value;
+                if (temiz.StartsWith("AT") || temiz == "OK" || temiz == "RING" || temiz.StartsWith("ERROR")
+                    || temiz.StartsWith("DATE") || temiz.StartsWith("TIME") || temiz.StartsWith("NAME")) return null;
+                if ((m = RxTr.Match(temiz)).Success) secilen = m.Value;
                 else
                 {
                     // As a last resort the longest 7 to 13 digit token wins, and on a tie the
                     // first one is kept.
-                    foreach (Match t in RxTok.Matches(U))
+                    foreach (Match t in RxTok.Matches(temiz))
                         if (secilen == null || t.Value.Length > secilen.Length) secilen = t.Value;
                 }
             }
@@ -112,8 +112,8 @@ namespace EvteVik
                             if (!cevap) durum(Ad(tur) + " köprüsü yanıt vermiyor: kutunun bileşeni bir uyarı penceresi açmış olabilir."
                                 + " Kutuyu takıp sürücüsünü kontrol edin; olmazsa kutunun takılı olduğu bilgisayarda istasyon (MimeroPOS Gelişmiş Masaüstü) kullanın.");
                         }, null, 30000, Timeout.Infinite);
-                        string l;
-                        while ((l = p.StandardOutput.ReadLine()) != null)
+                        string satir;
+                        while ((satir = p.StandardOutput.ReadLine()) != null)
                         {
                             // Stop is checked once per line, so stopping waits for the next line
                             // or the end of output.
@@ -121,10 +121,10 @@ namespace EvteVik
                             cevap = true;
                             // Each line is tab-separated: a kind, a value, and for ARAMA an
                             // optional source that is appended after a slash.
-                            string[] t = l.Split('\t');
-                            if (t[0] == "ARAMA" && t.Length > 1) arama(t[1].Trim(), Ad(tur) + (t.Length > 2 && t[2].Trim().Length > 0 ? "/" + t[2].Trim() : ""));
-                            else if (t[0] == "DURUM" && t.Length > 1) durum(t[1]);
-                            else if (t[0] == "HATA" && t.Length > 1) { durum(t[1]); hata = true; }
+                            string[] alanlar = satir.Split('\t');
+                            if (alanlar[0] == "ARAMA" && alanlar.Length > 1) arama(alanlar[1].Trim(), Ad(tur) + (alanlar.Length > 2 && alanlar[2].Trim().Length > 0 ? "/" + alanlar[2].Trim() : ""));
+                            else if (alanlar[0] == "DURUM" && alanlar.Length > 1) durum(alanlar[1]);
+                            else if (alanlar[0] == "HATA" && alanlar.Length > 1) { durum(alanlar[1]); hata = true; }
                         }
                         // The restart notice is only shown when the bridge exited without
                         // reporting an error.
