@@ -131,16 +131,16 @@ CREATE TABLE IF NOT EXISTS print_agents(id TEXT PRIMARY KEY, name TEXT DEFAULT '
             CheckFails(ip);
             // Any token that is not exactly three parts, names an unknown or inactive tenant, or
             // has a non-matching hash ends in the same 401 and counts as a failure.
-            var p = J.S(b, "token").Split('.');
-            if (p.Length == 3)
+            var parts = J.S(b, "token").Split('.');
+            if (parts.Length == 3)
             {
-                var t = Tenants.Find(p[0]);
+                var t = Tenants.Find(parts[0]);
                 if (t != null && L(t["active"]) == 1)
                 {
-                    var db = Tenants.Open(p[0]);
-                    var a = db.Get("SELECT * FROM print_agents WHERE id=?", p[1]);
+                    var db = Tenants.Open(parts[0]);
+                    var a = db.Get("SELECT * FROM print_agents WHERE id=?", parts[1]);
                     // The stored hash is compared with a fixed-time comparison rather than ==.
-                    if (a != null && Crypto.FixedEquals(Crypto.Sha256Hex(Encoding.UTF8.GetBytes(p[2])), S(a["token_hash"]))) return Tuple.Create(db, a);
+                    if (a != null && Crypto.FixedEquals(Crypto.Sha256Hex(Encoding.UTF8.GetBytes(parts[2])), S(a["token_hash"]))) return Tuple.Create(db, a);
                 }
             }
             Fail(ip);
