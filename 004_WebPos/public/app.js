@@ -40,12 +40,12 @@ function sor(baslik, alanlar, deger) {
 function formHtml(alanlar, deger) {
   return alanlar.map(function (a) {
     var k = a[0], tur = a[2] || 't', v = k.split('.').reduce(function (o, x) { return o == null ? undefined : o[x]; }, deger);
-    var ozn = ' data-k="' + esc(k) + '" data-tur="' + tur + '"';
+    var oznitelik = ' data-k="' + esc(k) + '" data-tur="' + tur + '"';
     var g;
-    if (tur === 'c') g = '<input type="checkbox"' + ozn + (v ? ' checked' : '') + '>';
-    else if (tur === 's') g = '<select' + ozn + '>' + (a[3] || []).map(function (o) { var ov = Array.isArray(o) ? o[0] : o, ol = Array.isArray(o) ? o[1] : o; return '<option value="' + esc(ov) + '"' + (String(ov) === String(v == null ? '' : v) ? ' selected' : '') + '>' + esc(ol) + '</option>'; }).join('') + '</select>';
-    else if (tur === 'a' || tur === 'j') g = '<textarea' + ozn + '>' + esc(tur === 'j' ? (v == null ? '' : JSON.stringify(v, null, 1)) : v) + '</textarea>';
-    else g = '<input type="' + ({ n: 'number', p: 'password', d: 'date' }[tur] || 'text') + '"' + (tur === 'n' ? ' step="any"' : '') + ozn + ' value="' + esc(tur === 'l' && Array.isArray(v) ? v.join(', ') : v) + '">';
+    if (tur === 'c') g = '<input type="checkbox"' + oznitelik + (v ? ' checked' : '') + '>';
+    else if (tur === 's') g = '<select' + oznitelik + '>' + (a[3] || []).map(function (o) { var ov = Array.isArray(o) ? o[0] : o, ol = Array.isArray(o) ? o[1] : o; return '<option value="' + esc(ov) + '"' + (String(ov) === String(v == null ? '' : v) ? ' selected' : '') + '>' + esc(ol) + '</option>'; }).join('') + '</select>';
+    else if (tur === 'a' || tur === 'j') g = '<textarea' + oznitelik + '>' + esc(tur === 'j' ? (v == null ? '' : JSON.stringify(v, null, 1)) : v) + '</textarea>';
+    else g = '<input type="' + ({ n: 'number', p: 'password', d: 'date' }[tur] || 'text') + '"' + (tur === 'n' ? ' step="any"' : '') + oznitelik + ' value="' + esc(tur === 'l' && Array.isArray(v) ? v.join(', ') : v) + '">';
     return '<label><span>' + esc(a[1]) + '</span> ' + g + '</label>';
   }).join('');
 }
@@ -417,7 +417,7 @@ function paketEkrani(el, e) {
     el.innerHTML = '<h3>' + esc(e.name) + '</h3><div class="kart"><button class="ana" id="paketYeni">Yeni paket</button> Kurye: ' + secK + ' Ödeme: ' + secO + '</div><h3>Bekleyen</h3>' + liste('waiting') + '<h3>Yolda</h3>' + liste('onRoad');
     baglaAc(el);
     $('paketYeni').onclick = function () { musteriSec(function (m) { adisyonAc({ departmentId: dep.id, ticketTypeId: e.ticketTypeId || dep.ticketTypeId, entity: { typeId: musteriTipi(), entityId: m.id } }); }); };
-    var islem = function (sec, yol, govde, ileti) { [].forEach.call(el.querySelectorAll('[data-' + sec + ']'), function (x) { x.onclick = function () { api(yol, govde(+x.dataset[sec])).then(function (r) { var hs = r && r.errors && r.errors.length ? r.errors.map(function (h) { return h.error; }).join('; ') : ''; if (hs) bildir(hs, true); else bildir(ileti); paketEkrani(el, e); }).catch(hata); }; }); };
+    var islem = function (sec, yol, govde, ileti) { [].forEach.call(el.querySelectorAll('[data-' + sec + ']'), function (x) { x.onclick = function () { api(yol, govde(+x.dataset[sec])).then(function (r) { var hatalar = r && r.errors && r.errors.length ? r.errors.map(function (h) { return h.error; }).join('; ') : ''; if (hatalar) bildir(hatalar, true); else bildir(ileti); paketEkrani(el, e); }).catch(hata); }; }); };
     islem('ata', '/api/paket/assign', function (id) { return { ticketIds: [id], courierId: +$('paketKurye').value }; }, 'Kurye atandı.');
     islem('kaldir', '/api/paket/unassign', function (id) { return { ticketIds: [id] }; }, 'Kurye kaldırıldı.');
     islem('teslim', '/api/paket/deliver', function (id) { return { ticketIds: [id], paymentTypeId: +$('paketOdeme').value }; }, 'Teslim edildi.');
