@@ -158,12 +158,12 @@ CREATE INDEX IF NOT EXISTS ix_cari_hareket_wp ON cari_hareket(wp_id);";
         // timestamps wins, again by ordinal string order.
         string l; if (!last.TryGetValue(k, out l) || string.CompareOrdinal(S(t["t"]), l) > 0) last[k] = S(t["t"]);
       }
-      var hs = new List<Dictionary<string, object>>();
+      var hesapListesi = new List<Dictionary<string, object>>();
       // Both ledger keys and credit-sale keys beginning with 'm' load their customer rows, so a
       // customer with any balance appears even without a search.
-      var cari_maxmusteri = bak.Keys.Where(k => k[0] == 'm').Select(k => k.Substring(1)).ToList();
+      var musteriIdleri = bak.Keys.Where(k => k[0] == 'm').Select(k => k.Substring(1)).ToList();
       var mus = new List<Dictionary<string, object>>();
-      if (cari_maxmusteri.Count > 0) mus = db.All("SELECT id,name,custom FROM entities WHERE id IN (" + string.Join(",", cari_maxmusteri.Select(x => long.Parse(x, CultureInfo.InvariantCulture))) + ")");
+      if (musteriIdleri.Count > 0) mus = db.All("SELECT id,name,custom FROM entities WHERE id IN (" + string.Join(",", musteriIdleri.Select(x => long.Parse(x, CultureInfo.InvariantCulture))) + ")");
       // arama metnine uyan, bakiyesi olmayan müşteriler de listelenir (en çok 30)
       if (q.Length >= 2 && ctype > 0)
       {
@@ -176,11 +176,11 @@ CREATE INDEX IF NOT EXISTS ix_cari_hareket_wp ON cari_hareket(wp_id);";
       {
         var cu = J.DD(J.Parse(S(e["custom"]).Length > 0 ? S(e["custom"]) : "{}"));
         string tel = J.S(cu, "Telefon");
-        hs.Add(J.Obj("key", "m" + L(e["id"]), "tur", "musteri", "ad", S(e["name"]), "telefon", tel, "aktif", true));
+        hesapListesi.Add(J.Obj("key", "m" + L(e["id"]), "tur", "musteri", "ad", S(e["name"]), "telefon", tel, "aktif", true));
       }
       foreach (var r in db.All("SELECT * FROM cari_hesap ORDER BY ad"))
-        hs.Add(J.Obj("key", "h" + L(r["id"]), "tur", S(r["tur"]), "ad", S(r["ad"]), "telefon", S(r["telefon"]), "aktif", L(r["aktif"]) == 1));
-      foreach (var x in hs)
+        hesapListesi.Add(J.Obj("key", "h" + L(r["id"]), "tur", S(r["tur"]), "ad", S(r["ad"]), "telefon", S(r["telefon"]), "aktif", L(r["aktif"]) == 1));
+      foreach (var x in hesapListesi)
       {
         double[] bk; bak.TryGetValue(J.S(x, "key"), out bk); if (bk == null) bk = new double[2];
         string l; last.TryGetValue(J.S(x, "key"), out l);
@@ -190,15 +190,15 @@ CREATE INDEX IF NOT EXISTS ix_cari_hareket_wp ON cari_hareket(wp_id);";
       }
       // arama Türkçe küçük harfe çevrilmiş adlar üzerinde yapılır
       string ql = J.LowerTr(q);
-      var ad = hs.Where(x => (tur.Length == 0 || J.S(x, "tur") == tur)
+      var secilenler = hesapListesi.Where(x => (tur.Length == 0 || J.S(x, "tur") == tur)
           && (q.Length < 2 || J.LowerTr(J.S(x, "ad")).Contains(ql) || J.S(x, "telefon").Contains(q) || (J.S(x, "tur") == "musteri" && !bak.ContainsKey(J.S(x, "key"))))
           && (hepsi || J.IsTrue(x, "aktif") || D(x["bakiye"]) != 0))
         .OrderBy(x => Array.IndexOf(Turler, J.S(x, "tur"))).ThenBy(x => J.S(x, "ad"), StringComparer.Create(new CultureInfo("tr-TR"), true)).ToList();
       // Positive balances add up to what is owed to us and negative ones to what we owe. Balances
       // of -25 and 60 give alacagimiz 60 and borcumuz 25.
-      double al = ad.Where(x => D(x["bakiye"]) > 0).Sum(x => D(x["bakiye"]));
-      double bo = ad.Where(x => D(x["bakiye"]) < 0).Sum(x => -D(x["bakiye"]));
-      return J.Obj("hesaplar", ad.Cast<object>().ToList(), "alacagimiz", R2(al), "borcumuz", R2(bo),
+      double al = secilenler.Where(x => D(x["bakiye"]) > 0).Sum(x => D(x["bakiye"]));
+      double bo = secilenler.Where(x => D(x["bakiye"]) < 0).Sum(x => -D(x["bakiye"]));
+      return J.Obj("hesaplar", secilenler.Cast<object>().ToList(), "alacagimiz", R2(al), "borcumuz", R2(bo),
         "odemeler", Odemeler.Cast<object>().ToList(), "gunAcik", AcikGun(db) > 0,
         "yetki", J.Obj("tahsilat", s.Can("pay") || s.Can("manage"), "odeme", s.Can("manage") || s.Can("workperiod"), "yonet", s.Can("manage")));
     }
@@ -228,26 +228,26 @@ CREATE INDEX IF NOT EXISTS ix_cari_hareket_wp ON cari_hareket(wp_id);";
       bool toOk = Regex.IsMatch(to ?? "", @"^\d{4}-\d{2}-\d{2}$");
       // bitiş tarihi dahil: bir sonraki günden önceki kayıtlar alınır
       string toExc = !toOk ? "" : DateTime.ParseExact(to, "yyyy-MM-dd", CultureInfo.InvariantCulture).AddDays(1).ToString("yyyy-MM-dd");
-      double ac = 0, devir = 0, bor = 0, al = 0;
+      double yuruyenBakiye = 0, devir = 0, bor = 0, al = 0;
       var gosterilen = new List<object>();
       foreach (var r in sat)
       {
         // Voided rows stay in the statement but never move the balance or the totals.
-        bool istal = J.IsTrue(r, "iptal"); string h = J.S(r, "tarih");
+        bool iptalli = J.IsTrue(r, "iptal"); string h = J.S(r, "tarih");
         // Rows after the end date are neither shown nor counted, so the closing balance is the
         // carried-over balance plus the shown debts minus the shown credits.
         if (toOk && string.CompareOrdinal(h, toExc) >= 0) continue;
         // The running balance covers every non-voided row, including rows before the start date,
         // so the first shown row already carries the opening balance.
-        if (!istal) ac = R2(ac + D(r["borc"]) - D(r["alacak"]));
+        if (!iptalli) yuruyenBakiye = R2(yuruyenBakiye + D(r["borc"]) - D(r["alacak"]));
         // Rows before the start date are not shown. Each one only advances the carried-over
         // balance, so devir ends as the balance just before the start date.
-        if (fromOk && string.CompareOrdinal(h, from) < 0) { if (!istal) devir = ac; continue; }
-        if (!istal) { bor += D(r["borc"]); al += D(r["alacak"]); }
-        r["bakiye"] = ac;
+        if (fromOk && string.CompareOrdinal(h, from) < 0) { if (!iptalli) devir = yuruyenBakiye; continue; }
+        if (!iptalli) { bor += D(r["borc"]); al += D(r["alacak"]); }
+        r["bakiye"] = yuruyenBakiye;
         gosterilen.Add(r);
       }
-      return J.Obj("hesap", hesap, "satirlar", gosterilen, "devir", R2(devir), "toplamBorc", R2(bor), "toplamAlacak", R2(al), "bakiye", ac,
+      return J.Obj("hesap", hesap, "satirlar", gosterilen, "devir", R2(devir), "toplamBorc", R2(bor), "toplamAlacak", R2(al), "bakiye", yuruyenBakiye,
         "from", fromOk ? from : "", "to", toOk ? to : "");
     }
 

@@ -93,11 +93,11 @@ namespace WebPos {
             var g = db.Get("SELECT * FROM giderler WHERE id=?", id);
             if (g == null) throw new PosError(404, "Gider bulunamadı.");
             if (L(g["cancelled"]) == 1) throw new PosError(409, "Gider zaten iptal edilmiş.");
-            var aciklanan = db.Get("SELECT id FROM work_periods WHERE end_at IS NULL OR end_at='' ORDER BY id DESC LIMIT 1");
+            var acikGun = db.Get("SELECT id FROM work_periods WHERE end_at IS NULL OR end_at='' ORDER BY id DESC LIMIT 1");
             // A user who is not a manager may cancel only an expense they entered themselves, and
             // only while its business day is still the open one. If no day is open, kendi is false
             // and only manage can cancel.
-            bool kendi = S(g["user"]) == s.UserName && aciklanan != null && L(aciklanan["id"]) == L(g["wp_id"]);
+            bool kendi = S(g["user"]) == s.UserName && acikGun != null && L(acikGun["id"]) == L(g["wp_id"]);
             if (!s.Can("manage") && !kendi) throw new PosError(403, "Gideri yalnızca yönetici ya da giren kişi (gün kapanmadan) iptal eder.");
             // Cancelling keeps the row and only marks it, so the audit trail and cancelled_by stay
             // intact.
