@@ -48,16 +48,16 @@ namespace WebPos
         }
 
         /// <summary>
-        /// Clamps v to the range [en, boy]; NaN goes to the minimum, so Sinir(200, 3, 120) is 120
+        /// Clamps v to the range [enAz, enCok]; NaN goes to the minimum, so Sinir(200, 3, 120) is 120
         /// and Sinir(NaN, 3, 120) is 3.
         /// </summary>
-        static int Sinir(double v, int en, int boy) { return (int)Math.Max(en, Math.Min(boy, double.IsNaN(v) ? en : v)); }
+        static int Sinir(double v, int enAz, int enCok) { return (int)Math.Max(enAz, Math.Min(enCok, double.IsNaN(v) ? enAz : v)); }
 
-        static bool Var(Dictionary<string, object> a, string k, bool vars)
+        static bool Var(Dictionary<string, object> a, string k, bool varsayilan)
         {
             // A missing key gives the default, so switches that are on by default stay on until
             // they are explicitly saved as false.
-            if (!a.ContainsKey(k)) return vars;
+            if (!a.ContainsKey(k)) return varsayilan;
             return J.IsTrue(a, k);
         }
 
@@ -125,9 +125,9 @@ namespace WebPos
                     Directory.SetAccessControl(Kok, acl);
                 }
                 catch (Exception e) { Log.Write("[müşteri ekranı] klasör izni verilemedi: " + e.Message); }
-                var recete = Path.Combine(Kok, "OKU-BENI.txt");
-                if (!File.Exists(recete))
-                    File.WriteAllText(recete,
+                var okuBeni = Path.Combine(Kok, "OKU-BENI.txt");
+                if (!File.Exists(okuBeni))
+                    File.WriteAllText(okuBeni,
                         "MimeroPOS Gelişmiş Web — Müşteri Ekranı (çift ekran)\r\n" +
                         "\r\n" +
                         "Resimler klasörüne attığınız resimler (JPG, PNG, WEBP, GIF) ve Videolar klasörüne attığınız videolar (MP4 ya da WEBM)\r\n" +
@@ -153,7 +153,7 @@ namespace WebPos
                 // Hidden and zero-byte files are skipped (a file still being copied may be empty),
                 // and sorting is case-insensitive Turkish so the order matches the file names as
                 // in the readme; at most 500 items are returned.
-                var liste = new DirectoryInfo(klasor).GetFiles()
+                return new DirectoryInfo(klasor).GetFiles()
                     .Where(f => uz.Contains(f.Extension.ToLowerInvariant()) && (f.Attributes & FileAttributes.Hidden) == 0 && f.Length > 0)
                     .OrderBy(f => f.Name, StringComparer.Create(new CultureInfo("tr-TR"), true))
                     .Select(f => (object)J.Obj(
@@ -162,7 +162,6 @@ namespace WebPos
                         // Dosya değişince (üzerine yazılınca) adın aynı kalmasından ötürü eski önbellek görünmesin diye son değişim sürüm adında.
                         "url", "medya/" + onek + "/" + Uri.EscapeDataString(f.Name) + "?v=" + f.LastWriteTimeUtc.Ticks.ToString(CultureInfo.InvariantCulture)))
                     .Take(500).ToList();
-                return liste;
             }
             catch { return new List<object>(); }
         }
@@ -236,11 +235,11 @@ namespace WebPos
             if (p == "/api/musteri-ekrani/durum")
             {
                 var ad = J.Clip((req.Q("ekran") ?? "").Trim(), 60);
-                int len; int.TryParse(req.Q("sayi"), out len);
+                int ekranSayisi; int.TryParse(req.Q("sayi"), out ekranSayisi);
                 // Each screen reports in under its own name; a screen counts as live in Durum only
                 // while its last report is under 60 seconds old.
                 if (ad.Length > 0)
-                    lock (_oturumlar) _oturumlar[ad] = new Oturum { Ad = ad, Ekran = len, Tarayici = J.Clip(req.Q("tarayici") ?? "", 80), Hata = J.Clip(req.Q("hata") ?? "", 200), Zaman = J.NowMs(), Yerel = Sistem.IsLocal(req) };
+                    lock (_oturumlar) _oturumlar[ad] = new Oturum { Ad = ad, Ekran = ekranSayisi, Tarayici = J.Clip(req.Q("tarayici") ?? "", 80), Hata = J.Clip(req.Q("hata") ?? "", 200), Zaman = J.NowMs(), Yerel = Sistem.IsLocal(req) };
                 var acik = ModulAcik();
                 // The folders are created only while the module is open; Hazirla does nothing more
                 // after its first success.
@@ -358,16 +357,16 @@ namespace WebPos
 
             long toplam = new FileInfo(yol).Length;
             long bas = 0, son = toplam - 1;
-            var m2 = Regex.Match(req.Header("range") ?? "", @"bytes=(\d*)-(\d*)");
-            bool parca = m2.Success && (m2.Groups[1].Value.Length > 0 || m2.Groups[2].Value.Length > 0);
+            var aralikEslesmesi = Regex.Match(req.Header("range") ?? "", @"bytes=(\d*)-(\d*)");
+            bool parca = aralikEslesmesi.Success && (aralikEslesmesi.Groups[1].Value.Length > 0 || aralikEslesmesi.Groups[2].Value.Length > 0);
             if (parca)
             {
-                if (m2.Groups[1].Value.Length > 0)
+                if (aralikEslesmesi.Groups[1].Value.Length > 0)
                 {
-                    bas = long.Parse(m2.Groups[1].Value, CultureInfo.InvariantCulture);
-                    if (m2.Groups[2].Value.Length > 0) son = long.Parse(m2.Groups[2].Value, CultureInfo.InvariantCulture);
+                    bas = long.Parse(aralikEslesmesi.Groups[1].Value, CultureInfo.InvariantCulture);
+                    if (aralikEslesmesi.Groups[2].Value.Length > 0) son = long.Parse(aralikEslesmesi.Groups[2].Value, CultureInfo.InvariantCulture);
                 }
-                else bas = Math.Max(0, toplam - long.Parse(m2.Groups[2].Value, CultureInfo.InvariantCulture));
+                else bas = Math.Max(0, toplam - long.Parse(aralikEslesmesi.Groups[2].Value, CultureInfo.InvariantCulture));
                 son = Math.Min(son, toplam - 1);
                 // Each reply carries at most 4 MiB (4L << 20 = 4,194,304 bytes), so the whole
                 // slice can be read into memory; a request for bytes=0- on a 10 MiB video returns
