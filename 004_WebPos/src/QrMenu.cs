@@ -278,14 +278,14 @@ CREATE INDEX IF NOT EXISTS ix_qr_orders_status ON qr_orders(status, id);";
                         "portions", por.Select(p =>
                         {
                             double tp;
-                            long pid2 = L(p["id"]);
+                            long porsiyonId = L(p["id"]);
                             string key;
                             // The key format must match the one used in qr_eski_fiyat:
                             // "portionId|tag" for a tagged price and "portionId|" for the
                             // portion's own price. A tag change therefore never picks up the old
                             // price of another tag.
-                            if (tagPrices.TryGetValue(pid2, out tp)) key = pid2 + "|" + y.Tag;
-                            else { tp = D(p["price"]); key = pid2 + "|"; }
+                            if (tagPrices.TryGetValue(porsiyonId, out tp)) key = porsiyonId + "|" + y.Tag;
+                            else { tp = D(p["price"]); key = porsiyonId + "|"; }
                             var portObj = Alfa.J.Obj("name", S(p["name"]), "price", Math.Round(tp, 2));
                             // Fiyat düşüşü varsa eski (yüksek) fiyat da gider — müşteri tarafında üstü çizilerek gösterilir.
                             if (eski != null)
@@ -526,8 +526,8 @@ CREATE INDEX IF NOT EXISTS ix_qr_orders_status ON qr_orders(status, id);";
                     var tmp = "qr" + (++n);
                     ops.Add(Alfa.J.Obj("op", "add", "tmp", tmp, "menuItemId", (long)Alfa.J.Num(raw, "id"),
                         "qty", Alfa.J.Num(raw, "qty"), "portion", Alfa.J.S(raw, "portion"), "tags", new List<object>()));
-                    var n2 = Alfa.J.S(raw, "note");
-                    if (n2.Length > 0) ops.Add(Alfa.J.Obj("op", "note", "tmp", tmp, "note", n2));
+                    var satirNotu = Alfa.J.S(raw, "note");
+                    if (satirNotu.Length > 0) ops.Add(Alfa.J.Obj("op", "note", "tmp", tmp, "note", satirNotu));
                 }
                 var ticket = db.Get(@"SELECT t.id FROM tickets t JOIN ticket_entities te ON te.ticket_id=t.id
                                       WHERE t.is_closed=0 AND te.entity_id=? ORDER BY t.id DESC LIMIT 1", entId);

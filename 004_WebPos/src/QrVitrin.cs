@@ -419,18 +419,18 @@ namespace WebPos
                 try { File.Delete(gecici); } catch { }
                 throw new PosError(400, "Burada yalnız video yüklenir (MP4 / WebM). Ürün fotoğrafları Ürünler'den eklenir.");
             }
-            string kimlikHash;
+            string icerikHash;
             using (var sha = SHA256.Create())
             using (var fs = File.OpenRead(gecici))
-                kimlikHash = BitConverter.ToString(sha.ComputeHash(fs)).Replace("-", "").ToLowerInvariant().Substring(0, 12);
-            var ad = "acilis-" + kimlikHash + uzanti;
+                icerikHash = BitConverter.ToString(sha.ComputeHash(fs)).Replace("-", "").ToLowerInvariant().Substring(0, 12);
+            var ad = "acilis-" + icerikHash + uzanti;
             var hedef = Path.Combine(dizin, ad);
             // If that name already exists, the temp copy is dropped and the existing file's write
             // time is refreshed, so the 6-hour cleanup does not delete it as stale.
             if (File.Exists(hedef)) { File.Delete(gecici); File.SetLastWriteTime(hedef, DateTime.Now); } else File.Move(gecici, hedef);
             // Unfinished uploads idle for more than 2 hours are removed here, on each completed
             // upload.
-            foreach (var partal in Directory.GetFiles(dizin, ".yukle-*")) try { if ((DateTime.Now - File.GetLastWriteTime(partal)).TotalHours > 2) File.Delete(partal); } catch { }
+            foreach (var yarimDosya in Directory.GetFiles(dizin, ".yukle-*")) try { if ((DateTime.Now - File.GetLastWriteTime(yarimDosya)).TotalHours > 2) File.Delete(yarimDosya); } catch { }
             // A content video ("amac=icerik") is only stored and returned; the showcase setting is
             // not changed, and the caller links it through the video or extra lists.
             if (content)
