@@ -111,13 +111,13 @@ CREATE INDEX IF NOT EXISTS ix_order_date ON orders(date);";
         {
             string bas = Baslangic(db);
             Dictionary<long, double> lvl = new Dictionary<long, double>();
-            Dictionary<long, string> baslik = new Dictionary<long, string>();
+            Dictionary<long, string> baslangicTarihi = new Dictionary<long, string>();
             Dictionary<long, long> sayimId = new Dictionary<long, long>();
-            foreach (Dictionary<string, object> k in db.All("SELECT id FROM stok_kalem")) { long id = L(k["id"]); lvl[id] = 0; baslik[id] = bas; sayimId[id] = 0; }
+            foreach (Dictionary<string, object> k in db.All("SELECT id FROM stok_kalem")) { long id = L(k["id"]); lvl[id] = 0; baslangicTarihi[id] = bas; sayimId[id] = 0; }
 
             // Son sayım
             foreach (Dictionary<string, object> h in db.All("SELECT id, kalem_id, tarih, miktar FROM stok_hareket WHERE tur='sayim' AND iptal=0 ORDER BY id"))
-            { long id = L(h["kalem_id"]); if (lvl.ContainsKey(id)) { lvl[id] = D(h["miktar"]); baslik[id] = S(h["tarih"]); sayimId[id] = L(h["id"]); } }
+            { long id = L(h["kalem_id"]); if (lvl.ContainsKey(id)) { lvl[id] = D(h["miktar"]); baslangicTarihi[id] = S(h["tarih"]); sayimId[id] = L(h["id"]); } }
 
             // Son sayımdan sonraki giriş-fire hareketleri
             foreach (Dictionary<string, object> h in db.All("SELECT id, kalem_id, tur, miktar FROM stok_hareket WHERE iptal=0 AND tur<>'sayim'"))
@@ -143,14 +143,14 @@ CREATE INDEX IF NOT EXISTS ix_order_date ON orders(date);";
             {
                 // Her farklı başlangıç tarihi için o tarihten sonraki satış adetleri çekilir,
                 // yalnızca o başlangıca sahip kalemlere uygulanır.
-                foreach (string t in baslik.Values.Distinct())
+                foreach (string t in baslangicTarihi.Values.Distinct())
                 {
                     // The items are grouped by their starting timestamp. Each item then has its
                     // sales subtracted exactly once, for the orders dated at or after its own last
                     // count or the stock start. For example, with two items counted at T1 and a
                     // third one uncounted, there are two queries: one from T1 and one from the
                     // stock start.
-                    HashSet<long> hesapli = new HashSet<long>(baslik.Where(x => x.Value == t).Select(x => x.Key));
+                    HashSet<long> hesapli = new HashSet<long>(baslangicTarihi.Where(x => x.Value == t).Select(x => x.Key));
                     // The comparison is a plain string comparison between o.date and the count or
                     // start timestamp. It is only correct while both use the same text format as
                     // Schema.Now().
@@ -179,13 +179,13 @@ CREATE INDEX IF NOT EXISTS ix_order_date ON orders(date);";
             // This drops a 10-character prefix together with its slash. A path that is exactly 10
             // characters long would throw here, and a path of 9 characters or fewer is sent to the
             // status view.
-            string asil = path.Length > 9 ? path.Substring(10) : "";
+            string altYol = path.Length > 9 ? path.Substring(10) : "";
             bool post = req.Method == "POST";
             // The module check comes before the permission check, so a closed module gives 409 to
             // every user.
             Acik(db);
             Gorur(s);
-            switch (asil)
+            switch (altYol)
             {
                 case "": return Durum(s);
                 // A POST-only action reached with GET leaves the switch and ends in 404.
@@ -228,8 +228,8 @@ CREATE INDEX IF NOT EXISTS ix_order_date ON orders(date);";
             foreach (Dictionary<string, object> h in db.All("SELECT kalem_id, MAX(tarih) AS t FROM stok_hareket WHERE tur='sayim' AND iptal=0 GROUP BY kalem_id"))
                 sonSayim[L(h["kalem_id"])] = S(h["t"]);
             List<Dictionary<string, object>> kal = db.All("SELECT * FROM stok_kalem ORDER BY grup, sira, ad").Select(k => KalemJson(k, lvl, sonSayim)).ToList();
-            HashSet<long> recedeteli = new HashSet<long>(db.All("SELECT DISTINCT kalem_id FROM stok_recete").Select(r => L(r["kalem_id"])));
-            foreach (Dictionary<string, object> k in kal) k["recetede"] = recedeteli.Contains(L(k["id"]));
+            HashSet<long> recetedeKullanilan = new HashSet<long>(db.All("SELECT DISTINCT kalem_id FROM stok_recete").Select(r => L(r["kalem_id"])));
+            foreach (Dictionary<string, object> k in kal) k["recetede"] = recetedeKullanilan.Contains(L(k["id"]));
             List<Dictionary<string, object>> aktif = kal.Where(k => M.IsTrue(k, "aktif")).ToList();
             return M.Obj(
                 "kalemler", kal.Cast<object>().ToList(),
@@ -288,7 +288,7 @@ CREATE INDEX IF NOT EXISTS ix_order_date ON orders(date);";
             Dictionary<string, object> k = db.Get("SELECT * FROM stok_kalem WHERE id=?", id);
             if (k == null) throw new PosError(404, "Kalem bulunamadı.");
             bool hareketli = db.Get("SELECT id FROM stok_hareket WHERE kalem_id=? LIMIT 1", id) != null;
-            int reces = db.All("SELECT id FROM stok_recete WHERE kalem_id=?", id).Count;
+            int receteSatirSayisi = db.All("SELECT id FROM stok_recete WHERE kalem_id=?", id).Count;
             // An item that already has movements is only deactivated, so its history and recipe
             // lines stay in place. An item with no movements is deleted together with its recipe
             // lines.
@@ -296,7 +296,7 @@ CREATE INDEX IF NOT EXISTS ix_order_date ON orders(date);";
             else { db.Run("DELETE FROM stok_recete WHERE kalem_id=?", id); db.Run("DELETE FROM stok_kalem WHERE id=?", id); }
             Adisyon.Audit(db, s, hareketli ? "Stok kalemi pasif" : "Stok kalemi silindi", S(k["ad"]));
             Hub.Publish(db.Code, "config", M.Obj("table", "stok"));
-            return M.Obj("ok", true, "pasif", hareketli, "receteSatiri", reces);
+            return M.Obj("ok", true, "pasif", hareketli, "receteSatiri", receteSatirSayisi);
         }
 
         static Dictionary<long, double> Maliyetler(TenantDb db)
@@ -447,14 +447,13 @@ CREATE INDEX IF NOT EXISTS ix_order_date ON orders(date);";
                 throw new PosError(400, "Veresiye alış için tedarikçi seçin.");
             long wp = AcikGun(db);
             if (odeme == "nakit" && wp == 0) throw new PosError(400, "Gün başı yapılmamış: kasadan nakit ödeme açık güne yazılır.");
-            string ad = "G"; // mal alışı
             // The group number joins all rows of one purchase. Iptal uses it to cancel the
             // purchase together with its account entries and its cash expense.
-            string grup = ad + DateTime.Now.ToString("yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture) + Crypto.RandomHex(2);
+            string grup = "G" + DateTime.Now.ToString("yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture) + Crypto.RandomHex(2); // mal alışı
             double toplam = R2(sat.Sum(x => x[1] * x[2]));
             // Tedarikçisiz nakit alış: kasadan çıkması için giderler tablosuna bir kalem açılır,
             // stok hareketi ona bağlanır (iptalde gider de iptal edilir).
-            bool maliyet = M.NotFalse(b, "maliyetGuncelle");
+            bool maliyetGuncelle = M.NotFalse(b, "maliyetGuncelle");
             string tarih = Schema.Now();
             string bag = hesap;
             // A cash expense is only opened when there is no supplier, and the hesap column then
@@ -477,7 +476,7 @@ CREATE INDEX IF NOT EXISTS ix_order_date ON orders(date);";
                         tarih, wp, (long)x[0], "giris", x[1], x[2], R2(x[1] * x[2]), belge, grup, bag, acik, s.UserName);
                     // When cost updating is on, the last line of a purchase sets the item cost.
                     // Lines with a zero price do not change it.
-                    if (maliyet && x[2] > 0) db.Db.Run("UPDATE stok_kalem SET maliyet=? WHERE id=?", x[2], (long)x[0]);
+                    if (maliyetGuncelle && x[2] > 0) db.Db.Run("UPDATE stok_kalem SET maliyet=? WHERE id=?", x[2], (long)x[0]);
                 }
                 return true;
             });
@@ -529,7 +528,7 @@ CREATE INDEX IF NOT EXISTS ix_order_date ON orders(date);";
             string acik = M.Clip(M.S(b, "aciklama"), 200).Trim();
             long wp = AcikGun(db);
             List<object> fark = new List<object>();
-            double fd = 0;
+            double toplamFarkTutari = 0;
             List<Dictionary<string, object>> sat = M.LL(M.Get(b, "satirlar")).Select(M.DD).ToList();
             db.Tx(() =>
             {
@@ -546,16 +545,16 @@ CREATE INDEX IF NOT EXISTS ix_order_date ON orders(date);";
                     db.Db.Insert("INSERT INTO stok_hareket(tarih,wp_id,kalem_id,tur,miktar,onceki,birim_fiyat,tutar,aciklama,kullanici) VALUES(?,?,?,?,?,?,?,?,?,?)",
                         tarih, wp, kalem, "sayim", R3(mk), R3(onceki), D(kal[kalem]["maliyet"]), R2((mk - onceki) * D(kal[kalem]["maliyet"])), acik, s.UserName);
                     double f = R3(mk - onceki);
-                    fd += f * D(kal[kalem]["maliyet"]);
+                    toplamFarkTutari += f * D(kal[kalem]["maliyet"]);
                     fark.Add(M.Obj("kalem", kalem, "ad", S(kal[kalem]["ad"]), "birim", S(kal[kalem]["birim"]),
                         "beklenen", R3(onceki), "sayilan", R3(mk), "fark", f, "farkTutar", R2(f * D(kal[kalem]["maliyet"]))));
                 }
                 return true;
             });
             if (fark.Count == 0) throw new PosError(400, "Sayılan miktar girilmedi.");
-            Adisyon.Audit(db, s, "Stok sayımı", fark.Count + " kalem · fark " + R2(fd).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture));
+            Adisyon.Audit(db, s, "Stok sayımı", fark.Count + " kalem · fark " + R2(toplamFarkTutari).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture));
             Hub.Publish(db.Code, "config", M.Obj("table", "stok"));
-            return M.Obj("ok", true, "farklar", fark, "farkTutar", R2(fd));
+            return M.Obj("ok", true, "farklar", fark, "farkTutar", R2(toplamFarkTutari));
         }
 
         // ─── Hareket geçmişi / iptal / rapor ────────────────────────
@@ -680,16 +679,16 @@ CREATE INDEX IF NOT EXISTS ix_order_date ON orders(date);";
             try
             {
                 Dictionary<long, double> lvl = Seviyeler(db);
-                int kr = 0, say = 0;
+                int kritikSayisi = 0, kalemSayisi = 0;
                 foreach (Dictionary<string, object> k in db.All("SELECT id, kritik FROM stok_kalem WHERE aktif=1"))
                 {
-                    say++;
+                    kalemSayisi++;
                     double s;
                     lvl.TryGetValue(L(k["id"]), out s);
                     double f = D(k["kritik"]);
-                    if (s < 0 || (f > 0 && s <= f)) kr++;
+                    if (s < 0 || (f > 0 && s <= f)) kritikSayisi++;
                 }
-                return M.Obj("aktif", true, "kalem", say, "kritik", kr);
+                return M.Obj("aktif", true, "kalem", kalemSayisi, "kritik", kritikSayisi);
             }
             catch (Exception) { return M.Obj("aktif", true); }
         }
