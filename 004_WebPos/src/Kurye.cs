@@ -17,7 +17,7 @@ namespace WebPos {
     // ---- Kurye paneli ----
     public static class Kurye {
         public const string Ddl = "CREATE TABLE IF NOT EXISTS kurye_pins(entity_id INTEGER PRIMARY KEY, pin TEXT NOT NULL, created_at TEXT);";
-        static readonly ConcurrentDictionary<string, Oturum> _s = new ConcurrentDictionary<string, Oturum>();
+        static readonly ConcurrentDictionary<string, Oturum> _acikOturumlar = new ConcurrentDictionary<string, Oturum>();
         static readonly ConcurrentDictionary<string, List<DateTime>> _fails = new ConcurrentDictionary<string, List<DateTime>>();
         static long L(object o) { return o == null || o is DBNull ? 0 : Convert.ToInt64(o, CultureInfo.InvariantCulture); }
         static double D(object o) { return o == null || o is DBNull ? 0 : Convert.ToDouble(o, CultureInfo.InvariantCulture); }
@@ -32,13 +32,13 @@ namespace WebPos {
             Oturum o;
             // An expired session is rejected here but not removed; the sweep in Login removes it
             // later.
-            if (token.Length == 0 || !_s.TryGetValue(token, out o) || o.Exp < DateTime.UtcNow)
+            if (token.Length == 0 || !_acikOturumlar.TryGetValue(token, out o) || o.Exp < DateTime.UtcNow)
                 throw new PosError(401, "Oturum kapandı. PIN ile yeniden girin.");
             TenantDb t = Tenants.Open(o.Tenant);
             Dictionary<string, object> ct = Paket.CourierType(t);
             // kurye kaydı silindi / pasifleştirildiyse oturumu da kapat
             if (ct == null || t.Get("SELECT id FROM entities WHERE id=? AND type_id=? AND active=1", o.EntityId, L(ct["id"])) == null)
-                { _s.TryRemove(token, out o); throw new PosError(401, "Kurye kaydı pasif ya da silinmiş."); }
+                { _acikOturumlar.TryRemove(token, out o); throw new PosError(401, "Kurye kaydı pasif ya da silinmiş."); }
             // Every successful call pushes expiry 12 hours ahead of now, so a courier who keeps
             // using the panel is never logged out by time.
             o.Exp = DateTime.UtcNow.AddHours(12);
@@ -50,20 +50,20 @@ namespace WebPos {
             // share a failure counter with a LAN address. If both headers are missing, every
             // tunnel client falls into the single key "t|".
             string ip = req.IsTunnel ? "t|" + (req.Header("Cf-Connecting-Ip") ?? req.Header("X-Forwarded-For") ?? "") : req.RemoteIp ?? "";
-            List<DateTime> fl = _fails.GetOrAdd(ip, _ => new List<DateTime>()),
-                           tl = _fails.GetOrAdd("tunel", _ => new List<DateTime>());
+            List<DateTime> ipHatalari = _fails.GetOrAdd(ip, _ => new List<DateTime>()),
+                           tunelHatalari = _fails.GetOrAdd("tunel", _ => new List<DateTime>());
             // Failures older than five minutes are pruned before counting, so the ninth attempt
             // within five minutes is refused. The list is locked because concurrent logins share
             // it.
-            lock (fl) { fl.RemoveAll(d => (DateTime.UtcNow - d).TotalMinutes > 5); if (fl.Count >= 8) throw new PosError(429, "Çok fazla hatalı deneme. 5 dakika sonra tekrar deneyin."); }
+            lock (ipHatalari) { ipHatalari.RemoveAll(d => (DateTime.UtcNow - d).TotalMinutes > 5); if (ipHatalari.Count >= 8) throw new PosError(429, "Çok fazla hatalı deneme. 5 dakika sonra tekrar deneyin."); }
             // Over the tunnel, one counter named "tunel" is shared by every remote address. Forty
             // failures within an hour block tunnel logins for all couriers, even when each address
             // stays under its own limit of eight.
-            if (req.IsTunnel) lock (tl) { tl.RemoveAll(d => (DateTime.UtcNow - d).TotalMinutes > 60); if (tl.Count >= 40) throw new PosError(429, "İnternetten girişte çok fazla hatalı deneme. 1 saat sonra tekrar deneyin."); }
+            if (req.IsTunnel) lock (tunelHatalari) { tunelHatalari.RemoveAll(d => (DateTime.UtcNow - d).TotalMinutes > 60); if (tunelHatalari.Count >= 40) throw new PosError(429, "İnternetten girişte çok fazla hatalı deneme. 1 saat sonra tekrar deneyin."); }
             // Only failed attempts are recorded, and a successful login never clears earlier
             // entries. A courier who fails seven times and then succeeds still has seven failures
             // counted for the rest of the window.
-            Action fail = () => { lock (fl) fl.Add(DateTime.UtcNow); if (req.IsTunnel) lock (tl) tl.Add(DateTime.UtcNow); };
+            Action fail = () => { lock (ipHatalari) ipHatalari.Add(DateTime.UtcNow); if (req.IsTunnel) lock (tunelHatalari) tunelHatalari.Add(DateTime.UtcNow); };
             // işletme: kodu boşsa varsayılan işletme (normalde tek işletme)
             string tenant = J.S(b, "tenant").Trim(), pin = J.S(b, "pin").Trim();
             // An unknown nonempty code gives null here and is counted as a failure. Only an empty
@@ -71,17 +71,17 @@ namespace WebPos {
             var trow = Tenants.Find(tenant) ?? (tenant.Length == 0 ? Tenants.Default() : null);
             if (trow == null || L(trow["active"]) != 1) { fail(); throw new PosError(404, "İşletme bulunamadı."); }
             TenantDb t = Tenants.Open(S(trow["code"]));
-            Dictionary<string, object> cp = Paket.CourierType(t);
+            Dictionary<string, object> kuryeTipi = Paket.CourierType(t);
             // PINs shorter than four characters skip the query and count as a failure. The lookup
             // matches the PIN alone, so SetPin's rule that a PIN is unique within a tenant is what
             // picks out a single courier.
-            var row = cp == null || pin.Length < 4 ? null : t.Get("SELECT e.id, e.name FROM kurye_pins k JOIN entities e ON e.id=k.entity_id WHERE k.pin=? AND e.type_id=? AND e.active=1", pin, L(cp["id"]));
+            var row = kuryeTipi == null || pin.Length < 4 ? null : t.Get("SELECT e.id, e.name FROM kurye_pins k JOIN entities e ON e.id=k.entity_id WHERE k.pin=? AND e.type_id=? AND e.active=1", pin, L(kuryeTipi["id"]));
             if (row == null) { fail(); throw new PosError(401, "PIN hatalı."); }
             string token = Crypto.RandomHex(24);
-            _s[token] = new Oturum { Tenant = t.Code, EntityId = L(row["id"]), Name = S(row["name"]), Exp = DateTime.UtcNow.AddHours(12) };
+            _acikOturumlar[token] = new Oturum { Tenant = t.Code, EntityId = L(row["id"]), Name = S(row["name"]), Exp = DateTime.UtcNow.AddHours(12) };
             // Expired sessions are only swept here at login. Until then, a stale entry stays in
             // the dictionary and is rejected by its expiry check in Auth.
-            foreach (var kv in _s.Where(x => x.Value.Exp < DateTime.UtcNow).ToList()) { Oturum _o; _s.TryRemove(kv.Key, out _o); }
+            foreach (var kv in _acikOturumlar.Where(x => x.Value.Exp < DateTime.UtcNow).ToList()) { Oturum _o; _acikOturumlar.TryRemove(kv.Key, out _o); }
             return J.Obj("token", token, "name", S(row["name"]), "business", t.Setting("name", ""), "tenant", t.Code);
         }
 
@@ -123,7 +123,7 @@ namespace WebPos {
 
         // kurye tahsil eder (Paket.Deliver)
         public static Dictionary<string, object> Deliver(Req req, Dictionary<string, object> b) {
-            var _au = Auth(req, b); TenantDb t = _au.Item1; Oturum o = _au.Item2;
+            var dogrulama = Auth(req, b); TenantDb t = dogrulama.Item1; Oturum o = dogrulama.Item2;
             long id = (long)J.Num(b, "ticketId");
             long tp = L(Paket.CourierType(t)["id"]);
             // Repeating the ownership and open-state check here means a courier can only settle
@@ -153,7 +153,7 @@ namespace WebPos {
             if (ct == null) return J.Obj("couriers", new List<object>(), "courierType", null, "lanOk", App.LanOk, "urls", Sistem.LanUrls(port).Cast<object>().ToList(), "tenant", t.Code);
             var pins = t.All("SELECT entity_id, pin FROM kurye_pins").ToDictionary(r => L(r["entity_id"]), r => S(r["pin"]));
             var list = t.All("SELECT id,name,custom,active FROM entities WHERE type_id=? ORDER BY name", L(ct["id"])).Select(e => (object)J.Obj("id", L(e["id"]), "name", S(e["name"]), "active", L(e["active"]) == 1, "pin", pins.ContainsKey(L(e["id"])) ? pins[L(e["id"])] : "", "phone", Field(Cust(S(e["custom"])), "tel"))).ToList();
-            var online = _s.Values.Where(o => o.Tenant == t.Code && o.Exp > DateTime.UtcNow).Select(o => o.EntityId).Distinct().ToList();
+            var online = _acikOturumlar.Values.Where(o => o.Tenant == t.Code && o.Exp > DateTime.UtcNow).Select(o => o.EntityId).Distinct().ToList();
             return J.Obj("couriers", list, "courierType", S(ct["name"]), "online", online,
                 "lanOk", App.LanOk, "urls", Sistem.LanUrls(port).Cast<object>().ToList(), "tenant", t.Code);
         }
@@ -168,7 +168,7 @@ namespace WebPos {
             if (ct == null || t.Get("SELECT id FROM entities WHERE id=? AND type_id=?", id, L(ct["id"])) == null) throw new PosError(404, "Kurye bulunamadı.");
             // An empty PIN deletes the stored PIN and drops that courier's open sessions in this
             // tenant.
-            if (pin.Length == 0) { t.Run("DELETE FROM kurye_pins WHERE entity_id=?", id); _s.Where(x => x.Value.Tenant == t.Code && x.Value.EntityId == id).ToList().ForEach(x => { Oturum _o; _s.TryRemove(x.Key, out _o); }); return J.Obj("ok", true, "pin", ""); }
+            if (pin.Length == 0) { t.Run("DELETE FROM kurye_pins WHERE entity_id=?", id); _acikOturumlar.Where(x => x.Value.Tenant == t.Code && x.Value.EntityId == id).ToList().ForEach(x => { Oturum _o; _acikOturumlar.TryRemove(x.Key, out _o); }); return J.Obj("ok", true, "pin", ""); }
             if (pin == "auto") {
                 using (var rng = RandomNumberGenerator.Create()) {
                     var buf = new byte[4];
@@ -187,7 +187,7 @@ namespace WebPos {
             if (used != null) throw new PosError(400, "Bu PIN başka bir kuryede kullanılıyor.");
             t.Upsert("kurye_pins", new[] { "entity_id" }, new[] { "entity_id", "pin", "created_at" }, id, pin, Schema.Now());
             // PIN değişince o kuryenin açık oturumları kapanır (tekrar girmesi gerekir)
-            _s.Where(x => x.Value.Tenant == t.Code && x.Value.EntityId == id).ToList().ForEach(x => { Oturum _o; _s.TryRemove(x.Key, out _o); });
+            _acikOturumlar.Where(x => x.Value.Tenant == t.Code && x.Value.EntityId == id).ToList().ForEach(x => { Oturum _o; _acikOturumlar.TryRemove(x.Key, out _o); });
             return J.Obj("ok", true, "pin", pin);
         }
     }
