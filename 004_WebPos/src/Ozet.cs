@@ -46,13 +46,13 @@ public static class Ozet
         // Without a customer entity type, both package counts stay 0.
         if (customerType > 0)
         {
-            var open2 = t.All("SELECT DISTINCT t.id FROM tickets t JOIN ticket_entities te ON te.ticket_id=t.id WHERE t.is_closed=0 AND te.type_id=?", customerType).Select(r => L(r["id"])).ToList();
+            var openCustomerTickets = t.All("SELECT DISTINCT t.id FROM tickets t JOIN ticket_entities te ON te.ticket_id=t.id WHERE t.is_closed=0 AND te.type_id=?", customerType).Select(r => L(r["id"])).ToList();
             var onRoadIds = courierId == 0 ? new HashSet<long>() : new HashSet<long>(t.All("SELECT DISTINCT t.id FROM tickets t JOIN ticket_entities te ON te.ticket_id=t.id WHERE t.is_closed=0 AND te.type_id=? AND te.entity_id>0", courierId).Select(r => L(r["id"])));
             // A delivery order counts as on the road only if it also has an open courier entity
             // with a real id (entity_id>0); every other open customer order counts as waiting, so
             // waiting plus onRoad always equals the open customer orders.
-            onRoad = open2.Count(id => onRoadIds.Contains(id));
-            waiting = open2.Count - onRoad;
+            onRoad = openCustomerTickets.Count(id => onRoadIds.Contains(id));
+            waiting = openCustomerTickets.Count - onRoad;
         }
 
         // Calls are counted from midnight of the server's local date, compared as a "yyyy-MM-dd"

@@ -148,10 +148,10 @@ namespace WebPos
             }
             if (ct == null) return J.Obj("couriers", new List<object>(), "wp", aralik ? 0 : wp, "from", aralik ? from : "", "to", aralik ? to : "");
             long cid = L(ct["id"]);
-            string kap = aralik ? "t.date>=? AND t.date<?" : "t.wp_id=?";
+            string kosul = aralik ? "t.date>=? AND t.date<?" : "t.wp_id=?";
             var arg = aralik ? new object[] { cid, from, DateTime.ParseExact(to, "yyyy-MM-dd", CultureInfo.InvariantCulture).AddDays(1).ToString("yyyy-MM-dd") } : new object[] { cid, wp };
-            var tk = db.All("SELECT te.entity_id, te.name, t.id, t.total, t.remaining, t.is_closed FROM tickets t JOIN ticket_entities te ON te.ticket_id=t.id WHERE te.type_id=? AND te.entity_id>0 AND t.states NOT LIKE '%Cancelled%' AND " + kap, arg);
-            var od = db.All("SELECT te.entity_id, p.name, IFNULL(pt.is_cash,0) AS cash, SUM(p.amount) AS amount FROM payments p JOIN tickets t ON t.id=p.ticket_id JOIN ticket_entities te ON te.ticket_id=t.id LEFT JOIN payment_types pt ON pt.id=p.payment_type_id WHERE te.type_id=? AND te.entity_id>0 AND t.states NOT LIKE '%Cancelled%' AND " + kap + " GROUP BY te.entity_id, p.name, pt.is_cash ORDER BY p.name", arg);
+            var tk = db.All("SELECT te.entity_id, te.name, t.id, t.total, t.remaining, t.is_closed FROM tickets t JOIN ticket_entities te ON te.ticket_id=t.id WHERE te.type_id=? AND te.entity_id>0 AND t.states NOT LIKE '%Cancelled%' AND " + kosul, arg);
+            var od = db.All("SELECT te.entity_id, p.name, IFNULL(pt.is_cash,0) AS cash, SUM(p.amount) AS amount FROM payments p JOIN tickets t ON t.id=p.ticket_id JOIN ticket_entities te ON te.ticket_id=t.id LEFT JOIN payment_types pt ON pt.id=p.payment_type_id WHERE te.type_id=? AND te.entity_id>0 AND t.states NOT LIKE '%Cancelled%' AND " + kosul + " GROUP BY te.entity_id, p.name, pt.is_cash ORDER BY p.name", arg);
             var adlar = db.All("SELECT id, name FROM entities WHERE type_id=?", cid).ToDictionary(r => L(r["id"]), r => S(r["name"]));
             var liste = tk.GroupBy(r => L(r["entity_id"])).Select(g =>
             {

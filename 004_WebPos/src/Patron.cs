@@ -52,27 +52,27 @@ namespace WebPos
 
             long wpId = L(wp["id"]);
             // Any value other than "onceki", "7gun" or "ay", including null, falls back to "gun".
-            string rng = aralik == "onceki" || aralik == "7gun" || aralik == "ay" ? aralik : "gun";
+            string periodKind = aralik == "onceki" || aralik == "7gun" || aralik == "ay" ? aralik : "gun";
             var now = DateTime.Now;
             List<long> ids, prevIds;
-            if (rng == "onceki")
+            if (periodKind == "onceki")
             {
                 var prev = db.Get("SELECT * FROM work_periods WHERE id<? ORDER BY id DESC LIMIT 1", wpId);
                 if (prev == null) return J.Obj("business", db.Setting("name", ""), "workPeriod", null,
-                    "currency", db.Setting("currency", "₺"), "aralik", rng);
+                    "currency", db.Setting("currency", "₺"), "aralik", periodKind);
                 wp = prev; wpId = L(prev["id"]);
                 ids = new List<long> { wpId };
                 // The comparison for "onceki" is the period just before the previous one, so both
                 // move back one step together.
                 prevIds = Ids(db, "SELECT id FROM work_periods WHERE id<? ORDER BY id DESC LIMIT 1", wpId);
             }
-            else if (rng == "7gun") { ids = Ids(db, "SELECT id FROM work_periods WHERE start_at>=? ORDER BY id", Ts(now.Date.AddDays(-6))); prevIds = Ids(db, "SELECT id FROM work_periods WHERE start_at>=? AND start_at<? ORDER BY id", Ts(now.Date.AddDays(-13)), Ts(now.Date.AddDays(-6))); }
-            else if (rng == "ay") { var s1 = new DateTime(now.Year, now.Month, 1); ids = Ids(db, "SELECT id FROM work_periods WHERE start_at>=? ORDER BY id", Ts(s1)); prevIds = Ids(db, "SELECT id FROM work_periods WHERE start_at>=? AND start_at<? ORDER BY id", Ts(s1.AddMonths(-1)), Ts(now.Date.AddMonths(-1).AddDays(1))); }
+            else if (periodKind == "7gun") { ids = Ids(db, "SELECT id FROM work_periods WHERE start_at>=? ORDER BY id", Ts(now.Date.AddDays(-6))); prevIds = Ids(db, "SELECT id FROM work_periods WHERE start_at>=? AND start_at<? ORDER BY id", Ts(now.Date.AddDays(-13)), Ts(now.Date.AddDays(-6))); }
+            else if (periodKind == "ay") { var monthStart = new DateTime(now.Year, now.Month, 1); ids = Ids(db, "SELECT id FROM work_periods WHERE start_at>=? ORDER BY id", Ts(monthStart)); prevIds = Ids(db, "SELECT id FROM work_periods WHERE start_at>=? AND start_at<? ORDER BY id", Ts(monthStart.AddMonths(-1)), Ts(now.Date.AddMonths(-1).AddDays(1))); }
             else { ids = new List<long> { wpId }; prevIds = Ids(db, "SELECT id FROM work_periods WHERE id<? ORDER BY id DESC LIMIT 1", wpId); }
             string inIds = In(ids);
-            var T = db.Get("SELECT COUNT(*) AS n, SUM(total) AS total, SUM(CASE WHEN is_closed=1 THEN 1 ELSE 0 END) AS closed FROM tickets WHERE wp_id IN " + inIds);
-            double total = D(T["total"]);
-            long cnt = L(T["n"]);
+            var ticketSums = db.Get("SELECT COUNT(*) AS n, SUM(total) AS total, SUM(CASE WHEN is_closed=1 THEN 1 ELSE 0 END) AS closed FROM tickets WHERE wp_id IN " + inIds);
+            double total = D(ticketSums["total"]);
+            long cnt = L(ticketSums["n"]);
 
             var payments = db.All("SELECT name, SUM(amount) AS amount, COUNT(*) AS n FROM payments WHERE wp_id IN " + inIds + " GROUP BY name ORDER BY SUM(amount) DESC")
                 .Select(r => (object)J.Obj("name", S(r["name"]), "amount", R(D(r["amount"])), "count", L(r["n"]))).ToList();
@@ -117,7 +117,7 @@ namespace WebPos
             }
 
             var daily = new List<object>();
-            if (rng == "7gun" || rng == "ay")
+            if (periodKind == "7gun" || periodKind == "ay")
                 foreach (var r in db.All("SELECT substr(w.start_at,1,10) AS d, COUNT(t.id) AS n, SUM(t.total) AS s FROM work_periods w LEFT JOIN tickets t ON t.wp_id=w.id WHERE w.id IN " + inIds + " GROUP BY substr(w.start_at,1,10) ORDER BY d"))
                     daily.Add(J.Obj("date", S(r["d"]), "tickets", L(r["n"]), "amount", R(D(r["s"]))));
 
@@ -135,7 +135,7 @@ namespace WebPos
                 for (int i = firstBusy; i <= lastBusy; i++) hourly.Add(J.Obj("hour", hourOrder[i], "amount", R(hours[hourOrder[i]])));
 
             // açık masalar - yalnız gün görünümünde.
-            var open = (rng != "gun" ? new List<Dictionary<string, object>>() : db.All("SELECT id, number, date, remaining, total FROM tickets WHERE is_closed=0 ORDER BY date"))
+            var open = (periodKind != "gun" ? new List<Dictionary<string, object>>() : db.All("SELECT id, number, date, remaining, total FROM tickets WHERE is_closed=0 ORDER BY date"))
                 .Select(t => {
                     var ents = db.All("SELECT name FROM ticket_entities WHERE ticket_id=? AND name<>''", t["id"]);
                     return (object)J.Obj("id", L(t["id"]), "number", L(t["number"]), "date", S(t["date"]),
@@ -152,19 +152,19 @@ namespace WebPos
                 "business", db.Setting("name", ""),
                 "currency", db.Setting("currency", "₺"),
                 "now", Schema.Now(),
-                "aralik", rng,
+                "aralik", periodKind,
                 "days", ids.Count,
                 "daily", daily,
                 "users", userAgg.OrderByDescending(kv => kv.Value[1]).Take(12)
                     .Select(kv => (object)J.Obj("name", kv.Key, "qty", kv.Value[0], "amount", R(kv.Value[1]))).ToList(),
                 "workPeriod", J.Obj("id", wpId,
                     // gün/önceki: dönemin açılışı; 7g/ay: periyot başlangıcı.
-                    "start", rng == "gun" || rng == "onceki" ? S(wp["start_at"]) : start,
+                    "start", periodKind == "gun" || periodKind == "onceki" ? S(wp["start_at"]) : start,
                     "end", S(wp["end_at"]),
-                    "open", rng == "gun" && S(wp["end_at"]).Length == 0),
+                    "open", periodKind == "gun" && S(wp["end_at"]).Length == 0),
                 "total", R(total),
                 "tickets", cnt,
-                "closed", L(T["closed"]),
+                "closed", L(ticketSums["closed"]),
                 "average", cnt > 0 ? R(total / cnt) : 0.0,
                 "previousTotal", prevIds.Count == 0 ? null : (object)R(prevTotal),
                 "payments", payments,

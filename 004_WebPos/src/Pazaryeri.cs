@@ -27,7 +27,7 @@ CREATE INDEX IF NOT EXISTS ix_pazar_tarih ON pazar_siparisleri(kaynak, created_a
     readonly string[] _alanlar, _gizli;
     readonly Func<TenantDb, List<Dictionary<string, object>>> _cek;
     readonly Action<TenantDb, string> _onayla;
-    readonly object _lk = new object();
+    readonly object _cekimKilidi = new object();
     Thread _th;
 
     /// <param name="alanlar">işletme ayarları (kod_ öneksiz); gizliler durumda yalnız var/yok gösterilir</param>
@@ -72,7 +72,7 @@ CREATE INDEX IF NOT EXISTS ix_pazar_tarih ON pazar_siparisleri(kaynak, created_a
     // ---------------- çekme ----------------
     /// <summary>Yeni siparişleri çeker ve adisyona çevirir. Aynı işletmede çekimler sırayla çalışır.</summary>
     public Dictionary<string, object> Cek(TenantDb db) {
-        lock (_lk) {
+        lock (_cekimKilidi) {
             db.SetSetting(Kod + "_son", Schema.Now());
             List<Dictionary<string, object>> gelen;
             try { gelen = _cek(db); db.SetSetting(Kod + "_hata", ""); }
@@ -151,7 +151,7 @@ CREATE INDEX IF NOT EXISTS ix_pazar_tarih ON pazar_siparisleri(kaynak, created_a
     // ---------------- arka plan ----------------
     /// <summary>Tek iş parçacığı: açık işletmelerden bu platformu açanları kendi aralığıyla (en az 10 sn, varsayılan 60) çeker.</summary>
     public void Baslat() {
-        lock (_lk) { if (_th != null) return; _th = new Thread(Dongu) { IsBackground = true, Name = Kod }; }
+        lock (_cekimKilidi) { if (_th != null) return; _th = new Thread(Dongu) { IsBackground = true, Name = Kod }; }
         _th.Start();
     }
     void Dongu() {

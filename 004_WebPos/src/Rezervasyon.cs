@@ -97,15 +97,15 @@ CREATE INDEX IF NOT EXISTS ix_rez_tel ON rezervasyonlar(telefon);";
         if (!Aktif(db)) return J.Obj("aktif", false);
         string bugun = Bugun();
         string saat = DateTime.Now.ToString("HH:mm", CultureInfo.InvariantCulture);
-        string on5 = DateTime.Now.AddMinutes(15).ToString("HH:mm", CultureInfo.InvariantCulture);
+        string onBesDakikaSonra = DateTime.Now.AddMinutes(15).ToString("HH:mm", CultureInfo.InvariantCulture);
         var r = db.All("SELECT * FROM rezervasyonlar WHERE tarih=? AND durum='bekliyor' ORDER BY saat", bugun);
         // Ordinal string comparison orders times correctly only because saat is always zero-padded
         // "HH:mm".
         Dictionary<string, object> sira = r.FirstOrDefault(x => string.CompareOrdinal(S(x["saat"]), saat) >= 0);
-        // Near midnight the +15 minutes wraps around (23:50 gives 00:05). on5 is then not greater
+        // Near midnight the +15 minutes wraps around (23:50 gives 00:05). onBesDakikaSonra is then not greater
         // than saat, and the "near" list is left empty instead of matching the whole day.
-        List<object> yakin = string.CompareOrdinal(on5, saat) > 0
-            ? r.Where(x => string.CompareOrdinal(S(x["saat"]), saat) >= 0 && string.CompareOrdinal(S(x["saat"]), on5) <= 0).Select(Json).ToList()
+        List<object> yakin = string.CompareOrdinal(onBesDakikaSonra, saat) > 0
+            ? r.Where(x => string.CompareOrdinal(S(x["saat"]), saat) >= 0 && string.CompareOrdinal(S(x["saat"]), onBesDakikaSonra) <= 0).Select(Json).ToList()
             : new List<object>();
         return J.Obj("aktif", true, "bugun", r.Count, "kisi", r.Sum(x => L(x["kisi"])),
             "sira", sira == null ? null : Json(sira), "yakin", yakin);

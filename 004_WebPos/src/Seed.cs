@@ -102,11 +102,11 @@ namespace WebPos
         {
             // Checks per mode, so calling this again adds only the screens that are missing and
             // never duplicates one.
-            Func<string, bool> var = mode => t.Get("SELECT id FROM entity_screens WHERE ticket_type_id=? AND mode=?", ttPaket, mode) != null;
-            if (!var("paket")) t.Insert("INSERT INTO entity_screens(name,type_id,ticket_type_id,mode,columns,sort) VALUES('Paket Servis',?,?,'paket',0,1)", etPaketci, ttPaket);
-            if (!var("search")) t.Insert("INSERT INTO entity_screens(name,type_id,ticket_type_id,mode,columns,sort) VALUES('Müşteri Ara',?,?,'search',0,90)", etMus, ttPaket);
-            if (!var("calls")) t.Insert("INSERT INTO entity_screens(name,type_id,ticket_type_id,mode,columns,sort) VALUES('Gelen Aramalar',?,?,'calls',0,91)", etMus, ttPaket);
-            if (!var("couriers")) t.Insert("INSERT INTO entity_screens(name,type_id,ticket_type_id,mode,columns,sort) VALUES('Paketçi Hesabı',?,?,'couriers',0,92)", etPaketci, ttPaket);
+            Func<string, bool> ekranVar = mode => t.Get("SELECT id FROM entity_screens WHERE ticket_type_id=? AND mode=?", ttPaket, mode) != null;
+            if (!ekranVar("paket")) t.Insert("INSERT INTO entity_screens(name,type_id,ticket_type_id,mode,columns,sort) VALUES('Paket Servis',?,?,'paket',0,1)", etPaketci, ttPaket);
+            if (!ekranVar("search")) t.Insert("INSERT INTO entity_screens(name,type_id,ticket_type_id,mode,columns,sort) VALUES('Müşteri Ara',?,?,'search',0,90)", etMus, ttPaket);
+            if (!ekranVar("calls")) t.Insert("INSERT INTO entity_screens(name,type_id,ticket_type_id,mode,columns,sort) VALUES('Gelen Aramalar',?,?,'calls',0,91)", etMus, ttPaket);
+            if (!ekranVar("couriers")) t.Insert("INSERT INTO entity_screens(name,type_id,ticket_type_id,mode,columns,sort) VALUES('Paketçi Hesabı',?,?,'couriers',0,92)", etPaketci, ttPaket);
         }
 
         // Yerleşik bölümler (Paket Servis / Gel-Al) kurulur ya da güncellenir.
@@ -250,7 +250,7 @@ namespace WebPos
         private static void YerlesikDepartman(TenantDb t, string anahtar, string ad, long tt, long menu, string fiyat, int sira)
         {
             long id;
-            var kayit = (Dictionary<string, object>)null;
+            Dictionary<string, object> kayit = null;
             // The department saved earlier is reused only if it still points to this ticket type.
             // Otherwise the oldest department of that type is used, and only when none exists is a
             // new one inserted.
