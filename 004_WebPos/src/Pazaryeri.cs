@@ -201,10 +201,10 @@ CREATE INDEX IF NOT EXISTS ix_pazar_tarih ON pazar_siparisleri(kaynak, created_a
     /// <summary>/api/kod: durum; /ayar (manage): ayarlar; /siparisler?gun=: sipariş listesi; /cek: şimdi çek.</summary>
     public object Api(Session s, Req req, string path) {
         TenantDb t = s.T;
-        string a = path.Length > Kod.Length + 6 ? path.Substring(Kod.Length + 6) : "";
+        string altYol = path.Length > Kod.Length + 6 ? path.Substring(Kod.Length + 6) : "";
         bool post = req.Method == "POST";
-        if (a == "") return Durum(t);
-        if (a == "ayar" && post) {
+        if (altYol == "") return Durum(t);
+        if (altYol == "ayar" && post) {
             s.Need("manage", Ad + " ayarları");
             var b = req.JsonBody(1000000);
             if (J.Has(b, "aktif")) t.SetSetting(Kod + "_aktif", J.IsTrue(b, "aktif") ? "1" : "0");
@@ -217,14 +217,14 @@ CREATE INDEX IF NOT EXISTS ix_pazar_tarih ON pazar_siparisleri(kaynak, created_a
             Hub.Publish(t.Code, "config", J.Obj("table", "settings"));
             return Durum(t);
         }
-        if (a == "siparisler") {
+        if (altYol == "siparisler") {
             string gun = req.Q("gun") ?? Bugun();
             return J.Obj("siparisler", t.All("SELECT * FROM pazar_siparisleri WHERE kaynak=? AND created_at>=? AND created_at<? ORDER BY id DESC LIMIT 500", Kod, gun, gun + "~")
                 .Select(r => (object)J.Obj("id", L(r["id"]), "disId", S(r["dis_id"]), "numara", S(r["numara"]), "platform", S(r["platform"]), "musteri", S(r["musteri"]),
                     "telefon", S(r["telefon"]), "adres", S(r["adres"]), "not", S(r["notu"]), "odeme", S(r["odeme"]), "odendi", L(r["odendi"]) == 1,
                     "toplam", D(r["toplam"]), "satirlar", J.Parse(S(r["satirlar"])), "durum", S(r["durum"]), "hata", S(r["hata"]), "ticketId", L(r["ticket_id"]), "tarih", S(r["created_at"]))).ToList());
         }
-        if (a == "cek" && post) {
+        if (altYol == "cek" && post) {
             if (!Aktif(t)) throw new PosError(409, Ad + " siparişleri kapalı (ayarlardan açılır).");
             return Cek(t);
         }

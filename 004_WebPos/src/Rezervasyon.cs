@@ -116,9 +116,9 @@ CREATE INDEX IF NOT EXISTS ix_rez_tel ON rezervasyonlar(telefon);";
         TenantDb t = s.T;
         // Everything after the first nine characters of the path is the endpoint name. A path of
         // nine characters or fewer gives "", which is the list endpoint.
-        string a = path.Length > 8 ? path.Substring(9) : "";
+        string altYol = path.Length > 8 ? path.Substring(9) : "";
 
-        if (a == "ayar" && req.Method == "POST") {
+        if (altYol == "ayar" && req.Method == "POST") {
             s.Need("manage", "Rezervasyon sistemi aç / kapat");
             bool on = J.IsTrue(req.JsonBody(1000000), "aktif");
             t.SetSetting("rez_aktif", on ? "1" : "0");
@@ -130,7 +130,7 @@ CREATE INDEX IF NOT EXISTS ix_rez_tel ON rezervasyonlar(telefon);";
         // back on while it is off.
         if (!Aktif(t)) throw new PosError(409, "Rezervasyon sistemi kapalı (Yönetim → Ayarlar'dan açılır).");
 
-        switch (a) {
+        switch (altYol) {
         case "sayac":
             // Yalnız okur, hiçbir şey yazmaz.
             return Ozet(t);
@@ -165,7 +165,7 @@ CREATE INDEX IF NOT EXISTS ix_rez_tel ON rezervasyonlar(telefon);";
         if (req.Method != "POST") throw new PosError(404, "Bulunamadı");
         Dictionary<string, object> b = req.JsonBody(1000000);
 
-        switch (a) {
+        switch (altYol) {
         case "kaydet": {
             long id = (long)J.Num(b, "id");
             // A negative id is treated as 0, which means a new booking.
@@ -210,7 +210,7 @@ CREATE INDEX IF NOT EXISTS ix_rez_tel ON rezervasyonlar(telefon);";
             if (masa.Length > 0) {
                 int dk = int.Parse(saat.Substring(0, 2)) * 60 + int.Parse(saat.Substring(3, 2));
                 // id<>? excludes the booking itself. On an insert, id is already the new row's id.
-                Dictionary<string, object> cak = t.All(
+                Dictionary<string, object> cakisan = t.All(
                     "SELECT saat, musteri FROM rezervasyonlar WHERE tarih=? AND masa=? AND durum='bekliyor' AND id<>?",
                     tarih, masa, id).FirstOrDefault(x => {
                         string cs = S(x["saat"]);
@@ -221,7 +221,7 @@ CREATE INDEX IF NOT EXISTS ix_rez_tel ON rezervasyonlar(telefon);";
                         // compared.
                         return Math.Abs(dk2 - dk) < 120;
                     });
-                if (cak != null) uyari = masa + " için " + S(cak["saat"]) + "'de " + S(cak["musteri"]) + " rezervasyonu var.";
+                if (cakisan != null) uyari = masa + " için " + S(cakisan["saat"]) + "'de " + S(cakisan["musteri"]) + " rezervasyonu var.";
             }
             Adisyon.Audit(t, s, "Rezervasyon", tarih + " " + saat + " " + musteri + " (" + kisi + " kişi)");
             Hub.Publish(t.Code, "rez", J.Obj("tur", "kayit", "id", id));
