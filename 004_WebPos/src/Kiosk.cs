@@ -50,20 +50,20 @@ CREATE INDEX IF NOT EXISTS ix_kiosk_orders_status ON kiosk_orders(status, id);";
         {
             // Any token that does not split into exactly three dot-separated parts, including null
             // or empty, falls through to the 401 below.
-            var pr = (tok ?? "").Trim().Split('.');
-            if (pr.Length == 3)
+            var parcalar = (tok ?? "").Trim().Split('.');
+            if (parcalar.Length == 3)
             {
-                var te = Tenants.Find(pr[0]);
+                var te = Tenants.Find(parcalar[0]);
                 if (te != null && L(te["active"]) == 1)
                 {
                     var tdb = Tenants.Open(S(te["code"]));
                     // A non-numeric device part leaves did at 0, which no device row matches, so
                     // it ends in 401 like any wrong key.
-                    long did; long.TryParse(pr[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out did);
+                    long did; long.TryParse(parcalar[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out did);
                     var d = tdb.Get("SELECT * FROM kiosk_devices WHERE id=?", did);
                     // Only the SHA-256 hex of the secret part is stored; the comparison goes
                     // through Crypto.FixedEquals rather than ==.
-                    if (d != null && Crypto.FixedEquals(Crypto.Sha256Hex(Encoding.UTF8.GetBytes(pr[2])), S(d["token_hash"])))
+                    if (d != null && Crypto.FixedEquals(Crypto.Sha256Hex(Encoding.UTF8.GetBytes(parcalar[2])), S(d["token_hash"])))
                     {
                         // Every successful check, including plain menu reads, refreshes last_seen
                         // and the caller IP, cut to 60 characters.

@@ -44,14 +44,14 @@ namespace WebPos
                 foreach (var r in db.All("SELECT id FROM tickets WHERE is_closed=0 AND ticket_type_id IN (" + string.Join(",", tipler) + ") ORDER BY id"))
                 {
                     var t = Adisyon.Load(db, L(r["id"]));
-                    var mu = t.Entities.FirstOrDefault(e => e.TypeId == cust && cust > 0);
-                    var ku = t.Entities.FirstOrDefault(e => e.TypeId == cid && cid > 0 && e.EntityId > 0);
-                    var c = mu == null ? new Dictionary<string, object>() : Cust(mu.Custom);
+                    var musteriVarligi = t.Entities.FirstOrDefault(e => e.TypeId == cust && cust > 0);
+                    var kuryeVarligi = t.Entities.FirstOrDefault(e => e.TypeId == cid && cid > 0 && e.EntityId > 0);
+                    var c = musteriVarligi == null ? new Dictionary<string, object>() : Cust(musteriVarligi.Custom);
                     var adr = t.Tags.FirstOrDefault(g => g.S == "Adres"); var pay = t.Tags.FirstOrDefault(g => g.S == "Ödeme");
                     paketler.Add(J.Obj("id", t.Id, "number", t.Number, "date", t.Date, "typeId", t.TypeId, "total", R2(t.Sum), "remaining", R2(t.Remaining), "note", t.Note,
-                        "customer", mu == null ? null : J.Obj("id", mu.EntityId, "name", mu.Name, "phone", Field(c, "tel"), "address", adr != null ? adr.V : Field(c, "adres|address"), "note", Field(c, "^not")),
-                        "payment", pay == null ? "" : pay.V, "courier", ku == null ? null : J.Obj("id", ku.EntityId, "name", ku.Name),
-                        "state", ku == null ? "waiting" : "onRoad",
+                        "customer", musteriVarligi == null ? null : J.Obj("id", musteriVarligi.EntityId, "name", musteriVarligi.Name, "phone", Field(c, "tel"), "address", adr != null ? adr.V : Field(c, "adres|address"), "note", Field(c, "^not")),
+                        "payment", pay == null ? "" : pay.V, "courier", kuryeVarligi == null ? null : J.Obj("id", kuryeVarligi.EntityId, "name", kuryeVarligi.Name),
+                        "state", kuryeVarligi == null ? "waiting" : "onRoad",
                         "items", t.Orders.Where(z => z.State("GStatus") != "Void").Select(z => (object)J.Obj("name", z.Name, "qty", z.Qty, "portion", z.Portion == "Normal" ? "" : z.Portion)).ToList()));
                 }
             var kuryeler = cid == 0 ? new List<object>() : db.All("SELECT e.id, e.name, e.custom, (SELECT COUNT(*) FROM ticket_entities te JOIN tickets t ON t.id=te.ticket_id WHERE te.entity_id=e.id AND te.type_id=? AND t.is_closed=0) AS n FROM entities e WHERE e.type_id=? AND e.active=1 ORDER BY e.name", cid, cid)

@@ -87,8 +87,8 @@ namespace WebPos
             var a = Oku(db, "qr_vitrin");
             var d = Alfa.J.S(a, "dosya");
             if (d.Length > 0) h.Add(d);
-            try { foreach (var x in Alfa.J.LL(Alfa.J.Parse(db.Setting("qr_videolar", "[]")))) { var d2 = Alfa.J.S(Alfa.J.DD(x), "dosya"); if (d2.Length > 0) h.Add(d2); } } catch { }
-            foreach (var u in Alfa.J.DD(Ekstra(db)["urunler"])) { var d3 = Alfa.J.S(Alfa.J.DD(u.Value), "video"); if (d3.Length > 0) h.Add(d3); }
+            try { foreach (var x in Alfa.J.LL(Alfa.J.Parse(db.Setting("qr_videolar", "[]")))) { var listeDosyasi = Alfa.J.S(Alfa.J.DD(x), "dosya"); if (listeDosyasi.Length > 0) h.Add(listeDosyasi); } } catch { }
+            foreach (var u in Alfa.J.DD(Ekstra(db)["urunler"])) { var urunVideosu = Alfa.J.S(Alfa.J.DD(u.Value), "video"); if (urunVideosu.Length > 0) h.Add(urunVideosu); }
             return h;
         }
         static void Temizle(TenantDb db)
