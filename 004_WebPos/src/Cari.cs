@@ -72,12 +72,12 @@ CREATE INDEX IF NOT EXISTS ix_cari_hareket_wp ON cari_hareket(wp_id);";
       {
         var e = db.Get("SELECT id,name,custom FROM entities WHERE id=?", id);
         if (e == null) throw new PosError(404, "Müşteri bulunamadı.");
-        var cu = J.DD(J.Parse(S(e["custom"]).Length > 0 ? S(e["custom"]) : "{}"));
-        string tel = J.S(cu, "Telefon");
+        var ozelAlanlar = J.DD(J.Parse(S(e["custom"]).Length > 0 ? S(e["custom"]) : "{}"));
+        string tel = J.S(ozelAlanlar, "Telefon");
         // When there is no "Telefon" field, the first custom field whose name contains "Tel" is
         // used, in dictionary order.
-        if (tel.Length == 0) foreach (var kv in cu) if (kv.Key.IndexOf("Tel", StringComparison.OrdinalIgnoreCase) >= 0) { tel = J.S(kv.Value); break; }
-        string adr = J.S(cu, "Adres"); if (adr.Length == 0) adr = J.S(cu, "Adres 1");
+        if (tel.Length == 0) foreach (var kv in ozelAlanlar) if (kv.Key.IndexOf("Tel", StringComparison.OrdinalIgnoreCase) >= 0) { tel = J.S(kv.Value); break; }
+        string adr = J.S(ozelAlanlar, "Adres"); if (adr.Length == 0) adr = J.S(ozelAlanlar, "Adres 1");
         return J.Obj("key", key, "tur", "musteri", "ad", S(e["name"]), "telefon", tel, "adres", adr, "vergi", "", "notlar", "", "aktif", true, "entityId", id);
       }
       var r = db.Get("SELECT * FROM cari_hesap WHERE id=?", id);
@@ -174,8 +174,8 @@ CREATE INDEX IF NOT EXISTS ix_cari_hareket_wp ON cari_hareket(wp_id);";
       }
       foreach (var e in mus)
       {
-        var cu = J.DD(J.Parse(S(e["custom"]).Length > 0 ? S(e["custom"]) : "{}"));
-        string tel = J.S(cu, "Telefon");
+        var ozelAlanlar = J.DD(J.Parse(S(e["custom"]).Length > 0 ? S(e["custom"]) : "{}"));
+        string tel = J.S(ozelAlanlar, "Telefon");
         hesapListesi.Add(J.Obj("key", "m" + L(e["id"]), "tur", "musteri", "ad", S(e["name"]), "telefon", tel, "aktif", true));
       }
       foreach (var r in db.All("SELECT * FROM cari_hesap ORDER BY ad"))

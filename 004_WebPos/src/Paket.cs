@@ -150,18 +150,18 @@ namespace WebPos
             long cid = L(ct["id"]);
             string kosul = aralik ? "t.date>=? AND t.date<?" : "t.wp_id=?";
             var arg = aralik ? new object[] { cid, from, DateTime.ParseExact(to, "yyyy-MM-dd", CultureInfo.InvariantCulture).AddDays(1).ToString("yyyy-MM-dd") } : new object[] { cid, wp };
-            var tk = db.All("SELECT te.entity_id, te.name, t.id, t.total, t.remaining, t.is_closed FROM tickets t JOIN ticket_entities te ON te.ticket_id=t.id WHERE te.type_id=? AND te.entity_id>0 AND t.states NOT LIKE '%Cancelled%' AND " + kosul, arg);
-            var od = db.All("SELECT te.entity_id, p.name, IFNULL(pt.is_cash,0) AS cash, SUM(p.amount) AS amount FROM payments p JOIN tickets t ON t.id=p.ticket_id JOIN ticket_entities te ON te.ticket_id=t.id LEFT JOIN payment_types pt ON pt.id=p.payment_type_id WHERE te.type_id=? AND te.entity_id>0 AND t.states NOT LIKE '%Cancelled%' AND " + kosul + " GROUP BY te.entity_id, p.name, pt.is_cash ORDER BY p.name", arg);
+            var adisyonSatirlari = db.All("SELECT te.entity_id, te.name, t.id, t.total, t.remaining, t.is_closed FROM tickets t JOIN ticket_entities te ON te.ticket_id=t.id WHERE te.type_id=? AND te.entity_id>0 AND t.states NOT LIKE '%Cancelled%' AND " + kosul, arg);
+            var odemeSatirlari = db.All("SELECT te.entity_id, p.name, IFNULL(pt.is_cash,0) AS cash, SUM(p.amount) AS amount FROM payments p JOIN tickets t ON t.id=p.ticket_id JOIN ticket_entities te ON te.ticket_id=t.id LEFT JOIN payment_types pt ON pt.id=p.payment_type_id WHERE te.type_id=? AND te.entity_id>0 AND t.states NOT LIKE '%Cancelled%' AND " + kosul + " GROUP BY te.entity_id, p.name, pt.is_cash ORDER BY p.name", arg);
             var adlar = db.All("SELECT id, name FROM entities WHERE type_id=?", cid).ToDictionary(r => L(r["id"]), r => S(r["name"]));
-            var liste = tk.GroupBy(r => L(r["entity_id"])).Select(g =>
+            var liste = adisyonSatirlari.GroupBy(r => L(r["entity_id"])).Select(g =>
             {
                 var kapali = g.Where(r => L(r["is_closed"]) == 1).ToList();
-                var op = od.Where(r => L(r["entity_id"]) == g.Key).ToList();
+                var kuryeninOdemeleri = odemeSatirlari.Where(r => L(r["entity_id"]) == g.Key).ToList();
                 string ad; if (!adlar.TryGetValue(g.Key, out ad)) ad = S(g.First()["name"]);
                 return (object)J.Obj("id", g.Key, "name", ad, "delivered", kapali.Count, "amount", R2(kapali.Sum(r => D(r["total"]))),
                     "open", g.Count() - kapali.Count, "openAmount", R2(g.Where(r => L(r["is_closed"]) != 1).Sum(r => D(r["remaining"]))),
-                    "cash", R2(op.Where(r => L(r["cash"]) == 1).Sum(r => D(r["amount"]))),
-                    "payments", op.Select(r => (object)J.Obj("name", S(r["name"]), "amount", R2(D(r["amount"])))).ToList());
+                    "cash", R2(kuryeninOdemeleri.Where(r => L(r["cash"]) == 1).Sum(r => D(r["amount"]))),
+                    "payments", kuryeninOdemeleri.Select(r => (object)J.Obj("name", S(r["name"]), "amount", R2(D(r["amount"])))).ToList());
             }).OrderBy(x => J.S((Dictionary<string, object>)x, "name")).ToList();
             return J.Obj("couriers", liste, "wp", aralik ? 0 : wp, "from", aralik ? from : "", "to", aralik ? to : "");
         }
