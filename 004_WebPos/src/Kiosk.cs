@@ -104,9 +104,9 @@ CREATE INDEX IF NOT EXISTS ix_kiosk_orders_status ON kiosk_orders(status, id);";
 
         public static Dictionary<string, object> Menu(Req req)
         {
-            var x = Auth(req, req.Q("k"));
-            var db = x.Item1; var y = Place(db);
-            return J.Obj("business", db.Setting("name", ""), "device", S(x.Item2["name"]), "currency", db.Setting("currency", "₺"),
+            var dogrulama = Auth(req, req.Q("k"));
+            var db = dogrulama.Item1; var y = Place(db);
+            return J.Obj("business", db.Setting("name", ""), "device", S(dogrulama.Item2["name"]), "currency", db.Setting("currency", "₺"),
                 "mode", Mode(db), "closed", Closed(db), "welcome", db.Setting("kiosk_mesaj", ""),
                 "categories", QrMenu.MenuOf(db, y, false));
         }
@@ -114,7 +114,7 @@ CREATE INDEX IF NOT EXISTS ix_kiosk_orders_status ON kiosk_orders(status, id);";
         // ---------------- Müşteri: sipariş gönder ----------------
         public static Dictionary<string, object> Order(Req req, Dictionary<string, object> b)
         {
-            var x = Auth(req, J.S(b, "k")); var db = x.Item1; var dev = L(x.Item2["id"]);
+            var dogrulama = Auth(req, J.S(b, "k")); var db = dogrulama.Item1; var dev = L(dogrulama.Item2["id"]);
             var msg = Closed(db); if (msg.Length > 0) throw new PosError(409, msg);
             // Limits are kept per tenant code and device id, so two devices never share a counter.
             // Counters live only in memory and reset on restart.
@@ -180,10 +180,10 @@ CREATE INDEX IF NOT EXISTS ix_kiosk_orders_status ON kiosk_orders(status, id);";
             {
                 // Ticket is opened under user id 0 with the device name, which becomes done_by on
                 // the order.
-                var t = new Session { T = db, UserId = 0, UserName = "Kiosk: " + S(x.Item2["name"]), Token = "" };
+                var t = new Session { T = db, UserId = 0, UserName = "Kiosk: " + S(dogrulama.Item2["name"]), Token = "" };
                 try { Apply(t, oid); sent = true; } catch (Exception ex) { Log.Write("[kiosk] siparis mutfaga gonderilemedi (#" + oid + "): " + ex.Message + " - kasa onayina birakildi"); }
             }
-            Hub.Publish(db.Code, "kioskOrder", J.Obj("id", oid, "number", number, "count", lines.Count, "sent", sent, "device", S(x.Item2["name"])));
+            Hub.Publish(db.Code, "kioskOrder", J.Obj("id", oid, "number", number, "count", lines.Count, "sent", sent, "device", S(dogrulama.Item2["name"])));
             return J.Obj("id", oid, "number", number, "total", Math.Round(total, 2), "status", sent ? "onaylandi" : "bekliyor", "mode", Mode(db));
         }
 

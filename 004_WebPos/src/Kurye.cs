@@ -92,15 +92,15 @@ namespace WebPos {
         }
 
         public static Dictionary<string, object> Packages(Req req) {
-            var a = Auth(req, null); TenantDb t = a.Item1; Oturum o = a.Item2;
+            var dogrulama = Auth(req, null); TenantDb t = dogrulama.Item1; Oturum o = dogrulama.Item2;
             // This throws if the courier type was removed after Auth succeeded, since the result
             // of CourierType is indexed without a null check.
-            long tp = L(Paket.CourierType(t)["id"]), ct = App.CustomerType(t);
-            var ids = t.All("SELECT t.id FROM tickets t JOIN ticket_entities te ON te.ticket_id=t.id WHERE t.is_closed=0 AND te.type_id=? AND te.entity_id=? ORDER BY t.id", tp, o.EntityId).Select(r => L(r["id"])).ToList();
+            long kuryeTipId = L(Paket.CourierType(t)["id"]), musteriTipId = App.CustomerType(t);
+            var ids = t.All("SELECT t.id FROM tickets t JOIN ticket_entities te ON te.ticket_id=t.id WHERE t.is_closed=0 AND te.type_id=? AND te.entity_id=? ORDER BY t.id", kuryeTipId, o.EntityId).Select(r => L(r["id"])).ToList();
             List<object> packages = new List<object>();
             foreach (long id in ids) {
                 Ticket tk = Adisyon.Load(t, id);
-                TEnt cust = tk.Entities.FirstOrDefault(e => e.TypeId == ct);
+                TEnt cust = tk.Entities.FirstOrDefault(e => e.TypeId == musteriTipId);
                 Dictionary<string, object> c = cust == null ? new Dictionary<string, object>() : Cust(cust.Custom);
                 // An "Adres" tag on the ticket overrides the address stored on the customer
                 // record.
@@ -115,7 +115,7 @@ namespace WebPos {
             // günlük özet (açık vardiya)
             var wp = t.Get("SELECT id FROM work_periods WHERE end_at IS NULL ORDER BY id DESC LIMIT 1");
             // SUM yields NULL when no tickets are closed, and D turns that into 0.
-            var day = wp == null ? null : t.Get("SELECT COUNT(*) AS n, SUM(t.total) AS amount FROM tickets t JOIN ticket_entities te ON te.ticket_id=t.id WHERE t.is_closed=1 AND te.type_id=? AND te.entity_id=? AND t.wp_id=?", tp, o.EntityId, L(wp["id"]));
+            var day = wp == null ? null : t.Get("SELECT COUNT(*) AS n, SUM(t.total) AS amount FROM tickets t JOIN ticket_entities te ON te.ticket_id=t.id WHERE t.is_closed=1 AND te.type_id=? AND te.entity_id=? AND t.wp_id=?", kuryeTipId, o.EntityId, L(wp["id"]));
             return J.Obj("name", o.Name, "packages", packages, "today", J.Obj("delivered", day == null ? 0 : L(day["n"]), "amount", day == null ? 0 : Math.Round(D(day["amount"]), 2)),
                 "paymentTypes", t.All("SELECT id,name,is_cash FROM payment_types WHERE active=1 AND IFNULL(account_entity,0)=0 ORDER BY sort,id").Select(p => (object)J.Obj("id", L(p["id"]), "name", S(p["name"]), "isCash", L(p["is_cash"]) == 1)).ToList(),
                 "currency", t.Setting("currency", "₺"));
@@ -125,11 +125,11 @@ namespace WebPos {
         public static Dictionary<string, object> Deliver(Req req, Dictionary<string, object> b) {
             var dogrulama = Auth(req, b); TenantDb t = dogrulama.Item1; Oturum o = dogrulama.Item2;
             long id = (long)J.Num(b, "ticketId");
-            long tp = L(Paket.CourierType(t)["id"]);
+            long kuryeTipId = L(Paket.CourierType(t)["id"]);
             // Repeating the ownership and open-state check here means a courier can only settle
             // tickets assigned to them that are still open. A second delivery of the same ticket
             // gets a 404.
-            if (t.Get("SELECT t.id FROM tickets t JOIN ticket_entities te ON te.ticket_id=t.id WHERE t.id=? AND t.is_closed=0 AND te.type_id=? AND te.entity_id=?", id, tp, o.EntityId) == null)
+            if (t.Get("SELECT t.id FROM tickets t JOIN ticket_entities te ON te.ticket_id=t.id WHERE t.id=? AND t.is_closed=0 AND te.type_id=? AND te.entity_id=?", id, kuryeTipId, o.EntityId) == null)
                 throw new PosError(404, "Bu paket size atanmamış ya da zaten teslim edilmiş.");
             long ptid = (long)J.Num(b, "paymentTypeId");
             // A paymentTypeId of zero or less skips this check and is passed through to
