@@ -44,14 +44,14 @@ namespace WebPos
                 foreach (var r in db.All("SELECT id FROM tickets WHERE is_closed=0 AND ticket_type_id IN (" + string.Join(",", tipler) + ") ORDER BY id"))
                 {
                     var t = Adisyon.Load(db, L(r["id"]));
-                    var mu = t.Entities.FirstOrDefault(e => e.TypeId == cust && cust > 0);
-                    var ku = t.Entities.FirstOrDefault(e => e.TypeId == cid && cid > 0 && e.EntityId > 0);
-                    var c = mu == null ? new Dictionary<string, object>() : Cust(mu.Custom);
+                    var musteriVarligi = t.Entities.FirstOrDefault(e => e.TypeId == cust && cust > 0);
+                    var kuryeVarligi = t.Entities.FirstOrDefault(e => e.TypeId == cid && cid > 0 && e.EntityId > 0);
+                    var c = musteriVarligi == null ? new Dictionary<string, object>() : Cust(musteriVarligi.Custom);
                     var adr = t.Tags.FirstOrDefault(g => g.S == "Adres"); var pay = t.Tags.FirstOrDefault(g => g.S == "Ödeme");
                     paketler.Add(J.Obj("id", t.Id, "number", t.Number, "date", t.Date, "typeId", t.TypeId, "total", R2(t.Sum), "remaining", R2(t.Remaining), "note", t.Note,
-                        "customer", mu == null ? null : J.Obj("id", mu.EntityId, "name", mu.Name, "phone", Field(c, "tel"), "address", adr != null ? adr.V : Field(c, "adres|address"), "note", Field(c, "^not")),
-                        "payment", pay == null ? "" : pay.V, "courier", ku == null ? null : J.Obj("id", ku.EntityId, "name", ku.Name),
-                        "state", ku == null ? "waiting" : "onRoad",
+                        "customer", musteriVarligi == null ? null : J.Obj("id", musteriVarligi.EntityId, "name", musteriVarligi.Name, "phone", Field(c, "tel"), "address", adr != null ? adr.V : Field(c, "adres|address"), "note", Field(c, "^not")),
+                        "payment", pay == null ? "" : pay.V, "courier", kuryeVarligi == null ? null : J.Obj("id", kuryeVarligi.EntityId, "name", kuryeVarligi.Name),
+                        "state", kuryeVarligi == null ? "waiting" : "onRoad",
                         "items", t.Orders.Where(z => z.State("GStatus") != "Void").Select(z => (object)J.Obj("name", z.Name, "qty", z.Qty, "portion", z.Portion == "Normal" ? "" : z.Portion)).ToList()));
                 }
             var kuryeler = cid == 0 ? new List<object>() : db.All("SELECT e.id, e.name, e.custom, (SELECT COUNT(*) FROM ticket_entities te JOIN tickets t ON t.id=te.ticket_id WHERE te.entity_id=e.id AND te.type_id=? AND t.is_closed=0) AS n FROM entities e WHERE e.type_id=? AND e.active=1 ORDER BY e.name", cid, cid)
@@ -148,20 +148,20 @@ namespace WebPos
             }
             if (ct == null) return J.Obj("couriers", new List<object>(), "wp", aralik ? 0 : wp, "from", aralik ? from : "", "to", aralik ? to : "");
             long cid = L(ct["id"]);
-            string kap = aralik ? "t.date>=? AND t.date<?" : "t.wp_id=?";
+            string kosul = aralik ? "t.date>=? AND t.date<?" : "t.wp_id=?";
             var arg = aralik ? new object[] { cid, from, DateTime.ParseExact(to, "yyyy-MM-dd", CultureInfo.InvariantCulture).AddDays(1).ToString("yyyy-MM-dd") } : new object[] { cid, wp };
-            var tk = db.All("SELECT te.entity_id, te.name, t.id, t.total, t.remaining, t.is_closed FROM tickets t JOIN ticket_entities te ON te.ticket_id=t.id WHERE te.type_id=? AND te.entity_id>0 AND t.states NOT LIKE '%Cancelled%' AND " + kap, arg);
-            var od = db.All("SELECT te.entity_id, p.name, IFNULL(pt.is_cash,0) AS cash, SUM(p.amount) AS amount FROM payments p JOIN tickets t ON t.id=p.ticket_id JOIN ticket_entities te ON te.ticket_id=t.id LEFT JOIN payment_types pt ON pt.id=p.payment_type_id WHERE te.type_id=? AND te.entity_id>0 AND t.states NOT LIKE '%Cancelled%' AND " + kap + " GROUP BY te.entity_id, p.name, pt.is_cash ORDER BY p.name", arg);
+            var adisyonSatirlari = db.All("SELECT te.entity_id, te.name, t.id, t.total, t.remaining, t.is_closed FROM tickets t JOIN ticket_entities te ON te.ticket_id=t.id WHERE te.type_id=? AND te.entity_id>0 AND t.states NOT LIKE '%Cancelled%' AND " + kosul, arg);
+            var odemeSatirlari = db.All("SELECT te.entity_id, p.name, IFNULL(pt.is_cash,0) AS cash, SUM(p.amount) AS amount FROM payments p JOIN tickets t ON t.id=p.ticket_id JOIN ticket_entities te ON te.ticket_id=t.id LEFT JOIN payment_types pt ON pt.id=p.payment_type_id WHERE te.type_id=? AND te.entity_id>0 AND t.states NOT LIKE '%Cancelled%' AND " + kosul + " GROUP BY te.entity_id, p.name, pt.is_cash ORDER BY p.name", arg);
             var adlar = db.All("SELECT id, name FROM entities WHERE type_id=?", cid).ToDictionary(r => L(r["id"]), r => S(r["name"]));
-            var liste = tk.GroupBy(r => L(r["entity_id"])).Select(g =>
+            var liste = adisyonSatirlari.GroupBy(r => L(r["entity_id"])).Select(g =>
             {
                 var kapali = g.Where(r => L(r["is_closed"]) == 1).ToList();
-                var op = od.Where(r => L(r["entity_id"]) == g.Key).ToList();
+                var kuryeninOdemeleri = odemeSatirlari.Where(r => L(r["entity_id"]) == g.Key).ToList();
                 string ad; if (!adlar.TryGetValue(g.Key, out ad)) ad = S(g.First()["name"]);
                 return (object)J.Obj("id", g.Key, "name", ad, "delivered", kapali.Count, "amount", R2(kapali.Sum(r => D(r["total"]))),
                     "open", g.Count() - kapali.Count, "openAmount", R2(g.Where(r => L(r["is_closed"]) != 1).Sum(r => D(r["remaining"]))),
-                    "cash", R2(op.Where(r => L(r["cash"]) == 1).Sum(r => D(r["amount"]))),
-                    "payments", op.Select(r => (object)J.Obj("name", S(r["name"]), "amount", R2(D(r["amount"])))).ToList());
+                    "cash", R2(kuryeninOdemeleri.Where(r => L(r["cash"]) == 1).Sum(r => D(r["amount"]))),
+                    "payments", kuryeninOdemeleri.Select(r => (object)J.Obj("name", S(r["name"]), "amount", R2(D(r["amount"])))).ToList());
             }).OrderBy(x => J.S((Dictionary<string, object>)x, "name")).ToList();
             return J.Obj("couriers", liste, "wp", aralik ? 0 : wp, "from", aralik ? from : "", "to", aralik ? to : "");
         }
