@@ -11,7 +11,7 @@ using System.Text;
 using System.Web.Script.Serialization;
 using Xunit;
 
-// 003_PriteRa: the bridge started as 004 starts it (MimeroPOSInposKopru.exe <parent pid>, JSON lines on stdin/stdout),
+// PriteRa: the bridge started as WebPos starts it (MimeroPOSInposKopru.exe <parent pid>, JSON lines on stdin/stdout),
 // answering against the register stand-in; Kasa() connects as the register.
 public class PriteRaTests
 {
@@ -28,7 +28,7 @@ public class PriteRaTests
         {
             var d = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(d, "All.slnx"))) d = Path.GetDirectoryName(d.TrimEnd('/'));
-            var exe = Path.Combine(d, "003_PriteRa/bin/Debug/MimeroPOSInposKopru.exe");
+            var exe = Path.Combine(d, "PriteRa/bin/Debug/MimeroPOSInposKopru.exe");
             P = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + ebeveyn)
             { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, StandardOutputEncoding = new UTF8Encoding(false), WorkingDirectory = Path.GetDirectoryName(exe) });
             P.StandardInput.AutoFlush = true;

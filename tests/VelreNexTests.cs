@@ -12,7 +12,7 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Xunit;
 
-// 001_VelreNex: the import tool's jobs, run as the program runs them (the exe, or its own methods for the dialogs).
+// VelreNex: the import tool's jobs, run as the program runs them (the exe, or its own methods for the dialogs).
 public class VelreNexTests
 {
     static readonly JavaScriptSerializer Js = new JavaScriptSerializer();
@@ -37,7 +37,7 @@ public class VelreNexTests
     }
     static int Calistir(string args, out string cikti, string pin = null)
     {
-        var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Root(), "001_VelreNex/bin/Debug/VelreNex.exe") + "\" " + args)
+        var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Root(), "VelreNex/bin/Debug/VelreNex.exe") + "\" " + args)
         { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true, StandardOutputEncoding = Encoding.UTF8 };
         if (pin != null) psi.EnvironmentVariables["EPOS_PIN"] = pin;
         using (var p = Process.Start(psi))

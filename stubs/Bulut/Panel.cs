@@ -1,4 +1,4 @@
-// Stand-in for the cloud panel of 004_WebPos (Bulut.cs, Alfa/Tunnel.cs, Guncelleme.cs), an outside licence, sign-in and
+// Stand-in for the cloud panel of WebPos (Bulut.cs, Alfa/Tunnel.cs, Guncelleme.cs), an outside licence, sign-in and
 // relay service that cannot be had here. As a licence server it ALWAYS refuses: no trial, no key is ever known.
 //
 //   POST /gw-deneme                         trial start {makine,isletme,telefon,surum} → 403 {"error":...} (never a key)

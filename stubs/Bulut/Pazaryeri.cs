@@ -1,4 +1,4 @@
-// Stand-in for the marketplaces' order APIs that 004_WebPos pulls from (Trendyol.cs, Online.cs): outside servers that
+// Stand-in for the marketplaces' order APIs that WebPos pulls from (Trendyol.cs, Online.cs): outside servers that
 // cannot be had here. It holds the orders posted to it and answers the modules' pull and accept calls from them.
 //
 // Trendyol contract (module setting trendyol_api_url is the base; HTTP Basic auth apiKey:apiSecret):

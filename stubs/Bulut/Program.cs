@@ -1,4 +1,4 @@
-// Entry of the two outside-service stand-ins of 004_WebPos (cloud panel and marketplaces); see Panel.cs and Pazaryeri.cs.
+// Entry of the two outside-service stand-ins of WebPos (cloud panel and marketplaces); see Panel.cs and Pazaryeri.cs.
 //   BulutStandIn.exe panel <port> <folder>   cloud panel: licence refusals, backup store, update channel from <folder>
 //   BulutStandIn.exe pazar <port>            marketplace order APIs (Trendyol contract and the plain online-order contract)
 // Listens on 127.0.0.1 only; port 0 takes a free port. The first stdout line is the base URL, e.g. http://127.0.0.1:5123

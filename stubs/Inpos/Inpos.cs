@@ -1,6 +1,6 @@
 // Stand-in for the register maker's native library (inposext.dll with its Qt/OpenSSL runtime) and for the fiscal
 // register (ÖKC) it talks to. Neither can run here, so this is a simulated register, written only from the calls
-// 003_PriteRa makes: Initialize listens on ip:port and waits for the register to connect over TCP; the register
+// PriteRa makes: Initialize listens on ip:port and waits for the register to connect over TCP; the register
 // then takes sale items and payments, keeps the sale and daily totals, numbers receipts, runs X and Z reports,
 // lists its sections and uses up its paper roll. What it prints goes as text lines to the connected peer, which
 // stands for the register itself and may send back "kagit <lines>" (load a roll, 0 = out of paper),

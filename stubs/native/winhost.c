@@ -11,7 +11,7 @@ int AttachConsole(int pid) { return 0; }
 int AllocConsole(void) { return 1; }
 uint32_t GetCurrentThreadId(void) { return (uint32_t)syscall(SYS_gettid); }
 
-/* user32 (002 MusteriEkraniBekci hands focus back after starting the browser). No window manager here: there is
+/* user32 (SolviNix MusteriEkraniBekci hands focus back after starting the browser). No window manager here: there is
    no foreground window until one is set, and the only window known is the one last set to the foreground. */
 static intptr_t fg; static uint32_t fg_tid;
 intptr_t GetForegroundWindow(void) { return fg; }

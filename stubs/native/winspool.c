@@ -1,5 +1,5 @@
 /* Stand-in for the Windows print spooler (winspool.drv) that EvteVik.FisYazdir sends raw receipts to.
-   Under Mono 002's and 004's App.config map winspool.drv here (libwinspool.so) with <dllmap>.
+   Under Mono SolviNix's and WebPos's App.config map winspool.drv here (libwinspool.so) with <dllmap>.
    A printer is a file: $WINSPOOL_DIR/<name>, else $WINSTUB_DIR/printers/<name>, else ~/.winstub/printers/<name>. The printers it knows are the
    files there (EnumPrintersW lists them); every byte a RAW document writes is appended to that printer's file,
    so a run can read back what each printer received. Opening a name with no file fails as Windows does (1801). */

@@ -11,7 +11,7 @@ using System.Threading;
 
 namespace SolviNixTests
 {
-    /// <summary>002'nin testleri için ortam: geçici klasörler, iki ekranlı Xvfb, DalnoTecMasaustu.exe'yi Mono altında başlatma.</summary>
+    /// <summary>SolviNix'in testleri için ortam: geçici klasörler, iki ekranlı Xvfb, DalnoTecMasaustu.exe'yi Mono altında başlatma.</summary>
     static class Ortam
     {
         public static readonly string Kok = Path.Combine(Path.GetTempPath(), "solvinix-" + Process.GetCurrentProcess().Id);
@@ -83,7 +83,7 @@ namespace SolviNixTests
         public static void Durdur(Process p) { try { if (!p.HasExited) p.Kill(); p.WaitForExit(3000); } catch { } }
     }
 
-    /// <summary>The web server's side of the routes 002 calls: answers from a function and keeps every request.</summary>
+    /// <summary>The web server's side of the routes SolviNix calls: answers from a function and keeps every request.</summary>
     sealed class Sunucu : IDisposable
     {
         readonly HttpListener _l = new HttpListener();

@@ -17,7 +17,7 @@ namespace SolviNixTests
         const string Tenant = "{\"code\":\"x\",\"name\":\"Deneme Lokanta\",\"app\":\"MimeroPOS Gelişmiş Web\"}";
 
         static T Alan<T>(object o, string ad) { return (T)o.GetType().GetField(ad, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o); }
-        // EvteVik.FisYazdir / FisSatir are compiled into both 002 and 004, so they are reached through 002's assembly.
+        // EvteVik.FisYazdir / FisSatir are compiled into both SolviNix and WebPos, so they are reached through SolviNix's assembly.
         static readonly Assembly Masaustu = typeof(IstasyonAjan).Assembly;
         static object Satir(string yazi, bool kalin, bool ciftBoy, string hiza, string tur = "") { return Activator.CreateInstance(Masaustu.GetType("EvteVik.FisSatir"), yazi, kalin, ciftBoy, hiza, tur); }
         static object Fis(string ad, params object[] a)

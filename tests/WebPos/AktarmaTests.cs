@@ -17,7 +17,7 @@ public class YonetimOrtami : Kiraci
     public string V(string sql, params object[] a) { return J.S(db.Get(sql, a)?.Values.First()); }
 }
 
-// SambaPOS paketi içe aktarımı (001_VelreNex'in rotası ve /iceaktar komutu), aynı paketin ikinci kez
+// SambaPOS paketi içe aktarımı (VelreNex'in rotası ve /iceaktar komutu), aynı paketin ikinci kez
 // aktarılması, hatalı paketler, kendi biçimiyle dışa ve içe aktarma, SambaPOS ekranlarının geri getirilmesi.
 [Collection("WebPos")]
 public class AktarmaTests
@@ -72,7 +72,7 @@ public class AktarmaTests
         return J.Obj("format", "ensaripos-samba-v1", "source", "SambaPOS 5", "includeCustomers", true, "selectedTables", tb.Keys.Cast<object>().ToList(),
             "sourceKey", new string('a', 64), "tables", tb);
     }
-    // 001_VelreNex'in gönderdiği gövde: paket metni olduğu gibi {"mode":"replace","package":…} içine konur.
+    // VelreNex'in gönderdiği gövde: paket metni olduğu gibi {"mode":"replace","package":…} içine konur.
     Dictionary<string, object> Gonder(Dictionary<string, object> pkg, int beklenen = 200)
     {
         return o.Api("POST", "/api/admin/import", Encoding.UTF8.GetBytes("{\"mode\":\"replace\",\"package\":" + J.Str(pkg) + "}"), beklenen);

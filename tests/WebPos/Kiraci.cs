@@ -6,7 +6,7 @@ using Alfa;
 using WebPos;
 using Xunit;
 
-// Süreç içi 004 testlerinin ortak kurulumu: koşu başına bir veri klasörü, teste ait yeni işletme (Seed.Minimal, yönetici PIN 1234),
+// Süreç içi WebPos testlerinin ortak kurulumu: koşu başına bir veri klasörü, teste ait yeni işletme (Seed.Minimal, yönetici PIN 1234),
 // LocalHost'un yaptığı gibi App.Handle üzerinden istekler.
 public class Kiraci
 {

@@ -12,7 +12,7 @@ using System.Threading;
 using Alfa;
 using Xunit;
 
-// Sayfalar (004_WebPos/public): sunucu (DalnoTec.exe /console /ornek: örnek verili "Demo Restoran") ayrı süreçte 127.0.0.1'de başlar, sayfa başsız
+// Sayfalar (WebPos/public): sunucu (DalnoTec.exe /console /ornek: örnek verili "Demo Restoran") ayrı süreçte 127.0.0.1'de başlar, sayfa başsız
 // Chromium'da açılır ve DevTools protokolüyle (Runtime.evaluate) kullanıcı gibi sürülür. Sayfa akışı başına bir test.
 public class PagesTests : IClassFixture<PagesTests.Ortam>
 {

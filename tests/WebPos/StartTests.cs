@@ -11,7 +11,7 @@ using WebPos;
 using Xunit;
 
 // Sunucu README'deki başlatma komutuyla (DalnoTec.exe /console) ayrı süreçte: ilk açılış, PIN girişi, oturum işleri,
-// ÖKC kuyruğu (deneme kasası ve 003 köprüsü); ardından komut satırı anahtarları.
+// ÖKC kuyruğu (deneme kasası ve PriteRa köprüsü); ardından komut satırı anahtarları.
 public class StartTests : IClassFixture<StartTests.Ortam>
 {
     public class Ortam : IDisposable
@@ -130,7 +130,7 @@ public class StartTests : IClassFixture<StartTests.Ortam>
         return null;
     }
 
-    // ÖKC: kapanan adisyon kuyruğa girer; deneme kasası ve gerçek köprü (003 + yazar kasa yerine geçen stubs/Inpos) basar.
+    // ÖKC: kapanan adisyon kuyruğa girer; deneme kasası ve gerçek köprü (PriteRa + yazar kasa yerine geçen stubs/Inpos) basar.
     [Fact]
     public void Okc_kuyrugu_deneme_kasasi_ve_inpos_koprusu()
     {
@@ -229,7 +229,7 @@ public class StartTests : IClassFixture<StartTests.Ortam>
         Assert.True(hata.Item1 == 2 && hata.Item2.Contains("Aktarım dosyası bulunamadı"), hata.Item2);
     }
 
-    // 001_VelreNex paketi /adres ve EPOS_PIN ile bu sunucuya gönderir (/api/login, /api/admin/import).
+    // VelreNex paketi /adres ve EPOS_PIN ile bu sunucuya gönderir (/api/login, /api/admin/import).
     [Fact]
     public void VelreNex_paketi_sunucuya_aktarir()
     {
@@ -239,7 +239,7 @@ public class StartTests : IClassFixture<StartTests.Ortam>
             File.WriteAllText(dosya, J.Str(AktarmaTests.Paket()), Encoding.UTF8);
             Func<string, Tuple<int, string>> gonder = adres =>
             {
-                var psi = new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(Sunucu.Depo(), "001_VelreNex", "bin", "Debug", "VelreNex.exe") + "\" /sessiz /json:\"" + dosya + "\" /adres:" + adres + " /isletme:restoran")
+                var psi = new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(Sunucu.Depo(), "VelreNex", "bin", "Debug", "VelreNex.exe") + "\" /sessiz /json:\"" + dosya + "\" /adres:" + adres + " /isletme:restoran")
                 { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true, StandardOutputEncoding = Encoding.UTF8 };
                 psi.EnvironmentVariables["EPOS_PIN"] = "1234"; psi.EnvironmentVariables["LANG"] = "C.UTF-8";
                 using (var p = System.Diagnostics.Process.Start(psi))

@@ -20,11 +20,11 @@ public class Sunucu : IDisposable
     public static string Depo()
     {
         var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-        while (d != null && !Directory.Exists(Path.Combine(d.FullName, "004_WebPos", "public"))) d = d.Parent;
-        Assert.True(d != null, "004_WebPos/public bulunamadı");
+        while (d != null && !Directory.Exists(Path.Combine(d.FullName, "WebPos", "public"))) d = d.Parent;
+        Assert.True(d != null, "WebPos/public bulunamadı");
         return d.FullName;
     }
-    public static string Exe { get { return Path.Combine(Depo(), "004_WebPos", "bin", "Debug", "DalnoTec.exe"); } }
+    public static string Exe { get { return Path.Combine(Depo(), "WebPos", "bin", "Debug", "DalnoTec.exe"); } }
     public static string YeniKlasor(string on) { var d = Path.Combine(Path.GetTempPath(), on + "-" + Guid.NewGuid().ToString("N").Substring(0, 8)); Directory.CreateDirectory(d); return d; }
     public static int BosPort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
 
@@ -52,7 +52,7 @@ public class Sunucu : IDisposable
 
     public Sunucu(string args, string veri = null)
     {
-        Veri = veri ?? YeniKlasor("wp-sunucu"); Kok = Path.Combine(Depo(), "004_WebPos");
+        Veri = veri ?? YeniKlasor("wp-sunucu"); Kok = Path.Combine(Depo(), "WebPos");
         Port = BosPort(); Adres = "http://127.0.0.1:" + Port;
         P = Process.Start(Komut("/console /bind:127.0.0.1 /port:" + Port + " " + args, Veri));
         P.OutputDataReceived += (s, e) => { lock (Cikti) Cikti.AppendLine(e.Data); };

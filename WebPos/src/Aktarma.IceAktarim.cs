@@ -122,7 +122,7 @@ namespace WebPos
     static int DepartmanSirasi(Dictionary<string, object> x) { return L(x["DepartmentId"]) > 0 ? 1 : 0; }
 
     // İçe aktarım girişi: komut satırı (/iceaktar:<dosya>) ve POST /api/admin/import. Gövde paketin
-    // kendisi ya da 001_VelreNex'in gönderdiği {"mode":"replace","package":{...}}.
+    // kendisi ya da VelreNex'in gönderdiği {"mode":"replace","package":{...}}.
     public static Dictionary<string, object> Import(Session s, Dictionary<string, object> body)
     {
       s.Need("manage", "içe aktarma");
@@ -137,7 +137,7 @@ namespace WebPos
         // Without selectedTables every table in the package counts as selected.
         var secili = Alfa.J.L(Alfa.J.Get(pkg, "selectedTables"));
         var selected = new HashSet<string>(secili != null ? secili.Select(x => Alfa.J.S(x)) : tb.Keys, StringComparer.OrdinalIgnoreCase);
-        // A package without sourceKey is keyed by the SHA-256 of its tables, as 001_VelreNex keys its own.
+        // A package without sourceKey is keyed by the SHA-256 of its tables, as VelreNex keys its own.
         string key = Alfa.J.S(pkg, "sourceKey");
         if (key.Length == 0) using (var sha = SHA256.Create()) key = string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes(Alfa.J.Str(tb))).Select(b => b.ToString("x2")));
         backupId = YedekAl(T);
