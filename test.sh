@@ -8,10 +8,9 @@ RUNNER=$(ls -d "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2
 rm -f tests/bin/result.xml
 set +e
 # Without an AppDomain, so Mono does not abort unloading one while the servers' threads still run; the runner
-# sits beside the tests so that their base directory stays tests/bin/Debug. xvfb-run gives the runner its display
-# from the start, so the in-process windows never pick up a test's own short-lived X server.
+# sits beside the tests so that their base directory stays tests/bin/Debug.
 cp -n "$(dirname "$RUNNER")"/* tests/bin/Debug/
-xvfb-run -a mono tests/bin/Debug/xunit.console.exe tests/bin/Debug/Tests.dll -noshadow -appdomains denied -xml tests/bin/result.xml "$@"
+mono tests/bin/Debug/xunit.console.exe tests/bin/Debug/Tests.dll -noshadow -appdomains denied -xml tests/bin/result.xml "$@"
 rc=$?
 set -e
 python3 - <<'PY'
